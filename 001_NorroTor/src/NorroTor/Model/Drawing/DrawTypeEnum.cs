@@ -1,0 +1,20 @@
+namespace NorroTor.Model.Drawing
+{
+    /// <summary>
+    /// None is the zero value, so a default DrawTypeEnum means no tool selected.
+    /// </summary>
+    public enum DrawTypeEnum
+    {
+        None,
+        Pen,
+        Line,
+        Rectangle,
+        Arrow,
+        Point,
+        Text,
+        Erase,
+        CheckMark,
+        Cross,
+        ShowMarks
+    }
+}

@@ -1,0 +1,7 @@
+namespace Torbeno.Mobile.ApplicationObjects
+{
+    public interface IErrorReporter
+    {
+        void ReportError(string error);
+    }
+}
