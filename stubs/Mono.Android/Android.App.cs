@@ -1,0 +1,416 @@
+// Stand-in for the Android platform (Mono.Android): Android.App (activities, application, dialogs, action bar).
+using System;
+using System.Collections.Generic;
+using Android.Content;
+using Android.Content.PM;
+using Android.Content.Res;
+using Android.Graphics.Drawables;
+using Android.OS;
+using Android.Views;
+using Android.Widget;
+using Java.Lang;
+
+namespace Android.App
+{
+    public enum Result
+    {
+        Canceled = 0,
+        Ok = -1,
+        FirstUser = 1,
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class ActivityAttribute : Attribute
+    {
+        public ConfigChanges ConfigurationChanges { get; set; }
+        public bool Exported { get; set; }
+        public bool HardwareAccelerated { get; set; }
+        public string Label { get; set; }
+        public bool MainLauncher { get; set; }
+        public bool NoHistory { get; set; }
+        public SoftInput WindowSoftInputMode { get; set; }
+    }
+
+    public class Application : ContextWrapper
+    {
+        static Application current;
+
+        public Application()
+            : base(null)
+        {
+            current ??= this;
+        }
+
+        // The application object is made by the stand-in device when the app starts.
+        public static Context Context => current ?? throw new NotImplementedException();
+    }
+
+    public class Activity : ContextWrapper
+    {
+        ActionBar actionBar;
+        Window window;
+        MenuInflater menuInflater;
+
+        public Activity()
+            : base(null)
+        {
+        }
+
+        public virtual Intent Intent { get; set; }
+        public Activity Parent { get; internal set; }
+        public bool IsChild => Parent != null;
+
+        public virtual Window Window => window ??= new Window(this);
+        public virtual ActionBar ActionBar => actionBar ??= new ActionBar(this);
+        public virtual MenuInflater MenuInflater => menuInflater ??= new MenuInflater(this);
+        public virtual View CurrentFocus => Window.CurrentFocus;
+
+        // The window manager and its display come with the stand-in device.
+        public virtual IWindowManager WindowManager => throw new NotImplementedException();
+
+        public bool RequestWindowFeature(WindowFeatures featureId) => Window.RequestFeature(featureId);
+
+        // Inflating layouts from resources comes with the stand-in device.
+        public virtual void SetContentView(int layoutResID) => throw new NotImplementedException();
+
+        public virtual void SetContentView(View view) => Window.SetContentView(view);
+
+        public virtual View FindViewById(int id) => Window.FindViewById(id);
+
+        public T FindViewById<T>(int id) where T : View => (T)FindViewById(id);
+
+        // The main looper, permissions and starting activities come with the stand-in device.
+        public void RunOnUiThread(Action action) => throw new NotImplementedException();
+        public void RequestPermissions(string[] permissions, int requestCode) => throw new NotImplementedException();
+        public virtual void StartActivityForResult(Intent intent, int requestCode) => throw new NotImplementedException();
+        public virtual void Finish() => throw new NotImplementedException();
+
+        protected virtual void OnCreate(Bundle savedInstanceState)
+        {
+        }
+
+        protected virtual void OnStart()
+        {
+        }
+
+        protected virtual void OnRestart()
+        {
+        }
+
+        protected virtual void OnResume()
+        {
+        }
+
+        protected virtual void OnPause()
+        {
+        }
+
+        protected virtual void OnStop()
+        {
+        }
+
+        protected virtual void OnDestroy()
+        {
+        }
+
+        protected virtual void OnSaveInstanceState(Bundle outState)
+        {
+        }
+
+        protected virtual void OnActivityResult(int requestCode, Result resultCode, Intent data)
+        {
+        }
+
+        public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults)
+        {
+        }
+
+        public virtual void OnConfigurationChanged(Configuration newConfig)
+        {
+        }
+
+        public virtual void OnBackPressed()
+        {
+            Finish();
+        }
+
+        public virtual bool OnKeyDown(Keycode keyCode, KeyEvent e)
+        {
+            return keyCode == Keycode.Back;
+        }
+
+        public virtual bool OnKeyUp(Keycode keyCode, KeyEvent e)
+        {
+            if (keyCode == Keycode.Back)
+            {
+                OnBackPressed();
+                return true;
+            }
+            return false;
+        }
+
+        public virtual bool OnCreateOptionsMenu(IMenu menu)
+        {
+            return true;
+        }
+
+        public virtual bool OnPrepareOptionsMenu(IMenu menu)
+        {
+            return true;
+        }
+
+        public virtual bool OnOptionsItemSelected(IMenuItem item)
+        {
+            return false;
+        }
+    }
+
+    public class ActivityGroup : Activity
+    {
+        LocalActivityManager localActivityManager;
+
+        public ActivityGroup()
+        {
+        }
+
+        public LocalActivityManager LocalActivityManager => localActivityManager ??= new LocalActivityManager(this, true);
+    }
+
+    public class TabActivity : ActivityGroup
+    {
+        public TabHost TabHost => FindViewById<TabHost>(Android.Resource.Id.Tabhost);
+    }
+
+    public class LocalActivityManager : Java.Lang.Object
+    {
+        readonly Dictionary<string, Activity> activities = new Dictionary<string, Activity>();
+
+        public LocalActivityManager(Activity parent, bool singleMode)
+        {
+            Parent = parent;
+            SingleMode = singleMode;
+        }
+
+        internal Activity Parent { get; }
+        internal bool SingleMode { get; }
+
+        public Activity CurrentActivity { get; private set; }
+
+        public Activity GetActivity(string id) => activities.TryGetValue(id, out var a) ? a : null;
+
+        // Creating an embedded activity from an intent comes with the stand-in device.
+        public Window StartActivity(string id, Intent intent) => throw new NotImplementedException();
+
+        public Window DestroyActivity(string id, bool finish)
+        {
+            if (!activities.TryGetValue(id, out var activity))
+            {
+                return null;
+            }
+            activities.Remove(id);
+            if (CurrentActivity == activity)
+            {
+                CurrentActivity = null;
+            }
+            return activity.Window;
+        }
+    }
+
+    public class ActionBar : Java.Lang.Object
+    {
+        readonly Activity activity;
+
+        internal ActionBar(Activity activity)
+        {
+            this.activity = activity;
+        }
+
+        public ICharSequence TitleFormatted { get; set; }
+        public string Subtitle { get; set; }
+        public bool IsShowing { get; private set; } = true;
+        public bool DisplayShowHomeEnabled { get; private set; } = true;
+        public Drawable BackgroundDrawable { get; private set; }
+
+        public void SetDisplayShowHomeEnabled(bool showHome) => DisplayShowHomeEnabled = showHome;
+        public void SetSubtitle(int resId) => Subtitle = activity.Resources.GetString(resId);
+        public void Show() => IsShowing = true;
+        public void Hide() => IsShowing = false;
+        public virtual void SetBackgroundDrawable(Drawable d) => BackgroundDrawable = d;
+    }
+
+    public class Dialog : Java.Lang.Object, IDialogInterface
+    {
+        public Dialog(Context context)
+        {
+            Context = context;
+        }
+
+        public Context Context { get; }
+        public string Title { get; private set; }
+        public bool Cancelable { get; private set; } = true;
+        public bool IsShowing { get; private set; }
+
+        public void SetTitle(string title) => Title = title;
+        public void SetCancelable(bool flag) => Cancelable = flag;
+
+        public void Show() => IsShowing = true;
+        public void Dismiss() => IsShowing = false;
+        public void Cancel() => Dismiss();
+    }
+
+    public class AlertDialog : Dialog
+    {
+        readonly Dictionary<int, Button> buttons = new Dictionary<int, Button>();
+
+        protected AlertDialog(Context context)
+            : base(context)
+        {
+        }
+
+        public string Message { get; private set; }
+        public View View { get; private set; }
+        public string[] Items { get; private set; }
+        public ICharSequence[] ItemsFormatted { get; private set; }
+        public bool[] CheckedItems { get; private set; }
+        public int CheckedItem { get; private set; } = -1;
+        internal EventHandler<DialogClickEventArgs> ItemsHandler { get; private set; }
+        internal EventHandler<DialogMultiChoiceClickEventArgs> MultiChoiceHandler { get; private set; }
+        internal Dictionary<int, EventHandler<DialogClickEventArgs>> ButtonHandlers { get; } = new Dictionary<int, EventHandler<DialogClickEventArgs>>();
+
+        public void SetMessage(string message) => Message = message;
+
+        public Button GetButton(int whichButton) => buttons.TryGetValue(whichButton, out var b) ? b : null;
+
+        public class Builder : Java.Lang.Object
+        {
+            readonly Context context;
+            readonly int themeResId;
+            string title;
+            string message;
+            bool cancelable = true;
+            View view;
+            string[] items;
+            ICharSequence[] itemsFormatted;
+            bool[] checkedItems;
+            int checkedItem = -1;
+            EventHandler<DialogClickEventArgs> itemsHandler;
+            EventHandler<DialogMultiChoiceClickEventArgs> multiChoiceHandler;
+            readonly Dictionary<int, (string Text, EventHandler<DialogClickEventArgs> Handler)> buttons = new Dictionary<int, (string, EventHandler<DialogClickEventArgs>)>();
+
+            public Builder(Context context)
+                : this(context, 0)
+            {
+            }
+
+            public Builder(Context context, int themeResId)
+            {
+                this.context = context;
+                this.themeResId = themeResId;
+            }
+
+            public Context Context => context;
+
+            public Builder SetTitle(string title)
+            {
+                this.title = title;
+                return this;
+            }
+
+            public Builder SetMessage(string message)
+            {
+                this.message = message;
+                return this;
+            }
+
+            public Builder SetCancelable(bool cancelable)
+            {
+                this.cancelable = cancelable;
+                return this;
+            }
+
+            public Builder SetView(View view)
+            {
+                this.view = view;
+                return this;
+            }
+
+            public Builder SetItems(string[] items, EventHandler<DialogClickEventArgs> handler)
+            {
+                this.items = items;
+                itemsHandler = handler;
+                return this;
+            }
+
+            public Builder SetItems(ICharSequence[] items, EventHandler<DialogClickEventArgs> handler)
+            {
+                itemsFormatted = items;
+                itemsHandler = handler;
+                return this;
+            }
+
+            public Builder SetMultiChoiceItems(string[] items, bool[] checkedItems, EventHandler<DialogMultiChoiceClickEventArgs> handler)
+            {
+                this.items = items;
+                this.checkedItems = checkedItems;
+                multiChoiceHandler = handler;
+                return this;
+            }
+
+            public Builder SetSingleChoiceItems(string[] items, int checkedItem, EventHandler<DialogClickEventArgs> handler)
+            {
+                this.items = items;
+                this.checkedItem = checkedItem;
+                itemsHandler = handler;
+                return this;
+            }
+
+            public Builder SetPositiveButton(string text, EventHandler<DialogClickEventArgs> handler)
+            {
+                buttons[(int)DialogButtonType.Positive] = (text, handler);
+                return this;
+            }
+
+            public Builder SetNegativeButton(string text, EventHandler<DialogClickEventArgs> handler)
+            {
+                buttons[(int)DialogButtonType.Negative] = (text, handler);
+                return this;
+            }
+
+            public AlertDialog Create()
+            {
+                var dialog = new AlertDialog(context);
+                dialog.SetTitle(title);
+                dialog.SetMessage(message);
+                dialog.SetCancelable(cancelable);
+                dialog.View = view;
+                dialog.Items = items;
+                dialog.ItemsFormatted = itemsFormatted;
+                dialog.CheckedItems = checkedItems;
+                dialog.CheckedItem = checkedItem;
+                dialog.ItemsHandler = itemsHandler;
+                dialog.MultiChoiceHandler = multiChoiceHandler;
+                foreach (var pair in buttons)
+                {
+                    dialog.buttons[pair.Key] = new Button(context) { Text = pair.Value.Text };
+                    dialog.ButtonHandlers[pair.Key] = pair.Value.Handler;
+                }
+                return dialog;
+            }
+
+            public AlertDialog Show()
+            {
+                var dialog = Create();
+                dialog.Show();
+                return dialog;
+            }
+        }
+    }
+
+    public class ProgressDialog : AlertDialog
+    {
+        public ProgressDialog(Context context)
+            : base(context)
+        {
+        }
+    }
+}

@@ -1,0 +1,166 @@
+// Stand-in for the Android platform (Mono.Android): Android.Net (Uri, connectivity).
+using System;
+using System.Text;
+using Android.OS;
+
+namespace Android.Net
+{
+    // android.net.Uri as parsed by Uri.parse: the string is kept as given, parts are cut out of it.
+    public sealed class Uri : Java.Lang.Object, IParcelable
+    {
+        readonly string uriString;
+
+        Uri(string uriString)
+        {
+            this.uriString = uriString;
+            var colon = uriString.IndexOf(':');
+            var firstDelimiter = uriString.IndexOfAny(new[] { '/', '?', '#' });
+            var schemeEnd = colon >= 0 && (firstDelimiter < 0 || colon < firstDelimiter) ? colon : -1;
+            Scheme = schemeEnd >= 0 ? uriString.Substring(0, schemeEnd) : null;
+
+            var hash = uriString.IndexOf('#', schemeEnd + 1);
+            EncodedFragment = hash >= 0 ? uriString.Substring(hash + 1) : null;
+            EncodedSchemeSpecificPart = hash >= 0 ? uriString.Substring(schemeEnd + 1, hash - schemeEnd - 1) : uriString.Substring(schemeEnd + 1);
+
+            IsHierarchical = schemeEnd < 0 || (uriString.Length > schemeEnd + 1 && uriString[schemeEnd + 1] == '/');
+            if (!IsHierarchical)
+            {
+                return;
+            }
+
+            var ssp = EncodedSchemeSpecificPart;
+            var question = ssp.IndexOf('?');
+            EncodedQuery = question >= 0 ? ssp.Substring(question + 1) : null;
+            var beforeQuery = question >= 0 ? ssp.Substring(0, question) : ssp;
+            if (beforeQuery.StartsWith("//", StringComparison.Ordinal))
+            {
+                var slash = beforeQuery.IndexOf('/', 2);
+                EncodedAuthority = slash >= 0 ? beforeQuery.Substring(2, slash - 2) : beforeQuery.Substring(2);
+                EncodedPath = slash >= 0 ? beforeQuery.Substring(slash) : "";
+            }
+            else
+            {
+                EncodedPath = beforeQuery;
+            }
+        }
+
+        public bool IsHierarchical { get; }
+        public bool IsOpaque => !IsHierarchical;
+        public string Scheme { get; }
+        public string EncodedSchemeSpecificPart { get; }
+        public string EncodedAuthority { get; }
+        public string EncodedPath { get; }
+        public string EncodedQuery { get; }
+        public string EncodedFragment { get; }
+
+        public string SchemeSpecificPart => Decode(EncodedSchemeSpecificPart);
+        public string Authority => Decode(EncodedAuthority);
+        public string Path => Decode(EncodedPath);
+        public string Query => Decode(EncodedQuery);
+        public string Fragment => Decode(EncodedFragment);
+
+        public string Host
+        {
+            get
+            {
+                var authority = EncodedAuthority;
+                if (authority == null)
+                {
+                    return null;
+                }
+                var at = authority.LastIndexOf('@');
+                var hostPart = authority.Substring(at + 1);
+                var portColon = hostPart.LastIndexOf(':');
+                if (portColon >= 0 && !hostPart.EndsWith("]", StringComparison.Ordinal))
+                {
+                    hostPart = hostPart.Substring(0, portColon);
+                }
+                return Decode(hostPart);
+            }
+        }
+
+        public static Uri Parse(string uriString) => new Uri(uriString ?? throw new ArgumentNullException(nameof(uriString)));
+
+        public static Uri FromFile(Java.IO.File file) => new Uri("file://" + Encode(file.AbsolutePath, "/"));
+
+        public static string Decode(string s) => s == null ? null : System.Uri.UnescapeDataString(s);
+
+        // android.net.Uri.encode: letters, digits, "_-!.~'()*" and the allowed characters stay, the rest is %-escaped UTF-8.
+        public static string Encode(string s, string allow)
+        {
+            if (s == null)
+            {
+                return null;
+            }
+            var sb = new StringBuilder();
+            foreach (var b in Encoding.UTF8.GetBytes(s))
+            {
+                var c = (char)b;
+                if (b < 128 && (char.IsAsciiLetterOrDigit(c) || "_-!.~'()*".IndexOf(c) >= 0 || (allow != null && allow.IndexOf(c) >= 0)))
+                {
+                    sb.Append(c);
+                }
+                else
+                {
+                    sb.Append('%').Append(b.ToString("X2"));
+                }
+            }
+            return sb.ToString();
+        }
+
+        public override string ToString() => uriString;
+        public override bool Equals(object obj) => obj is Uri other && other.uriString == uriString;
+        public override int GetHashCode() => uriString.GetHashCode();
+    }
+
+    public enum ConnectivityType
+    {
+        Mobile = 0,
+        Wifi = 1,
+    }
+
+    // The device's networks come with the stand-in device.
+    public class ConnectivityManager : Java.Lang.Object
+    {
+        public const string ConnectivityAction = "android.net.conn.CONNECTIVITY_CHANGE";
+
+        internal ConnectivityManager()
+        {
+        }
+
+        public NetworkInfo ActiveNetworkInfo => throw new NotImplementedException();
+        public NetworkInfo GetNetworkInfo(ConnectivityType networkType) => throw new NotImplementedException();
+    }
+
+    public class NetworkInfo : Java.Lang.Object
+    {
+        readonly State state;
+
+        internal NetworkInfo(ConnectivityType type, State state)
+        {
+            Type = type;
+            this.state = state;
+        }
+
+        public ConnectivityType Type { get; }
+        public bool IsConnected => state == State.Connected;
+
+        public State GetState() => state;
+
+        public sealed class State : Java.Lang.Object
+        {
+            State(string name)
+            {
+                Name = name;
+            }
+
+            public string Name { get; }
+
+            public static State Connecting { get; } = new State("CONNECTING");
+            public static State Connected { get; } = new State("CONNECTED");
+            public static State Disconnected { get; } = new State("DISCONNECTED");
+
+            public override string ToString() => Name;
+        }
+    }
+}

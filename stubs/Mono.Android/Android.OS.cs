@@ -1,0 +1,237 @@
+// Stand-in for the Android platform (Mono.Android): Android.OS (bundles, build info, looper, storage).
+using System;
+using System.Collections.Generic;
+using Java.Util;
+
+namespace Android.OS
+{
+    public interface IParcelable
+    {
+    }
+
+    public interface IBinder
+    {
+    }
+
+    public sealed class Bundle : Java.Lang.Object, IParcelable
+    {
+        readonly Dictionary<string, object> map = new Dictionary<string, object>();
+
+        public Bundle()
+        {
+        }
+
+        public Bundle(Bundle b)
+        {
+            PutAll(b);
+        }
+
+        public int Size() => map.Count;
+        public bool IsEmpty => map.Count == 0;
+        public ICollection<string> KeySet() => map.Keys;
+        public bool ContainsKey(string key) => map.ContainsKey(key);
+        public void Remove(string key) => map.Remove(key);
+        public void Clear() => map.Clear();
+
+        public void PutAll(Bundle bundle)
+        {
+            foreach (var pair in bundle.map)
+            {
+                map[pair.Key] = pair.Value;
+            }
+        }
+
+        internal void Put(string key, object value) => map[key] = value;
+
+        T Get<T>(string key, T defaultValue) => map.TryGetValue(key, out var v) && v is T t ? t : defaultValue;
+
+        public object Get(string key) => map.TryGetValue(key, out var v) ? v : null;
+
+        public void PutString(string key, string value) => map[key] = value;
+        public void PutStringArray(string key, string[] value) => map[key] = value;
+        public void PutInt(string key, int value) => map[key] = value;
+        public void PutLong(string key, long value) => map[key] = value;
+        public void PutBoolean(string key, bool value) => map[key] = value;
+        public void PutParcelable(string key, IParcelable value) => map[key] = value;
+        public void PutBundle(string key, Bundle value) => map[key] = value;
+
+        public string GetString(string key) => Get<string>(key, null);
+        public string GetString(string key, string defaultValue) => Get(key, defaultValue);
+        public string[] GetStringArray(string key) => Get<string[]>(key, null);
+        public int GetInt(string key) => Get(key, 0);
+        public int GetInt(string key, int defaultValue) => Get(key, defaultValue);
+        public long GetLong(string key) => Get(key, 0L);
+        public long GetLong(string key, long defaultValue) => Get(key, defaultValue);
+        public bool GetBoolean(string key) => Get(key, false);
+        public bool GetBoolean(string key, bool defaultValue) => Get(key, defaultValue);
+        public Java.Lang.Object GetParcelable(string key) => Get<Java.Lang.Object>(key, null);
+        public Bundle GetBundle(string key) => Get<Bundle>(key, null);
+    }
+
+    public enum BuildVersionCodes
+    {
+        Base = 1,
+        IceCreamSandwich = 14,
+        Jellybean = 16,
+        JellyBeanMr1 = 17,
+        JellyBeanMr2 = 18,
+        Kitkat = 19,
+        Lollipop = 21,
+        LollipopMr1 = 22,
+        M = 23,
+        N = 24,
+        NMr1 = 25,
+        O = 26,
+        OMr1 = 27,
+        P = 28,
+        Q = 29,
+        R = 30,
+        S = 31,
+        SV2 = 32,
+        Tiramisu = 33,
+        UpsideDownCake = 34,
+    }
+
+    // Device identity and version come with the stand-in device.
+    public static class Build
+    {
+        public static string Manufacturer => throw new NotImplementedException();
+        public static string Model => throw new NotImplementedException();
+
+        public static class VERSION
+        {
+            public static BuildVersionCodes SdkInt => throw new NotImplementedException();
+            public static string Release => throw new NotImplementedException();
+        }
+    }
+
+    // Storage locations come with the stand-in device.
+    public static class Environment
+    {
+        public static Java.IO.File DataDirectory => throw new NotImplementedException();
+        public static Java.IO.File ExternalStorageDirectory => throw new NotImplementedException();
+    }
+
+    public class StatFs : Java.Lang.Object
+    {
+        // File system statistics come with the stand-in device.
+        public StatFs(string path)
+        {
+            throw new NotImplementedException();
+        }
+
+        public int AvailableBlocks => throw new NotImplementedException();
+        public int BlockCount => throw new NotImplementedException();
+        public int BlockSize => throw new NotImplementedException();
+        public long AvailableBlocksLong => throw new NotImplementedException();
+        public long BlockCountLong => throw new NotImplementedException();
+        public long BlockSizeLong => throw new NotImplementedException();
+    }
+
+    // The main looper thread comes with the stand-in device.
+    public sealed class Looper : Java.Lang.Object
+    {
+        Looper()
+        {
+        }
+
+        public static Looper MainLooper => throw new NotImplementedException();
+        public static Looper MyLooper() => throw new NotImplementedException();
+        public bool IsCurrentThread => throw new NotImplementedException();
+    }
+
+    public class Handler : Java.Lang.Object
+    {
+        public Handler()
+            : this(Looper.MyLooper())
+        {
+        }
+
+        public Handler(Looper looper)
+        {
+            Looper = looper;
+        }
+
+        public Looper Looper { get; }
+
+        public bool Post(Action action) => throw new NotImplementedException();
+        public bool PostDelayed(Action action, long delayMillis) => throw new NotImplementedException();
+    }
+
+    public sealed class LocaleList : Java.Lang.Object
+    {
+        readonly Locale[] locales;
+
+        public LocaleList(params Locale[] list)
+        {
+            locales = list;
+        }
+
+        public int Size() => locales.Length;
+        public Locale Get(int index) => index >= 0 && index < locales.Length ? locales[index] : null;
+    }
+
+    public sealed class StrictMode : Java.Lang.Object
+    {
+        StrictMode()
+        {
+        }
+
+        public sealed class ThreadPolicy : Java.Lang.Object
+        {
+            ThreadPolicy(bool permitAll)
+            {
+                PermitsAll = permitAll;
+            }
+
+            internal bool PermitsAll { get; }
+
+            public sealed class Builder : Java.Lang.Object
+            {
+                bool permitAll;
+
+                public Builder PermitAll()
+                {
+                    permitAll = true;
+                    return this;
+                }
+
+                public ThreadPolicy Build() => new ThreadPolicy(permitAll);
+            }
+        }
+    }
+
+    public abstract class AsyncTask : Java.Lang.Object
+    {
+        protected abstract Java.Lang.Object DoInBackground(params Java.Lang.Object[] native_parms);
+
+        protected virtual void OnPostExecute(Java.Lang.Object result)
+        {
+        }
+
+        // Running on a worker and posting the result to the main looper comes with the stand-in device.
+        public AsyncTask Execute(params Java.Lang.Object[] @params) => throw new NotImplementedException();
+    }
+
+    public abstract class AsyncTask<TParams, TProgress, TResult> : AsyncTask
+    {
+        protected abstract TResult RunInBackground(params TParams[] @params);
+
+        protected override Java.Lang.Object DoInBackground(params Java.Lang.Object[] native_parms)
+        {
+            return RunInBackground() as Java.Lang.Object;
+        }
+
+        protected override void OnPostExecute(Java.Lang.Object result)
+        {
+            OnPostExecute(result is TResult r ? r : default);
+        }
+
+        protected virtual void OnPostExecute(TResult result)
+        {
+        }
+
+        // Running on a worker and posting the result to the main looper comes with the stand-in device.
+        public AsyncTask<TParams, TProgress, TResult> Execute(params TParams[] @params) => throw new NotImplementedException();
+    }
+}

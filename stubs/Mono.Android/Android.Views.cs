@@ -1,0 +1,705 @@
+// Stand-in for the Android platform (Mono.Android): Android.Views (view tree, window, menus, input) and Android.Views.InputMethods.
+using System;
+using System.Collections.Generic;
+using Android.Content;
+using Android.Graphics;
+using Android.Graphics.Drawables;
+using Android.OS;
+using Android.Util;
+
+namespace Android.Views
+{
+    public enum ViewStates
+    {
+        Visible = 0,
+        Invisible = 4,
+        Gone = 8,
+    }
+
+    public enum ScrollbarStyles
+    {
+        InsideOverlay = 0,
+        OutsideOverlay = 33554432,
+    }
+
+    public enum FocusSearchDirection
+    {
+        Left = 17,
+        Up = 33,
+        Right = 66,
+        Down = 130,
+    }
+
+    public enum Keycode
+    {
+        Back = 4,
+        Menu = 82,
+    }
+
+    public enum KeyEventActions
+    {
+        Down = 0,
+        Up = 1,
+    }
+
+    [Flags]
+    public enum ShowAsAction
+    {
+        Never = 0,
+        IfRoom = 1,
+        Always = 2,
+        WithText = 4,
+    }
+
+    [Flags]
+    public enum SoftInput
+    {
+        StateUnspecified = 0,
+        StateHidden = 2,
+        AdjustResize = 16,
+        AdjustPan = 32,
+    }
+
+    public enum WindowFeatures
+    {
+        ActionModeOverlay = 10,
+    }
+
+    public interface IViewParent
+    {
+    }
+
+    public class View : Java.Lang.Object
+    {
+        EventHandler click;
+        EventHandler<LongClickEventArgs> longClick;
+
+        public View(Context context)
+        {
+            Context = context;
+        }
+
+        public View(Context context, IAttributeSet attrs)
+            : this(context)
+        {
+        }
+
+        public View(Context context, IAttributeSet attrs, int defStyleAttr)
+            : this(context)
+        {
+        }
+
+        public Context Context { get; }
+        public int Id { get; set; } = -1;
+        public IViewParent Parent { get; internal set; }
+        public virtual ViewStates Visibility { get; set; }
+        public virtual bool Enabled { get; set; } = true;
+        public bool IsFocused { get; private set; }
+
+        public int Left { get; private set; }
+        public int Top { get; private set; }
+        public int Right { get; private set; }
+        public int Bottom { get; private set; }
+        public int Width => Right - Left;
+        public int Height => Bottom - Top;
+        public int ScrollX { get; private set; }
+        public int ScrollY { get; private set; }
+
+        public bool HorizontalScrollBarEnabled { get; set; } = true;
+        public bool VerticalScrollBarEnabled { get; set; } = true;
+        public bool ScrollbarFadingEnabled { get; set; } = true;
+        public ScrollbarStyles ScrollBarStyle { get; set; }
+        public Drawable Background { get; set; }
+        internal IOnTouchListener TouchListener { get; private set; }
+
+        // The window a view is attached to comes with the stand-in device.
+        public IBinder WindowToken => throw new NotImplementedException();
+
+        public event EventHandler Click
+        {
+            add => click += value;
+            remove => click -= value;
+        }
+
+        public event EventHandler<LongClickEventArgs> LongClick
+        {
+            add => longClick += value;
+            remove => longClick -= value;
+        }
+
+        public virtual bool PerformClick()
+        {
+            if (click == null)
+            {
+                return false;
+            }
+            click(this, EventArgs.Empty);
+            return true;
+        }
+
+        public bool PerformLongClick()
+        {
+            if (longClick == null)
+            {
+                return false;
+            }
+            var e = new LongClickEventArgs(true);
+            longClick(this, e);
+            return e.Handled;
+        }
+
+        public static View Inflate(Context context, int resource, ViewGroup root)
+        {
+            return LayoutInflater.FromContext(context).Inflate(resource, root);
+        }
+
+        public virtual View FindViewById(int id) => id == Id ? this : null;
+
+        public T FindViewById<T>(int id) where T : View => (T)FindViewById(id);
+
+        public virtual View FindFocus() => IsFocused ? this : null;
+
+        public bool RequestFocus()
+        {
+            IsFocused = true;
+            return true;
+        }
+
+        public void ClearFocus() => IsFocused = false;
+
+        public void Layout(int l, int t, int r, int b)
+        {
+            Left = l;
+            Top = t;
+            Right = r;
+            Bottom = b;
+        }
+
+        public virtual void ScrollTo(int x, int y)
+        {
+            ScrollX = x;
+            ScrollY = y;
+        }
+
+        public virtual void SetBackgroundColor(Color color) => Background = new ColorDrawable(color);
+
+        public void SetOnTouchListener(IOnTouchListener l) => TouchListener = l;
+
+        // Redraw and relayout passes come with the stand-in device; there is no pass to schedule here.
+        public void Invalidate()
+        {
+        }
+
+        public void RequestLayout()
+        {
+        }
+
+        public void Draw(Canvas canvas) => OnDraw(canvas);
+
+        protected virtual void OnDraw(Canvas canvas)
+        {
+        }
+
+        // Touch dispatch comes with the stand-in device.
+        public virtual bool OnTouchEvent(MotionEvent e) => throw new NotImplementedException();
+
+        public interface IOnTouchListener
+        {
+            bool OnTouch(View v, MotionEvent e);
+        }
+
+        public class LongClickEventArgs : EventArgs
+        {
+            public LongClickEventArgs(bool handled)
+            {
+                Handled = handled;
+            }
+
+            public bool Handled { get; set; }
+        }
+
+        public class FocusChangeEventArgs : EventArgs
+        {
+            public FocusChangeEventArgs(bool hasFocus)
+            {
+                HasFocus = hasFocus;
+            }
+
+            public bool HasFocus { get; }
+        }
+
+        public class KeyEventArgs : EventArgs
+        {
+            public KeyEventArgs(bool handled, Keycode keyCode, KeyEvent e)
+            {
+                Handled = handled;
+                KeyCode = keyCode;
+                Event = e;
+            }
+
+            public bool Handled { get; set; }
+            public Keycode KeyCode { get; }
+            public KeyEvent Event { get; }
+        }
+
+        public class LayoutChangeEventArgs : EventArgs
+        {
+            public LayoutChangeEventArgs(int left, int top, int right, int bottom, int oldLeft, int oldTop, int oldRight, int oldBottom)
+            {
+                Left = left;
+                Top = top;
+                Right = right;
+                Bottom = bottom;
+                OldLeft = oldLeft;
+                OldTop = oldTop;
+                OldRight = oldRight;
+                OldBottom = oldBottom;
+            }
+
+            public int Left { get; }
+            public int Top { get; }
+            public int Right { get; }
+            public int Bottom { get; }
+            public int OldLeft { get; }
+            public int OldTop { get; }
+            public int OldRight { get; }
+            public int OldBottom { get; }
+        }
+    }
+
+    public abstract class ViewGroup : View, IViewParent
+    {
+        readonly List<View> children = new List<View>();
+
+        protected ViewGroup(Context context)
+            : base(context)
+        {
+        }
+
+        protected ViewGroup(Context context, IAttributeSet attrs)
+            : base(context, attrs)
+        {
+        }
+
+        protected ViewGroup(Context context, IAttributeSet attrs, int defStyleAttr)
+            : base(context, attrs, defStyleAttr)
+        {
+        }
+
+        public int ChildCount => children.Count;
+
+        public View GetChildAt(int index) => index >= 0 && index < children.Count ? children[index] : null;
+
+        public int IndexOfChild(View child) => children.IndexOf(child);
+
+        public virtual void AddView(View child) => AddView(child, -1);
+
+        public virtual void AddView(View child, int index)
+        {
+            if (child.Parent != null)
+            {
+                throw new InvalidOperationException("The specified child already has a parent. You must call removeView() on the child's parent first.");
+            }
+            if (index < 0)
+            {
+                children.Add(child);
+            }
+            else
+            {
+                children.Insert(index, child);
+            }
+            child.Parent = this;
+        }
+
+        public virtual void RemoveView(View view)
+        {
+            if (children.Remove(view))
+            {
+                view.Parent = null;
+            }
+        }
+
+        public virtual void RemoveViewAt(int index) => RemoveView(children[index]);
+
+        public virtual void RemoveAllViews()
+        {
+            foreach (var child in children)
+            {
+                child.Parent = null;
+            }
+            children.Clear();
+        }
+
+        public override View FindViewById(int id)
+        {
+            if (id == Id)
+            {
+                return this;
+            }
+            foreach (var child in children)
+            {
+                var found = child.FindViewById(id);
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+            return null;
+        }
+
+        public override View FindFocus()
+        {
+            if (IsFocused)
+            {
+                return this;
+            }
+            foreach (var child in children)
+            {
+                var found = child.FindFocus();
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+            return null;
+        }
+    }
+
+    public class Window : Java.Lang.Object
+    {
+        View decorView;
+
+        internal Window(Context context)
+        {
+            Context = context;
+        }
+
+        public Context Context { get; }
+        public SoftInput SoftInputMode { get; private set; }
+        internal HashSet<WindowFeatures> Features { get; } = new HashSet<WindowFeatures>();
+
+        public View DecorView => decorView ??= new Widget.FrameLayout(Context);
+
+        public View CurrentFocus => DecorView.FindFocus();
+
+        public bool RequestFeature(WindowFeatures featureId)
+        {
+            Features.Add(featureId);
+            return true;
+        }
+
+        public virtual void SetSoftInputMode(SoftInput mode) => SoftInputMode = mode;
+
+        public void SetContentView(View view)
+        {
+            var decor = (ViewGroup)DecorView;
+            decor.RemoveAllViews();
+            decor.AddView(view);
+        }
+
+        public View FindViewById(int id) => DecorView.FindViewById(id);
+    }
+
+    public interface IWindowManager
+    {
+        Display DefaultDisplay { get; }
+    }
+
+    public class Display : Java.Lang.Object
+    {
+        internal Display(int width, int height)
+        {
+            Width = width;
+            Height = height;
+        }
+
+        public int Width { get; }
+        public int Height { get; }
+    }
+
+    public abstract class LayoutInflater : Java.Lang.Object
+    {
+        protected LayoutInflater(Context context)
+        {
+            Context = context;
+        }
+
+        public Context Context { get; }
+
+        // The inflater of a context comes with the stand-in device.
+        public static LayoutInflater FromContext(Context context) => throw new NotImplementedException();
+
+        public abstract LayoutInflater CloneInContext(Context newContext);
+
+        public virtual View Inflate(int resource, ViewGroup root) => Inflate(resource, root, root != null);
+
+        // Building views from the app's layout XML comes with the stand-in device.
+        public virtual View Inflate(int resource, ViewGroup root, bool attachToRoot) => throw new NotImplementedException();
+    }
+
+    public class MenuInflater : Java.Lang.Object
+    {
+        public MenuInflater(Context context)
+        {
+            Context = context;
+        }
+
+        public Context Context { get; }
+
+        // Reading menu resources comes with the stand-in device.
+        public virtual void Inflate(int menuRes, IMenu menu) => throw new NotImplementedException();
+    }
+
+    public interface IMenu
+    {
+        IMenuItem Add(int groupId, int itemId, int order, string title);
+        ISubMenu AddSubMenu(int groupId, int itemId, int order, string title);
+        IMenuItem FindItem(int id);
+        IMenuItem GetItem(int index);
+        int Size();
+        void Clear();
+    }
+
+    public interface ISubMenu : IMenu
+    {
+        IMenuItem Item { get; }
+    }
+
+    public interface IMenuItem
+    {
+        int ItemId { get; }
+        int GroupId { get; }
+        int Order { get; }
+        string Title { get; }
+        bool IsEnabled { get; }
+        bool IsVisible { get; }
+        bool HasSubMenu { get; }
+        ISubMenu SubMenu { get; }
+        IMenuItem SetEnabled(bool enabled);
+        IMenuItem SetVisible(bool visible);
+        IMenuItem SetIcon(int iconRes);
+        void SetShowAsAction(ShowAsAction actionEnum);
+    }
+
+    // Android's own in-memory menu: items kept in order, sub-menus hang off their item.
+    internal class MenuBuilder : IMenu
+    {
+        readonly List<MenuItemImpl> items = new List<MenuItemImpl>();
+
+        public IMenuItem Add(int groupId, int itemId, int order, string title)
+        {
+            var item = new MenuItemImpl(groupId, itemId, order, title);
+            Insert(item);
+            return item;
+        }
+
+        public ISubMenu AddSubMenu(int groupId, int itemId, int order, string title)
+        {
+            var item = new MenuItemImpl(groupId, itemId, order, title);
+            item.SubMenuBuilder = new SubMenuBuilder(item);
+            Insert(item);
+            return item.SubMenuBuilder;
+        }
+
+        void Insert(MenuItemImpl item)
+        {
+            var index = items.FindIndex(i => i.Order > item.Order);
+            items.Insert(index < 0 ? items.Count : index, item);
+        }
+
+        public IMenuItem FindItem(int id)
+        {
+            foreach (var item in items)
+            {
+                if (item.ItemId == id)
+                {
+                    return item;
+                }
+                var inSub = item.SubMenuBuilder?.FindItem(id);
+                if (inSub != null)
+                {
+                    return inSub;
+                }
+            }
+            return null;
+        }
+
+        public IMenuItem GetItem(int index) => items[index];
+        public int Size() => items.Count;
+        public void Clear() => items.Clear();
+    }
+
+    internal sealed class SubMenuBuilder : MenuBuilder, ISubMenu
+    {
+        public SubMenuBuilder(IMenuItem item)
+        {
+            Item = item;
+        }
+
+        public IMenuItem Item { get; }
+    }
+
+    internal sealed class MenuItemImpl : IMenuItem
+    {
+        public MenuItemImpl(int groupId, int itemId, int order, string title)
+        {
+            GroupId = groupId;
+            ItemId = itemId;
+            Order = order;
+            Title = title;
+        }
+
+        public int ItemId { get; }
+        public int GroupId { get; }
+        public int Order { get; }
+        public string Title { get; }
+        public bool IsEnabled { get; private set; } = true;
+        public bool IsVisible { get; private set; } = true;
+        public int IconRes { get; private set; }
+        public ShowAsAction ShowAsAction { get; private set; }
+        internal SubMenuBuilder SubMenuBuilder { get; set; }
+        public bool HasSubMenu => SubMenuBuilder != null;
+        public ISubMenu SubMenu => SubMenuBuilder;
+
+        public IMenuItem SetEnabled(bool enabled)
+        {
+            IsEnabled = enabled;
+            return this;
+        }
+
+        public IMenuItem SetVisible(bool visible)
+        {
+            IsVisible = visible;
+            return this;
+        }
+
+        public IMenuItem SetIcon(int iconRes)
+        {
+            IconRes = iconRes;
+            return this;
+        }
+
+        public void SetShowAsAction(ShowAsAction actionEnum) => ShowAsAction = actionEnum;
+    }
+
+    public class KeyEvent : Java.Lang.Object
+    {
+        public KeyEvent(KeyEventActions action, Keycode code)
+        {
+            Action = action;
+            KeyCode = code;
+        }
+
+        public KeyEventActions Action { get; }
+        public Keycode KeyCode { get; }
+    }
+
+    public sealed class MotionEvent : Java.Lang.Object
+    {
+        readonly float x;
+        readonly float y;
+
+        internal MotionEvent(float x, float y)
+        {
+            this.x = x;
+            this.y = y;
+        }
+
+        public float GetX() => x;
+        public float GetY() => y;
+    }
+
+    public class GestureDetector : Java.Lang.Object
+    {
+        public GestureDetector(Context context, IOnGestureListener listener)
+        {
+            Listener = listener;
+        }
+
+        internal IOnGestureListener Listener { get; }
+
+        public interface IOnGestureListener
+        {
+            bool OnDown(MotionEvent e);
+            bool OnFling(MotionEvent e1, MotionEvent e2, float velocityX, float velocityY);
+            void OnLongPress(MotionEvent e);
+            bool OnScroll(MotionEvent e1, MotionEvent e2, float distanceX, float distanceY);
+            void OnShowPress(MotionEvent e);
+            bool OnSingleTapUp(MotionEvent e);
+        }
+
+        public interface IOnDoubleTapListener
+        {
+            bool OnDoubleTap(MotionEvent e);
+            bool OnDoubleTapEvent(MotionEvent e);
+            bool OnSingleTapConfirmed(MotionEvent e);
+        }
+
+        // Android's no-op listener: every callback declines the gesture.
+        public class SimpleOnGestureListener : Java.Lang.Object, IOnGestureListener, IOnDoubleTapListener
+        {
+            public virtual bool OnDown(MotionEvent e) => false;
+            public virtual bool OnFling(MotionEvent e1, MotionEvent e2, float velocityX, float velocityY) => false;
+            public virtual void OnLongPress(MotionEvent e)
+            {
+            }
+            public virtual bool OnScroll(MotionEvent e1, MotionEvent e2, float distanceX, float distanceY) => false;
+            public virtual void OnShowPress(MotionEvent e)
+            {
+            }
+            public virtual bool OnSingleTapUp(MotionEvent e) => false;
+            public virtual bool OnDoubleTap(MotionEvent e) => false;
+            public virtual bool OnDoubleTapEvent(MotionEvent e) => false;
+            public virtual bool OnSingleTapConfirmed(MotionEvent e) => false;
+        }
+    }
+
+    public class ViewConfiguration : Java.Lang.Object
+    {
+        ViewConfiguration()
+        {
+        }
+
+        public static ViewConfiguration Get(Context context) => new ViewConfiguration();
+    }
+
+    public abstract class ActionMode : Java.Lang.Object
+    {
+        public interface ICallback
+        {
+            bool OnActionItemClicked(ActionMode mode, IMenuItem item);
+            bool OnCreateActionMode(ActionMode mode, IMenu menu);
+            void OnDestroyActionMode(ActionMode mode);
+            bool OnPrepareActionMode(ActionMode mode, IMenu menu);
+        }
+    }
+}
+
+namespace Android.Views.InputMethods
+{
+    [Flags]
+    public enum HideSoftInputFlags
+    {
+        None = 0,
+        ImplicitOnly = 1,
+        NotAlways = 2,
+    }
+
+    [Flags]
+    public enum ShowFlags
+    {
+        Implicit = 1,
+        Forced = 2,
+    }
+
+    // The soft keyboard comes with the stand-in device.
+    public class InputMethodManager : Java.Lang.Object
+    {
+        internal InputMethodManager()
+        {
+        }
+
+        public bool HideSoftInputFromWindow(IBinder windowToken, HideSoftInputFlags flags) => throw new NotImplementedException();
+        public bool ShowSoftInput(View view, ShowFlags flags) => throw new NotImplementedException();
+    }
+}

@@ -1,0 +1,692 @@
+// Stand-in for the Android platform (Mono.Android): Android.Widget views and adapters used by the app.
+using System;
+using System.Collections.Generic;
+using Android.Content;
+using Android.Graphics;
+using Android.Text;
+using Android.Text.Method;
+using Android.Util;
+using Android.Views;
+
+namespace Android.Widget
+{
+    public class FrameLayout : ViewGroup
+    {
+        public FrameLayout(Context context)
+            : base(context)
+        {
+        }
+
+        public FrameLayout(Context context, IAttributeSet attrs)
+            : base(context, attrs)
+        {
+        }
+
+        public FrameLayout(Context context, IAttributeSet attrs, int defStyleAttr)
+            : base(context, attrs, defStyleAttr)
+        {
+        }
+    }
+
+    public class LinearLayout : ViewGroup
+    {
+        public LinearLayout(Context context)
+            : base(context)
+        {
+        }
+
+        public LinearLayout(Context context, IAttributeSet attrs)
+            : base(context, attrs)
+        {
+        }
+
+        public LinearLayout(Context context, IAttributeSet attrs, int defStyleAttr)
+            : base(context, attrs, defStyleAttr)
+        {
+        }
+    }
+
+    public class GridLayout : ViewGroup
+    {
+        public GridLayout(Context context)
+            : base(context)
+        {
+        }
+
+        public GridLayout(Context context, IAttributeSet attrs)
+            : base(context, attrs)
+        {
+        }
+    }
+
+    public class ScrollView : FrameLayout
+    {
+        public ScrollView(Context context)
+            : base(context)
+        {
+        }
+
+        public ScrollView(Context context, IAttributeSet attrs)
+            : base(context, attrs)
+        {
+        }
+
+        // Scrolling by content size needs the layout pass of the stand-in device.
+        public bool FullScroll(FocusSearchDirection direction) => throw new NotImplementedException();
+    }
+
+    public class HorizontalScrollView : FrameLayout
+    {
+        public HorizontalScrollView(Context context)
+            : base(context)
+        {
+        }
+
+        public HorizontalScrollView(Context context, IAttributeSet attrs)
+            : base(context, attrs)
+        {
+        }
+    }
+
+    public class TextView : View
+    {
+        string text = "";
+
+        public TextView(Context context)
+            : base(context)
+        {
+        }
+
+        public TextView(Context context, IAttributeSet attrs)
+            : base(context, attrs)
+        {
+        }
+
+        public TextView(Context context, IAttributeSet attrs, int defStyleAttr)
+            : base(context, attrs, defStyleAttr)
+        {
+        }
+
+        public event EventHandler<TextChangedEventArgs> TextChanged;
+
+        public string Text
+        {
+            get => text;
+            set
+            {
+                var before = text;
+                text = value ?? "";
+                TextChanged?.Invoke(this, new TextChangedEventArgs(text, 0, before.Length, text.Length));
+            }
+        }
+
+        public int CurrentTextColor { get; private set; } = Color.Black.ToArgb();
+        public Typeface Typeface { get; private set; }
+        public TypefaceStyle TypefaceStyle { get; private set; }
+        public IMovementMethod MovementMethod { get; set; }
+
+        public void SetTextColor(Color color) => CurrentTextColor = color.ToArgb();
+
+        public void SetTypeface(Typeface tf, TypefaceStyle style)
+        {
+            Typeface = tf;
+            TypefaceStyle = style;
+        }
+    }
+
+    public class EditText : TextView
+    {
+        public EditText(Context context)
+            : base(context)
+        {
+        }
+
+        public EditText(Context context, IAttributeSet attrs)
+            : base(context, attrs)
+        {
+        }
+
+        public EditText(Context context, IAttributeSet attrs, int defStyleAttr)
+            : base(context, attrs, defStyleAttr)
+        {
+        }
+    }
+
+    public class Button : TextView
+    {
+        public Button(Context context)
+            : base(context)
+        {
+        }
+
+        public Button(Context context, IAttributeSet attrs)
+            : base(context, attrs)
+        {
+        }
+
+        public Button(Context context, IAttributeSet attrs, int defStyleAttr)
+            : base(context, attrs, defStyleAttr)
+        {
+        }
+    }
+
+    public abstract class CompoundButton : Button
+    {
+        bool isChecked;
+
+        protected CompoundButton(Context context)
+            : base(context)
+        {
+        }
+
+        protected CompoundButton(Context context, IAttributeSet attrs)
+            : base(context, attrs)
+        {
+        }
+
+        public event EventHandler<CheckedChangeEventArgs> CheckedChange;
+
+        public bool Checked
+        {
+            get => isChecked;
+            set
+            {
+                if (isChecked == value)
+                {
+                    return;
+                }
+                isChecked = value;
+                CheckedChange?.Invoke(this, new CheckedChangeEventArgs(value));
+            }
+        }
+
+        public void Toggle() => Checked = !Checked;
+
+        public override bool PerformClick()
+        {
+            Toggle();
+            return base.PerformClick();
+        }
+
+        public class CheckedChangeEventArgs : EventArgs
+        {
+            public CheckedChangeEventArgs(bool isChecked)
+            {
+                IsChecked = isChecked;
+            }
+
+            public bool IsChecked { get; }
+        }
+    }
+
+    public class CheckBox : CompoundButton
+    {
+        public CheckBox(Context context)
+            : base(context)
+        {
+        }
+
+        public CheckBox(Context context, IAttributeSet attrs)
+            : base(context, attrs)
+        {
+        }
+    }
+
+    public class ImageView : View
+    {
+        public ImageView(Context context)
+            : base(context)
+        {
+        }
+
+        public ImageView(Context context, IAttributeSet attrs)
+            : base(context, attrs)
+        {
+        }
+
+        public ImageView(Context context, IAttributeSet attrs, int defStyleAttr)
+            : base(context, attrs, defStyleAttr)
+        {
+        }
+    }
+
+    public class ImageButton : ImageView
+    {
+        public ImageButton(Context context)
+            : base(context)
+        {
+        }
+
+        public ImageButton(Context context, IAttributeSet attrs)
+            : base(context, attrs)
+        {
+        }
+    }
+
+    public class ProgressBar : View
+    {
+        public ProgressBar(Context context)
+            : base(context)
+        {
+        }
+
+        public ProgressBar(Context context, IAttributeSet attrs)
+            : base(context, attrs)
+        {
+        }
+    }
+
+    public class NumberPicker : LinearLayout
+    {
+        int value;
+        int minValue;
+        int maxValue;
+
+        public NumberPicker(Context context)
+            : base(context)
+        {
+        }
+
+        public NumberPicker(Context context, IAttributeSet attrs)
+            : base(context, attrs)
+        {
+        }
+
+        public NumberPicker(Context context, IAttributeSet attrs, int defStyleAttr)
+            : base(context, attrs, defStyleAttr)
+        {
+        }
+
+        internal IOnValueChangeListener ValueChangeListener { get; private set; }
+
+        // As on Android, setting the value from code stays within the range and does not call the listener.
+        public int Value
+        {
+            get => value;
+            set => this.value = Math.Min(Math.Max(value, minValue), maxValue);
+        }
+
+        public int MinValue
+        {
+            get => minValue;
+            set
+            {
+                minValue = value;
+                if (maxValue < minValue)
+                {
+                    maxValue = minValue;
+                }
+                Value = this.value;
+            }
+        }
+
+        public int MaxValue
+        {
+            get => maxValue;
+            set
+            {
+                maxValue = value;
+                if (minValue > maxValue)
+                {
+                    minValue = maxValue;
+                }
+                Value = this.value;
+            }
+        }
+
+        public void SetOnValueChangedListener(IOnValueChangeListener onValueChangedListener) => ValueChangeListener = onValueChangedListener;
+
+        public interface IOnValueChangeListener
+        {
+            void OnValueChange(NumberPicker picker, int oldVal, int newVal);
+        }
+    }
+
+    public interface IAdapter
+    {
+        int Count { get; }
+        Java.Lang.Object GetItem(int position);
+        long GetItemId(int position);
+        View GetView(int position, View convertView, ViewGroup parent);
+    }
+
+    public interface IListAdapter : IAdapter
+    {
+        bool AreAllItemsEnabled();
+        bool IsEnabled(int position);
+    }
+
+    public interface ISpinnerAdapter : IAdapter
+    {
+        View GetDropDownView(int position, View convertView, ViewGroup parent);
+    }
+
+    public abstract class BaseAdapter : Java.Lang.Object, IListAdapter, ISpinnerAdapter
+    {
+        public abstract int Count { get; }
+        public abstract Java.Lang.Object GetItem(int position);
+        public abstract long GetItemId(int position);
+        public abstract View GetView(int position, View convertView, ViewGroup parent);
+
+        public virtual View GetDropDownView(int position, View convertView, ViewGroup parent) => GetView(position, convertView, parent);
+        public virtual bool AreAllItemsEnabled() => true;
+        public virtual bool IsEnabled(int position) => true;
+
+        // Android re-lays out the attached list here; the layout pass comes with the stand-in device.
+        public virtual void NotifyDataSetChanged()
+        {
+        }
+    }
+
+    public abstract class AdapterView : ViewGroup
+    {
+        protected AdapterView(Context context)
+            : base(context)
+        {
+        }
+
+        protected AdapterView(Context context, IAttributeSet attrs)
+            : base(context, attrs)
+        {
+        }
+
+        protected AdapterView(Context context, IAttributeSet attrs, int defStyleAttr)
+            : base(context, attrs, defStyleAttr)
+        {
+        }
+
+        internal abstract IAdapter RawAdapter { get; }
+
+        public int Count => RawAdapter?.Count ?? 0;
+        public int FirstVisiblePosition { get; protected set; }
+        public int SelectedItemPosition { get; protected set; } = -1;
+
+        public event EventHandler<ItemClickEventArgs> ItemClick;
+        public event EventHandler<ItemSelectedEventArgs> ItemSelected;
+
+        public bool PerformItemClick(View view, int position, long id)
+        {
+            if (ItemClick == null)
+            {
+                return false;
+            }
+            ItemClick(this, new ItemClickEventArgs(this, view, position, id));
+            return true;
+        }
+
+        protected void OnItemSelected(View view, int position, long id)
+        {
+            ItemSelected?.Invoke(this, new ItemSelectedEventArgs(this, view, position, id));
+        }
+
+        public class ItemClickEventArgs : EventArgs
+        {
+            public ItemClickEventArgs(AdapterView parent, View view, int position, long id)
+            {
+                Parent = parent;
+                View = view;
+                Position = position;
+                Id = id;
+            }
+
+            public AdapterView Parent { get; }
+            public View View { get; }
+            public int Position { get; }
+            public long Id { get; }
+        }
+
+        public class ItemSelectedEventArgs : EventArgs
+        {
+            public ItemSelectedEventArgs(AdapterView parent, View view, int position, long id)
+            {
+                Parent = parent;
+                View = view;
+                Position = position;
+                Id = id;
+            }
+
+            public AdapterView Parent { get; }
+            public View View { get; }
+            public int Position { get; }
+            public long Id { get; }
+        }
+    }
+
+    public abstract class AdapterView<T> : AdapterView where T : class, IAdapter
+    {
+        protected AdapterView(Context context)
+            : base(context)
+        {
+        }
+
+        protected AdapterView(Context context, IAttributeSet attrs)
+            : base(context, attrs)
+        {
+        }
+
+        protected AdapterView(Context context, IAttributeSet attrs, int defStyleAttr)
+            : base(context, attrs, defStyleAttr)
+        {
+        }
+
+        public abstract T Adapter { get; set; }
+
+        internal override IAdapter RawAdapter => Adapter;
+    }
+
+    public abstract class AbsListView : AdapterView<IListAdapter>
+    {
+        IListAdapter adapter;
+
+        protected AbsListView(Context context)
+            : base(context)
+        {
+        }
+
+        protected AbsListView(Context context, IAttributeSet attrs)
+            : base(context, attrs)
+        {
+        }
+
+        protected AbsListView(Context context, IAttributeSet attrs, int defStyleAttr)
+            : base(context, attrs, defStyleAttr)
+        {
+        }
+
+        public override IListAdapter Adapter
+        {
+            get => adapter;
+            set => adapter = value;
+        }
+    }
+
+    public class ListView : AbsListView
+    {
+        public ListView(Context context)
+            : base(context)
+        {
+        }
+
+        public ListView(Context context, IAttributeSet attrs)
+            : base(context, attrs)
+        {
+        }
+
+        public ListView(Context context, IAttributeSet attrs, int defStyleAttr)
+            : base(context, attrs, defStyleAttr)
+        {
+        }
+
+        public bool ItemsCanFocus { get; set; }
+
+        // Without a layout pass the selected row is the first one shown.
+        public void SetSelectionFromTop(int position, int y)
+        {
+            SelectedItemPosition = position;
+            FirstVisiblePosition = position;
+        }
+    }
+
+    public abstract class AbsSpinner : AdapterView<ISpinnerAdapter>
+    {
+        ISpinnerAdapter adapter;
+
+        protected AbsSpinner(Context context)
+            : base(context)
+        {
+        }
+
+        protected AbsSpinner(Context context, IAttributeSet attrs)
+            : base(context, attrs)
+        {
+        }
+
+        public override ISpinnerAdapter Adapter
+        {
+            get => adapter;
+            set => adapter = value;
+        }
+
+        public void SetSelection(int position) => SelectedItemPosition = position;
+    }
+
+    public class Spinner : AbsSpinner
+    {
+        public Spinner(Context context)
+            : base(context)
+        {
+        }
+
+        public Spinner(Context context, IAttributeSet attrs)
+            : base(context, attrs)
+        {
+        }
+    }
+
+    public class TabWidget : LinearLayout
+    {
+        public TabWidget(Context context)
+            : base(context)
+        {
+        }
+
+        public TabWidget(Context context, IAttributeSet attrs)
+            : base(context, attrs)
+        {
+        }
+
+        public int TabCount => ChildCount;
+
+        public View GetChildTabViewAt(int index) => GetChildAt(index);
+    }
+
+    public class TabHost : FrameLayout
+    {
+        readonly List<TabSpec> tabSpecs = new List<TabSpec>();
+        int currentTab = -1;
+
+        public TabHost(Context context)
+            : base(context)
+        {
+        }
+
+        public TabHost(Context context, IAttributeSet attrs)
+            : base(context, attrs)
+        {
+        }
+
+        public event EventHandler<TabChangeEventArgs> TabChanged;
+
+        public TabWidget TabWidget => FindViewById<TabWidget>(Android.Resource.Id.Tabs);
+
+        public int CurrentTab
+        {
+            get => currentTab;
+            set
+            {
+                if (value < 0 || value >= tabSpecs.Count || value == currentTab)
+                {
+                    return;
+                }
+                currentTab = value;
+                TabChanged?.Invoke(this, new TabChangeEventArgs(CurrentTabTag));
+            }
+        }
+
+        public string CurrentTabTag => currentTab >= 0 && currentTab < tabSpecs.Count ? tabSpecs[currentTab].Tag : null;
+
+        public TabSpec NewTabSpec(string tag) => new TabSpec(this, tag);
+
+        public void AddTab(TabSpec tabSpec)
+        {
+            var widget = TabWidget ?? throw new InvalidOperationException("Your TabHost must have a TabWidget whose id attribute is 'android.R.id.tabs'");
+            widget.AddView(tabSpec.CreateIndicatorView());
+            tabSpecs.Add(tabSpec);
+            if (currentTab == -1)
+            {
+                CurrentTab = 0;
+            }
+        }
+
+        public void ClearAllTabs()
+        {
+            TabWidget?.RemoveAllViews();
+            tabSpecs.Clear();
+            currentTab = -1;
+        }
+
+        public void SetCurrentTabByTag(string tag)
+        {
+            var index = tabSpecs.FindIndex(s => s.Tag == tag);
+            if (index >= 0)
+            {
+                CurrentTab = index;
+            }
+        }
+
+        public class TabSpec : Java.Lang.Object
+        {
+            readonly TabHost host;
+
+            internal TabSpec(TabHost host, string tag)
+            {
+                this.host = host;
+                Tag = tag;
+            }
+
+            public string Tag { get; }
+            internal string Label { get; private set; }
+            internal Intent ContentIntent { get; private set; }
+
+            public TabSpec SetIndicator(string label)
+            {
+                Label = label;
+                return this;
+            }
+
+            public TabSpec SetContent(Intent intent)
+            {
+                ContentIntent = intent;
+                return this;
+            }
+
+            // Android's label indicator: a small layout holding a text view with id android:id/title.
+            internal View CreateIndicatorView()
+            {
+                var indicator = new LinearLayout(host.Context);
+                indicator.AddView(new TextView(host.Context) { Id = Android.Resource.Id.Title, Text = Label });
+                return indicator;
+            }
+        }
+
+        public class TabChangeEventArgs : EventArgs
+        {
+            public TabChangeEventArgs(string tabId)
+            {
+                TabId = tabId;
+            }
+
+            public string TabId { get; }
+        }
+    }
+}

@@ -1,0 +1,241 @@
+// Stand-in for the Android platform (Mono.Android): the AndroidX support types used by the app (fragments, compat helpers).
+using System;
+using System.Collections.Generic;
+using Android.App;
+using Android.Content;
+using Android.Content.PM;
+using Android.Content.Res;
+using Android.OS;
+using Android.Views;
+using Uri = Android.Net.Uri;
+
+namespace AndroidX.Core.Content
+{
+    public class ContextCompat : Java.Lang.Object
+    {
+        protected ContextCompat()
+        {
+        }
+
+        // The device's grant table comes with the stand-in device.
+        public static Permission CheckSelfPermission(Context context, string permission) => throw new NotImplementedException();
+
+        public static Java.IO.File[] GetExternalFilesDirs(Context context, string type) => context.GetExternalFilesDirs(type);
+    }
+
+    public class FileProvider : Java.Lang.Object
+    {
+        // The provider's path configuration comes with the stand-in device.
+        public static Uri GetUriForFile(Context context, string authority, Java.IO.File file) => throw new NotImplementedException();
+    }
+}
+
+namespace AndroidX.Core.Content.PM
+{
+    public static class PackageInfoCompat
+    {
+        public static long GetLongVersionCode(PackageInfo info) => info.LongVersionCode;
+    }
+}
+
+namespace AndroidX.Core.App
+{
+    public class ActivityCompat : AndroidX.Core.Content.ContextCompat
+    {
+        protected ActivityCompat()
+        {
+        }
+
+        public static void RequestPermissions(Activity activity, string[] permissions, int requestCode) => activity.RequestPermissions(permissions, requestCode);
+
+        public interface IOnRequestPermissionsResultCallback
+        {
+            void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults);
+        }
+    }
+}
+
+namespace AndroidX.Fragment.App
+{
+    public class FragmentActivity : Activity
+    {
+        FragmentManager supportFragmentManager;
+
+        public FragmentActivity()
+        {
+        }
+
+        public FragmentManager SupportFragmentManager => supportFragmentManager ??= new FragmentManager(this);
+    }
+
+    public class Fragment : Java.Lang.Object
+    {
+        public Fragment()
+        {
+        }
+
+        public FragmentActivity Activity { get; internal set; }
+        public Context Context => Activity;
+        public View View { get; internal set; }
+        public int Id { get; internal set; }
+        public string Tag { get; internal set; }
+        public bool IsAdded => Activity != null;
+
+        public void StartActivity(Intent intent)
+        {
+            if (Activity == null)
+            {
+                throw new InvalidOperationException("Fragment " + this + " not attached to Activity");
+            }
+            Activity.StartActivity(intent);
+        }
+
+        public virtual void OnAttach(Context context)
+        {
+        }
+
+        public virtual void OnCreate(Bundle savedInstanceState)
+        {
+        }
+
+        public virtual View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
+        {
+            return null;
+        }
+
+        public virtual void OnViewStateRestored(Bundle savedInstanceState)
+        {
+        }
+
+        public virtual void OnStart()
+        {
+        }
+
+        public virtual void OnResume()
+        {
+        }
+
+        public virtual void OnPause()
+        {
+        }
+
+        public virtual void OnStop()
+        {
+        }
+
+        public virtual void OnSaveInstanceState(Bundle outState)
+        {
+        }
+
+        public virtual void OnDestroyView()
+        {
+        }
+
+        public virtual void OnDestroy()
+        {
+        }
+
+        public virtual void OnDetach()
+        {
+        }
+
+        public virtual void OnConfigurationChanged(Configuration newConfig)
+        {
+        }
+
+        public virtual void OnLowMemory()
+        {
+        }
+    }
+
+    // Keeps the fragments added to an activity; running their lifecycle comes with the stand-in device.
+    public class FragmentManager : Java.Lang.Object
+    {
+        readonly List<Fragment> fragments = new List<Fragment>();
+
+        internal FragmentManager(FragmentActivity activity)
+        {
+            Activity = activity;
+        }
+
+        internal FragmentActivity Activity { get; }
+
+        public IList<Fragment> Fragments => fragments.AsReadOnly();
+
+        public FragmentTransaction BeginTransaction() => new FragmentTransaction(this);
+
+        public Fragment FindFragmentById(int id) => fragments.FindLast(f => f.Id == id);
+
+        public Fragment FindFragmentByTag(string tag) => fragments.FindLast(f => f.Tag == tag);
+
+        internal void AddFragment(Fragment fragment, int containerViewId, string tag)
+        {
+            if (fragments.Contains(fragment))
+            {
+                throw new InvalidOperationException("Fragment already added: " + fragment);
+            }
+            fragment.Id = containerViewId;
+            fragment.Tag = tag;
+            fragment.Activity = Activity;
+            fragments.Add(fragment);
+        }
+
+        internal void RemoveFragment(Fragment fragment)
+        {
+            if (fragments.Remove(fragment))
+            {
+                fragment.Activity = null;
+            }
+        }
+    }
+
+    public class FragmentTransaction : Java.Lang.Object
+    {
+        readonly FragmentManager manager;
+        readonly List<Action> ops = new List<Action>();
+        bool committed;
+
+        internal FragmentTransaction(FragmentManager manager)
+        {
+            this.manager = manager;
+        }
+
+        public FragmentTransaction Add(int containerViewId, Fragment fragment) => Add(containerViewId, fragment, null);
+
+        public FragmentTransaction Add(int containerViewId, Fragment fragment, string tag)
+        {
+            ops.Add(() => manager.AddFragment(fragment, containerViewId, tag));
+            return this;
+        }
+
+        public FragmentTransaction Remove(Fragment fragment)
+        {
+            ops.Add(() => manager.RemoveFragment(fragment));
+            return this;
+        }
+
+        public int Commit() => CommitAllowingStateLoss();
+
+        // Not added to a back stack, so Android returns a negative id.
+        public int CommitAllowingStateLoss()
+        {
+            if (committed)
+            {
+                throw new InvalidOperationException("commit already called");
+            }
+            committed = true;
+            foreach (var op in ops)
+            {
+                op();
+            }
+            return -1;
+        }
+    }
+}
+
+namespace AndroidX.AppCompat.App
+{
+    public class AppCompatActivity : AndroidX.Fragment.App.FragmentActivity
+    {
+    }
+}

@@ -1,0 +1,281 @@
+// Stand-in for the Android platform (Mono.Android): the Java.* and Javax.* types used by the app.
+using System;
+using System.IO;
+
+namespace Java.Lang
+{
+    public class Object : IDisposable
+    {
+        public Class Class => new Class(GetType());
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        protected virtual void Dispose(bool disposing)
+        {
+        }
+    }
+
+    public sealed class Class : Object
+    {
+        internal Class(Type type)
+        {
+            Type = type;
+        }
+
+        internal Type Type { get; }
+
+        public string Name => Type.FullName;
+
+        // Java reflection on framework internals has no counterpart here.
+        public Reflect.Field GetDeclaredField(string name) => throw new NotImplementedException();
+    }
+
+    public interface ICharSequence
+    {
+        int Length();
+        char CharAt(int index);
+        string ToString();
+    }
+
+    public class Runtime : Object
+    {
+        static readonly Runtime current = new Runtime();
+
+        Runtime()
+        {
+        }
+
+        public static Runtime GetRuntime() => current;
+
+        // Running a device command comes with the stand-in device.
+        public Process Exec(string command) => throw new NotImplementedException();
+    }
+
+    public abstract class Process : Object
+    {
+        public abstract Stream InputStream { get; }
+    }
+}
+
+namespace Java.Lang.Reflect
+{
+    public sealed class Field : Java.Lang.Object
+    {
+        Field()
+        {
+        }
+
+        public bool Accessible { get; set; }
+
+        public void SetBoolean(Java.Lang.Object obj, bool value) => throw new NotImplementedException();
+    }
+}
+
+namespace Java.Interop
+{
+    public static class JavaObjectExtensions
+    {
+    }
+}
+
+namespace Java.IO
+{
+    public class File : Java.Lang.Object
+    {
+        public File(string path)
+        {
+            Path = path ?? throw new ArgumentNullException(nameof(path));
+        }
+
+        public File(File parent, string child)
+            : this(parent == null ? child : System.IO.Path.Combine(parent.Path, child))
+        {
+        }
+
+        public string Path { get; }
+
+        public string AbsolutePath => System.IO.Path.GetFullPath(Path);
+
+        public string Name => System.IO.Path.GetFileName(Path.TrimEnd('/'));
+
+        public bool Exists() => System.IO.File.Exists(Path) || Directory.Exists(Path);
+
+        public bool SetReadable(bool readable, bool ownerOnly)
+        {
+            if (!Exists() || OperatingSystem.IsWindows())
+            {
+                return false;
+            }
+            var mode = System.IO.File.GetUnixFileMode(Path);
+            var bits = ownerOnly ? UnixFileMode.UserRead : UnixFileMode.UserRead | UnixFileMode.GroupRead | UnixFileMode.OtherRead;
+            System.IO.File.SetUnixFileMode(Path, readable ? mode | bits : mode & ~bits);
+            return true;
+        }
+
+        public override string ToString() => Path;
+    }
+
+    public class RandomAccessFile : Java.Lang.Object
+    {
+        readonly StreamReader reader;
+
+        public RandomAccessFile(string name, string mode)
+        {
+            if (mode != "r")
+            {
+                throw new NotImplementedException();
+            }
+            reader = new StreamReader(new FileStream(name, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+        }
+
+        public string ReadLine() => reader.ReadLine();
+
+        public void Close() => reader.Dispose();
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                reader.Dispose();
+            }
+        }
+    }
+}
+
+namespace Java.Text
+{
+    public class DecimalFormat : Java.Lang.Object
+    {
+        public DecimalFormat(string pattern)
+        {
+            Pattern = pattern;
+        }
+
+        public string Pattern { get; }
+
+        // Java's number formatting (HALF_EVEN, device locale) comes with the stand-in device.
+        public string Format(double number) => throw new NotImplementedException();
+    }
+}
+
+namespace Java.Util
+{
+    public class Locale : Java.Lang.Object
+    {
+        public Locale(string language, string country)
+        {
+            Language = language ?? "";
+            Country = country ?? "";
+        }
+
+        // The device locale comes with the stand-in device.
+        public static Locale Default => throw new NotImplementedException();
+
+        public string Language { get; }
+
+        public string Country { get; }
+
+        public override string ToString() => Country.Length == 0 ? Language : Language + "_" + Country;
+    }
+
+    public abstract class TimeZone : Java.Lang.Object
+    {
+        // The device time zone comes with the stand-in device.
+        public static TimeZone Default => throw new NotImplementedException();
+
+        public abstract string ID { get; }
+    }
+}
+
+namespace Java.Util.Concurrent
+{
+    public class Semaphore : Java.Lang.Object
+    {
+        public Semaphore(int permits, bool fair)
+        {
+            Permits = permits;
+            Fair = fair;
+        }
+
+        public int Permits { get; }
+
+        public bool Fair { get; }
+    }
+}
+
+namespace Java.Util.Regex
+{
+    public sealed class Pattern : Java.Lang.Object
+    {
+        Pattern(string regex)
+        {
+            Regex = new System.Text.RegularExpressions.Regex(regex);
+        }
+
+        internal System.Text.RegularExpressions.Regex Regex { get; }
+
+        public static Pattern Compile(string regex) => new Pattern(regex);
+
+        public Matcher Matcher(string input) => new Matcher(this, input);
+    }
+
+    public sealed class Matcher : Java.Lang.Object
+    {
+        readonly Pattern pattern;
+        readonly string input;
+        System.Text.RegularExpressions.Match match;
+
+        internal Matcher(Pattern pattern, string input)
+        {
+            this.pattern = pattern;
+            this.input = input;
+        }
+
+        public bool Find()
+        {
+            match = match == null ? pattern.Regex.Match(input) : match.NextMatch();
+            return match.Success;
+        }
+
+        public string Group(int group)
+        {
+            if (match == null || !match.Success)
+            {
+                throw new InvalidOperationException("No match found");
+            }
+            var g = match.Groups[group];
+            return g.Success ? g.Value : null;
+        }
+    }
+}
+
+namespace Javax.Microedition.Khronos.Egl
+{
+    public interface EGLConfig
+    {
+    }
+}
+
+namespace Javax.Microedition.Khronos.Opengles
+{
+    public interface IGL10
+    {
+        const int GlColorBufferBit = 16384;
+        const int GlVendor = 7936;
+        const int GlRenderer = 7937;
+
+        void GlClear(int mask);
+        string GlGetString(int name);
+    }
+
+    public static class GL10
+    {
+        public const int GlColorBufferBit = 16384;
+        public const int GlVendor = 7936;
+        public const int GlRenderer = 7937;
+    }
+}
