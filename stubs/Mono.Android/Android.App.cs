@@ -58,7 +58,6 @@ namespace Android.App
 
         public virtual Intent Intent { get; set; }
         public Activity Parent { get; internal set; }
-        public bool IsChild => Parent != null;
 
         public virtual Window Window => window ??= new Window(this);
         public virtual ActionBar ActionBar => actionBar ??= new ActionBar(this);
@@ -73,43 +72,20 @@ namespace Android.App
         // Inflating layouts from resources comes with the stand-in device.
         public virtual void SetContentView(int layoutResID) => throw new NotImplementedException();
 
-        public virtual void SetContentView(View view) => Window.SetContentView(view);
-
         public virtual View FindViewById(int id) => Window.FindViewById(id);
 
         public T FindViewById<T>(int id) where T : View => (T)FindViewById(id);
 
-        // The main looper, permissions and starting activities come with the stand-in device.
+        // The main looper, permissions and finishing activities come with the stand-in device.
         public void RunOnUiThread(Action action) => throw new NotImplementedException();
         public void RequestPermissions(string[] permissions, int requestCode) => throw new NotImplementedException();
-        public virtual void StartActivityForResult(Intent intent, int requestCode) => throw new NotImplementedException();
         public virtual void Finish() => throw new NotImplementedException();
 
         protected virtual void OnCreate(Bundle savedInstanceState)
         {
         }
 
-        protected virtual void OnStart()
-        {
-        }
-
-        protected virtual void OnRestart()
-        {
-        }
-
         protected virtual void OnResume()
-        {
-        }
-
-        protected virtual void OnPause()
-        {
-        }
-
-        protected virtual void OnStop()
-        {
-        }
-
-        protected virtual void OnDestroy()
         {
         }
 
@@ -185,7 +161,7 @@ namespace Android.App
     {
         readonly Dictionary<string, Activity> activities = new Dictionary<string, Activity>();
 
-        public LocalActivityManager(Activity parent, bool singleMode)
+        internal LocalActivityManager(Activity parent, bool singleMode)
         {
             Parent = parent;
             SingleMode = singleMode;
@@ -194,12 +170,8 @@ namespace Android.App
         internal Activity Parent { get; }
         internal bool SingleMode { get; }
 
-        public Activity CurrentActivity { get; private set; }
-
-        public Activity GetActivity(string id) => activities.TryGetValue(id, out var a) ? a : null;
-
-        // Creating an embedded activity from an intent comes with the stand-in device.
-        public Window StartActivity(string id, Intent intent) => throw new NotImplementedException();
+        // The embedded activities by id; starting them from intents comes with the stand-in device.
+        internal Dictionary<string, Activity> Activities => activities;
 
         public Window DestroyActivity(string id, bool finish)
         {
@@ -208,10 +180,6 @@ namespace Android.App
                 return null;
             }
             activities.Remove(id);
-            if (CurrentActivity == activity)
-            {
-                CurrentActivity = null;
-            }
             return activity.Window;
         }
     }
@@ -226,36 +194,34 @@ namespace Android.App
         }
 
         public ICharSequence TitleFormatted { get; set; }
-        public string Subtitle { get; set; }
-        public bool IsShowing { get; private set; } = true;
-        public bool DisplayShowHomeEnabled { get; private set; } = true;
-        public Drawable BackgroundDrawable { get; private set; }
+        internal string Subtitle { get; private set; }
+        internal bool IsShowing { get; private set; } = true;
+        internal bool DisplayShowHomeEnabled { get; private set; } = true;
+        internal Drawable BackgroundDrawable { get; private set; }
 
         public void SetDisplayShowHomeEnabled(bool showHome) => DisplayShowHomeEnabled = showHome;
         public void SetSubtitle(int resId) => Subtitle = activity.Resources.GetString(resId);
         public void Show() => IsShowing = true;
-        public void Hide() => IsShowing = false;
         public virtual void SetBackgroundDrawable(Drawable d) => BackgroundDrawable = d;
     }
 
-    public class Dialog : Java.Lang.Object, IDialogInterface
+    public class Dialog : Java.Lang.Object
     {
         public Dialog(Context context)
         {
             Context = context;
         }
 
-        public Context Context { get; }
-        public string Title { get; private set; }
-        public bool Cancelable { get; private set; } = true;
-        public bool IsShowing { get; private set; }
+        internal Context Context { get; }
+        internal bool IsShowing { get; private set; }
+        internal string Title { get; private set; }
+        internal bool Cancelable { get; private set; } = true;
 
         public void SetTitle(string title) => Title = title;
         public void SetCancelable(bool flag) => Cancelable = flag;
 
         public void Show() => IsShowing = true;
         public void Dismiss() => IsShowing = false;
-        public void Cancel() => Dismiss();
     }
 
     public class AlertDialog : Dialog
@@ -267,12 +233,13 @@ namespace Android.App
         {
         }
 
-        public string Message { get; private set; }
-        public View View { get; private set; }
-        public string[] Items { get; private set; }
-        public ICharSequence[] ItemsFormatted { get; private set; }
-        public bool[] CheckedItems { get; private set; }
-        public int CheckedItem { get; private set; } = -1;
+        internal string Message { get; private set; }
+        internal View View { get; private set; }
+        internal string[] Items { get; private set; }
+        internal ICharSequence[] ItemsFormatted { get; private set; }
+        internal bool[] CheckedItems { get; private set; }
+        internal int CheckedItem { get; private set; } = -1;
+        internal int ThemeResId { get; private set; }
         internal EventHandler<DialogClickEventArgs> ItemsHandler { get; private set; }
         internal EventHandler<DialogMultiChoiceClickEventArgs> MultiChoiceHandler { get; private set; }
         internal Dictionary<int, EventHandler<DialogClickEventArgs>> ButtonHandlers { get; } = new Dictionary<int, EventHandler<DialogClickEventArgs>>();
@@ -307,8 +274,6 @@ namespace Android.App
                 this.context = context;
                 this.themeResId = themeResId;
             }
-
-            public Context Context => context;
 
             public Builder SetTitle(string title)
             {
@@ -378,7 +343,7 @@ namespace Android.App
 
             public AlertDialog Create()
             {
-                var dialog = new AlertDialog(context);
+                var dialog = new AlertDialog(context) { ThemeResId = themeResId };
                 dialog.SetTitle(title);
                 dialog.SetMessage(message);
                 dialog.SetCancelable(cancelable);

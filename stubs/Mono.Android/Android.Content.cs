@@ -47,7 +47,7 @@ namespace Android.Content
 
         public Context BaseContext => baseContext;
 
-        protected virtual void AttachBaseContext(Context @base)
+        internal void AttachBaseContext(Context @base)
         {
             if (baseContext != null)
             {
@@ -95,7 +95,7 @@ namespace Android.Content
             Actions = actions;
         }
 
-        public string[] Actions { get; }
+        internal string[] Actions { get; }
         public string[] Categories { get; set; }
         public string DataHost { get; set; }
         public string DataScheme { get; set; }
@@ -106,21 +106,6 @@ namespace Android.Content
     {
         GrantReadUriPermission = 1,
         GrantWriteUriPermission = 2,
-        ClearTop = 67108864,
-        NewTask = 268435456,
-        SingleTop = 536870912,
-    }
-
-    public sealed class ComponentName : Java.Lang.Object
-    {
-        public ComponentName(string pkg, string cls)
-        {
-            PackageName = pkg;
-            ClassName = cls;
-        }
-
-        public string PackageName { get; }
-        public string ClassName { get; }
     }
 
     public class Intent : Java.Lang.Object, IParcelable
@@ -133,17 +118,14 @@ namespace Android.Content
         public const string ActionMediaUnmounted = "android.intent.action.MEDIA_UNMOUNTED";
         public const string ActionSend = "android.intent.action.SEND";
         public const string ActionView = "android.intent.action.VIEW";
-        public const string ActionChooser = "android.intent.action.CHOOSER";
         public const string CategoryBrowsable = "android.intent.category.BROWSABLE";
         public const string CategoryDefault = "android.intent.category.DEFAULT";
         public const string ExtraBcc = "android.intent.extra.BCC";
         public const string ExtraCc = "android.intent.extra.CC";
         public const string ExtraEmail = "android.intent.extra.EMAIL";
-        public const string ExtraIntent = "android.intent.extra.INTENT";
         public const string ExtraStream = "android.intent.extra.STREAM";
         public const string ExtraSubject = "android.intent.extra.SUBJECT";
         public const string ExtraText = "android.intent.extra.TEXT";
-        public const string ExtraTitle = "android.intent.extra.TITLE";
 
         Bundle extras;
 
@@ -162,25 +144,19 @@ namespace Android.Content
             Data = uri;
         }
 
-        public Intent(Context packageContext, Type type)
-        {
-            Component = new ComponentName(packageContext?.PackageName, type.FullName);
-        }
-
         public string Action { get; private set; }
         public Uri Data { get; private set; }
-        public string Type { get; private set; }
-        public ActivityFlags Flags { get; private set; }
-        public ComponentName Component { get; private set; }
-        public Bundle Extras => extras == null ? null : new Bundle(extras);
+        internal string Type { get; private set; }
+        internal ActivityFlags Flags { get; private set; }
+        internal Bundle Extras => extras;
 
         public static Intent CreateChooser(Intent target, string title)
         {
-            var chooser = new Intent(ActionChooser);
-            chooser.PutExtra(ExtraIntent, target);
+            var chooser = new Intent("android.intent.action.CHOOSER");
+            chooser.Put("android.intent.extra.INTENT", target);
             if (title != null)
             {
-                chooser.PutExtra(ExtraTitle, title);
+                chooser.Put("android.intent.extra.TITLE", title);
             }
             return chooser;
         }
@@ -191,14 +167,7 @@ namespace Android.Content
             return this;
         }
 
-        // As on Android, setting the data clears the type and setting the type clears the data.
-        public Intent SetData(Uri data)
-        {
-            Data = data;
-            Type = null;
-            return this;
-        }
-
+        // As on Android, setting the type clears the data.
         public Intent SetType(string type)
         {
             Data = null;
@@ -219,18 +188,6 @@ namespace Android.Content
             return this;
         }
 
-        public Intent AddFlags(ActivityFlags flags)
-        {
-            Flags |= flags;
-            return this;
-        }
-
-        public Intent SetComponent(ComponentName component)
-        {
-            Component = component;
-            return this;
-        }
-
         Intent Put(string name, object value)
         {
             extras ??= new Bundle();
@@ -240,25 +197,7 @@ namespace Android.Content
 
         public Intent PutExtra(string name, string value) => Put(name, value);
         public Intent PutExtra(string name, string[] value) => Put(name, value);
-        public Intent PutExtra(string name, int value) => Put(name, value);
-        public Intent PutExtra(string name, long value) => Put(name, value);
-        public Intent PutExtra(string name, bool value) => Put(name, value);
         public Intent PutExtra(string name, IParcelable value) => Put(name, value);
-
-        public Intent PutExtras(Bundle extras)
-        {
-            this.extras ??= new Bundle();
-            this.extras.PutAll(extras);
-            return this;
-        }
-
-        public bool HasExtra(string name) => extras != null && extras.ContainsKey(name);
-        public string GetStringExtra(string name) => extras?.GetString(name);
-        public string[] GetStringArrayExtra(string name) => extras?.GetStringArray(name);
-        public int GetIntExtra(string name, int defaultValue) => extras == null ? defaultValue : extras.GetInt(name, defaultValue);
-        public long GetLongExtra(string name, long defaultValue) => extras == null ? defaultValue : extras.GetLong(name, defaultValue);
-        public bool GetBooleanExtra(string name, bool defaultValue) => extras == null ? defaultValue : extras.GetBoolean(name, defaultValue);
-        public Java.Lang.Object GetParcelableExtra(string name) => extras?.GetParcelable(name);
     }
 
     public class IntentFilter : Java.Lang.Object
@@ -266,20 +205,13 @@ namespace Android.Content
         readonly List<string> actions = new List<string>();
         readonly List<string> schemes = new List<string>();
 
-        public IntentFilter()
-        {
-        }
-
         public IntentFilter(string action)
         {
             actions.Add(action);
         }
 
-        public int CountActions() => actions.Count;
-        public string GetAction(int index) => actions[index];
-        public bool HasAction(string action) => actions.Contains(action);
-        public int CountDataSchemes() => schemes.Count;
-        public string GetDataScheme(int index) => schemes[index];
+        internal IReadOnlyList<string> Actions => actions;
+        internal IReadOnlyList<string> DataSchemes => schemes;
 
         public void AddAction(string action) => actions.Add(action);
         public void AddDataScheme(string scheme) => schemes.Add(scheme);
@@ -287,10 +219,6 @@ namespace Android.Content
 
     public class ActivityNotFoundException : Exception
     {
-        public ActivityNotFoundException()
-        {
-        }
-
         public ActivityNotFoundException(string message)
             : base(message)
         {
@@ -308,20 +236,10 @@ namespace Android.Content
     {
         readonly Dictionary<string, object> values = new Dictionary<string, object>();
 
-        public int Size() => values.Count;
-        public bool ContainsKey(string key) => values.ContainsKey(key);
-        public object Get(string key) => values.TryGetValue(key, out var v) ? v : null;
-        public ICollection<string> KeySet() => values.Keys;
+        internal IReadOnlyDictionary<string, object> Values => values;
 
         public void Put(string key, string value) => values[key] = value;
         public void Put(string key, int value) => values[key] = value;
-        public void Put(string key, long value) => values[key] = value;
-    }
-
-    public interface IDialogInterface
-    {
-        void Cancel();
-        void Dismiss();
     }
 
     public enum DialogButtonType
@@ -333,7 +251,7 @@ namespace Android.Content
 
     public class DialogClickEventArgs : EventArgs
     {
-        public DialogClickEventArgs(int which)
+        internal DialogClickEventArgs(int which)
         {
             Which = which;
         }
@@ -343,7 +261,7 @@ namespace Android.Content
 
     public class DialogMultiChoiceClickEventArgs : EventArgs
     {
-        public DialogMultiChoiceClickEventArgs(int which, bool isChecked)
+        internal DialogMultiChoiceClickEventArgs(int which, bool isChecked)
         {
             Which = which;
             IsChecked = isChecked;
@@ -377,10 +295,9 @@ namespace Android.Content.PM
 
     public class PackageInfo : Java.Lang.Object
     {
-        public string PackageName { get; set; }
         public int VersionCode { get; set; }
         public string VersionName { get; set; }
-        public long LongVersionCode { get; set; }
+        internal long LongVersionCode { get; set; }
     }
 
     public abstract class PackageManager : Java.Lang.Object
@@ -424,7 +341,7 @@ namespace Android.Content.Res
 
     public class Resources : Java.Lang.Object
     {
-        public Resources(DisplayMetrics metrics, Configuration config)
+        internal Resources(DisplayMetrics metrics, Configuration config)
         {
             DisplayMetrics = metrics;
             Configuration = config;
@@ -434,6 +351,6 @@ namespace Android.Content.Res
         public virtual DisplayMetrics DisplayMetrics { get; }
 
         // String resources come with the stand-in device's resource tables.
-        public virtual string GetString(int id) => throw new NotImplementedException();
+        internal string GetString(int id) => throw new NotImplementedException();
     }
 }

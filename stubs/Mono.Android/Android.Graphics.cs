@@ -15,36 +15,23 @@ namespace Android.Graphics
             this.argb = argb;
         }
 
-        public Color(int r, int g, int b)
-            : this(r, g, b, 255)
-        {
-        }
-
         public Color(int r, int g, int b, int a)
         {
             argb = (a & 0xff) << 24 | (r & 0xff) << 16 | (g & 0xff) << 8 | (b & 0xff);
         }
 
-        public byte A => (byte)(argb >> 24);
+        internal byte A => (byte)(argb >> 24);
         public byte R => (byte)(argb >> 16);
         public byte G => (byte)(argb >> 8);
         public byte B => (byte)argb;
 
-        public int ToArgb() => argb;
+        internal int ToArgb() => argb;
 
         public static implicit operator int(Color color) => color.argb;
 
-        public static bool operator ==(Color a, Color b) => a.argb == b.argb;
-        public static bool operator !=(Color a, Color b) => a.argb != b.argb;
-        public override bool Equals(object obj) => obj is Color c && c.argb == argb;
-        public override int GetHashCode() => argb;
-        public override string ToString() => $"Color [A={A}, R={R}, G={G}, B={B}]";
-
         public static Color Argb(int alpha, int red, int green, int blue) => new Color(red, green, blue, alpha);
 
-        public static Color Transparent => new Color(0);
-        public static Color Black => new Color(unchecked((int)0xFF000000));
-        public static Color White => new Color(unchecked((int)0xFFFFFFFF));
+        internal static Color Black => new Color(unchecked((int)0xFF000000));
         public static Color Red => new Color(unchecked((int)0xFFFF0000));
         public static Color Green => new Color(unchecked((int)0xFF008000));
         public static Color Blue => new Color(unchecked((int)0xFF0000FF));
@@ -104,10 +91,6 @@ namespace Android.Graphics
 
     public class Point : Java.Lang.Object
     {
-        public Point()
-        {
-        }
-
         public Point(int x, int y)
         {
             X = x;
@@ -120,10 +103,6 @@ namespace Android.Graphics
 
     public class PointF : Java.Lang.Object
     {
-        public PointF()
-        {
-        }
-
         public PointF(float x, float y)
         {
             X = x;
@@ -136,21 +115,7 @@ namespace Android.Graphics
 
     public sealed class Rect : Java.Lang.Object
     {
-        public Rect()
-        {
-        }
-
         public Rect(int left, int top, int right, int bottom)
-        {
-            Set(left, top, right, bottom);
-        }
-
-        public int Left { get; set; }
-        public int Top { get; set; }
-        public int Right { get; set; }
-        public int Bottom { get; set; }
-
-        public void Set(int left, int top, int right, int bottom)
         {
             Left = left;
             Top = top;
@@ -158,8 +123,11 @@ namespace Android.Graphics
             Bottom = bottom;
         }
 
-        public int Width() => Right - Left;
-        public int Height() => Bottom - Top;
+        public int Left { get; set; }
+        public int Top { get; set; }
+        public int Right { get; set; }
+        public int Bottom { get; set; }
+
         public float ExactCenterX() => (Left + Right) * 0.5f;
         public float ExactCenterY() => (Top + Bottom) * 0.5f;
     }
@@ -172,7 +140,10 @@ namespace Android.Graphics
 
         public RectF(float left, float top, float right, float bottom)
         {
-            Set(left, top, right, bottom);
+            Left = left;
+            Top = top;
+            Right = right;
+            Bottom = bottom;
         }
 
         public float Left { get; set; }
@@ -180,16 +151,6 @@ namespace Android.Graphics
         public float Right { get; set; }
         public float Bottom { get; set; }
 
-        public void Set(float left, float top, float right, float bottom)
-        {
-            Left = left;
-            Top = top;
-            Right = right;
-            Bottom = bottom;
-        }
-
-        public float Width() => Right - Left;
-        public float Height() => Bottom - Top;
 
         public bool Contains(float x, float y) => Left < Right && Top < Bottom && x >= Left && x < Right && y >= Top && y < Bottom;
 
@@ -211,7 +172,7 @@ namespace Android.Graphics
             Style = style;
         }
 
-        public TypefaceStyle Style { get; }
+        internal TypefaceStyle Style { get; }
 
         public static Typeface Default { get; } = new Typeface(TypefaceStyle.Normal);
         public static Typeface DefaultBold { get; } = new Typeface(TypefaceStyle.Bold);
@@ -230,11 +191,10 @@ namespace Android.Graphics
                 Name = name;
             }
 
-            public string Name { get; }
+            internal string Name { get; }
 
             public static Mode SrcIn { get; } = new Mode("SRC_IN");
 
-            public override string ToString() => Name;
         }
     }
 
@@ -246,8 +206,8 @@ namespace Android.Graphics
             Mode = mode;
         }
 
-        public Color Color { get; }
-        public PorterDuff.Mode Mode { get; }
+        internal Color Color { get; }
+        internal PorterDuff.Mode Mode { get; }
     }
 
     public class Paint : Java.Lang.Object
@@ -264,8 +224,8 @@ namespace Android.Graphics
         public float TextSize { get; set; } = 12;
         public Cap StrokeCap { get; set; } = Cap.Butt;
         public Join StrokeJoin { get; set; } = Join.Miter;
-        public ColorFilter ColorFilter { get; private set; }
-        public Style CurrentStyle { get; private set; } = Style.Fill;
+        internal ColorFilter ColorFilter { get; private set; }
+        internal Style CurrentStyle { get; private set; } = Style.Fill;
 
         public void SetStyle(Style style) => CurrentStyle = style;
 
@@ -282,12 +242,11 @@ namespace Android.Graphics
                 Name = name;
             }
 
-            public string Name { get; }
+            internal string Name { get; }
 
-            public static Cap Butt { get; } = new Cap("BUTT");
+            internal static Cap Butt { get; } = new Cap("BUTT");
             public static Cap Round { get; } = new Cap("ROUND");
 
-            public override string ToString() => Name;
         }
 
         public sealed class Join : Java.Lang.Object
@@ -297,12 +256,11 @@ namespace Android.Graphics
                 Name = name;
             }
 
-            public string Name { get; }
+            internal string Name { get; }
 
-            public static Join Miter { get; } = new Join("MITER");
+            internal static Join Miter { get; } = new Join("MITER");
             public static Join Round { get; } = new Join("ROUND");
 
-            public override string ToString() => Name;
         }
 
         public sealed class Style : Java.Lang.Object
@@ -312,13 +270,12 @@ namespace Android.Graphics
                 Name = name;
             }
 
-            public string Name { get; }
+            internal string Name { get; }
 
-            public static Style Fill { get; } = new Style("FILL");
+            internal static Style Fill { get; } = new Style("FILL");
             public static Style Stroke { get; } = new Style("STROKE");
             public static Style FillAndStroke { get; } = new Style("FILL_AND_STROKE");
 
-            public override string ToString() => Name;
         }
     }
 
@@ -339,13 +296,12 @@ namespace Android.Graphics
         }
 
         public bool IsEmpty => Ops.Count == 0;
-        public FillType CurrentFillType { get; private set; } = FillType.Winding;
+        internal FillType CurrentFillType { get; private set; } = FillType.Winding;
 
         public void MoveTo(float x, float y) => Ops.Add((Verb.Move, x, y, 0, null));
         public void LineTo(float x, float y) => Ops.Add((Verb.Line, x, y, 0, null));
         public void AddCircle(float x, float y, float radius, Direction dir) => Ops.Add((Verb.Circle, x, y, radius, dir));
         public void Close() => Ops.Add((Verb.Close, 0, 0, 0, null));
-        public void Reset() => Ops.Clear();
         public void SetFillType(FillType ft) => CurrentFillType = ft;
 
         public sealed class Direction : Java.Lang.Object
@@ -355,12 +311,10 @@ namespace Android.Graphics
                 Name = name;
             }
 
-            public string Name { get; }
+            internal string Name { get; }
 
             public static Direction Cw { get; } = new Direction("CW");
-            public static Direction Ccw { get; } = new Direction("CCW");
 
-            public override string ToString() => Name;
         }
 
         public sealed class FillType : Java.Lang.Object
@@ -370,12 +324,10 @@ namespace Android.Graphics
                 Name = name;
             }
 
-            public string Name { get; }
+            internal string Name { get; }
 
             public static FillType Winding { get; } = new FillType("WINDING");
-            public static FillType EvenOdd { get; } = new FillType("EVEN_ODD");
 
-            public override string ToString() => Name;
         }
     }
 
@@ -400,7 +352,6 @@ namespace Android.Graphics
 
         public int Width => throw new NotImplementedException();
         public int Height => throw new NotImplementedException();
-        public bool IsRecycled => throw new NotImplementedException();
 
         public static Bitmap CreateBitmap(int width, int height, Config config) => throw new NotImplementedException();
         public static Bitmap CreateScaledBitmap(Bitmap src, int dstWidth, int dstHeight, bool filter) => throw new NotImplementedException();
@@ -414,12 +365,10 @@ namespace Android.Graphics
                 Name = name;
             }
 
-            public string Name { get; }
+            internal string Name { get; }
 
             public static CompressFormat Jpeg { get; } = new CompressFormat("JPEG");
-            public static CompressFormat Png { get; } = new CompressFormat("PNG");
 
-            public override string ToString() => Name;
         }
 
         public sealed class Config : Java.Lang.Object
@@ -429,12 +378,11 @@ namespace Android.Graphics
                 Name = name;
             }
 
-            public string Name { get; }
+            internal string Name { get; }
 
-            public static Config Argb8888 { get; } = new Config("ARGB_8888");
+            internal static Config Argb8888 { get; } = new Config("ARGB_8888");
             public static Config Rgb565 { get; } = new Config("RGB_565");
 
-            public override string ToString() => Name;
         }
     }
 
@@ -479,11 +427,6 @@ namespace Android.Graphics
         {
         }
 
-        public Canvas(Bitmap bitmap)
-        {
-            SetBitmap(bitmap);
-        }
-
         internal Bitmap Bitmap { get; private set; }
 
         public int Width => throw new NotImplementedException();
@@ -511,7 +454,7 @@ namespace Android.Graphics.Drawables
             Color = color;
         }
 
-        public Color Color { get; }
+        internal Color Color { get; }
     }
 }
 

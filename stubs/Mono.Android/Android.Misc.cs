@@ -35,14 +35,9 @@ namespace Android.Util
 
     public sealed class Size : Java.Lang.Object
     {
-        public Size(int width, int height)
+        Size()
         {
-            Width = width;
-            Height = height;
         }
-
-        public int Width { get; }
-        public int Height { get; }
     }
 
     public static class FloatMath
@@ -86,8 +81,6 @@ namespace Android.Text
 
         public void SetSpan(Java.Lang.Object what, int start, int end, SpanTypes flags) => spans.Add((what, start, end, flags));
 
-        public int Length() => text.Length;
-        public char CharAt(int index) => text[index];
         public override string ToString() => text;
     }
 
@@ -99,18 +92,9 @@ namespace Android.Text
 
     public class TextChangedEventArgs : EventArgs
     {
-        public TextChangedEventArgs(IEnumerable<char> text, int start, int before, int after)
+        internal TextChangedEventArgs()
         {
-            Text = text;
-            Start = start;
-            BeforeCount = before;
-            AfterCount = after;
         }
-
-        public IEnumerable<char> Text { get; }
-        public int Start { get; }
-        public int BeforeCount { get; }
-        public int AfterCount { get; }
     }
 }
 
@@ -134,7 +118,7 @@ namespace Android.Text.Style
             ForegroundColor = color;
         }
 
-        public Android.Graphics.Color ForegroundColor { get; }
+        internal Android.Graphics.Color ForegroundColor { get; }
     }
 
     public class BackgroundColorSpan : Java.Lang.Object
@@ -144,7 +128,7 @@ namespace Android.Text.Style
             BackgroundColor = color;
         }
 
-        public Android.Graphics.Color BackgroundColor { get; }
+        internal Android.Graphics.Color BackgroundColor { get; }
     }
 
     public class TypefaceSpan : Java.Lang.Object
@@ -154,7 +138,7 @@ namespace Android.Text.Style
             Family = family;
         }
 
-        public string Family { get; }
+        internal string Family { get; }
     }
 }
 
@@ -162,7 +146,7 @@ namespace Android.Runtime
 {
     public class RaiseThrowableEventArgs : EventArgs
     {
-        public RaiseThrowableEventArgs(System.Exception exception)
+        internal RaiseThrowableEventArgs(System.Exception exception)
         {
             Exception = exception;
         }
@@ -248,47 +232,46 @@ namespace Android.Opengl
 
 namespace Android.Provider
 {
-    public sealed class MediaStore
+    public static class MediaStore
     {
         public static class MediaColumns
         {
             public const string Data = "_data";
         }
 
-        public sealed class Downloads
+        public static class Downloads
         {
             public static Uri ExternalContentUri => Uri.Parse("content://media/external/downloads");
         }
 
-        public sealed class Images
+        public static class Images
         {
             public static class ImageColumns
             {
                 public const string Data = "_data";
             }
 
-            public sealed class Media
+            public static class Media
             {
                 public static Uri ExternalContentUri => Uri.Parse("content://media/external/images/media");
 
                 public static class InterfaceConsts
                 {
                     public const string Id = "_id";
-                    public const string Data = "_data";
                 }
             }
         }
     }
 
     // The device's settings tables come with the stand-in device.
-    public sealed class Settings
+    public static class Settings
     {
-        public sealed class Global
+        public static class Global
         {
             public static string GetString(ContentResolver resolver, string name) => throw new NotImplementedException();
         }
 
-        public sealed class Secure
+        public static class Secure
         {
             public const string AndroidId = "android_id";
 

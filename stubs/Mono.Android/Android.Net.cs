@@ -44,49 +44,25 @@ namespace Android.Net
             }
         }
 
-        public bool IsHierarchical { get; }
-        public bool IsOpaque => !IsHierarchical;
-        public string Scheme { get; }
-        public string EncodedSchemeSpecificPart { get; }
-        public string EncodedAuthority { get; }
-        public string EncodedPath { get; }
-        public string EncodedQuery { get; }
-        public string EncodedFragment { get; }
+        internal bool IsHierarchical { get; }
+        internal string Scheme { get; }
+        internal string EncodedSchemeSpecificPart { get; }
+        internal string EncodedAuthority { get; }
+        internal string EncodedPath { get; }
+        internal string EncodedQuery { get; }
+        internal string EncodedFragment { get; }
 
-        public string SchemeSpecificPart => Decode(EncodedSchemeSpecificPart);
-        public string Authority => Decode(EncodedAuthority);
         public string Path => Decode(EncodedPath);
         public string Query => Decode(EncodedQuery);
-        public string Fragment => Decode(EncodedFragment);
-
-        public string Host
-        {
-            get
-            {
-                var authority = EncodedAuthority;
-                if (authority == null)
-                {
-                    return null;
-                }
-                var at = authority.LastIndexOf('@');
-                var hostPart = authority.Substring(at + 1);
-                var portColon = hostPart.LastIndexOf(':');
-                if (portColon >= 0 && !hostPart.EndsWith("]", StringComparison.Ordinal))
-                {
-                    hostPart = hostPart.Substring(0, portColon);
-                }
-                return Decode(hostPart);
-            }
-        }
 
         public static Uri Parse(string uriString) => new Uri(uriString ?? throw new ArgumentNullException(nameof(uriString)));
 
         public static Uri FromFile(Java.IO.File file) => new Uri("file://" + Encode(file.AbsolutePath, "/"));
 
-        public static string Decode(string s) => s == null ? null : System.Uri.UnescapeDataString(s);
+        static string Decode(string s) => s == null ? null : System.Uri.UnescapeDataString(s);
 
         // android.net.Uri.encode: letters, digits, "_-!.~'()*" and the allowed characters stay, the rest is %-escaped UTF-8.
-        public static string Encode(string s, string allow)
+        static string Encode(string s, string allow)
         {
             if (s == null)
             {
@@ -109,8 +85,6 @@ namespace Android.Net
         }
 
         public override string ToString() => uriString;
-        public override bool Equals(object obj) => obj is Uri other && other.uriString == uriString;
-        public override int GetHashCode() => uriString.GetHashCode();
     }
 
     public enum ConnectivityType
@@ -142,7 +116,7 @@ namespace Android.Net
             this.state = state;
         }
 
-        public ConnectivityType Type { get; }
+        internal ConnectivityType Type { get; }
         public bool IsConnected => state == State.Connected;
 
         public State GetState() => state;
@@ -154,13 +128,11 @@ namespace Android.Net
                 Name = name;
             }
 
-            public string Name { get; }
+            internal string Name { get; }
 
-            public static State Connecting { get; } = new State("CONNECTING");
             public static State Connected { get; } = new State("CONNECTED");
-            public static State Disconnected { get; } = new State("DISCONNECTED");
+            internal static State Disconnected { get; } = new State("DISCONNECTED");
 
-            public override string ToString() => Name;
         }
     }
 }

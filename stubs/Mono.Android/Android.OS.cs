@@ -13,59 +13,14 @@ namespace Android.OS
     {
     }
 
+    // A bundle is a key/value map; the app only passes bundles through.
     public sealed class Bundle : Java.Lang.Object, IParcelable
     {
         readonly Dictionary<string, object> map = new Dictionary<string, object>();
 
-        public Bundle()
-        {
-        }
-
-        public Bundle(Bundle b)
-        {
-            PutAll(b);
-        }
-
-        public int Size() => map.Count;
-        public bool IsEmpty => map.Count == 0;
-        public ICollection<string> KeySet() => map.Keys;
-        public bool ContainsKey(string key) => map.ContainsKey(key);
-        public void Remove(string key) => map.Remove(key);
-        public void Clear() => map.Clear();
-
-        public void PutAll(Bundle bundle)
-        {
-            foreach (var pair in bundle.map)
-            {
-                map[pair.Key] = pair.Value;
-            }
-        }
+        internal IReadOnlyDictionary<string, object> Map => map;
 
         internal void Put(string key, object value) => map[key] = value;
-
-        T Get<T>(string key, T defaultValue) => map.TryGetValue(key, out var v) && v is T t ? t : defaultValue;
-
-        public object Get(string key) => map.TryGetValue(key, out var v) ? v : null;
-
-        public void PutString(string key, string value) => map[key] = value;
-        public void PutStringArray(string key, string[] value) => map[key] = value;
-        public void PutInt(string key, int value) => map[key] = value;
-        public void PutLong(string key, long value) => map[key] = value;
-        public void PutBoolean(string key, bool value) => map[key] = value;
-        public void PutParcelable(string key, IParcelable value) => map[key] = value;
-        public void PutBundle(string key, Bundle value) => map[key] = value;
-
-        public string GetString(string key) => Get<string>(key, null);
-        public string GetString(string key, string defaultValue) => Get(key, defaultValue);
-        public string[] GetStringArray(string key) => Get<string[]>(key, null);
-        public int GetInt(string key) => Get(key, 0);
-        public int GetInt(string key, int defaultValue) => Get(key, defaultValue);
-        public long GetLong(string key) => Get(key, 0L);
-        public long GetLong(string key, long defaultValue) => Get(key, defaultValue);
-        public bool GetBoolean(string key) => Get(key, false);
-        public bool GetBoolean(string key, bool defaultValue) => Get(key, defaultValue);
-        public Java.Lang.Object GetParcelable(string key) => Get<Java.Lang.Object>(key, null);
-        public Bundle GetBundle(string key) => Get<Bundle>(key, null);
     }
 
     public enum BuildVersionCodes
@@ -136,12 +91,14 @@ namespace Android.OS
         }
 
         public static Looper MainLooper => throw new NotImplementedException();
-        public static Looper MyLooper() => throw new NotImplementedException();
+        internal static Looper MyLooper() => throw new NotImplementedException();
         public bool IsCurrentThread => throw new NotImplementedException();
     }
 
     public class Handler : Java.Lang.Object
     {
+        readonly Looper looper;
+
         public Handler()
             : this(Looper.MyLooper())
         {
@@ -149,10 +106,8 @@ namespace Android.OS
 
         public Handler(Looper looper)
         {
-            Looper = looper;
+            this.looper = looper;
         }
-
-        public Looper Looper { get; }
 
         public bool Post(Action action) => throw new NotImplementedException();
         public bool PostDelayed(Action action, long delayMillis) => throw new NotImplementedException();
@@ -162,12 +117,11 @@ namespace Android.OS
     {
         readonly Locale[] locales;
 
-        public LocaleList(params Locale[] list)
+        internal LocaleList(params Locale[] list)
         {
             locales = list;
         }
 
-        public int Size() => locales.Length;
         public Locale Get(int index) => index >= 0 && index < locales.Length ? locales[index] : null;
     }
 
@@ -208,9 +162,6 @@ namespace Android.OS
         protected virtual void OnPostExecute(Java.Lang.Object result)
         {
         }
-
-        // Running on a worker and posting the result to the main looper comes with the stand-in device.
-        public AsyncTask Execute(params Java.Lang.Object[] @params) => throw new NotImplementedException();
     }
 
     public abstract class AsyncTask<TParams, TProgress, TResult> : AsyncTask

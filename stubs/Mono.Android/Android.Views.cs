@@ -33,13 +33,6 @@ namespace Android.Views
     public enum Keycode
     {
         Back = 4,
-        Menu = 82,
-    }
-
-    public enum KeyEventActions
-    {
-        Down = 0,
-        Up = 1,
     }
 
     [Flags]
@@ -90,26 +83,26 @@ namespace Android.Views
         }
 
         public Context Context { get; }
-        public int Id { get; set; } = -1;
-        public IViewParent Parent { get; internal set; }
         public virtual ViewStates Visibility { get; set; }
         public virtual bool Enabled { get; set; } = true;
-        public bool IsFocused { get; private set; }
+        internal int Id { get; set; } = -1;
+        internal IViewParent Parent { get; set; }
+        internal bool IsFocused { get; private set; }
 
         public int Left { get; private set; }
-        public int Top { get; private set; }
-        public int Right { get; private set; }
-        public int Bottom { get; private set; }
+        internal int Top { get; private set; }
+        internal int Right { get; private set; }
+        internal int Bottom { get; private set; }
         public int Width => Right - Left;
         public int Height => Bottom - Top;
-        public int ScrollX { get; private set; }
-        public int ScrollY { get; private set; }
+        internal int ScrollX { get; private set; }
+        internal int ScrollY { get; private set; }
 
         public bool HorizontalScrollBarEnabled { get; set; } = true;
         public bool VerticalScrollBarEnabled { get; set; } = true;
         public bool ScrollbarFadingEnabled { get; set; } = true;
         public ScrollbarStyles ScrollBarStyle { get; set; }
-        public Drawable Background { get; set; }
+        internal Drawable Background { get; private set; }
         internal IOnTouchListener TouchListener { get; private set; }
 
         // The window a view is attached to comes with the stand-in device.
@@ -127,7 +120,7 @@ namespace Android.Views
             remove => longClick -= value;
         }
 
-        public virtual bool PerformClick()
+        internal virtual bool PerformClick()
         {
             if (click == null)
             {
@@ -137,7 +130,7 @@ namespace Android.Views
             return true;
         }
 
-        public bool PerformLongClick()
+        internal bool PerformLongClick()
         {
             if (longClick == null)
             {
@@ -157,7 +150,7 @@ namespace Android.Views
 
         public T FindViewById<T>(int id) where T : View => (T)FindViewById(id);
 
-        public virtual View FindFocus() => IsFocused ? this : null;
+        internal virtual View FindFocus() => IsFocused ? this : null;
 
         public bool RequestFocus()
         {
@@ -167,7 +160,7 @@ namespace Android.Views
 
         public void ClearFocus() => IsFocused = false;
 
-        public void Layout(int l, int t, int r, int b)
+        internal void Layout(int l, int t, int r, int b)
         {
             Left = l;
             Top = t;
@@ -194,7 +187,7 @@ namespace Android.Views
         {
         }
 
-        public void Draw(Canvas canvas) => OnDraw(canvas);
+        internal void Draw(Canvas canvas) => OnDraw(canvas);
 
         protected virtual void OnDraw(Canvas canvas)
         {
@@ -210,17 +203,17 @@ namespace Android.Views
 
         public class LongClickEventArgs : EventArgs
         {
-            public LongClickEventArgs(bool handled)
+            internal LongClickEventArgs(bool handled)
             {
                 Handled = handled;
             }
 
-            public bool Handled { get; set; }
+            internal bool Handled { get; set; }
         }
 
         public class FocusChangeEventArgs : EventArgs
         {
-            public FocusChangeEventArgs(bool hasFocus)
+            internal FocusChangeEventArgs(bool hasFocus)
             {
                 HasFocus = hasFocus;
             }
@@ -230,40 +223,16 @@ namespace Android.Views
 
         public class KeyEventArgs : EventArgs
         {
-            public KeyEventArgs(bool handled, Keycode keyCode, KeyEvent e)
+            internal KeyEventArgs()
             {
-                Handled = handled;
-                KeyCode = keyCode;
-                Event = e;
             }
-
-            public bool Handled { get; set; }
-            public Keycode KeyCode { get; }
-            public KeyEvent Event { get; }
         }
 
         public class LayoutChangeEventArgs : EventArgs
         {
-            public LayoutChangeEventArgs(int left, int top, int right, int bottom, int oldLeft, int oldTop, int oldRight, int oldBottom)
+            internal LayoutChangeEventArgs()
             {
-                Left = left;
-                Top = top;
-                Right = right;
-                Bottom = bottom;
-                OldLeft = oldLeft;
-                OldTop = oldTop;
-                OldRight = oldRight;
-                OldBottom = oldBottom;
             }
-
-            public int Left { get; }
-            public int Top { get; }
-            public int Right { get; }
-            public int Bottom { get; }
-            public int OldLeft { get; }
-            public int OldTop { get; }
-            public int OldRight { get; }
-            public int OldBottom { get; }
         }
     }
 
@@ -286,28 +255,17 @@ namespace Android.Views
         {
         }
 
-        public int ChildCount => children.Count;
+        internal int ChildCount => children.Count;
 
         public View GetChildAt(int index) => index >= 0 && index < children.Count ? children[index] : null;
 
-        public int IndexOfChild(View child) => children.IndexOf(child);
-
-        public virtual void AddView(View child) => AddView(child, -1);
-
-        public virtual void AddView(View child, int index)
+        internal void AddView(View child)
         {
             if (child.Parent != null)
             {
                 throw new InvalidOperationException("The specified child already has a parent. You must call removeView() on the child's parent first.");
             }
-            if (index < 0)
-            {
-                children.Add(child);
-            }
-            else
-            {
-                children.Insert(index, child);
-            }
+            children.Add(child);
             child.Parent = this;
         }
 
@@ -319,9 +277,7 @@ namespace Android.Views
             }
         }
 
-        public virtual void RemoveViewAt(int index) => RemoveView(children[index]);
-
-        public virtual void RemoveAllViews()
+        internal void RemoveAllViews()
         {
             foreach (var child in children)
             {
@@ -347,7 +303,7 @@ namespace Android.Views
             return null;
         }
 
-        public override View FindFocus()
+        internal override View FindFocus()
         {
             if (IsFocused)
             {
@@ -374,15 +330,15 @@ namespace Android.Views
             Context = context;
         }
 
-        public Context Context { get; }
-        public SoftInput SoftInputMode { get; private set; }
+        internal Context Context { get; }
+        internal SoftInput SoftInputMode { get; private set; }
         internal HashSet<WindowFeatures> Features { get; } = new HashSet<WindowFeatures>();
 
         public View DecorView => decorView ??= new Widget.FrameLayout(Context);
 
-        public View CurrentFocus => DecorView.FindFocus();
+        internal View CurrentFocus => DecorView.FindFocus();
 
-        public bool RequestFeature(WindowFeatures featureId)
+        internal bool RequestFeature(WindowFeatures featureId)
         {
             Features.Add(featureId);
             return true;
@@ -390,14 +346,7 @@ namespace Android.Views
 
         public virtual void SetSoftInputMode(SoftInput mode) => SoftInputMode = mode;
 
-        public void SetContentView(View view)
-        {
-            var decor = (ViewGroup)DecorView;
-            decor.RemoveAllViews();
-            decor.AddView(view);
-        }
-
-        public View FindViewById(int id) => DecorView.FindViewById(id);
+        internal View FindViewById(int id) => DecorView.FindViewById(id);
     }
 
     public interface IWindowManager
@@ -407,44 +356,27 @@ namespace Android.Views
 
     public class Display : Java.Lang.Object
     {
-        internal Display(int width, int height)
+        internal Display(int width)
         {
             Width = width;
-            Height = height;
         }
 
         public int Width { get; }
-        public int Height { get; }
     }
 
+    // The inflater of a context and building views from the app's layout XML come with the stand-in device.
     public abstract class LayoutInflater : Java.Lang.Object
     {
-        protected LayoutInflater(Context context)
-        {
-            Context = context;
-        }
-
-        public Context Context { get; }
-
-        // The inflater of a context comes with the stand-in device.
         public static LayoutInflater FromContext(Context context) => throw new NotImplementedException();
 
-        public abstract LayoutInflater CloneInContext(Context newContext);
-
-        public virtual View Inflate(int resource, ViewGroup root) => Inflate(resource, root, root != null);
-
-        // Building views from the app's layout XML comes with the stand-in device.
-        public virtual View Inflate(int resource, ViewGroup root, bool attachToRoot) => throw new NotImplementedException();
+        public virtual View Inflate(int resource, ViewGroup root) => throw new NotImplementedException();
     }
 
     public class MenuInflater : Java.Lang.Object
     {
-        public MenuInflater(Context context)
+        internal MenuInflater(Context context)
         {
-            Context = context;
         }
-
-        public Context Context { get; }
 
         // Reading menu resources comes with the stand-in device.
         public virtual void Inflate(int menuRes, IMenu menu) => throw new NotImplementedException();
@@ -468,12 +400,6 @@ namespace Android.Views
     public interface IMenuItem
     {
         int ItemId { get; }
-        int GroupId { get; }
-        int Order { get; }
-        string Title { get; }
-        bool IsEnabled { get; }
-        bool IsVisible { get; }
-        bool HasSubMenu { get; }
         ISubMenu SubMenu { get; }
         IMenuItem SetEnabled(bool enabled);
         IMenuItem SetVisible(bool visible);
@@ -558,7 +484,6 @@ namespace Android.Views
         public int IconRes { get; private set; }
         public ShowAsAction ShowAsAction { get; private set; }
         internal SubMenuBuilder SubMenuBuilder { get; set; }
-        public bool HasSubMenu => SubMenuBuilder != null;
         public ISubMenu SubMenu => SubMenuBuilder;
 
         public IMenuItem SetEnabled(bool enabled)
@@ -584,14 +509,9 @@ namespace Android.Views
 
     public class KeyEvent : Java.Lang.Object
     {
-        public KeyEvent(KeyEventActions action, Keycode code)
+        internal KeyEvent()
         {
-            Action = action;
-            KeyCode = code;
         }
-
-        public KeyEventActions Action { get; }
-        public Keycode KeyCode { get; }
     }
 
     public sealed class MotionEvent : Java.Lang.Object
@@ -620,37 +540,25 @@ namespace Android.Views
 
         public interface IOnGestureListener
         {
-            bool OnDown(MotionEvent e);
             bool OnFling(MotionEvent e1, MotionEvent e2, float velocityX, float velocityY);
             void OnLongPress(MotionEvent e);
-            bool OnScroll(MotionEvent e1, MotionEvent e2, float distanceX, float distanceY);
-            void OnShowPress(MotionEvent e);
-            bool OnSingleTapUp(MotionEvent e);
         }
 
         public interface IOnDoubleTapListener
         {
             bool OnDoubleTap(MotionEvent e);
-            bool OnDoubleTapEvent(MotionEvent e);
-            bool OnSingleTapConfirmed(MotionEvent e);
         }
 
         // Android's no-op listener: every callback declines the gesture.
         public class SimpleOnGestureListener : Java.Lang.Object, IOnGestureListener, IOnDoubleTapListener
         {
-            public virtual bool OnDown(MotionEvent e) => false;
             public virtual bool OnFling(MotionEvent e1, MotionEvent e2, float velocityX, float velocityY) => false;
+
             public virtual void OnLongPress(MotionEvent e)
             {
             }
-            public virtual bool OnScroll(MotionEvent e1, MotionEvent e2, float distanceX, float distanceY) => false;
-            public virtual void OnShowPress(MotionEvent e)
-            {
-            }
-            public virtual bool OnSingleTapUp(MotionEvent e) => false;
+
             public virtual bool OnDoubleTap(MotionEvent e) => false;
-            public virtual bool OnDoubleTapEvent(MotionEvent e) => false;
-            public virtual bool OnSingleTapConfirmed(MotionEvent e) => false;
         }
     }
 

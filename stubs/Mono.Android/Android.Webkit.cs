@@ -36,8 +36,8 @@ namespace Android.Webkit
         public bool UseWideViewPort { get; set; }
         public CacheModes CacheMode { get; set; } = CacheModes.Default;
         public ZoomDensity DefaultZoom { get; set; } = ZoomDensity.Medium;
-        public LayoutAlgorithm CurrentLayoutAlgorithm { get; private set; } = LayoutAlgorithm.Normal;
-        public bool SupportZoom { get; private set; } = true;
+        internal LayoutAlgorithm CurrentLayoutAlgorithm { get; private set; } = LayoutAlgorithm.Normal;
+        internal bool SupportZoom { get; private set; } = true;
 
         public void SetLayoutAlgorithm(LayoutAlgorithm l) => CurrentLayoutAlgorithm = l;
         public void SetSupportZoom(bool support) => SupportZoom = support;
@@ -49,11 +49,10 @@ namespace Android.Webkit
                 Name = name;
             }
 
-            public string Name { get; }
+            internal string Name { get; }
 
             public static LayoutAlgorithm Normal { get; } = new LayoutAlgorithm("NORMAL");
 
-            public override string ToString() => Name;
         }
 
         public sealed class ZoomDensity : Java.Lang.Object
@@ -63,13 +62,11 @@ namespace Android.Webkit
                 Name = name;
             }
 
-            public string Name { get; }
+            internal string Name { get; }
 
             public static ZoomDensity Far { get; } = new ZoomDensity("FAR");
             public static ZoomDensity Medium { get; } = new ZoomDensity("MEDIUM");
-            public static ZoomDensity Close { get; } = new ZoomDensity("CLOSE");
 
-            public override string ToString() => Name;
         }
     }
 
@@ -100,7 +97,7 @@ namespace Android.Webkit
 
         public WebSettings Settings { get; } = new WebSettings();
         public string Url { get; private set; }
-        public int InitialScale { get; private set; }
+        internal int InitialScale { get; private set; }
         internal WebViewClient Client { get; private set; }
 
         public void SetWebViewClient(WebViewClient client) => Client = client;

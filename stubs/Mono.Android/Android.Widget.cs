@@ -21,11 +21,6 @@ namespace Android.Widget
             : base(context, attrs)
         {
         }
-
-        public FrameLayout(Context context, IAttributeSet attrs, int defStyleAttr)
-            : base(context, attrs, defStyleAttr)
-        {
-        }
     }
 
     public class LinearLayout : ViewGroup
@@ -90,8 +85,6 @@ namespace Android.Widget
 
     public class TextView : View
     {
-        string text = "";
-
         public TextView(Context context)
             : base(context)
         {
@@ -102,27 +95,10 @@ namespace Android.Widget
         {
         }
 
-        public TextView(Context context, IAttributeSet attrs, int defStyleAttr)
-            : base(context, attrs, defStyleAttr)
-        {
-        }
-
-        public event EventHandler<TextChangedEventArgs> TextChanged;
-
-        public string Text
-        {
-            get => text;
-            set
-            {
-                var before = text;
-                text = value ?? "";
-                TextChanged?.Invoke(this, new TextChangedEventArgs(text, 0, before.Length, text.Length));
-            }
-        }
-
-        public int CurrentTextColor { get; private set; } = Color.Black.ToArgb();
-        public Typeface Typeface { get; private set; }
-        public TypefaceStyle TypefaceStyle { get; private set; }
+        public string Text { get; set; } = "";
+        internal int CurrentTextColor { get; private set; } = Color.Black.ToArgb();
+        internal Typeface Typeface { get; private set; }
+        internal TypefaceStyle TypefaceStyle { get; private set; }
         public IMovementMethod MovementMethod { get; set; }
 
         public void SetTextColor(Color color) => CurrentTextColor = color.ToArgb();
@@ -145,11 +121,6 @@ namespace Android.Widget
             : base(context, attrs)
         {
         }
-
-        public EditText(Context context, IAttributeSet attrs, int defStyleAttr)
-            : base(context, attrs, defStyleAttr)
-        {
-        }
     }
 
     public class Button : TextView
@@ -161,11 +132,6 @@ namespace Android.Widget
 
         public Button(Context context, IAttributeSet attrs)
             : base(context, attrs)
-        {
-        }
-
-        public Button(Context context, IAttributeSet attrs, int defStyleAttr)
-            : base(context, attrs, defStyleAttr)
         {
         }
     }
@@ -186,7 +152,7 @@ namespace Android.Widget
 
         public event EventHandler<CheckedChangeEventArgs> CheckedChange;
 
-        public bool Checked
+        internal bool Checked
         {
             get => isChecked;
             set
@@ -200,9 +166,9 @@ namespace Android.Widget
             }
         }
 
-        public void Toggle() => Checked = !Checked;
+        internal void Toggle() => Checked = !Checked;
 
-        public override bool PerformClick()
+        internal override bool PerformClick()
         {
             Toggle();
             return base.PerformClick();
@@ -210,7 +176,7 @@ namespace Android.Widget
 
         public class CheckedChangeEventArgs : EventArgs
         {
-            public CheckedChangeEventArgs(bool isChecked)
+            internal CheckedChangeEventArgs(bool isChecked)
             {
                 IsChecked = isChecked;
             }
@@ -243,11 +209,6 @@ namespace Android.Widget
             : base(context, attrs)
         {
         }
-
-        public ImageView(Context context, IAttributeSet attrs, int defStyleAttr)
-            : base(context, attrs, defStyleAttr)
-        {
-        }
     }
 
     public class ImageButton : ImageView
@@ -278,10 +239,6 @@ namespace Android.Widget
 
     public class NumberPicker : LinearLayout
     {
-        int value;
-        int minValue;
-        int maxValue;
-
         public NumberPicker(Context context)
             : base(context)
         {
@@ -297,42 +254,9 @@ namespace Android.Widget
         {
         }
 
+        // As on Android, setting the value from code does not call the listener.
+        public int Value { get; set; }
         internal IOnValueChangeListener ValueChangeListener { get; private set; }
-
-        // As on Android, setting the value from code stays within the range and does not call the listener.
-        public int Value
-        {
-            get => value;
-            set => this.value = Math.Min(Math.Max(value, minValue), maxValue);
-        }
-
-        public int MinValue
-        {
-            get => minValue;
-            set
-            {
-                minValue = value;
-                if (maxValue < minValue)
-                {
-                    maxValue = minValue;
-                }
-                Value = this.value;
-            }
-        }
-
-        public int MaxValue
-        {
-            get => maxValue;
-            set
-            {
-                maxValue = value;
-                if (minValue > maxValue)
-                {
-                    minValue = maxValue;
-                }
-                Value = this.value;
-            }
-        }
 
         public void SetOnValueChangedListener(IOnValueChangeListener onValueChangedListener) => ValueChangeListener = onValueChangedListener;
 
@@ -345,37 +269,14 @@ namespace Android.Widget
     public interface IAdapter
     {
         int Count { get; }
-        Java.Lang.Object GetItem(int position);
-        long GetItemId(int position);
-        View GetView(int position, View convertView, ViewGroup parent);
     }
 
     public interface IListAdapter : IAdapter
     {
-        bool AreAllItemsEnabled();
-        bool IsEnabled(int position);
     }
 
     public interface ISpinnerAdapter : IAdapter
     {
-        View GetDropDownView(int position, View convertView, ViewGroup parent);
-    }
-
-    public abstract class BaseAdapter : Java.Lang.Object, IListAdapter, ISpinnerAdapter
-    {
-        public abstract int Count { get; }
-        public abstract Java.Lang.Object GetItem(int position);
-        public abstract long GetItemId(int position);
-        public abstract View GetView(int position, View convertView, ViewGroup parent);
-
-        public virtual View GetDropDownView(int position, View convertView, ViewGroup parent) => GetView(position, convertView, parent);
-        public virtual bool AreAllItemsEnabled() => true;
-        public virtual bool IsEnabled(int position) => true;
-
-        // Android re-lays out the attached list here; the layout pass comes with the stand-in device.
-        public virtual void NotifyDataSetChanged()
-        {
-        }
     }
 
     public abstract class AdapterView : ViewGroup
@@ -390,65 +291,16 @@ namespace Android.Widget
         {
         }
 
-        protected AdapterView(Context context, IAttributeSet attrs, int defStyleAttr)
-            : base(context, attrs, defStyleAttr)
-        {
-        }
-
         internal abstract IAdapter RawAdapter { get; }
 
         public int Count => RawAdapter?.Count ?? 0;
         public int FirstVisiblePosition { get; protected set; }
-        public int SelectedItemPosition { get; protected set; } = -1;
-
-        public event EventHandler<ItemClickEventArgs> ItemClick;
-        public event EventHandler<ItemSelectedEventArgs> ItemSelected;
-
-        public bool PerformItemClick(View view, int position, long id)
-        {
-            if (ItemClick == null)
-            {
-                return false;
-            }
-            ItemClick(this, new ItemClickEventArgs(this, view, position, id));
-            return true;
-        }
-
-        protected void OnItemSelected(View view, int position, long id)
-        {
-            ItemSelected?.Invoke(this, new ItemSelectedEventArgs(this, view, position, id));
-        }
-
-        public class ItemClickEventArgs : EventArgs
-        {
-            public ItemClickEventArgs(AdapterView parent, View view, int position, long id)
-            {
-                Parent = parent;
-                View = view;
-                Position = position;
-                Id = id;
-            }
-
-            public AdapterView Parent { get; }
-            public View View { get; }
-            public int Position { get; }
-            public long Id { get; }
-        }
 
         public class ItemSelectedEventArgs : EventArgs
         {
-            public ItemSelectedEventArgs(AdapterView parent, View view, int position, long id)
+            internal ItemSelectedEventArgs()
             {
-                Parent = parent;
-                View = view;
-                Position = position;
-                Id = id;
             }
-
-            public AdapterView Parent { get; }
-            public View View { get; }
-            public int Position { get; }
-            public long Id { get; }
         }
     }
 
@@ -461,11 +313,6 @@ namespace Android.Widget
 
         protected AdapterView(Context context, IAttributeSet attrs)
             : base(context, attrs)
-        {
-        }
-
-        protected AdapterView(Context context, IAttributeSet attrs, int defStyleAttr)
-            : base(context, attrs, defStyleAttr)
         {
         }
 
@@ -488,11 +335,6 @@ namespace Android.Widget
         {
         }
 
-        protected AbsListView(Context context, IAttributeSet attrs, int defStyleAttr)
-            : base(context, attrs, defStyleAttr)
-        {
-        }
-
         public override IListAdapter Adapter
         {
             get => adapter;
@@ -512,19 +354,10 @@ namespace Android.Widget
         {
         }
 
-        public ListView(Context context, IAttributeSet attrs, int defStyleAttr)
-            : base(context, attrs, defStyleAttr)
-        {
-        }
-
         public bool ItemsCanFocus { get; set; }
 
         // Without a layout pass the selected row is the first one shown.
-        public void SetSelectionFromTop(int position, int y)
-        {
-            SelectedItemPosition = position;
-            FirstVisiblePosition = position;
-        }
+        public void SetSelectionFromTop(int position, int y) => FirstVisiblePosition = position;
     }
 
     public abstract class AbsSpinner : AdapterView<ISpinnerAdapter>
@@ -546,8 +379,6 @@ namespace Android.Widget
             get => adapter;
             set => adapter = value;
         }
-
-        public void SetSelection(int position) => SelectedItemPosition = position;
     }
 
     public class Spinner : AbsSpinner
@@ -576,8 +407,6 @@ namespace Android.Widget
         }
 
         public int TabCount => ChildCount;
-
-        public View GetChildTabViewAt(int index) => GetChildAt(index);
     }
 
     public class TabHost : FrameLayout
@@ -654,7 +483,7 @@ namespace Android.Widget
                 Tag = tag;
             }
 
-            public string Tag { get; }
+            internal string Tag { get; }
             internal string Label { get; private set; }
             internal Intent ContentIntent { get; private set; }
 
@@ -681,12 +510,12 @@ namespace Android.Widget
 
         public class TabChangeEventArgs : EventArgs
         {
-            public TabChangeEventArgs(string tabId)
+            internal TabChangeEventArgs(string tabId)
             {
                 TabId = tabId;
             }
 
-            public string TabId { get; }
+            internal string TabId { get; }
         }
     }
 }

@@ -1,9 +1,9 @@
 // Stand-in for the Android platform (Mono.Android): the Android namespace (Manifest permissions, framework resource ids).
 namespace Android
 {
-    public sealed class Manifest
+    public static class Manifest
     {
-        public sealed class Permission
+        public static class Permission
         {
             public const string AccessCoarseLocation = "android.permission.ACCESS_COARSE_LOCATION";
             public const string AccessFineLocation = "android.permission.ACCESS_FINE_LOCATION";
@@ -11,11 +11,10 @@ namespace Android
         }
     }
 
-    public sealed class Resource
+    public static class Resource
     {
-        public sealed class Id
+        public static class Id
         {
-            public const int Tabcontent = 16908305;
             public const int Tabhost = 16908306;
             public const int Tabs = 16908307;
             public const int Title = 16908310;

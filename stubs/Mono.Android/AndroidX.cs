@@ -75,11 +75,8 @@ namespace AndroidX.Fragment.App
         }
 
         public FragmentActivity Activity { get; internal set; }
-        public Context Context => Activity;
         public View View { get; internal set; }
-        public int Id { get; internal set; }
-        public string Tag { get; internal set; }
-        public bool IsAdded => Activity != null;
+        internal int ContainerId { get; set; }
 
         public void StartActivity(Intent intent)
         {
@@ -88,10 +85,6 @@ namespace AndroidX.Fragment.App
                 throw new InvalidOperationException("Fragment " + this + " not attached to Activity");
             }
             Activity.StartActivity(intent);
-        }
-
-        public virtual void OnAttach(Context context)
-        {
         }
 
         public virtual void OnCreate(Bundle savedInstanceState)
@@ -107,19 +100,11 @@ namespace AndroidX.Fragment.App
         {
         }
 
-        public virtual void OnStart()
-        {
-        }
-
         public virtual void OnResume()
         {
         }
 
         public virtual void OnPause()
-        {
-        }
-
-        public virtual void OnStop()
         {
         }
 
@@ -160,22 +145,17 @@ namespace AndroidX.Fragment.App
 
         internal FragmentActivity Activity { get; }
 
-        public IList<Fragment> Fragments => fragments.AsReadOnly();
+        internal IReadOnlyList<Fragment> Fragments => fragments;
 
         public FragmentTransaction BeginTransaction() => new FragmentTransaction(this);
 
-        public Fragment FindFragmentById(int id) => fragments.FindLast(f => f.Id == id);
-
-        public Fragment FindFragmentByTag(string tag) => fragments.FindLast(f => f.Tag == tag);
-
-        internal void AddFragment(Fragment fragment, int containerViewId, string tag)
+        internal void AddFragment(Fragment fragment, int containerViewId)
         {
             if (fragments.Contains(fragment))
             {
                 throw new InvalidOperationException("Fragment already added: " + fragment);
             }
-            fragment.Id = containerViewId;
-            fragment.Tag = tag;
+            fragment.ContainerId = containerViewId;
             fragment.Activity = Activity;
             fragments.Add(fragment);
         }
@@ -200,11 +180,9 @@ namespace AndroidX.Fragment.App
             this.manager = manager;
         }
 
-        public FragmentTransaction Add(int containerViewId, Fragment fragment) => Add(containerViewId, fragment, null);
-
-        public FragmentTransaction Add(int containerViewId, Fragment fragment, string tag)
+        public FragmentTransaction Add(int containerViewId, Fragment fragment)
         {
-            ops.Add(() => manager.AddFragment(fragment, containerViewId, tag));
+            ops.Add(() => manager.AddFragment(fragment, containerViewId));
             return this;
         }
 
@@ -213,8 +191,6 @@ namespace AndroidX.Fragment.App
             ops.Add(() => manager.RemoveFragment(fragment));
             return this;
         }
-
-        public int Commit() => CommitAllowingStateLoss();
 
         // Not added to a back stack, so Android returns a negative id.
         public int CommitAllowingStateLoss()

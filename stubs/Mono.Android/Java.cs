@@ -28,17 +28,12 @@ namespace Java.Lang
 
         internal Type Type { get; }
 
-        public string Name => Type.FullName;
-
         // Java reflection on framework internals has no counterpart here.
         public Reflect.Field GetDeclaredField(string name) => throw new NotImplementedException();
     }
 
     public interface ICharSequence
     {
-        int Length();
-        char CharAt(int index);
-        string ToString();
     }
 
     public class Runtime : Object
@@ -91,18 +86,13 @@ namespace Java.IO
             Path = path ?? throw new ArgumentNullException(nameof(path));
         }
 
-        public File(File parent, string child)
-            : this(parent == null ? child : System.IO.Path.Combine(parent.Path, child))
-        {
-        }
-
         public string Path { get; }
 
         public string AbsolutePath => System.IO.Path.GetFullPath(Path);
 
         public string Name => System.IO.Path.GetFileName(Path.TrimEnd('/'));
 
-        public bool Exists() => System.IO.File.Exists(Path) || Directory.Exists(Path);
+        internal bool Exists() => System.IO.File.Exists(Path) || Directory.Exists(Path);
 
         public bool SetReadable(bool readable, bool ownerOnly)
         {
@@ -134,8 +124,6 @@ namespace Java.IO
 
         public string ReadLine() => reader.ReadLine();
 
-        public void Close() => reader.Dispose();
-
         protected override void Dispose(bool disposing)
         {
             if (disposing)
@@ -155,7 +143,7 @@ namespace Java.Text
             Pattern = pattern;
         }
 
-        public string Pattern { get; }
+        internal string Pattern { get; }
 
         // Java's number formatting (HALF_EVEN, device locale) comes with the stand-in device.
         public string Format(double number) => throw new NotImplementedException();
@@ -166,7 +154,7 @@ namespace Java.Util
 {
     public class Locale : Java.Lang.Object
     {
-        public Locale(string language, string country)
+        internal Locale(string language, string country)
         {
             Language = language ?? "";
             Country = country ?? "";
@@ -178,8 +166,6 @@ namespace Java.Util
         public string Language { get; }
 
         public string Country { get; }
-
-        public override string ToString() => Country.Length == 0 ? Language : Language + "_" + Country;
     }
 
     public abstract class TimeZone : Java.Lang.Object
@@ -197,13 +183,7 @@ namespace Java.Util.Concurrent
     {
         public Semaphore(int permits, bool fair)
         {
-            Permits = permits;
-            Fair = fair;
         }
-
-        public int Permits { get; }
-
-        public bool Fair { get; }
     }
 }
 
@@ -264,7 +244,6 @@ namespace Javax.Microedition.Khronos.Opengles
 {
     public interface IGL10
     {
-        const int GlColorBufferBit = 16384;
         const int GlVendor = 7936;
         const int GlRenderer = 7937;
 
@@ -275,7 +254,5 @@ namespace Javax.Microedition.Khronos.Opengles
     public static class GL10
     {
         public const int GlColorBufferBit = 16384;
-        public const int GlVendor = 7936;
-        public const int GlRenderer = 7937;
     }
 }
