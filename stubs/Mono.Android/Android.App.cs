@@ -233,16 +233,9 @@ namespace Android.App
         {
         }
 
+        // What the dialog was built from: items, choice handlers and button handlers.
+        internal Builder Source { get; private set; }
         internal string Message { get; private set; }
-        internal View View { get; private set; }
-        internal string[] Items { get; private set; }
-        internal ICharSequence[] ItemsFormatted { get; private set; }
-        internal bool[] CheckedItems { get; private set; }
-        internal int CheckedItem { get; private set; } = -1;
-        internal int ThemeResId { get; private set; }
-        internal EventHandler<DialogClickEventArgs> ItemsHandler { get; private set; }
-        internal EventHandler<DialogMultiChoiceClickEventArgs> MultiChoiceHandler { get; private set; }
-        internal Dictionary<int, EventHandler<DialogClickEventArgs>> ButtonHandlers { get; } = new Dictionary<int, EventHandler<DialogClickEventArgs>>();
 
         public void SetMessage(string message) => Message = message;
 
@@ -250,20 +243,6 @@ namespace Android.App
 
         public class Builder : Java.Lang.Object
         {
-            readonly Context context;
-            readonly int themeResId;
-            string title;
-            string message;
-            bool cancelable = true;
-            View view;
-            string[] items;
-            ICharSequence[] itemsFormatted;
-            bool[] checkedItems;
-            int checkedItem = -1;
-            EventHandler<DialogClickEventArgs> itemsHandler;
-            EventHandler<DialogMultiChoiceClickEventArgs> multiChoiceHandler;
-            readonly Dictionary<int, (string Text, EventHandler<DialogClickEventArgs> Handler)> buttons = new Dictionary<int, (string, EventHandler<DialogClickEventArgs>)>();
-
             public Builder(Context context)
                 : this(context, 0)
             {
@@ -271,93 +250,99 @@ namespace Android.App
 
             public Builder(Context context, int themeResId)
             {
-                this.context = context;
-                this.themeResId = themeResId;
+                Context = context;
+                ThemeResId = themeResId;
             }
+
+            internal Context Context { get; }
+            internal int ThemeResId { get; }
+            internal string Title { get; private set; }
+            internal string Message { get; private set; }
+            internal bool Cancelable { get; private set; } = true;
+            internal View View { get; private set; }
+            internal string[] Items { get; private set; }
+            internal ICharSequence[] ItemsFormatted { get; private set; }
+            internal bool[] CheckedItems { get; private set; }
+            internal int CheckedItem { get; private set; } = -1;
+            internal EventHandler<DialogClickEventArgs> ItemsHandler { get; private set; }
+            internal EventHandler<DialogMultiChoiceClickEventArgs> MultiChoiceHandler { get; private set; }
+            internal Dictionary<int, (string Text, EventHandler<DialogClickEventArgs> Handler)> Buttons { get; } = new Dictionary<int, (string, EventHandler<DialogClickEventArgs>)>();
 
             public Builder SetTitle(string title)
             {
-                this.title = title;
+                Title = title;
                 return this;
             }
 
             public Builder SetMessage(string message)
             {
-                this.message = message;
+                Message = message;
                 return this;
             }
 
             public Builder SetCancelable(bool cancelable)
             {
-                this.cancelable = cancelable;
+                Cancelable = cancelable;
                 return this;
             }
 
             public Builder SetView(View view)
             {
-                this.view = view;
+                View = view;
                 return this;
             }
 
             public Builder SetItems(string[] items, EventHandler<DialogClickEventArgs> handler)
             {
-                this.items = items;
-                itemsHandler = handler;
+                Items = items;
+                ItemsHandler = handler;
                 return this;
             }
 
             public Builder SetItems(ICharSequence[] items, EventHandler<DialogClickEventArgs> handler)
             {
-                itemsFormatted = items;
-                itemsHandler = handler;
+                ItemsFormatted = items;
+                ItemsHandler = handler;
                 return this;
             }
 
             public Builder SetMultiChoiceItems(string[] items, bool[] checkedItems, EventHandler<DialogMultiChoiceClickEventArgs> handler)
             {
-                this.items = items;
-                this.checkedItems = checkedItems;
-                multiChoiceHandler = handler;
+                Items = items;
+                CheckedItems = checkedItems;
+                MultiChoiceHandler = handler;
                 return this;
             }
 
             public Builder SetSingleChoiceItems(string[] items, int checkedItem, EventHandler<DialogClickEventArgs> handler)
             {
-                this.items = items;
-                this.checkedItem = checkedItem;
-                itemsHandler = handler;
+                Items = items;
+                CheckedItem = checkedItem;
+                ItemsHandler = handler;
                 return this;
             }
 
             public Builder SetPositiveButton(string text, EventHandler<DialogClickEventArgs> handler)
             {
-                buttons[(int)DialogButtonType.Positive] = (text, handler);
+                Buttons[(int)DialogButtonType.Positive] = (text, handler);
                 return this;
             }
 
             public Builder SetNegativeButton(string text, EventHandler<DialogClickEventArgs> handler)
             {
-                buttons[(int)DialogButtonType.Negative] = (text, handler);
+                Buttons[(int)DialogButtonType.Negative] = (text, handler);
                 return this;
             }
 
             public AlertDialog Create()
             {
-                var dialog = new AlertDialog(context) { ThemeResId = themeResId };
-                dialog.SetTitle(title);
-                dialog.SetMessage(message);
-                dialog.SetCancelable(cancelable);
-                dialog.View = view;
-                dialog.Items = items;
-                dialog.ItemsFormatted = itemsFormatted;
-                dialog.CheckedItems = checkedItems;
-                dialog.CheckedItem = checkedItem;
-                dialog.ItemsHandler = itemsHandler;
-                dialog.MultiChoiceHandler = multiChoiceHandler;
-                foreach (var pair in buttons)
+                var dialog = new AlertDialog(Context) { Source = this };
+                dialog.SetTitle(Title);
+                dialog.SetMessage(Message);
+                dialog.SetCancelable(Cancelable);
+                foreach (var pair in Buttons)
                 {
-                    dialog.buttons[pair.Key] = new Button(context) { Text = pair.Value.Text };
-                    dialog.ButtonHandlers[pair.Key] = pair.Value.Handler;
+                    dialog.buttons[pair.Key] = new Button(Context) { Text = pair.Value.Text };
                 }
                 return dialog;
             }

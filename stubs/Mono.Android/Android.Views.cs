@@ -58,15 +58,8 @@ namespace Android.Views
         ActionModeOverlay = 10,
     }
 
-    public interface IViewParent
-    {
-    }
-
     public class View : Java.Lang.Object
     {
-        EventHandler click;
-        EventHandler<LongClickEventArgs> longClick;
-
         public View(Context context)
         {
             Context = context;
@@ -86,7 +79,7 @@ namespace Android.Views
         public virtual ViewStates Visibility { get; set; }
         public virtual bool Enabled { get; set; } = true;
         internal int Id { get; set; } = -1;
-        internal IViewParent Parent { get; set; }
+        internal ViewGroup Parent { get; set; }
         internal bool IsFocused { get; private set; }
 
         public int Left { get; private set; }
@@ -108,36 +101,27 @@ namespace Android.Views
         // The window a view is attached to comes with the stand-in device.
         public IBinder WindowToken => throw new NotImplementedException();
 
-        public event EventHandler Click
-        {
-            add => click += value;
-            remove => click -= value;
-        }
-
-        public event EventHandler<LongClickEventArgs> LongClick
-        {
-            add => longClick += value;
-            remove => longClick -= value;
-        }
+        public event EventHandler Click;
+        public event EventHandler<LongClickEventArgs> LongClick;
 
         internal virtual bool PerformClick()
         {
-            if (click == null)
+            if (Click == null)
             {
                 return false;
             }
-            click(this, EventArgs.Empty);
+            Click(this, EventArgs.Empty);
             return true;
         }
 
         internal bool PerformLongClick()
         {
-            if (longClick == null)
+            if (LongClick == null)
             {
                 return false;
             }
             var e = new LongClickEventArgs(true);
-            longClick(this, e);
+            LongClick(this, e);
             return e.Handled;
         }
 
@@ -236,7 +220,7 @@ namespace Android.Views
         }
     }
 
-    public abstract class ViewGroup : View, IViewParent
+    public abstract class ViewGroup : View
     {
         readonly List<View> children = new List<View>();
 
