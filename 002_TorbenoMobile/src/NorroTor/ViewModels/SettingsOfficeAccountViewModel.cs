@@ -487,7 +487,7 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
                     SetLogoutButtonVisibility(enteredCred);
 
                     CheckErrorText = "";
-                    Message = "Zugangsdaten wurden gespeichert." + Environment.NewLine + "Gehen Sie zurück zu ''Einstellungen'' und rufen Sie die Projektliste ab.";
+                    Message = "Zugangsdaten wurden gespeichert." + System.Environment.NewLine + "Gehen Sie zurück zu ''Einstellungen'' und rufen Sie die Projektliste ab.";
                 }
                 else
                 {
@@ -510,7 +510,7 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
                     }
 
                     CheckErrorText = "";
-                    Message = "Zugangsdaten wurden gespeichert." + Environment.NewLine + "Gehen Sie zurück zu ''Einstellungen'' und rufen Sie die Projektliste ab.";
+                    Message = "Zugangsdaten wurden gespeichert." + System.Environment.NewLine + "Gehen Sie zurück zu ''Einstellungen'' und rufen Sie die Projektliste ab.";
                 }
                 else
                 {

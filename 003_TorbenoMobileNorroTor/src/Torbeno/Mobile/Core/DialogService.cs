@@ -526,7 +526,7 @@ namespace Torbeno.Mobile.Core
                 LogManager.GetLogger("general").Error(e, "[PRIV] Getting remote document failed.");
             }
 
-            string privacyFolder = System.IO.Path.Combine(new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)).FullName, "privacy");
+            string privacyFolder = System.IO.Path.Combine(new DirectoryInfo(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments)).FullName, "privacy");
             string dsgvoFilePath = System.IO.Path.Combine(privacyFolder, "Datenschutz.htm");
             DirectoryInfo pd = new DirectoryInfo(privacyFolder);
             if (!pd.Exists)
