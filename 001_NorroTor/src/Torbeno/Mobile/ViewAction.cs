@@ -11,12 +11,23 @@ namespace Torbeno.Mobile
         None,
         Cancel,
         Save,
-        Send,
-        Target,
+        Share,
+        Mark,
         Paint,
         Undo,
         Redo,
-        CopyMode_doChoice,
-        CopyMode_setMark
+        SelectMarkingForDuplicate,
+        SetDuplicate,
+        // SubsamplingScaleImageView.Action is bound to FileTreeImageViewModel.Action; the view
+        // names the same actions differently from the view model.
+        RemoveMarking = Cancel,
+        Confirm = Save,
+        SaveAndLeave = Share,
+        Draw = Mark,
+        PaintOnOff = Paint,
+        UndoDraw = Undo,
+        RedoDraw = Redo,
+        ShowMarking = SelectMarkingForDuplicate,
+        DuplicateRecords = SetDuplicate
     }
 }

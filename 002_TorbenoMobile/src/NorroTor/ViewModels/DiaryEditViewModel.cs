@@ -1,6 +1,7 @@
 using System.Linq;
 using Torbeno.Mobile.ViewModels;
 using Torbeno.Mobile.NorroTor.ViewModels.Tree3;
+using Torbeno.Mobile.ViewModels.Tree3;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

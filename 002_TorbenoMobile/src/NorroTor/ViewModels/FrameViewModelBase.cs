@@ -20,6 +20,14 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
             }
         }
 
+        protected IFragmentNavigationService Navigation
+        {
+            get
+            {
+                return gcn;
+            }
+        }
+
         protected AppState State
         {
             get

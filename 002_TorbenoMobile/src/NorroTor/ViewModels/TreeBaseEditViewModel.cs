@@ -1,6 +1,7 @@
 using Cirrious.MvvmCross.ViewModels;
 using Gcn;
 using Torbeno.Mobile.NorroTor.ViewModels.Tree3;
+using Torbeno.Mobile.ViewModels.Tree3;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -3,7 +3,7 @@ using Torbeno.Mobile.NorroTor.ViewModels.Tree3;
 
 namespace Torbeno.Mobile.ViewModels.SnagList
 {
-    public class FilterInfoBase
+    public abstract class FilterInfoBase
     {
         public IList<PairBase> Pairs { get; protected set; }
         public string Name { get; protected set; }
@@ -12,5 +12,7 @@ namespace Torbeno.Mobile.ViewModels.SnagList
         /// Currently selected choices, as opposed to Pairs, which holds all offered choices.
         /// </summary>
         public IList<PairBase> Value { get; set; }
+
+        public abstract List<FilterBase> GetFilter();
     }
 }

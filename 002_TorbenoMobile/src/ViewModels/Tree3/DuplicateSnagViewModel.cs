@@ -1,6 +1,7 @@
 using Cirrious.MvvmCross.ViewModels;
 using Torbeno.Mobile.Common.Localization;
 using System;
+using Torbeno.Mobile.NorroTor.ViewModels.Tree3;
 using System.Threading.Tasks;
 using System.Windows.Input;
 

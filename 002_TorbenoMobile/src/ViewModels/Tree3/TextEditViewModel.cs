@@ -1,5 +1,6 @@
 using Torbeno.Mobile.Core.AppStateEnums;
 using System;
+using Torbeno.Mobile.NorroTor.ViewModels.Tree3;
 using System.Windows;
 
 namespace Torbeno.Mobile.ViewModels.Tree3

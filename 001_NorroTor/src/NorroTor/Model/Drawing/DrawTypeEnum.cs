@@ -15,6 +15,12 @@ namespace NorroTor.Model.Drawing
         Erase,
         CheckMark,
         Cross,
-        ShowMarks
+        ShowMarks,
+        MarkingPoint,
+        // SubsamplingScaleImageView names three tools differently from the view model that sets
+        // them ("Stift", "Punkt", "Häkchen").
+        Freehand = Pen,
+        Circle = Point,
+        Check = CheckMark
     }
 }
