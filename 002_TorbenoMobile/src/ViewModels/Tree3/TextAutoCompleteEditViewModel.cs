@@ -1,7 +1,6 @@
 using Cirrious.CrossCore;
 using Cirrious.CrossCore.Droid.Platform;
 using Torbeno.Mobile.Core;
-using Torbeno.Mobile.Core.AppStateEnums;
 using Torbeno.Mobile.NorroTor.ViewModels.Tree3;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
-using Torbeno.Mobile.Core.AppStateEnums;
-using System;
 using Torbeno.Mobile.NorroTor.ViewModels.Tree3;
+using System;
 using System.Windows;
 
 namespace Torbeno.Mobile.ViewModels.Tree3

@@ -3,10 +3,11 @@ using System.Runtime.Serialization;
 namespace Windows.Foundation
 {
     /// <summary>
-    /// Width and height of a plan image. Stored as {"width": w, "height": h} (RenderingRow).
+    /// Width and height of a plan image. A class like <see cref="Point"/> and <see cref="Rect"/>.
+    /// Stored as {"width": w, "height": h} (RenderingRow).
     /// </summary>
     [DataContract]
-    public struct Size
+    public class Size
     {
         [DataMember(Name = "width")]
         public double Width { get; set; }
