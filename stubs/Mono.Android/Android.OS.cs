@@ -1,0 +1,188 @@
+// Stand-in for the Android platform (Mono.Android): Android.OS (bundles, build info, looper, storage).
+using System;
+using System.Collections.Generic;
+using Java.Util;
+
+namespace Android.OS
+{
+    public interface IParcelable
+    {
+    }
+
+    public interface IBinder
+    {
+    }
+
+    // A bundle is a key/value map; the app only passes bundles through.
+    public sealed class Bundle : Java.Lang.Object, IParcelable
+    {
+        readonly Dictionary<string, object> map = new Dictionary<string, object>();
+
+        internal IReadOnlyDictionary<string, object> Map => map;
+
+        internal void Put(string key, object value) => map[key] = value;
+    }
+
+    public enum BuildVersionCodes
+    {
+        Base = 1,
+        IceCreamSandwich = 14,
+        Jellybean = 16,
+        JellyBeanMr1 = 17,
+        JellyBeanMr2 = 18,
+        Kitkat = 19,
+        Lollipop = 21,
+        LollipopMr1 = 22,
+        M = 23,
+        N = 24,
+        NMr1 = 25,
+        O = 26,
+        OMr1 = 27,
+        P = 28,
+        Q = 29,
+        R = 30,
+        S = 31,
+        SV2 = 32,
+        Tiramisu = 33,
+        UpsideDownCake = 34,
+    }
+
+    // Device identity and version come with the stand-in device.
+    public static class Build
+    {
+        public static string Manufacturer => throw new NotImplementedException();
+        public static string Model => throw new NotImplementedException();
+
+        public static class VERSION
+        {
+            public static BuildVersionCodes SdkInt => throw new NotImplementedException();
+            public static string Release => throw new NotImplementedException();
+        }
+    }
+
+    // Storage locations come with the stand-in device.
+    public static class Environment
+    {
+        public static Java.IO.File DataDirectory => throw new NotImplementedException();
+        public static Java.IO.File ExternalStorageDirectory => throw new NotImplementedException();
+    }
+
+    public class StatFs : Java.Lang.Object
+    {
+        // File system statistics come with the stand-in device.
+        public StatFs(string path)
+        {
+            throw new NotImplementedException();
+        }
+
+        public int AvailableBlocks => throw new NotImplementedException();
+        public int BlockCount => throw new NotImplementedException();
+        public int BlockSize => throw new NotImplementedException();
+        public long AvailableBlocksLong => throw new NotImplementedException();
+        public long BlockCountLong => throw new NotImplementedException();
+        public long BlockSizeLong => throw new NotImplementedException();
+    }
+
+    // The main looper thread comes with the stand-in device.
+    public sealed class Looper : Java.Lang.Object
+    {
+        Looper()
+        {
+        }
+
+        public static Looper MainLooper => throw new NotImplementedException();
+        internal static Looper MyLooper() => throw new NotImplementedException();
+        public bool IsCurrentThread => throw new NotImplementedException();
+    }
+
+    public class Handler : Java.Lang.Object
+    {
+        readonly Looper looper;
+
+        public Handler()
+            : this(Looper.MyLooper())
+        {
+        }
+
+        public Handler(Looper looper)
+        {
+            this.looper = looper;
+        }
+
+        public bool Post(Action action) => throw new NotImplementedException();
+        public bool PostDelayed(Action action, long delayMillis) => throw new NotImplementedException();
+    }
+
+    public sealed class LocaleList : Java.Lang.Object
+    {
+        readonly Locale[] locales;
+
+        internal LocaleList(params Locale[] list)
+        {
+            locales = list;
+        }
+
+        public Locale Get(int index) => index >= 0 && index < locales.Length ? locales[index] : null;
+    }
+
+    public sealed class StrictMode : Java.Lang.Object
+    {
+        StrictMode()
+        {
+        }
+
+        public sealed class ThreadPolicy : Java.Lang.Object
+        {
+            ThreadPolicy(bool permitAll)
+            {
+                PermitsAll = permitAll;
+            }
+
+            internal bool PermitsAll { get; }
+
+            public sealed class Builder : Java.Lang.Object
+            {
+                bool permitAll;
+
+                public Builder PermitAll()
+                {
+                    permitAll = true;
+                    return this;
+                }
+
+                public ThreadPolicy Build() => new ThreadPolicy(permitAll);
+            }
+        }
+    }
+
+    public abstract class AsyncTask : Java.Lang.Object
+    {
+        protected abstract Java.Lang.Object DoInBackground(params Java.Lang.Object[] native_parms);
+
+        protected virtual void OnPostExecute(Java.Lang.Object result)
+        {
+        }
+    }
+
+    public abstract class AsyncTask<TParams, TProgress, TResult> : AsyncTask
+    {
+        protected abstract TResult RunInBackground(params TParams[] @params);
+
+        protected override Java.Lang.Object DoInBackground(params Java.Lang.Object[] native_parms)
+        {
+            return RunInBackground() as Java.Lang.Object;
+        }
+
+        protected override void OnPostExecute(Java.Lang.Object result)
+        {
+            OnPostExecute(result is TResult r ? r : default);
+        }
+
+        protected virtual void OnPostExecute(TResult result)
+        {
+        }
+
+        // Running on a worker and posting the result to the main looper comes with the stand-in device.
+        public AsyncTask<TParams, TProgress, TResult> Execute(params TParams[] @params) => throw new NotImplementedException();
+    }
+}
