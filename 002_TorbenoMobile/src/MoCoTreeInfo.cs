@@ -1,7 +1,7 @@
 using System;
 using Newtonsoft.Json;
 
-using Tree3Info;
+using static Torbeno.Tree3Info;
 using Torbeno.Dto;
 
 using Torbeno.Mobile.Data.Model;

@@ -1,4 +1,4 @@
-using Torbeno.Tree3Info;
+using static Torbeno.Tree3Info;
 
 
 namespace Torbeno.Mobile.SyncJobs

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using Torbeno.Mobile.NorroTor.Services;
 using Cirrious.MvvmCross;
-using Torbeno.Tree3Info;
+using static Torbeno.Tree3Info;
 using Torbeno.Mobile.Networking;
 using Torbeno.Mobile.Data;
 using Torbeno.Mobile.Core.Views;

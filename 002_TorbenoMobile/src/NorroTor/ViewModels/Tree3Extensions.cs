@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Torbeno.Mobile.NorroTor.Services;
-using Torbeno.Tree3Info;
+using static Torbeno.Tree3Info;
 
 namespace Torbeno.Mobile.NorroTor.ViewModels
 {

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading.Tasks;
-using Tree3Info;
+using static Torbeno.Tree3Info;
 
 using System;
 using System.Globalization;

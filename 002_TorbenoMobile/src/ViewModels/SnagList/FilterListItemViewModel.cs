@@ -9,7 +9,7 @@ using Torbeno.Mobile.NorroTor;
 using Torbeno.Mobile.Core;
 using Torbeno.Common;
 using System.Windows;
-using Torbeno.Tree3Info;
+using static Torbeno.Tree3Info;
 using Torbeno.Mobile.NorroTor.ViewModels.Tree3;
 using Torbeno.Mobile.NorroTor.ViewModels.ScreenControl;
 

@@ -1,6 +1,6 @@
 using Cirrious.MvvmCross.ViewModels;
 using Torbeno.Mobile.ViewModels.Tree3;
-using Torbeno.Tree3Info;
+using static Torbeno.Tree3Info;
 using System;
 using System.Collections.Generic;
 using System.Linq;
