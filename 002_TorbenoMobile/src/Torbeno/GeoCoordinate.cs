@@ -5,16 +5,21 @@ namespace Torbeno
 {
     /// <summary>
     /// A position in degrees with an optional altitude, after System.Device.Location.GeoCoordinate.
-    /// Its text form is what a record stores and sends: "lat, lon" or "lat, lon, alt" in invariant
+    /// Its text form is what the server sends and gets: "lat, lon" or "lat, lon, alt" in invariant
     /// culture, or "Unknown"; Parse reads that form back.
     /// </summary>
     public class GeoCoordinate
     {
-        public static readonly GeoCoordinate Unknown = new GeoCoordinate(double.NaN, double.NaN, null);
+        // A new instance each time, as the properties can be set.
+        public static GeoCoordinate Unknown
+        {
+            get { return new GeoCoordinate(double.NaN, double.NaN, null); }
+        }
 
-        public double Latitude { get; }
-        public double Longitude { get; }
-        public double? Altitude { get; }
+        // Settable so that the record store (JSV) keeps them.
+        public double Latitude { get; set; }
+        public double Longitude { get; set; }
+        public double? Altitude { get; set; }
 
         public bool IsUnknown
         {
