@@ -1,4 +1,4 @@
-using Torbeno.Mobile.Core.AppStateEnums;
+using Torbeno.Mobile.NorroTor.ViewModels.Tree3;
 using System;
 using System.Windows;
 
