@@ -1,5 +1,3 @@
-using Torbeno.Mobile;
-
 namespace Torbeno
 {
     /// <summary>
