@@ -9,6 +9,9 @@ namespace Torbeno
         public int Level { get; set; }
         public bool IsFirma { get; set; }
 
+        // The kind of member as the server numbers it; the photo shelf offers kinds 1, 2 and 7.
+        public int Type { get; set; }
+
         // The member's details as HTML, shown on the member page.
         public string Html { get; set; }
     }
