@@ -665,7 +665,7 @@ namespace Torbeno.Mobile.NorroTor
 				{ typeof(PictureShelfAddMiscTagViewModel), typeof(PictureShelfAddMiscTagView) },
 				{ typeof(DiaryContainerViewModel), typeof(DiaryListContainerView) },
 				{ typeof(DiaryListViewModel), typeof(DiaryListView) },
-				{ typeof(DiaryCopyListView), typeof(DiaryCopyListView) },
+				{ typeof(DiaryCopyListViewModel), typeof(DiaryCopyListView) },
 				{ typeof(DiaryEditViewModel), typeof(DiaryEditView) },
 				{ typeof(RoomPickerViewModel), typeof(RoomPickerView) },
 			};

@@ -222,6 +222,47 @@ namespace Android.App
 
         public void Show() => IsShowing = true;
         public void Dismiss() => IsShowing = false;
+
+        public event EventHandler CancelEvent;
+
+        public void Cancel()
+        {
+            Dismiss();
+            CancelEvent?.Invoke(this, EventArgs.Empty);
+        }
+    }
+
+    public class DatePickerDialog : AlertDialog
+    {
+        public DatePickerDialog(Context context, EventHandler<DateSetEventArgs> callBack, int year, int monthOfYear, int dayOfMonth)
+            : base(context)
+        {
+            DateSetHandler = callBack;
+            Year = year;
+            MonthOfYear = monthOfYear;
+            DayOfMonth = dayOfMonth;
+        }
+
+        internal EventHandler<DateSetEventArgs> DateSetHandler { get; }
+        internal int Year { get; }
+        internal int MonthOfYear { get; }
+        internal int DayOfMonth { get; }
+
+        // MonthOfYear counts from 0, as in Android.
+        public class DateSetEventArgs : EventArgs
+        {
+            internal DateSetEventArgs(int year, int monthOfYear, int dayOfMonth)
+            {
+                Year = year;
+                MonthOfYear = monthOfYear;
+                DayOfMonth = dayOfMonth;
+            }
+
+            public int Year { get; }
+            public int MonthOfYear { get; }
+            public int DayOfMonth { get; }
+            public DateTime Date => new DateTime(Year, MonthOfYear + 1, DayOfMonth);
+        }
     }
 
     public class AlertDialog : Dialog

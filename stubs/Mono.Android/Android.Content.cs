@@ -230,6 +230,7 @@ namespace Android.Content
         public abstract ICursor Query(Uri uri, string[] projection, string selection, string[] selectionArgs, string sortOrder);
         public abstract Uri Insert(Uri url, ContentValues values);
         public abstract Stream OpenOutputStream(Uri uri);
+        public abstract Stream OpenInputStream(Uri uri);
     }
 
     public sealed class ContentValues : Java.Lang.Object

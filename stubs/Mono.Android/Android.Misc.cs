@@ -234,6 +234,9 @@ namespace Android.Provider
 {
     public static class MediaStore
     {
+        public const string ActionImageCapture = "android.media.action.IMAGE_CAPTURE";
+        public const string ExtraOutput = "output";
+
         public static class MediaColumns
         {
             public const string Data = "_data";

@@ -23,7 +23,8 @@ namespace Cirrious.CrossCore.Droid.Views
 {
     public enum MvxIntentRequestCode
     {
-        PickFromFile = 30001
+        PickFromFile = 30001,
+        PickFromCamera = 30002
     }
 
     public class MvxIntentResultEventArgs : EventArgs

@@ -3,7 +3,6 @@ using System.Windows;
 using Android.Content;
 using System.Threading;
 
-using Torbeno.Mobile.PageFiles;
 using PageFiles;
 using System.Threading.Tasks;
 
@@ -14,7 +13,7 @@ namespace Torbeno.Mobile.Core
         /// <summary>
         /// A null Date is allowed; ct can cancel the picker.
         /// </summary>
-        Task<DateTime> ShowAsync(DateTime? Date, Context context, CancellationToken ct);
+        Task<DateTime> ShowAsync(DateTime? Date, Context context = null, CancellationToken ct = default(CancellationToken));
         void Show(string message, String title);
         /// <summary>
         /// The null in bool? stands for no decision.

@@ -34,6 +34,11 @@ namespace Torbeno.Mobile.Platform
             lookup.Add(viewModelType, fragmentFactory);
         }
 
+        public void Register<TViewModel>(Func<MvxFragment> fragmentFactory) where TViewModel : Screen
+        {
+            Register(typeof(TViewModel), fragmentFactory);
+        }
+
         protected override void OnCreate(Bundle bundle)
         {
             base.OnCreate(bundle);

@@ -21,6 +21,7 @@ namespace Torbeno.Mobile.NorroTor.Views
 			Register<RoomPickerViewModel>(() => new RoomPickerView());
 			Register<MemberPickerViewModel>(() => new MemberPickerView());
 			Register<FilterListViewModel>(() => new FilterListView());
+			Register<QRCodeScanViewModel>(() => new QRCodeScanView());
 		}
 		protected override void OnCreate(Bundle bundle)
 		{

@@ -67,7 +67,7 @@ namespace Torbeno.Mobile.NorroTor.Views
 
         public override void OnRequestPermissionsResult(int requestCode, String[] permissions, Permission[] grantResults)
         {
-            Platform.OnRequestPermissionsResult(requestCode, permissions, grantResults);
+            global::Xamarin.Essentials.Platform.OnRequestPermissionsResult(requestCode, permissions, grantResults);
 
             if (grantResults.Length==2) //special for location-Permission
             {
@@ -1019,7 +1019,7 @@ namespace Torbeno.Mobile.NorroTor.Views
             base.OnResume();
 
             Xamarin2.Essentials.Platform.OnResume(null);
-            Platform.OnResume(null);
+            global::Xamarin.Essentials.Platform.OnResume(null);
 
 
         }
@@ -1028,7 +1028,7 @@ namespace Torbeno.Mobile.NorroTor.Views
             base.OnCreate(bundle);
 
             Xamarin2.Essentials.Platform.Init(this, bundle);
-            Platform.Init(this, bundle);
+            global::Xamarin.Essentials.Platform.Init(this, bundle);
 
             if ((int)Android.OS.Build.VERSION.SdkInt >= 14)
             {

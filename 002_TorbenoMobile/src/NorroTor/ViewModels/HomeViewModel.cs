@@ -126,7 +126,7 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
 
 				return new MvxCommand(() =>
 				{
-					ShowViewModel<HelpViewModel>();
+					HandleClick(this, EventArgs.Empty);
 				});
 			}
 		}
