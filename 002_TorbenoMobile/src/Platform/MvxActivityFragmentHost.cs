@@ -34,7 +34,7 @@ namespace Torbeno.Mobile.Platform
             lookup.Add(viewModelType, fragmentFactory);
         }
 
-        public void Register<TViewModel>(Func<MvxFragment> fragmentFactory) where TViewModel : Screen
+        public void Register<TViewModel>(Func<MvxFragment> fragmentFactory)
         {
             Register(typeof(TViewModel), fragmentFactory);
         }
