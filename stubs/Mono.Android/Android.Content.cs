@@ -350,7 +350,8 @@ namespace Android.Content.Res
         public virtual Configuration Configuration { get; }
         public virtual DisplayMetrics DisplayMetrics { get; }
 
-        // String resources come with the stand-in device's resource tables.
+        // String resources and resource names come with the stand-in device's resource tables.
         internal string GetString(int id) => throw new NotImplementedException();
+        public int GetIdentifier(string name, string defType, string defPackage) => throw new NotImplementedException();
     }
 }

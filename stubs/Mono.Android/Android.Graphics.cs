@@ -36,6 +36,7 @@ namespace Android.Graphics
         public static Color Green => new Color(unchecked((int)0xFF008000));
         public static Color Blue => new Color(unchecked((int)0xFF0000FF));
         public static Color Orange => new Color(unchecked((int)0xFFFFA500));
+        public static Color Transparent => new Color(0);
 
         static readonly Dictionary<string, int> names = new Dictionary<string, int>
         {
@@ -455,6 +456,16 @@ namespace Android.Graphics.Drawables
         }
 
         internal Color Color { get; }
+    }
+
+    public class BitmapDrawable : Drawable
+    {
+        public BitmapDrawable(Android.Content.Res.Resources res, Bitmap bitmap)
+        {
+            Bitmap = bitmap;
+        }
+
+        public Bitmap Bitmap { get; }
     }
 }
 

@@ -95,7 +95,9 @@ namespace Android.Views
         public bool VerticalScrollBarEnabled { get; set; } = true;
         public bool ScrollbarFadingEnabled { get; set; } = true;
         public ScrollbarStyles ScrollBarStyle { get; set; }
-        internal Drawable Background { get; private set; }
+        public Drawable Background { get; set; }
+        internal int BackgroundResource { get; private set; }
+        public ViewGroup.LayoutParams LayoutParameters { get; set; }
         internal IOnTouchListener TouchListener { get; private set; }
 
         // The window a view is attached to comes with the stand-in device.
@@ -103,6 +105,7 @@ namespace Android.Views
 
         public event EventHandler Click;
         public event EventHandler<LongClickEventArgs> LongClick;
+        public event EventHandler<FocusChangeEventArgs> FocusChange;
 
         internal virtual bool PerformClick()
         {
@@ -138,11 +141,21 @@ namespace Android.Views
 
         public bool RequestFocus()
         {
-            IsFocused = true;
+            SetFocused(true);
             return true;
         }
 
-        public void ClearFocus() => IsFocused = false;
+        public void ClearFocus() => SetFocused(false);
+
+        void SetFocused(bool hasFocus)
+        {
+            if (IsFocused == hasFocus)
+            {
+                return;
+            }
+            IsFocused = hasFocus;
+            FocusChange?.Invoke(this, new FocusChangeEventArgs(hasFocus));
+        }
 
         internal void Layout(int l, int t, int r, int b)
         {
@@ -159,6 +172,12 @@ namespace Android.Views
         }
 
         public virtual void SetBackgroundColor(Color color) => Background = new ColorDrawable(color);
+
+        public void SetBackgroundResource(int resid) => BackgroundResource = resid;
+
+        // Measuring needs the layout pass of the stand-in device.
+        public void Measure(int widthMeasureSpec, int heightMeasureSpec) => throw new NotImplementedException();
+        public int MeasuredHeight => throw new NotImplementedException();
 
         public void SetOnTouchListener(IOnTouchListener l) => TouchListener = l;
 
@@ -237,6 +256,18 @@ namespace Android.Views
         protected ViewGroup(Context context, IAttributeSet attrs, int defStyleAttr)
             : base(context, attrs, defStyleAttr)
         {
+        }
+
+        public class LayoutParams : Java.Lang.Object
+        {
+            public LayoutParams(int width, int height)
+            {
+                Width = width;
+                Height = height;
+            }
+
+            public int Width { get; set; }
+            public int Height { get; set; }
         }
 
         internal int ChildCount => children.Count;

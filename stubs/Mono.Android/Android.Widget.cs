@@ -209,6 +209,10 @@ namespace Android.Widget
             : base(context, attrs)
         {
         }
+
+        internal Bitmap ImageBitmap { get; private set; }
+
+        public void SetImageBitmap(Bitmap bm) => ImageBitmap = bm;
     }
 
     public class ImageButton : ImageView
@@ -256,7 +260,12 @@ namespace Android.Widget
 
         // As on Android, setting the value from code does not call the listener.
         public int Value { get; set; }
+        public int MinValue { get; set; }
+        public int MaxValue { get; set; }
+        internal string[] DisplayedValues { get; private set; }
         internal IOnValueChangeListener ValueChangeListener { get; private set; }
+
+        public void SetDisplayedValues(string[] displayedValues) => DisplayedValues = displayedValues;
 
         public void SetOnValueChangedListener(IOnValueChangeListener onValueChangedListener) => ValueChangeListener = onValueChangedListener;
 
@@ -269,6 +278,7 @@ namespace Android.Widget
     public interface IAdapter
     {
         int Count { get; }
+        View GetView(int position, View convertView, ViewGroup parent);
     }
 
     public interface IListAdapter : IAdapter
@@ -295,12 +305,28 @@ namespace Android.Widget
 
         public int Count => RawAdapter?.Count ?? 0;
         public int FirstVisiblePosition { get; protected set; }
+        public int SelectedItemPosition { get; private set; } = -1;
+
+        public event EventHandler<ItemSelectedEventArgs> ItemSelected;
+
+        public void SetSelection(int position)
+        {
+            if (position == SelectedItemPosition)
+            {
+                return;
+            }
+            SelectedItemPosition = position;
+            ItemSelected?.Invoke(this, new ItemSelectedEventArgs(position));
+        }
 
         public class ItemSelectedEventArgs : EventArgs
         {
-            internal ItemSelectedEventArgs()
+            internal ItemSelectedEventArgs(int position)
             {
+                Position = position;
             }
+
+            public int Position { get; }
         }
     }
 
@@ -355,6 +381,7 @@ namespace Android.Widget
         }
 
         public bool ItemsCanFocus { get; set; }
+        public int DividerHeight { get; set; }
 
         // Without a layout pass the selected row is the first one shown.
         public void SetSelectionFromTop(int position, int y) => FirstVisiblePosition = position;

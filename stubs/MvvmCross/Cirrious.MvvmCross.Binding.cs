@@ -1,6 +1,8 @@
 // Stand-in for MvvmCross 3 (Cirrious.MvvmCross.Binding): target bindings, the target-binding factory registry, binding views and context anchors.
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Reflection;
 using Android.Content;
 using Android.Util;
 using Android.Widget;
@@ -37,6 +39,119 @@ namespace Cirrious.MvvmCross.Binding.Bindings.Target
         void SetValue(object value);
         void SubscribeToEvents();
         event EventHandler<MvxTargetChangedEventArgs> ValueChanged;
+    }
+
+    public abstract class MvxTargetBinding : IMvxTargetBinding
+    {
+        protected MvxTargetBinding(object target)
+        {
+            Target = target;
+        }
+
+        protected object Target { get; private set; }
+        public abstract Type TargetType { get; }
+
+        public virtual MvxBindingMode DefaultMode
+        {
+            get { return MvxBindingMode.OneWay; }
+        }
+
+        public event EventHandler<MvxTargetChangedEventArgs> ValueChanged;
+
+        public abstract void SetValue(object value);
+
+        public virtual void SubscribeToEvents()
+        {
+        }
+
+        protected virtual void FireValueChanged(object newValue)
+        {
+            ValueChanged?.Invoke(this, new MvxTargetChangedEventArgs(newValue));
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+        }
+
+        protected virtual void Dispose(bool isDisposing)
+        {
+        }
+    }
+
+    // Sets the bound value on the target; a change the view reports while it is being set is not passed back.
+    public abstract class MvxConvertingTargetBinding : MvxTargetBinding
+    {
+        bool isUpdatingTarget;
+
+        protected MvxConvertingTargetBinding(object target)
+            : base(target)
+        {
+        }
+
+        public override void SetValue(object value)
+        {
+            var target = Target;
+            if (target == null)
+            {
+                return;
+            }
+            isUpdatingTarget = true;
+            try
+            {
+                SetValueImpl(target, value);
+            }
+            finally
+            {
+                isUpdatingTarget = false;
+            }
+        }
+
+        protected abstract void SetValueImpl(object target, object value);
+
+        protected override void FireValueChanged(object newValue)
+        {
+            if (isUpdatingTarget)
+            {
+                return;
+            }
+            base.FireValueChanged(newValue);
+        }
+    }
+
+    public class MvxPropertyInfoTargetBinding : MvxConvertingTargetBinding
+    {
+        public MvxPropertyInfoTargetBinding(object target, PropertyInfo targetPropertyInfo)
+            : base(target)
+        {
+            TargetPropertyInfo = targetPropertyInfo;
+        }
+
+        protected PropertyInfo TargetPropertyInfo { get; private set; }
+
+        public override Type TargetType
+        {
+            get { return TargetPropertyInfo.PropertyType; }
+        }
+
+        protected override void SetValueImpl(object target, object value)
+        {
+            TargetPropertyInfo.SetValue(target, value, null);
+        }
+    }
+
+    public class MvxPropertyInfoTargetBinding<T> : MvxPropertyInfoTargetBinding
+        where T : class
+    {
+        public MvxPropertyInfoTargetBinding(object target, PropertyInfo targetPropertyInfo)
+            : base(target, targetPropertyInfo)
+        {
+        }
+
+        protected T View
+        {
+            get { return Target as T; }
+        }
     }
 }
 
@@ -141,6 +256,14 @@ namespace Cirrious.MvvmCross.Binding.Droid.BindingContext
 
 namespace Cirrious.MvvmCross.Binding.Droid.Target
 {
+    public abstract class MvxAndroidTargetBinding : MvxConvertingTargetBinding
+    {
+        protected MvxAndroidTargetBinding(object target)
+            : base(target)
+        {
+        }
+    }
+
     // Shows the asset image whose path is bound.
     public class MvxImageViewImageTargetBinding : IMvxTargetBinding
     {
@@ -195,5 +318,7 @@ namespace Cirrious.MvvmCross.Binding.Droid.Views
             : base(context, attrs)
         {
         }
+
+        public IEnumerable ItemsSource { get; set; }
     }
 }

@@ -1,0 +1,64 @@
+using System;
+using Android.Views;
+using Android.Widget;
+using Cirrious.MvvmCross.Binding;
+using Cirrious.MvvmCross.Binding.Droid.Target;
+
+namespace Torbeno.Mobile.NorroTor.Views
+{
+    /// <summary>
+    /// Binding "FocusText", both ways: the bound text is shown in the field, and what the user
+    /// typed goes back to the view model only when the field loses focus, not on every key.
+    /// </summary>
+    public class MvxEditTextFocusChangeTextSpecialTargetBinding : MvxAndroidTargetBinding
+    {
+        private bool subscribed;
+
+        public MvxEditTextFocusChangeTextSpecialTargetBinding(EditText view)
+            : base(view)
+        {
+        }
+
+        private EditText EditText
+        {
+            get { return (EditText)Target; }
+        }
+
+        public override Type TargetType
+        {
+            get { return typeof(string); }
+        }
+
+        public override MvxBindingMode DefaultMode
+        {
+            get { return MvxBindingMode.TwoWay; }
+        }
+
+        protected override void SetValueImpl(object target, object value)
+        {
+            ((EditText)target).Text = (string)value ?? "";
+        }
+
+        public override void SubscribeToEvents()
+        {
+            EditText.FocusChange += OnFocusChange;
+            subscribed = true;
+        }
+
+        private void OnFocusChange(object sender, View.FocusChangeEventArgs e)
+        {
+            if (!e.HasFocus)
+                FireValueChanged(EditText.Text);
+        }
+
+        protected override void Dispose(bool isDisposing)
+        {
+            if (isDisposing && subscribed)
+            {
+                EditText.FocusChange -= OnFocusChange;
+                subscribed = false;
+            }
+            base.Dispose(isDisposing);
+        }
+    }
+}
