@@ -10,8 +10,11 @@ using Uri = Android.Net.Uri;
 
 namespace Android.Util
 {
+    // The attributes of a layout element; the layout inflater of the stand-in device implements it.
+    // A null namespace matches the attribute by its local name (as MvvmCross reads its own attributes).
     public interface IAttributeSet
     {
+        int GetAttributeResourceValue(string namespaceURI, string attribute, int defaultValue);
     }
 
     public enum DisplayMetricsDensity

@@ -98,13 +98,16 @@ namespace Android.Views
         internal Drawable Background { get; private set; }
         internal IOnTouchListener TouchListener { get; private set; }
 
+        // The MvxBind text of this view's layout element: the layout inflater records it, MvvmCross binds it.
+        public string BindingText { get; set; }
+
         // The window a view is attached to comes with the stand-in device.
         public IBinder WindowToken => throw new NotImplementedException();
 
         public event EventHandler Click;
         public event EventHandler<LongClickEventArgs> LongClick;
 
-        internal virtual bool PerformClick()
+        public virtual bool PerformClick()
         {
             if (Click == null)
             {
@@ -239,11 +242,11 @@ namespace Android.Views
         {
         }
 
-        internal int ChildCount => children.Count;
+        public int ChildCount => children.Count;
 
         public View GetChildAt(int index) => index >= 0 && index < children.Count ? children[index] : null;
 
-        internal void AddView(View child)
+        public void AddView(View child)
         {
             if (child.Parent != null)
             {

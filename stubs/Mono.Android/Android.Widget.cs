@@ -95,7 +95,21 @@ namespace Android.Widget
         {
         }
 
-        public string Text { get; set; } = "";
+        string text = "";
+
+        public event EventHandler<TextChangedEventArgs> TextChanged;
+
+        // As on Android, every change of the text reaches the text-changed listeners.
+        public string Text
+        {
+            get => text;
+            set
+            {
+                text = value ?? "";
+                TextChanged?.Invoke(this, new TextChangedEventArgs());
+            }
+        }
+
         internal int CurrentTextColor { get; private set; } = Color.Black.ToArgb();
         internal Typeface Typeface { get; private set; }
         internal TypefaceStyle TypefaceStyle { get; private set; }
@@ -152,7 +166,7 @@ namespace Android.Widget
 
         public event EventHandler<CheckedChangeEventArgs> CheckedChange;
 
-        internal bool Checked
+        public bool Checked
         {
             get => isChecked;
             set
@@ -168,7 +182,7 @@ namespace Android.Widget
 
         internal void Toggle() => Checked = !Checked;
 
-        internal override bool PerformClick()
+        public override bool PerformClick()
         {
             Toggle();
             return base.PerformClick();
@@ -269,6 +283,7 @@ namespace Android.Widget
     public interface IAdapter
     {
         int Count { get; }
+        View GetView(int position, View convertView, ViewGroup parent);
     }
 
     public interface IListAdapter : IAdapter
@@ -279,8 +294,22 @@ namespace Android.Widget
     {
     }
 
+    public abstract class BaseAdapter : Java.Lang.Object, IListAdapter, ISpinnerAdapter
+    {
+        public abstract int Count { get; }
+
+        public abstract View GetView(int position, View convertView, ViewGroup parent);
+
+        // The list views that show this adapter listen here to rebuild their rows.
+        internal event EventHandler DataSetChanged;
+
+        public void NotifyDataSetChanged() => DataSetChanged?.Invoke(this, EventArgs.Empty);
+    }
+
     public abstract class AdapterView : ViewGroup
     {
+        public const int InvalidPosition = -1;
+
         protected AdapterView(Context context)
             : base(context)
         {
@@ -295,12 +324,65 @@ namespace Android.Widget
 
         public int Count => RawAdapter?.Count ?? 0;
         public int FirstVisiblePosition { get; protected set; }
+        public int SelectedItemPosition { get; private set; } = InvalidPosition;
+
+        public event EventHandler<ItemClickEventArgs> ItemClick;
+        public event EventHandler<ItemSelectedEventArgs> ItemSelected;
+
+        public bool PerformItemClick(View view, int position, long id)
+        {
+            if (ItemClick == null)
+            {
+                return false;
+            }
+            ItemClick(this, new ItemClickEventArgs(this, view, position, id));
+            return true;
+        }
+
+        // The selection listener hears of every newly selected position.
+        public virtual void SetSelection(int position)
+        {
+            if (position == SelectedItemPosition)
+            {
+                return;
+            }
+            SelectedItemPosition = position;
+            if (position != InvalidPosition)
+            {
+                ItemSelected?.Invoke(this, new ItemSelectedEventArgs(this, null, position, position));
+            }
+        }
+
+        public class ItemClickEventArgs : EventArgs
+        {
+            internal ItemClickEventArgs(AdapterView parent, View view, int position, long id)
+            {
+                Parent = parent;
+                View = view;
+                Position = position;
+                Id = id;
+            }
+
+            public AdapterView Parent { get; }
+            public View View { get; }
+            public int Position { get; }
+            public long Id { get; }
+        }
 
         public class ItemSelectedEventArgs : EventArgs
         {
-            internal ItemSelectedEventArgs()
+            internal ItemSelectedEventArgs(AdapterView parent, View view, int position, long id)
             {
+                Parent = parent;
+                View = view;
+                Position = position;
+                Id = id;
             }
+
+            public AdapterView Parent { get; }
+            public View View { get; }
+            public int Position { get; }
+            public long Id { get; }
         }
     }
 

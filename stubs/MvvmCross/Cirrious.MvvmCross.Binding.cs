@@ -1,8 +1,6 @@
-// Stand-in for MvvmCross 3 (Cirrious.MvvmCross.Binding): target bindings, the target-binding factory registry, binding views and context anchors.
+// Stand-in for MvvmCross 3 (Cirrious.MvvmCross.Binding): target bindings, the target-binding factory registry and context anchors.
 using System;
 using System.Collections.Generic;
-using Android.Content;
-using Android.Util;
 using Android.Widget;
 using Cirrious.MvvmCross.Binding.Bindings.Target;
 
@@ -63,6 +61,7 @@ namespace Cirrious.MvvmCross.Binding.Bindings.Target.Construction
     public interface IMvxTargetBindingFactoryRegistry
     {
         void RegisterFactory(IMvxPluginTargetBindingFactory factory);
+        bool TryCreateBinding(object target, string targetName, out IMvxTargetBinding binding);
     }
 
     public class MvxCustomBindingFactory<TTarget> : IMvxPluginTargetBindingFactory
@@ -174,25 +173,6 @@ namespace Cirrious.MvvmCross.Binding.Droid.Target
         }
 
         public void Dispose()
-        {
-        }
-    }
-}
-
-namespace Cirrious.MvvmCross.Binding.Droid.Views
-{
-    public class MvxListView : ListView
-    {
-        public MvxListView(Context context, IAttributeSet attrs)
-            : base(context, attrs)
-        {
-        }
-    }
-
-    public class MvxSpinner : Spinner
-    {
-        public MvxSpinner(Context context, IAttributeSet attrs)
-            : base(context, attrs)
         {
         }
     }
