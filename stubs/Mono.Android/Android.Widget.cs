@@ -300,7 +300,7 @@ namespace Android.Widget
 
         public abstract View GetView(int position, View convertView, ViewGroup parent);
 
-        // The list views that show this adapter listen here to rebuild their rows.
+        // The stand-in device's list views listen here to rebuild their rows.
         internal event EventHandler DataSetChanged;
 
         public void NotifyDataSetChanged() => DataSetChanged?.Invoke(this, EventArgs.Empty);

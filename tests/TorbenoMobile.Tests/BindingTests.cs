@@ -1,11 +1,13 @@
 using System;
+using System.Globalization;
 using System.Windows.Input;
 using Android.Content;
 using Android.Views;
 using Android.Widget;
 using Cirrious.CrossCore;
+using Cirrious.CrossCore.Converters;
 using Cirrious.CrossCore.Core;
-using Cirrious.MvvmCross.Binding;
+using Cirrious.MvvmCross.Binding.Binders;
 using Cirrious.MvvmCross.Binding.Bindings.Target;
 using Cirrious.MvvmCross.Binding.Bindings.Target.Construction;
 using Cirrious.MvvmCross.Binding.Droid.BindingContext;
@@ -113,9 +115,38 @@ namespace TorbenoMobile.Tests
             Assert.Equal(ViewStates.Visible, view.Visibility);
         }
 
+        [Fact]
+        public void ConverterIsFoundByNameAndConvertsBothWays()
+        {
+            var converters = new MvxValueConverterRegistry();
+            converters.AddOrOverwriteFrom(new[] { typeof(BindingTests).Assembly });
+            Mvx.RegisterSingleton<IMvxValueConverterLookup>(converters);
+            var vm = new NoteViewModel { Note = Value("alt") };
+            var field = new EditText(context) { BindingText = "Text Note.Value, Converter=Upper, ConverterParameter='!'" };
+
+            MvxBindingEngine.Bind(field, vm);
+            Assert.Equal("ALT!", field.Text);
+
+            field.Text = "NEU!";
+            Assert.Equal("neu", vm.Note.Value);
+        }
+
         private static Tree3Value<string> Value(string text)
         {
             return new Tree3Value<string>(new Tree3Info.Field { Intern = "Note", Head = "Notiz" }, text);
+        }
+
+        public class UpperValueConverter : IMvxValueConverter
+        {
+            public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+            {
+                return ((string)value).ToUpperInvariant() + parameter;
+            }
+
+            public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+            {
+                return ((string)value).TrimEnd(((string)parameter)[0]).ToLowerInvariant();
+            }
         }
 
         private sealed class InlineDispatcher : IMvxMainThreadDispatcher
