@@ -100,6 +100,9 @@ namespace Android.Views
         public ViewGroup.LayoutParams LayoutParameters { get; set; }
         internal IOnTouchListener TouchListener { get; private set; }
 
+        // The MvxBind text of this view's layout element: the layout inflater records it, MvvmCross binds it.
+        public string BindingText { get; set; }
+
         // The window a view is attached to comes with the stand-in device.
         public IBinder WindowToken => throw new NotImplementedException();
 
@@ -107,7 +110,7 @@ namespace Android.Views
         public event EventHandler<LongClickEventArgs> LongClick;
         public event EventHandler<FocusChangeEventArgs> FocusChange;
 
-        internal virtual bool PerformClick()
+        public virtual bool PerformClick()
         {
             if (Click == null)
             {
@@ -270,11 +273,11 @@ namespace Android.Views
             public int Height { get; set; }
         }
 
-        internal int ChildCount => children.Count;
+        public int ChildCount => children.Count;
 
         public View GetChildAt(int index) => index >= 0 && index < children.Count ? children[index] : null;
 
-        internal void AddView(View child)
+        public void AddView(View child)
         {
             if (child.Parent != null)
             {

@@ -1,14 +1,14 @@
 using System;
 using Android.Graphics;
 using Android.Widget;
-using Cirrious.MvvmCross.Binding.Droid.Target;
+using Cirrious.MvvmCross.Binding.Bindings.Target;
 
 namespace Torbeno.Mobile.NorroTor.Views
 {
     /// <summary>
     /// Binding "BackgroundColor" on a CheckBox: its background colour from a colour string.
     /// </summary>
-    public class CheckBoxBackgroundColorBinding : MvxAndroidTargetBinding
+    public class CheckBoxBackgroundColorBinding : MvxTargetBinding
     {
         public CheckBoxBackgroundColorBinding(CheckBox view)
             : base(view)
@@ -20,11 +20,11 @@ namespace Torbeno.Mobile.NorroTor.Views
             get { return typeof(string); }
         }
 
-        protected override void SetValueImpl(object target, object value)
+        public override void SetValue(object value)
         {
             var color = (string)value;
             // A blank colour clears the background.
-            ((CheckBox)target).SetBackgroundColor(string.IsNullOrWhiteSpace(color) ? Color.Transparent : Color.ParseColor(color));
+            ((CheckBox)Target).SetBackgroundColor(string.IsNullOrWhiteSpace(color) ? Color.Transparent : Color.ParseColor(color));
         }
     }
 }

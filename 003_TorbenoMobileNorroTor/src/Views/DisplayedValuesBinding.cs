@@ -1,12 +1,12 @@
 using System;
-using Cirrious.MvvmCross.Binding.Droid.Target;
+using Cirrious.MvvmCross.Binding.Bindings.Target;
 
 namespace Torbeno.Mobile.NorroTor.Views
 {
     /// <summary>
     /// Binding "DisplayedValues": the texts the number picker wheel shows for its positions (the room number parts).
     /// </summary>
-    public class DisplayedValuesBinding : MvxAndroidTargetBinding
+    public class DisplayedValuesBinding : MvxTargetBinding
     {
         public DisplayedValuesBinding(TorbenoNumberPicker view)
             : base(view)
@@ -18,9 +18,9 @@ namespace Torbeno.Mobile.NorroTor.Views
             get { return typeof(string[]); }
         }
 
-        protected override void SetValueImpl(object target, object value)
+        public override void SetValue(object value)
         {
-            ((TorbenoNumberPicker)target).SetDisplayedValues((string[])value);
+            ((TorbenoNumberPicker)Target).SetDisplayedValues((string[])value);
         }
     }
 }

@@ -2,7 +2,7 @@ using System;
 using Android.Graphics;
 using Android.Widget;
 using Cirrious.CrossCore;
-using Cirrious.MvvmCross.Binding.Droid.Target;
+using Cirrious.MvvmCross.Binding.Bindings.Target;
 
 namespace Torbeno.Mobile.NorroTor.Views
 {
@@ -11,7 +11,7 @@ namespace Torbeno.Mobile.NorroTor.Views
     /// The bound value (the module's Kachel) only signals a change; HomeViewModel.Refresh raises it
     /// on every tile after the colours changed.
     /// </summary>
-    public class GridLayoutBackgroundBinding : MvxAndroidTargetBinding
+    public class GridLayoutBackgroundBinding : MvxTargetBinding
     {
         public GridLayoutBackgroundBinding(GridLayout view)
             : base(view)
@@ -23,10 +23,10 @@ namespace Torbeno.Mobile.NorroTor.Views
             get { return typeof(string); }
         }
 
-        protected override void SetValueImpl(object target, object value)
+        public override void SetValue(object value)
         {
             var space = Mvx.Resolve<Torbeno.Mobile.AppContext>().CurrentSpace;
-            ((GridLayout)target).SetBackgroundColor(Color.ParseColor(space.GetTilesBackgroundColor()));
+            ((GridLayout)Target).SetBackgroundColor(Color.ParseColor(space.GetTilesBackgroundColor()));
         }
     }
 }

@@ -1,6 +1,6 @@
 using System;
 using Android.Widget;
-using Cirrious.MvvmCross.Binding.Droid.Target;
+using Cirrious.MvvmCross.Binding.Bindings.Target;
 
 namespace Torbeno.Mobile.NorroTor.Views
 {
@@ -8,7 +8,7 @@ namespace Torbeno.Mobile.NorroTor.Views
     /// Binding "ImgBtnBackground": the background of an ImageButton from the name of a drawable
     /// resource, such as "outline_visibility_white_24".
     /// </summary>
-    public class ImageButtonBackgroundBinding : MvxAndroidTargetBinding
+    public class ImageButtonBackgroundBinding : MvxTargetBinding
     {
         public ImageButtonBackgroundBinding(ImageButton view)
             : base(view)
@@ -20,9 +20,9 @@ namespace Torbeno.Mobile.NorroTor.Views
             get { return typeof(string); }
         }
 
-        protected override void SetValueImpl(object target, object value)
+        public override void SetValue(object value)
         {
-            var button = (ImageButton)target;
+            var button = (ImageButton)Target;
             var name = (string)value;
             if (string.IsNullOrWhiteSpace(name))
                 return;

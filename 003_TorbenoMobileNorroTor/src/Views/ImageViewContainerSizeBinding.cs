@@ -1,7 +1,7 @@
 using System;
 using Android.Views;
 using Android.Widget;
-using Cirrious.MvvmCross.Binding.Droid.Target;
+using Cirrious.MvvmCross.Binding.Bindings.Target;
 
 namespace Torbeno.Mobile.NorroTor.Views
 {
@@ -9,7 +9,7 @@ namespace Torbeno.Mobile.NorroTor.Views
     /// Binding "ContainerSize": makes the thumbnail a square of the bound size in dp (for example
     /// 40), converted to pixels with the screen density.
     /// </summary>
-    public class ImageViewContainerSizeBinding : MvxAndroidTargetBinding
+    public class ImageViewContainerSizeBinding : MvxTargetBinding
     {
         public ImageViewContainerSizeBinding(ImageView view)
             : base(view)
@@ -21,9 +21,9 @@ namespace Torbeno.Mobile.NorroTor.Views
             get { return typeof(int); }
         }
 
-        protected override void SetValueImpl(object target, object value)
+        public override void SetValue(object value)
         {
-            var imageView = (ImageView)target;
+            var imageView = (ImageView)Target;
             var pixels = (int)((int)value * imageView.Context.Resources.DisplayMetrics.Density);
 
             var layoutParameters = imageView.LayoutParameters;

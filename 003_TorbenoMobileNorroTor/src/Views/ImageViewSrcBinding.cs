@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using Android.Graphics;
 using Android.Widget;
-using Cirrious.MvvmCross.Binding.Droid.Target;
+using Cirrious.MvvmCross.Binding.Bindings.Target;
 
 namespace Torbeno.Mobile.NorroTor.Views
 {
@@ -11,7 +11,7 @@ namespace Torbeno.Mobile.NorroTor.Views
     /// is decoded from disk; any other path, such as "/Content/Icons/appbar.folder.blue.png", names
     /// a picture in the app's assets. A blank value or null clears the picture.
     /// </summary>
-    public class ImageViewSrcBinding : MvxAndroidTargetBinding
+    public class ImageViewSrcBinding : MvxTargetBinding
     {
         public ImageViewSrcBinding(ImageView view)
             : base(view)
@@ -23,9 +23,9 @@ namespace Torbeno.Mobile.NorroTor.Views
             get { return typeof(object); }
         }
 
-        protected override void SetValueImpl(object target, object value)
+        public override void SetValue(object value)
         {
-            var imageView = (ImageView)target;
+            var imageView = (ImageView)Target;
             var uri = value as Uri;
             var path = uri == null ? (string)value : (uri.IsAbsoluteUri && uri.IsFile ? uri.LocalPath : uri.OriginalString);
             if (string.IsNullOrWhiteSpace(path))

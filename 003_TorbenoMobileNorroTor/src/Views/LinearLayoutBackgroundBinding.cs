@@ -2,7 +2,7 @@ using System;
 using Android.Graphics;
 using Android.Graphics.Drawables;
 using Android.Widget;
-using Cirrious.MvvmCross.Binding.Droid.Target;
+using Cirrious.MvvmCross.Binding.Bindings.Target;
 
 namespace Torbeno.Mobile.NorroTor.Views
 {
@@ -10,7 +10,7 @@ namespace Torbeno.Mobile.NorroTor.Views
     /// Binding "Background" on a LinearLayout: the picture file at the bound path (the home
     /// screen's background image) as background. A blank path clears the background.
     /// </summary>
-    public class LinearLayoutBackgroundBinding : MvxAndroidTargetBinding
+    public class LinearLayoutBackgroundBinding : MvxTargetBinding
     {
         public LinearLayoutBackgroundBinding(LinearLayout view)
             : base(view)
@@ -22,9 +22,9 @@ namespace Torbeno.Mobile.NorroTor.Views
             get { return typeof(string); }
         }
 
-        protected override void SetValueImpl(object target, object value)
+        public override void SetValue(object value)
         {
-            var layout = (LinearLayout)target;
+            var layout = (LinearLayout)Target;
             var path = (string)value;
             if (string.IsNullOrWhiteSpace(path))
             {

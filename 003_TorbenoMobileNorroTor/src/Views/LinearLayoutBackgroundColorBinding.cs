@@ -1,14 +1,14 @@
 using System;
 using Android.Graphics;
 using Android.Widget;
-using Cirrious.MvvmCross.Binding.Droid.Target;
+using Cirrious.MvvmCross.Binding.Bindings.Target;
 
 namespace Torbeno.Mobile.NorroTor.Views
 {
     /// <summary>
     /// Binding "BackgroundColor" on a LinearLayout: its background colour from a colour string such as "#181C20".
     /// </summary>
-    public class LinearLayoutBackgroundColorBinding : MvxAndroidTargetBinding
+    public class LinearLayoutBackgroundColorBinding : MvxTargetBinding
     {
         public LinearLayoutBackgroundColorBinding(LinearLayout view)
             : base(view)
@@ -20,11 +20,11 @@ namespace Torbeno.Mobile.NorroTor.Views
             get { return typeof(string); }
         }
 
-        protected override void SetValueImpl(object target, object value)
+        public override void SetValue(object value)
         {
             var color = (string)value;
             // A blank colour clears the background.
-            ((LinearLayout)target).SetBackgroundColor(string.IsNullOrWhiteSpace(color) ? Color.Transparent : Color.ParseColor(color));
+            ((LinearLayout)Target).SetBackgroundColor(string.IsNullOrWhiteSpace(color) ? Color.Transparent : Color.ParseColor(color));
         }
     }
 }

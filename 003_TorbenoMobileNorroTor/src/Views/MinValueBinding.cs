@@ -1,12 +1,12 @@
 using System;
-using Cirrious.MvvmCross.Binding.Droid.Target;
+using Cirrious.MvvmCross.Binding.Bindings.Target;
 
 namespace Torbeno.Mobile.NorroTor.Views
 {
     /// <summary>
     /// Binding "MinValue": the lowest position of the number picker wheel.
     /// </summary>
-    public class MinValueBinding : MvxAndroidTargetBinding
+    public class MinValueBinding : MvxTargetBinding
     {
         public MinValueBinding(TorbenoNumberPicker view)
             : base(view)
@@ -18,9 +18,9 @@ namespace Torbeno.Mobile.NorroTor.Views
             get { return typeof(int); }
         }
 
-        protected override void SetValueImpl(object target, object value)
+        public override void SetValue(object value)
         {
-            ((TorbenoNumberPicker)target).MinValue = (int)value;
+            ((TorbenoNumberPicker)Target).MinValue = (int)value;
         }
     }
 }

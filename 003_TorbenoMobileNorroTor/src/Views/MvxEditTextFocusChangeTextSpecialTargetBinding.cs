@@ -2,7 +2,7 @@ using System;
 using Android.Views;
 using Android.Widget;
 using Cirrious.MvvmCross.Binding;
-using Cirrious.MvvmCross.Binding.Droid.Target;
+using Cirrious.MvvmCross.Binding.Bindings.Target;
 
 namespace Torbeno.Mobile.NorroTor.Views
 {
@@ -10,7 +10,7 @@ namespace Torbeno.Mobile.NorroTor.Views
     /// Binding "FocusText", both ways: the bound text is shown in the field, and what the user
     /// typed goes back to the view model only when the field loses focus, not on every key.
     /// </summary>
-    public class MvxEditTextFocusChangeTextSpecialTargetBinding : MvxAndroidTargetBinding
+    public class MvxEditTextFocusChangeTextSpecialTargetBinding : MvxTargetBinding
     {
         private bool subscribed;
 
@@ -34,9 +34,9 @@ namespace Torbeno.Mobile.NorroTor.Views
             get { return MvxBindingMode.TwoWay; }
         }
 
-        protected override void SetValueImpl(object target, object value)
+        public override void SetValue(object value)
         {
-            ((EditText)target).Text = (string)value ?? "";
+            ((EditText)Target).Text = (string)value ?? "";
         }
 
         public override void SubscribeToEvents()

@@ -1,17 +1,16 @@
 using System;
-using Android.Widget;
 using Cirrious.MvvmCross.Binding;
-using Cirrious.MvvmCross.Binding.Droid.Target;
+using Cirrious.MvvmCross.Binding.Bindings.Target;
 using Cirrious.MvvmCross.Binding.Droid.Views;
 
 namespace Torbeno.Mobile.NorroTor.Views
 {
     /// <summary>
-    /// Binding "CustomSelectedItem", both ways: selects the spinner row whose item equals the bound
-    /// value (the entries compare by value, as Pair does), and passes the item of a row the user
-    /// selects back to the view model. A value that is not among the items changes nothing.
+    /// Binding "CustomSelectedItem", both ways: selects the spinner entry that equals the bound
+    /// value (the entries compare by value, as Pair does), and passes the entry the user selects
+    /// back to the view model.
     /// </summary>
-    public class MvxSpinnerCustomSelectedItemBinding : MvxAndroidTargetBinding
+    public class MvxSpinnerCustomSelectedItemBinding : MvxTargetBinding
     {
         private bool subscribed;
 
@@ -35,53 +34,27 @@ namespace Torbeno.Mobile.NorroTor.Views
             get { return MvxBindingMode.TwoWay; }
         }
 
-        protected override void SetValueImpl(object target, object value)
+        public override void SetValue(object value)
         {
-            var spinner = (MvxSpinner)target;
-            if (spinner.ItemsSource == null)
-                return;
-
-            var position = 0;
-            foreach (var item in spinner.ItemsSource)
-            {
-                if (Equals(item, value))
-                {
-                    spinner.SetSelection(position);
-                    return;
-                }
-                position++;
-            }
+            Spinner.SelectedItem = value;
         }
 
         public override void SubscribeToEvents()
         {
-            Spinner.ItemSelected += OnItemSelected;
+            Spinner.SelectedItemChanged += OnSelectedItemChanged;
             subscribed = true;
         }
 
-        private void OnItemSelected(object sender, AdapterView.ItemSelectedEventArgs e)
+        private void OnSelectedItemChanged(object sender, EventArgs e)
         {
-            var itemsSource = Spinner.ItemsSource;
-            if (itemsSource == null)
-                return;
-
-            var position = 0;
-            foreach (var item in itemsSource)
-            {
-                if (position == e.Position)
-                {
-                    FireValueChanged(item);
-                    return;
-                }
-                position++;
-            }
+            FireValueChanged(Spinner.SelectedItem);
         }
 
         protected override void Dispose(bool isDisposing)
         {
             if (isDisposing && subscribed)
             {
-                Spinner.ItemSelected -= OnItemSelected;
+                Spinner.SelectedItemChanged -= OnSelectedItemChanged;
                 subscribed = false;
             }
             base.Dispose(isDisposing);

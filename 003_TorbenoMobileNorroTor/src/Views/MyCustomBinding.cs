@@ -1,14 +1,14 @@
 using System;
 using Android.Graphics;
 using Android.Widget;
-using Cirrious.MvvmCross.Binding.Droid.Target;
+using Cirrious.MvvmCross.Binding.Bindings.Target;
 
 namespace Torbeno.Mobile.NorroTor.Views
 {
     /// <summary>
     /// Binding "TextColor": the text colour of a TextView from a colour string such as "#FF8800".
     /// </summary>
-    public class MyCustomBinding : MvxAndroidTargetBinding
+    public class MyCustomBinding : MvxTargetBinding
     {
         public MyCustomBinding(TextView view)
             : base(view)
@@ -20,14 +20,14 @@ namespace Torbeno.Mobile.NorroTor.Views
             get { return typeof(string); }
         }
 
-        protected override void SetValueImpl(object target, object value)
+        public override void SetValue(object value)
         {
             var color = (string)value;
             // A blank colour leaves the text colour as it is.
             if (string.IsNullOrWhiteSpace(color))
                 return;
 
-            ((TextView)target).SetTextColor(Color.ParseColor(color));
+            ((TextView)Target).SetTextColor(Color.ParseColor(color));
         }
     }
 }

@@ -1,5 +1,5 @@
 using System;
-using Cirrious.MvvmCross.Binding.Droid.Target;
+using Cirrious.MvvmCross.Binding.Bindings.Target;
 
 namespace Torbeno.Mobile.NorroTor.Views
 {
@@ -7,7 +7,7 @@ namespace Torbeno.Mobile.NorroTor.Views
     /// Binding "Action": hands the view model's drawing action (draw, paint, undo, save ...) to the
     /// zoomable plan view.
     /// </summary>
-    public class SubsamplingScaleImageViewActionBinding : MvxAndroidTargetBinding
+    public class SubsamplingScaleImageViewActionBinding : MvxTargetBinding
     {
         public SubsamplingScaleImageViewActionBinding(SubsamplingScaleImageView view)
             : base(view)
@@ -19,9 +19,9 @@ namespace Torbeno.Mobile.NorroTor.Views
             get { return typeof(ViewAction); }
         }
 
-        protected override void SetValueImpl(object target, object value)
+        public override void SetValue(object value)
         {
-            ((SubsamplingScaleImageView)target).Action = (ViewAction)value;
+            ((SubsamplingScaleImageView)Target).Action = (ViewAction)value;
         }
     }
 }

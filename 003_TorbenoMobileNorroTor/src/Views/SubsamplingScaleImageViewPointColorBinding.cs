@@ -1,13 +1,13 @@
 using System;
 using Android.Graphics;
-using Cirrious.MvvmCross.Binding.Droid.Target;
+using Cirrious.MvvmCross.Binding.Bindings.Target;
 
 namespace Torbeno.Mobile.NorroTor.Views
 {
     /// <summary>
     /// Binding "PointColor": the colour of the marking point on the zoomable plan view.
     /// </summary>
-    public class SubsamplingScaleImageViewPointColorBinding : MvxAndroidTargetBinding
+    public class SubsamplingScaleImageViewPointColorBinding : MvxTargetBinding
     {
         public SubsamplingScaleImageViewPointColorBinding(SubsamplingScaleImageView view)
             : base(view)
@@ -19,9 +19,9 @@ namespace Torbeno.Mobile.NorroTor.Views
             get { return typeof(Color); }
         }
 
-        protected override void SetValueImpl(object target, object value)
+        public override void SetValue(object value)
         {
-            ((SubsamplingScaleImageView)target).PointColor = (Color)value;
+            ((SubsamplingScaleImageView)Target).PointColor = (Color)value;
         }
     }
 }

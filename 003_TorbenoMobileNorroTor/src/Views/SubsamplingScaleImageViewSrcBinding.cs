@@ -1,12 +1,12 @@
 using System;
-using Cirrious.MvvmCross.Binding.Droid.Target;
+using Cirrious.MvvmCross.Binding.Bindings.Target;
 
 namespace Torbeno.Mobile.NorroTor.Views
 {
     /// <summary>
     /// Binding "ImageSrc": the plan picture file the zoomable view loads (its ImageFile).
     /// </summary>
-    public class SubsamplingScaleImageViewSrcBinding : MvxAndroidTargetBinding
+    public class SubsamplingScaleImageViewSrcBinding : MvxTargetBinding
     {
         public SubsamplingScaleImageViewSrcBinding(SubsamplingScaleImageView view)
             : base(view)
@@ -18,9 +18,9 @@ namespace Torbeno.Mobile.NorroTor.Views
             get { return typeof(string); }
         }
 
-        protected override void SetValueImpl(object target, object value)
+        public override void SetValue(object value)
         {
-            ((SubsamplingScaleImageView)target).ImageFile = (string)value;
+            ((SubsamplingScaleImageView)Target).ImageFile = (string)value;
         }
     }
 }

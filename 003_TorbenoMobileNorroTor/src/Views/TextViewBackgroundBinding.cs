@@ -1,14 +1,14 @@
 using System;
 using Android.Graphics;
 using Android.Widget;
-using Cirrious.MvvmCross.Binding.Droid.Target;
+using Cirrious.MvvmCross.Binding.Bindings.Target;
 
 namespace Torbeno.Mobile.NorroTor.Views
 {
     /// <summary>
     /// Binding "TVBackground": the background colour of a TextView from a colour string.
     /// </summary>
-    public class TextViewBackgroundBinding : MvxAndroidTargetBinding
+    public class TextViewBackgroundBinding : MvxTargetBinding
     {
         public TextViewBackgroundBinding(TextView view)
             : base(view)
@@ -20,11 +20,11 @@ namespace Torbeno.Mobile.NorroTor.Views
             get { return typeof(string); }
         }
 
-        protected override void SetValueImpl(object target, object value)
+        public override void SetValue(object value)
         {
             var color = (string)value;
             // A blank colour clears the background.
-            ((TextView)target).SetBackgroundColor(string.IsNullOrWhiteSpace(color) ? Color.Transparent : Color.ParseColor(color));
+            ((TextView)Target).SetBackgroundColor(string.IsNullOrWhiteSpace(color) ? Color.Transparent : Color.ParseColor(color));
         }
     }
 }

@@ -1,14 +1,14 @@
 using System;
 using Android.Graphics;
 using Android.Widget;
-using Cirrious.MvvmCross.Binding.Droid.Target;
+using Cirrious.MvvmCross.Binding.Bindings.Target;
 
 namespace Torbeno.Mobile.NorroTor.Views
 {
     /// <summary>
     /// Binding "TVTextColor": the text colour of a TextView from a colour string such as "#C1C1C1".
     /// </summary>
-    public class TextViewTextColorBinding : MvxAndroidTargetBinding
+    public class TextViewTextColorBinding : MvxTargetBinding
     {
         public TextViewTextColorBinding(TextView view)
             : base(view)
@@ -20,14 +20,14 @@ namespace Torbeno.Mobile.NorroTor.Views
             get { return typeof(string); }
         }
 
-        protected override void SetValueImpl(object target, object value)
+        public override void SetValue(object value)
         {
             var color = (string)value;
             // A blank colour leaves the text colour as it is.
             if (string.IsNullOrWhiteSpace(color))
                 return;
 
-            ((TextView)target).SetTextColor(Color.ParseColor(color));
+            ((TextView)Target).SetTextColor(Color.ParseColor(color));
         }
     }
 }

@@ -1,14 +1,14 @@
 using System;
 using Android.Graphics;
 using Android.Views;
-using Cirrious.MvvmCross.Binding.Droid.Target;
+using Cirrious.MvvmCross.Binding.Bindings.Target;
 
 namespace Torbeno.Mobile.NorroTor.Views
 {
     /// <summary>
     /// Binding "BackgroundColor" on any other view: its background colour from a colour string.
     /// </summary>
-    public class ViewBackgroundColorBinding : MvxAndroidTargetBinding
+    public class ViewBackgroundColorBinding : MvxTargetBinding
     {
         public ViewBackgroundColorBinding(View view)
             : base(view)
@@ -20,11 +20,11 @@ namespace Torbeno.Mobile.NorroTor.Views
             get { return typeof(string); }
         }
 
-        protected override void SetValueImpl(object target, object value)
+        public override void SetValue(object value)
         {
             var color = (string)value;
             // A blank colour clears the background.
-            ((View)target).SetBackgroundColor(string.IsNullOrWhiteSpace(color) ? Color.Transparent : Color.ParseColor(color));
+            ((View)Target).SetBackgroundColor(string.IsNullOrWhiteSpace(color) ? Color.Transparent : Color.ParseColor(color));
         }
     }
 }

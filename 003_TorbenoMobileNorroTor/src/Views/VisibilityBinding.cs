@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 using Android.Views;
-using Cirrious.MvvmCross.Binding.Droid.Target;
+using Cirrious.MvvmCross.Binding.Bindings.Target;
 
 namespace Torbeno.Mobile.NorroTor.Views
 {
@@ -9,7 +9,7 @@ namespace Torbeno.Mobile.NorroTor.Views
     /// Binding "Visible": shows the view for Visibility.Visible (or true) and removes it from the
     /// layout (Gone) for Collapsed (or false).
     /// </summary>
-    public class VisibilityBinding : MvxAndroidTargetBinding
+    public class VisibilityBinding : MvxTargetBinding
     {
         public VisibilityBinding(View view)
             : base(view)
@@ -21,10 +21,10 @@ namespace Torbeno.Mobile.NorroTor.Views
             get { return typeof(Visibility); }
         }
 
-        protected override void SetValueImpl(object target, object value)
+        public override void SetValue(object value)
         {
             var visible = value is Visibility ? (Visibility)value == Visibility.Visible : value is bool && (bool)value;
-            ((View)target).Visibility = visible ? ViewStates.Visible : ViewStates.Gone;
+            ((View)Target).Visibility = visible ? ViewStates.Visible : ViewStates.Gone;
         }
     }
 }

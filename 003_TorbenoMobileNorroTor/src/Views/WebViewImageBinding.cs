@@ -1,7 +1,7 @@
 using System;
 using Android.Content;
 using Android.Webkit;
-using Cirrious.MvvmCross.Binding.Droid.Target;
+using Cirrious.MvvmCross.Binding.Bindings.Target;
 
 namespace Torbeno.Mobile.NorroTor.Views
 {
@@ -9,7 +9,7 @@ namespace Torbeno.Mobile.NorroTor.Views
     /// Binding "DisplayFileUri": shows the plan picture at the bound local path in the web view,
     /// where it can be zoomed. A blank value or "about:blank" empties the view.
     /// </summary>
-    public class WebViewImageBinding : MvxAndroidTargetBinding
+    public class WebViewImageBinding : MvxTargetBinding
     {
         public WebViewImageBinding(WebView view, Context context)
             : base(view)
@@ -22,9 +22,9 @@ namespace Torbeno.Mobile.NorroTor.Views
             get { return typeof(string); }
         }
 
-        protected override void SetValueImpl(object target, object value)
+        public override void SetValue(object value)
         {
-            var webView = (WebView)target;
+            var webView = (WebView)Target;
             var path = (string)value;
             if (string.IsNullOrWhiteSpace(path) || path == "about:blank")
             {
