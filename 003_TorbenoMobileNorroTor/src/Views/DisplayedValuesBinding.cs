@@ -1,4 +1,5 @@
 using System;
+using Android.Widget;
 using Cirrious.MvvmCross.Binding.Bindings.Target;
 
 namespace Torbeno.Mobile.NorroTor.Views
@@ -8,7 +9,7 @@ namespace Torbeno.Mobile.NorroTor.Views
     /// </summary>
     public class DisplayedValuesBinding : MvxTargetBinding
     {
-        public DisplayedValuesBinding(TorbenoNumberPicker view)
+        public DisplayedValuesBinding(NumberPicker view)
             : base(view)
         {
         }
@@ -20,7 +21,7 @@ namespace Torbeno.Mobile.NorroTor.Views
 
         public override void SetValue(object value)
         {
-            ((TorbenoNumberPicker)Target).SetDisplayedValues((string[])value);
+            ((NumberPicker)Target).SetDisplayedValues((string[])value);
         }
     }
 }

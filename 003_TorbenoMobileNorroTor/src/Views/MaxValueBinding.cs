@@ -1,4 +1,5 @@
 using System;
+using Android.Widget;
 using Cirrious.MvvmCross.Binding.Bindings.Target;
 
 namespace Torbeno.Mobile.NorroTor.Views
@@ -8,7 +9,7 @@ namespace Torbeno.Mobile.NorroTor.Views
     /// </summary>
     public class MaxValueBinding : MvxTargetBinding
     {
-        public MaxValueBinding(TorbenoNumberPicker view)
+        public MaxValueBinding(NumberPicker view)
             : base(view)
         {
         }
@@ -20,7 +21,7 @@ namespace Torbeno.Mobile.NorroTor.Views
 
         public override void SetValue(object value)
         {
-            ((TorbenoNumberPicker)Target).MaxValue = (int)value;
+            ((NumberPicker)Target).MaxValue = (int)value;
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using Android.Widget;
 using Cirrious.MvvmCross.Binding.Bindings.Target;
 
 namespace Torbeno.Mobile.NorroTor.Views
@@ -8,7 +9,7 @@ namespace Torbeno.Mobile.NorroTor.Views
     /// </summary>
     public class MinValueBinding : MvxTargetBinding
     {
-        public MinValueBinding(TorbenoNumberPicker view)
+        public MinValueBinding(NumberPicker view)
             : base(view)
         {
         }
@@ -20,7 +21,7 @@ namespace Torbeno.Mobile.NorroTor.Views
 
         public override void SetValue(object value)
         {
-            ((TorbenoNumberPicker)Target).MinValue = (int)value;
+            ((NumberPicker)Target).MinValue = (int)value;
         }
     }
 }
