@@ -50,6 +50,13 @@ namespace Android.App
         ActionBar actionBar;
         Window window;
         MenuInflater menuInflater;
+        LayoutInflater layoutInflater;
+
+        // Who started this activity for a result, and the result it finishes with.
+        Activity resultTo;
+        int requestCode = -1;
+        Result resultCode = Result.Canceled;
+        Intent resultData;
 
         public Activity()
             : base(null)
@@ -62,6 +69,8 @@ namespace Android.App
         public virtual Window Window => window ??= new Window(this);
         public virtual ActionBar ActionBar => actionBar ??= new ActionBar(this);
         public virtual MenuInflater MenuInflater => menuInflater ??= new MenuInflater(this);
+        public virtual LayoutInflater LayoutInflater => layoutInflater ??= LayoutInflater.FromContext(this);
+        public bool IsFinishing { get; private set; }
         public virtual View CurrentFocus => Window.CurrentFocus;
 
         // The window manager and its display come with the stand-in device.
@@ -69,17 +78,73 @@ namespace Android.App
 
         public bool RequestWindowFeature(WindowFeatures featureId) => Window.RequestFeature(featureId);
 
-        // Inflating layouts from resources comes with the stand-in device.
-        public virtual void SetContentView(int layoutResID) => throw new NotImplementedException();
+        public virtual void SetContentView(int layoutResID) => SetContentView(LayoutInflater.Inflate(layoutResID, null));
+
+        // The content replaces what the window showed before.
+        public virtual void SetContentView(View view)
+        {
+            var decor = (ViewGroup)Window.DecorView;
+            decor.RemoveAllViews();
+            decor.AddView(view);
+        }
 
         public virtual View FindViewById(int id) => Window.FindViewById(id);
 
         public T FindViewById<T>(int id) where T : View => (T)FindViewById(id);
 
-        // The main looper, permissions and finishing activities come with the stand-in device.
-        public void RunOnUiThread(Action action) => throw new NotImplementedException();
+        // Runs inline on the UI thread, otherwise posted to the main looper.
+        public void RunOnUiThread(Action action)
+        {
+            if (Looper.MainLooper.IsCurrentThread)
+            {
+                action();
+            }
+            else
+            {
+                new Handler(Looper.MainLooper).Post(action);
+            }
+        }
+
+        // Permissions come with the stand-in device.
         public void RequestPermissions(string[] permissions, int requestCode) => throw new NotImplementedException();
-        public virtual void Finish() => throw new NotImplementedException();
+
+        public void StartActivityForResult(Intent intent, int requestCode) => ActivityThread.StartActivity(this, intent, requestCode);
+
+        public void SetResult(Result resultCode) => SetResult(resultCode, null);
+
+        public void SetResult(Result resultCode, Intent data)
+        {
+            this.resultCode = resultCode;
+            resultData = data;
+        }
+
+        // Hands the result to the activity that started this one for a result; taking it off the
+        // device's screen stack comes with the stand-in device.
+        public virtual void Finish()
+        {
+            if (IsFinishing)
+            {
+                return;
+            }
+            IsFinishing = true;
+            if (resultTo != null)
+            {
+                ActivityThread.DeliverResult(resultTo, requestCode, resultCode, resultData);
+            }
+        }
+
+        // Called by the device (ActivityThread) on the main looper.
+        internal void Attach(Context baseContext, Intent intent, Activity resultTo, int requestCode)
+        {
+            AttachBaseContext(baseContext);
+            Intent = intent;
+            this.resultTo = resultTo;
+            this.requestCode = requestCode;
+        }
+
+        internal void PerformCreate(Bundle savedInstanceState) => OnCreate(savedInstanceState);
+        internal void PerformResume() => OnResume();
+        internal void PerformActivityResult(int requestCode, Result resultCode, Intent data) => OnActivityResult(requestCode, resultCode, data);
 
         protected virtual void OnCreate(Bundle savedInstanceState)
         {
@@ -138,6 +203,142 @@ namespace Android.App
         public virtual bool OnOptionsItemSelected(IMenuItem item)
         {
             return false;
+        }
+    }
+
+    // The device's part for the app process: the application object, starting activities from
+    // intents and giving them their lifecycle calls on the main looper, and activity results.
+    internal static class ActivityThread
+    {
+        static readonly object Lock = new object();
+        static Application application;
+
+        internal static Application Application
+        {
+            get
+            {
+                lock (Lock)
+                {
+                    if (application == null)
+                    {
+                        application = new Application();
+                        application.AttachBaseContext(new ContextImpl());
+                    }
+                    return application;
+                }
+            }
+        }
+
+        // As on Android, the activity is created later, on the main looper.
+        internal static void StartActivity(Activity caller, Intent intent, int requestCode)
+        {
+            var type = ComponentOf(intent);
+            new Handler(Looper.MainLooper).Post(() => Launch(type, intent, requestCode >= 0 ? caller : null, requestCode));
+        }
+
+        internal static Type ComponentOf(Intent intent)
+        {
+            // Resolving implicit intents (camera, picker, browser, mail) comes with the stand-in device.
+            return intent.ComponentType ?? throw new NotImplementedException("No activity class in intent " + intent.Action);
+        }
+
+        // Runs on the main looper.
+        internal static Activity Launch(Type type, Intent intent, Activity resultTo, int requestCode)
+        {
+            var activity = (Activity)System.Activator.CreateInstance(type);
+            activity.Attach(Application.BaseContext, intent, resultTo, requestCode);
+            activity.PerformCreate(null);
+            activity.PerformResume();
+            return activity;
+        }
+
+        internal static void DeliverResult(Activity resultTo, int requestCode, Result resultCode, Intent data)
+        {
+            new Handler(Looper.MainLooper).Post(() =>
+            {
+                resultTo.PerformActivityResult(requestCode, resultCode, data);
+                resultTo.PerformResume();
+            });
+        }
+    }
+
+    // The base context of the application and its activities.
+    internal sealed class ContextImpl : Context
+    {
+        public override Context ApplicationContext => ActivityThread.Application;
+        public override void StartActivity(Intent intent) => ActivityThread.StartActivity(null, intent, -1);
+
+        // Assets, resources, files, packages, system services and receivers come with the stand-in device.
+        public override AssetManager Assets => throw new NotImplementedException();
+        public override ContentResolver ContentResolver => throw new NotImplementedException();
+        public override PackageManager PackageManager => throw new NotImplementedException();
+        public override string PackageName => throw new NotImplementedException();
+        public override Resources Resources => throw new NotImplementedException();
+        public override Java.IO.File CacheDir => throw new NotImplementedException();
+        public override Java.IO.File CodeCacheDir => throw new NotImplementedException();
+        public override Java.IO.File DataDir => throw new NotImplementedException();
+        public override Java.IO.File ExternalCacheDir => throw new NotImplementedException();
+        public override Java.IO.File FilesDir => throw new NotImplementedException();
+        public override Java.IO.File GetExternalFilesDir(string type) => throw new NotImplementedException();
+        public override Java.IO.File[] GetExternalFilesDirs(string type) => throw new NotImplementedException();
+        public override Java.Lang.Object GetSystemService(string name) => throw new NotImplementedException();
+        public override Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter) => throw new NotImplementedException();
+    }
+
+    // What a host (the example host, tests) drives the app through, as Android's test runner does.
+    public class Instrumentation : Java.Lang.Object
+    {
+        public Context TargetContext => ActivityThread.Application;
+
+        // Creates the intent's activity on the main looper, runs OnCreate and OnResume, and returns it.
+        public Activity StartActivitySync(Intent intent)
+        {
+            var type = ActivityThread.ComponentOf(intent);
+            Activity activity = null;
+            RunOnMainSync(() => activity = ActivityThread.Launch(type, intent, null, -1));
+            return activity;
+        }
+
+        // An exception of the action is thrown again to the caller.
+        public void RunOnMainSync(Action action)
+        {
+            var looper = Looper.MainLooper;
+            if (looper.IsCurrentThread)
+            {
+                action();
+                return;
+            }
+            System.Runtime.ExceptionServices.ExceptionDispatchInfo error = null;
+            using (var done = new System.Threading.ManualResetEventSlim())
+            {
+                new Handler(looper).Post(() =>
+                {
+                    try
+                    {
+                        action();
+                    }
+                    catch (Exception e)
+                    {
+                        error = System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e);
+                    }
+                    finally
+                    {
+                        done.Set();
+                    }
+                });
+                done.Wait();
+            }
+            error?.Throw();
+        }
+
+        // Waits until the main looper has run everything posted to it, including what that posted.
+        public void WaitForIdleSync()
+        {
+            do
+            {
+                RunOnMainSync(() => { });
+            }
+            while (!Looper.MainLooper.IsIdle);
         }
     }
 

@@ -144,11 +144,18 @@ namespace Android.Content
             Data = uri;
         }
 
+        // An explicit intent for the activity class type.
+        public Intent(Context packageContext, Type type)
+        {
+            ComponentType = type;
+        }
+
         public string Action { get; private set; }
         public Uri Data { get; private set; }
         internal string Type { get; private set; }
         internal ActivityFlags Flags { get; private set; }
         internal Bundle Extras => extras;
+        internal Type ComponentType { get; }
 
         public static Intent CreateChooser(Intent target, string title)
         {
@@ -198,6 +205,8 @@ namespace Android.Content
         public Intent PutExtra(string name, string value) => Put(name, value);
         public Intent PutExtra(string name, string[] value) => Put(name, value);
         public Intent PutExtra(string name, IParcelable value) => Put(name, value);
+
+        public string GetStringExtra(string name) => extras != null && extras.Map.TryGetValue(name, out var value) ? value as string : null;
     }
 
     public class IntentFilter : Java.Lang.Object

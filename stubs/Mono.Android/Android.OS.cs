@@ -1,6 +1,9 @@
 // Stand-in for the Android platform (Mono.Android): Android.OS (bundles, build info, looper, storage).
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using Java.Util;
 
 namespace Android.OS
@@ -83,16 +86,49 @@ namespace Android.OS
         public long BlockSizeLong => throw new NotImplementedException();
     }
 
-    // The main looper thread comes with the stand-in device.
+    // The main looper: one thread that runs posted work in order and is the UI thread.
     public sealed class Looper : Java.Lang.Object
     {
-        Looper()
+        static readonly object Lock = new object();
+        static Looper mainLooper;
+
+        readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
+        readonly Thread thread;
+
+        Looper(string name)
         {
+            thread = new Thread(Loop) { Name = name, IsBackground = true };
+            thread.Start();
         }
 
-        public static Looper MainLooper => throw new NotImplementedException();
-        internal static Looper MyLooper() => throw new NotImplementedException();
-        public bool IsCurrentThread => throw new NotImplementedException();
+        public static Looper MainLooper
+        {
+            get
+            {
+                lock (Lock)
+                {
+                    return mainLooper ??= new Looper("main");
+                }
+            }
+        }
+
+        // Only the main thread has a looper here.
+        internal static Looper MyLooper() => MainLooper.IsCurrentThread ? MainLooper : null;
+
+        public bool IsCurrentThread => Thread.CurrentThread == thread;
+
+        internal void Enqueue(Action action) => queue.Add(action);
+
+        internal bool IsIdle => queue.Count == 0;
+
+        // As on Android, an exception thrown by posted work is not caught by the looper.
+        void Loop()
+        {
+            foreach (var action in queue.GetConsumingEnumerable())
+            {
+                action();
+            }
+        }
     }
 
     public class Handler : Java.Lang.Object
@@ -100,7 +136,7 @@ namespace Android.OS
         readonly Looper looper;
 
         public Handler()
-            : this(Looper.MyLooper())
+            : this(Looper.MyLooper() ?? throw new InvalidOperationException("Can't create handler inside thread that has not called Looper.prepare()"))
         {
         }
 
@@ -109,8 +145,17 @@ namespace Android.OS
             this.looper = looper;
         }
 
-        public bool Post(Action action) => throw new NotImplementedException();
-        public bool PostDelayed(Action action, long delayMillis) => throw new NotImplementedException();
+        public bool Post(Action action)
+        {
+            looper.Enqueue(action);
+            return true;
+        }
+
+        public bool PostDelayed(Action action, long delayMillis)
+        {
+            Task.Delay(TimeSpan.FromMilliseconds(Math.Max(0, delayMillis))).ContinueWith(_ => looper.Enqueue(action));
+            return true;
+        }
     }
 
     public sealed class LocaleList : Java.Lang.Object

@@ -348,12 +348,31 @@ namespace Android.Views
         public int Width { get; }
     }
 
-    // The inflater of a context and building views from the app's layout XML come with the stand-in device.
+    // The inflater of a context: its views get that context.
     public abstract class LayoutInflater : Java.Lang.Object
     {
-        public static LayoutInflater FromContext(Context context) => throw new NotImplementedException();
+        protected LayoutInflater(Context context)
+        {
+            Context = context;
+        }
 
-        public virtual View Inflate(int resource, ViewGroup root) => throw new NotImplementedException();
+        // The context the inflated views get.
+        public virtual Context Context { get; }
+
+        public static LayoutInflater FromContext(Context context) => new PhoneLayoutInflater(context);
+
+        public virtual View Inflate(int resource, ViewGroup root) => Inflate(resource, root, root != null);
+
+        // Building views from the app's layout XML comes with the stand-in device.
+        public virtual View Inflate(int resource, ViewGroup root, bool attachToRoot) => throw new NotImplementedException();
+    }
+
+    internal sealed class PhoneLayoutInflater : LayoutInflater
+    {
+        internal PhoneLayoutInflater(Context context)
+            : base(context)
+        {
+        }
     }
 
     public class MenuInflater : Java.Lang.Object

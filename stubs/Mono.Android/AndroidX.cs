@@ -133,7 +133,7 @@ namespace AndroidX.Fragment.App
         }
     }
 
-    // Keeps the fragments added to an activity; running their lifecycle comes with the stand-in device.
+    // Keeps the fragments added to an activity and gives them their lifecycle calls.
     public class FragmentManager : Java.Lang.Object
     {
         readonly List<Fragment> fragments = new List<Fragment>();
@@ -158,12 +158,29 @@ namespace AndroidX.Fragment.App
             fragment.ContainerId = containerViewId;
             fragment.Activity = Activity;
             fragments.Add(fragment);
+            fragment.OnCreate(null);
+            var container = Activity.FindViewById(containerViewId) as ViewGroup
+                ?? throw new ArgumentException("No view found for id " + containerViewId + " for fragment " + fragment);
+            var view = fragment.OnCreateView(Activity.LayoutInflater, container, null);
+            fragment.View = view;
+            if (view != null)
+            {
+                container.AddView(view);
+            }
+            fragment.OnViewStateRestored(null);
+            fragment.OnResume();
         }
 
         internal void RemoveFragment(Fragment fragment)
         {
             if (fragments.Remove(fragment))
             {
+                fragment.OnPause();
+                fragment.View?.Parent?.RemoveView(fragment.View);
+                fragment.OnDestroyView();
+                fragment.View = null;
+                fragment.OnDestroy();
+                fragment.OnDetach();
                 fragment.Activity = null;
             }
         }
@@ -192,7 +209,8 @@ namespace AndroidX.Fragment.App
             return this;
         }
 
-        // Not added to a back stack, so Android returns a negative id.
+        // As on Android, the operations run later, on the main looper. Not added to a back stack,
+        // so Android returns a negative id.
         public int CommitAllowingStateLoss()
         {
             if (committed)
@@ -200,10 +218,13 @@ namespace AndroidX.Fragment.App
                 throw new InvalidOperationException("commit already called");
             }
             committed = true;
-            foreach (var op in ops)
+            new Handler(Looper.MainLooper).Post(() =>
             {
-                op();
-            }
+                foreach (var op in ops)
+                {
+                    op();
+                }
+            });
             return -1;
         }
     }

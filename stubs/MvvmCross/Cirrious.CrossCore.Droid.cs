@@ -17,6 +17,24 @@ namespace Cirrious.CrossCore.Droid.Platform
     {
         Activity Activity { get; }
     }
+
+    // The activity created or resumed last; the Mvx activities report to it.
+    internal sealed class MvxAndroidCurrentTopActivity : IMvxAndroidCurrentTopActivity
+    {
+        public static readonly MvxAndroidCurrentTopActivity Instance = new MvxAndroidCurrentTopActivity();
+
+        private volatile Activity _activity;
+
+        public Activity Activity
+        {
+            get { return _activity; }
+        }
+
+        public void OnCreateOrResume(Activity activity)
+        {
+            _activity = activity;
+        }
+    }
 }
 
 namespace Cirrious.CrossCore.Droid.Views
@@ -40,13 +58,32 @@ namespace Cirrious.CrossCore.Droid.Views
         public Intent Data { get; private set; }
     }
 
-    // Starts an activity for a result from the top activity and gets that result back.
+    // The activity results of all Mvx activities, in one place.
+    internal static class MvxIntentResultSource
+    {
+        public static event EventHandler<MvxIntentResultEventArgs> Result;
+
+        public static void OnResult(MvxIntentResultEventArgs result)
+        {
+            var handler = Result;
+            if (handler != null)
+                handler(null, result);
+        }
+    }
+
+    // Starts an activity for a result from the top activity and gets that result back once.
     public abstract class MvxAndroidTask
     {
         protected void StartActivityForResult(int requestCode, Intent intent)
         {
-            // Needs the top-activity tracker and the activities' result source.
-            throw new NotImplementedException();
+            MvxIntentResultSource.Result += OnMvxIntentResultReceived;
+            Mvx.Resolve<Platform.IMvxAndroidCurrentTopActivity>().Activity.StartActivityForResult(intent, requestCode);
+        }
+
+        private void OnMvxIntentResultReceived(object sender, MvxIntentResultEventArgs e)
+        {
+            MvxIntentResultSource.Result -= OnMvxIntentResultReceived;
+            ProcessMvxIntentResult(e);
         }
 
         protected abstract void ProcessMvxIntentResult(MvxIntentResultEventArgs result);

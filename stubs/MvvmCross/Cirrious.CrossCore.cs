@@ -44,7 +44,7 @@ namespace Cirrious.CrossCore
             return (T)Resolve(typeof(T));
         }
 
-        private static object Resolve(Type type)
+        internal static object Resolve(Type type)
         {
             Registration registration;
             lock (Lock)
@@ -58,7 +58,13 @@ namespace Cirrious.CrossCore
             return Construct(registration.ConcreteType);
         }
 
-        // The public constructor with the most parameters that are all registered wins.
+        // Constructor injection: the public constructor with the most parameters that are all
+        // registered wins.
+        internal static object IocConstruct(Type type)
+        {
+            return Construct(type);
+        }
+
         private static object Construct(Type type)
         {
             ConstructorInfo chosen;
@@ -152,6 +158,42 @@ namespace Cirrious.CrossCore.IoC
     public interface IMvxTypeCache<TType>
     {
         void AddAssembly(Assembly assembly);
+    }
+
+    // The public non-abstract TType subclasses of the added assemblies by full name, lower-case
+    // full name and simple name (layout tags name custom views so).
+    internal class MvxTypeCache<TType> : IMvxTypeCache<TType>
+    {
+        private readonly object _lock = new object();
+        private readonly HashSet<Assembly> _assemblies = new HashSet<Assembly>();
+
+        public MvxTypeCache()
+        {
+            FullNameCache = new Dictionary<string, Type>();
+            LowerCaseFullNameCache = new Dictionary<string, Type>();
+            NameCache = new Dictionary<string, Type>();
+        }
+
+        public Dictionary<string, Type> FullNameCache { get; private set; }
+        public Dictionary<string, Type> LowerCaseFullNameCache { get; private set; }
+        public Dictionary<string, Type> NameCache { get; private set; }
+
+        public void AddAssembly(Assembly assembly)
+        {
+            lock (_lock)
+            {
+                if (!_assemblies.Add(assembly))
+                    return;
+                foreach (var type in assembly.GetTypes())
+                {
+                    if (!type.IsVisible || type.IsAbstract || !typeof(TType).IsAssignableFrom(type))
+                        continue;
+                    FullNameCache[type.FullName] = type;
+                    LowerCaseFullNameCache[type.FullName.ToLowerInvariant()] = type;
+                    NameCache[type.Name] = type;
+                }
+            }
+        }
     }
 }
 

@@ -1,17 +1,29 @@
 // Stand-in for MvvmCross 3 (Cirrious.MvvmCross.Droid): the Android set-up, the view-model activities and fragments.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
 using System.Reflection;
+using System.Threading;
 using Android.App;
 using Android.Content;
 using Android.OS;
 using Android.Views;
 using AndroidX.Fragment.App;
+using Cirrious.CrossCore;
+using Cirrious.CrossCore.Core;
 using Cirrious.CrossCore.Droid;
+using Cirrious.CrossCore.Droid.Platform;
+using Cirrious.CrossCore.Droid.Views;
+using Cirrious.CrossCore.Exceptions;
 using Cirrious.CrossCore.IoC;
 using Cirrious.CrossCore.Platform;
 using Cirrious.MvvmCross.Binding.Bindings.Target.Construction;
+using Cirrious.MvvmCross.Binding.Droid.Views;
+using Cirrious.MvvmCross.Droid.Platform;
+using Cirrious.MvvmCross.Droid.Views;
 using Cirrious.MvvmCross.ViewModels;
+using Cirrious.MvvmCross.Views;
 
 namespace Cirrious.MvvmCross.Droid.Platform
 {
@@ -36,8 +48,12 @@ namespace Cirrious.MvvmCross.Droid.Platform
             get { return new List<Assembly> { GetType().Assembly }; }
         }
 
+        // The Android widgets, the binding views and the app's own views.
         protected virtual void FillViewTypes(IMvxTypeCache<View> cache)
         {
+            cache.AddAssembly(typeof(View).Assembly);
+            cache.AddAssembly(typeof(MvxListView).Assembly);
+            cache.AddAssembly(GetType().Assembly);
         }
 
         protected virtual void InitializeViewLookup()
@@ -48,11 +64,205 @@ namespace Cirrious.MvvmCross.Droid.Platform
         {
             return new MvxDebugTrace();
         }
+
+        // The start sequence, in the order its parts need each other; run once by MvxAndroidSetupSingleton.
+        internal void Initialize()
+        {
+            Mvx.RegisterSingleton<IMvxTrace>(CreateDebugTrace());
+            Mvx.RegisterSingleton<IMvxAndroidGlobals>(this);
+            Mvx.RegisterSingleton<IMvxMainThreadDispatcher>(new MvxAndroidMainThreadDispatcher());
+            Mvx.RegisterSingleton<IMvxAndroidCurrentTopActivity>(MvxAndroidCurrentTopActivity.Instance);
+
+            var app = CreateApp();
+            Mvx.RegisterSingleton<IMvxApplication>(app);
+            app.Initialize();
+
+            Mvx.RegisterSingleton<IMvxViewsContainer>(new MvxViewsContainer());
+            InitializeViewLookup();
+
+            // TODO(h-b1): the binding engine's target-factory registry (registered as
+            // IMvxTargetBindingFactoryRegistry) goes through FillTargetFactories here, and its
+            // converters are collected from ValueConverterAssemblies.
+
+            var viewTypes = new MvxTypeCache<View>();
+            Mvx.RegisterSingleton<IMvxTypeCache<View>>(viewTypes);
+            FillViewTypes(viewTypes);
+
+            Mvx.RegisterSingleton<IMvxViewModelLoader>(new MvxViewModelLoader());
+            Mvx.RegisterSingleton<IMvxViewDispatcher>(new MvxAndroidViewPresenter());
+        }
+    }
+
+    // The one set-up of the process: the app's MvxAndroidSetup subclass, found by reflection.
+    internal static class MvxAndroidSetupSingleton
+    {
+        private static readonly object Lock = new object();
+        private static MvxAndroidSetup _setup;
+
+        // Callers that come while the set-up runs wait for it.
+        public static MvxAndroidSetup EnsureInitialized(Context context)
+        {
+            lock (Lock)
+            {
+                if (_setup == null)
+                {
+                    var setupType = FindSetupType(context.GetType().Assembly);
+                    var setup = (MvxAndroidSetup)Activator.CreateInstance(setupType, context.ApplicationContext);
+                    setup.Initialize();
+                    _setup = setup;
+                }
+                return _setup;
+            }
+        }
+
+        // The starting activity's assembly first, then every loaded assembly.
+        private static Type FindSetupType(Assembly activityAssembly)
+        {
+            var candidates = SetupTypes(activityAssembly).ToList();
+            if (candidates.Count == 0)
+                candidates = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).SelectMany(SetupTypes).Distinct().ToList();
+            if (candidates.Count != 1)
+                throw new MvxException("Expected one MvxAndroidSetup subclass, found " + candidates.Count + ": " + string.Join(", ", candidates.Select(t => t.FullName)));
+            return candidates[0];
+        }
+
+        private static IEnumerable<Type> SetupTypes(Assembly assembly)
+        {
+            Type[] types;
+            try
+            {
+                types = assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                types = e.Types.Where(t => t != null).ToArray();
+            }
+            return types.Where(t => !t.IsAbstract && typeof(MvxAndroidSetup).IsAssignableFrom(t));
+        }
     }
 }
 
 namespace Cirrious.MvvmCross.Droid.Views
 {
+    // Runs inline on the main looper's thread, otherwise posts in order; an exception of posted
+    // work is traced and does not end the looper.
+    internal sealed class MvxAndroidMainThreadDispatcher : IMvxMainThreadDispatcher
+    {
+        public bool RequestMainThreadAction(Action action)
+        {
+            var looper = Looper.MainLooper;
+            if (looper.IsCurrentThread)
+                action();
+            else
+                new Handler(looper).Post(() => ExceptionMaskedAction(action));
+            return true;
+        }
+
+        private static void ExceptionMaskedAction(Action action)
+        {
+            try
+            {
+                action();
+            }
+            catch (Exception exception)
+            {
+                MvxTrace.Error("Exception masked on the main thread: {0}", exception);
+            }
+        }
+    }
+
+    // Shows a view-model request as its view's activity, started from the top activity.
+    internal sealed class MvxAndroidViewPresenter : IMvxViewDispatcher
+    {
+        public bool ShowViewModel(MvxViewModelRequest request)
+        {
+            return Mvx.Resolve<IMvxMainThreadDispatcher>().RequestMainThreadAction(() =>
+            {
+                Context context = MvxAndroidCurrentTopActivity.Instance.Activity ?? Mvx.Resolve<IMvxAndroidGlobals>().ApplicationContext;
+                context.StartActivity(MvxActivityHelper.CreateIntent(context, request.ViewModelType));
+            });
+        }
+    }
+
+    // What the Mvx activities share: intents for view models, loading the view model in OnCreate,
+    // the top-activity tracker, activity results and inflating bound layouts.
+    internal static class MvxActivityHelper
+    {
+        private const string LaunchDataKey = "MvxLaunchData";
+        private const string SubViewModelKey = "MvxSubViewModelKey";
+
+        // View models handed to child activities by CreateIntentFor. An entry is kept, weakly,
+        // after it is read: a tab host may create the child again from the same intent.
+        private static readonly object Lock = new object();
+        private static readonly Dictionary<int, WeakReference<IMvxViewModel>> SubViewModels = new Dictionary<int, WeakReference<IMvxViewModel>>();
+        private static int _nextKey;
+
+        private static MvxViewsContainer ViewsContainer
+        {
+            get { return (MvxViewsContainer)Mvx.Resolve<IMvxViewsContainer>(); }
+        }
+
+        public static Intent CreateIntent(Context context, Type viewModelType)
+        {
+            var intent = new Intent(context, ViewsContainer.GetViewType(viewModelType));
+            intent.PutExtra(LaunchDataKey, viewModelType.AssemblyQualifiedName);
+            return intent;
+        }
+
+        public static Intent CreateIntentFor(Context context, IMvxViewModel viewModel)
+        {
+            var intent = CreateIntent(context, viewModel.GetType());
+            int key;
+            lock (Lock)
+            {
+                key = ++_nextKey;
+                SubViewModels[key] = new WeakReference<IMvxViewModel>(viewModel);
+            }
+            intent.PutExtra(SubViewModelKey, key.ToString(CultureInfo.InvariantCulture));
+            return intent;
+        }
+
+        // The handed-over instance, else a new one from the request, else (started without a
+        // request, as by a deep link) one for the view model the views container maps to this view.
+        public static IMvxViewModel LoadViewModel(Activity activity)
+        {
+            MvxAndroidSetupSingleton.EnsureInitialized(activity);
+            var intent = activity.Intent;
+            var key = intent == null ? null : intent.GetStringExtra(SubViewModelKey);
+            if (key != null)
+            {
+                lock (Lock)
+                {
+                    WeakReference<IMvxViewModel> entry;
+                    IMvxViewModel handedOver;
+                    if (SubViewModels.TryGetValue(int.Parse(key, CultureInfo.InvariantCulture), out entry) && entry.TryGetTarget(out handedOver))
+                        return handedOver;
+                }
+            }
+            var typeName = intent == null ? null : intent.GetStringExtra(LaunchDataKey);
+            var viewModelType = typeName != null ? Type.GetType(typeName, true) : ViewsContainer.GetViewModelType(activity.GetType());
+            return Mvx.Resolve<IMvxViewModelLoader>().LoadViewModel(new MvxViewModelRequest(viewModelType));
+        }
+
+        public static void OnCreateOrResume(Activity activity)
+        {
+            MvxAndroidCurrentTopActivity.Instance.OnCreateOrResume(activity);
+        }
+
+        public static void OnActivityResult(int requestCode, Result resultCode, Intent data)
+        {
+            MvxIntentResultSource.OnResult(new MvxIntentResultEventArgs(requestCode, resultCode, data));
+        }
+
+        // The inflater's context (the activity) is the views' Context.
+        public static View BindingInflate(LayoutInflater inflater, int resourceId, ViewGroup root, bool attachToRoot, object dataContext)
+        {
+            var view = inflater.Inflate(resourceId, root, attachToRoot);
+            // TODO(h-b1): MvxBindingEngine.Bind(view, dataContext);
+            return view;
+        }
+    }
+
     public abstract class MvxActivity : Activity
     {
         public IMvxViewModel ViewModel { get; set; }
@@ -64,17 +274,35 @@ namespace Cirrious.MvvmCross.Droid.Views
         protected override void OnCreate(Bundle bundle)
         {
             base.OnCreate(bundle);
-            // Needs the set-up and the view-model loader, which then set ViewModel and call OnViewModelSet.
-            throw new NotImplementedException();
+            MvxActivityHelper.OnCreateOrResume(this);
+            ViewModel = LoadViewModel();
+            OnViewModelSet();
+        }
+
+        internal virtual IMvxViewModel LoadViewModel()
+        {
+            return MvxActivityHelper.LoadViewModel(this);
+        }
+
+        protected override void OnResume()
+        {
+            base.OnResume();
+            MvxActivityHelper.OnCreateOrResume(this);
+        }
+
+        protected override void OnActivityResult(int requestCode, Result resultCode, Intent data)
+        {
+            base.OnActivityResult(requestCode, resultCode, data);
+            MvxActivityHelper.OnActivityResult(requestCode, resultCode, data);
         }
 
         public override void SetContentView(int layoutResID)
         {
-            // Needs the binding engine: the layout is inflated bound to ViewModel.
-            throw new NotImplementedException();
+            SetContentView(MvxActivityHelper.BindingInflate(LayoutInflater, layoutResID, null, false, ViewModel));
         }
     }
 
+    // Shows its layout while the set-up runs on a worker thread, then starts the app's start view model.
     public abstract class MvxSplashScreenActivity : MvxActivity
     {
         private readonly int _resourceId;
@@ -86,8 +314,18 @@ namespace Cirrious.MvvmCross.Droid.Views
 
         protected override void OnCreate(Bundle bundle)
         {
-            // Needs the set-up, which shows _resourceId while it runs and then starts the app.
-            throw new NotImplementedException();
+            base.OnCreate(bundle);
+            SetContentView(_resourceId);
+            ThreadPool.QueueUserWorkItem(_ =>
+            {
+                MvxAndroidSetupSingleton.EnsureInitialized(this);
+                RunOnUiThread(() => Mvx.Resolve<IMvxAppStart>().Start());
+            });
+        }
+
+        internal override IMvxViewModel LoadViewModel()
+        {
+            return new MvxNullViewModel();
         }
     }
 
@@ -102,21 +340,32 @@ namespace Cirrious.MvvmCross.Droid.Views
         protected override void OnCreate(Bundle bundle)
         {
             base.OnCreate(bundle);
-            // Needs the set-up and the view-model loader, which then set ViewModel and call OnViewModelSet.
-            throw new NotImplementedException();
+            MvxActivityHelper.OnCreateOrResume(this);
+            ViewModel = MvxActivityHelper.LoadViewModel(this);
+            OnViewModelSet();
+        }
+
+        protected override void OnResume()
+        {
+            base.OnResume();
+            MvxActivityHelper.OnCreateOrResume(this);
+        }
+
+        protected override void OnActivityResult(int requestCode, Result resultCode, Intent data)
+        {
+            base.OnActivityResult(requestCode, resultCode, data);
+            MvxActivityHelper.OnActivityResult(requestCode, resultCode, data);
         }
 
         public override void SetContentView(int layoutResID)
         {
-            // Needs the binding engine: the layout is inflated bound to ViewModel.
-            throw new NotImplementedException();
+            SetContentView(MvxActivityHelper.BindingInflate(LayoutInflater, layoutResID, null, false, ViewModel));
         }
 
         // An intent for a tab's child activity that hands it this very view model.
         public Intent CreateIntentFor(IMvxViewModel subViewModel)
         {
-            // Needs the views container lookup and the child view-model cache.
-            throw new NotImplementedException();
+            return MvxActivityHelper.CreateIntentFor(this, subViewModel);
         }
     }
 }
@@ -134,14 +383,26 @@ namespace Cirrious.MvvmCross.Droid.Fragging
         protected override void OnCreate(Bundle bundle)
         {
             base.OnCreate(bundle);
-            // Needs the set-up and the view-model loader, which then set ViewModel and call OnViewModelSet.
-            throw new NotImplementedException();
+            MvxActivityHelper.OnCreateOrResume(this);
+            ViewModel = MvxActivityHelper.LoadViewModel(this);
+            OnViewModelSet();
+        }
+
+        protected override void OnResume()
+        {
+            base.OnResume();
+            MvxActivityHelper.OnCreateOrResume(this);
+        }
+
+        protected override void OnActivityResult(int requestCode, Result resultCode, Intent data)
+        {
+            base.OnActivityResult(requestCode, resultCode, data);
+            MvxActivityHelper.OnActivityResult(requestCode, resultCode, data);
         }
 
         public override void SetContentView(int layoutResID)
         {
-            // Needs the binding engine: the layout is inflated bound to ViewModel.
-            throw new NotImplementedException();
+            SetContentView(MvxActivityHelper.BindingInflate(LayoutInflater, layoutResID, null, false, ViewModel));
         }
     }
 }
@@ -150,13 +411,13 @@ namespace Cirrious.MvvmCross.Droid.Fragging.Fragments
 {
     public class MvxFragment : Fragment
     {
-        // Set by the host before the fragment is attached; BindingInflate binds to it.
+        // May be set before the fragment is attached; BindingInflate binds to it.
         public IMvxViewModel ViewModel { get; set; }
 
+        // Inflated by the host activity's inflater, so the views' Context is the activity.
         public View BindingInflate(int resourceId, ViewGroup root, bool attachToRoot = false)
         {
-            // Needs the binding engine.
-            throw new NotImplementedException();
+            return MvxActivityHelper.BindingInflate(Activity.LayoutInflater, resourceId, root, attachToRoot, ViewModel);
         }
     }
 }

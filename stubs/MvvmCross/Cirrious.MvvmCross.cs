@@ -6,6 +6,7 @@ using System.Linq.Expressions;
 using System.Windows.Input;
 using Cirrious.CrossCore;
 using Cirrious.CrossCore.Core;
+using Cirrious.CrossCore.Exceptions;
 
 namespace Cirrious.MvvmCross.ViewModels
 {
@@ -41,11 +42,11 @@ namespace Cirrious.MvvmCross.ViewModels
 
     public abstract class MvxNavigatingObject : MvxNotifyPropertyChanged
     {
+        // The view dispatcher shows the view of TViewModel, which then loads a new TViewModel.
         protected bool ShowViewModel<TViewModel>()
             where TViewModel : IMvxViewModel
         {
-            // Needs the view presenter.
-            throw new NotImplementedException();
+            return Mvx.Resolve<IMvxViewDispatcher>().ShowViewModel(new MvxViewModelRequest(typeof(TViewModel)));
         }
     }
 
@@ -100,6 +101,42 @@ namespace Cirrious.MvvmCross.ViewModels
         }
     }
 
+    public class MvxViewModelRequest
+    {
+        public MvxViewModelRequest(Type viewModelType)
+        {
+            ViewModelType = viewModelType;
+        }
+
+        public Type ViewModelType { get; private set; }
+    }
+
+    public interface IMvxViewModelLoader
+    {
+        IMvxViewModel LoadViewModel(MvxViewModelRequest request);
+    }
+
+    // Builds the view model by constructor injection and starts it.
+    internal class MvxViewModelLoader : IMvxViewModelLoader
+    {
+        public IMvxViewModel LoadViewModel(MvxViewModelRequest request)
+        {
+            var viewModel = (IMvxViewModel)Mvx.IocConstruct(request.ViewModelType);
+            viewModel.Start();
+            return viewModel;
+        }
+    }
+
+    public interface IMvxViewDispatcher
+    {
+        bool ShowViewModel(MvxViewModelRequest request);
+    }
+
+    // The view model of a view that has nothing to show (the splash screen).
+    internal sealed class MvxNullViewModel : MvxViewModel
+    {
+    }
+
     public interface IMvxApplication
     {
         void Initialize();
@@ -138,6 +175,47 @@ namespace Cirrious.MvvmCross.Views
     public interface IMvxViewsContainer
     {
         void AddAll(IDictionary<Type, Type> viewModelViewLookup);
+    }
+
+    // View-model type to view type; a later entry for a view-model type replaces the earlier one.
+    internal class MvxViewsContainer : IMvxViewsContainer
+    {
+        private readonly object _lock = new object();
+        private readonly Dictionary<Type, Type> _bindingMap = new Dictionary<Type, Type>();
+
+        public void AddAll(IDictionary<Type, Type> viewModelViewLookup)
+        {
+            lock (_lock)
+            {
+                foreach (var pair in viewModelViewLookup)
+                    _bindingMap[pair.Key] = pair.Value;
+            }
+        }
+
+        public Type GetViewType(Type viewModelType)
+        {
+            lock (_lock)
+            {
+                Type viewType;
+                if (!_bindingMap.TryGetValue(viewModelType, out viewType))
+                    throw new MvxException("View not found for " + viewModelType.FullName);
+                return viewType;
+            }
+        }
+
+        // For a view started without a request (deep link).
+        public Type GetViewModelType(Type viewType)
+        {
+            lock (_lock)
+            {
+                foreach (var pair in _bindingMap)
+                {
+                    if (pair.Value == viewType)
+                        return pair.Key;
+                }
+            }
+            throw new MvxException("View model not found for view " + viewType.FullName);
+        }
     }
 }
 
