@@ -70,7 +70,7 @@ namespace Android.App
         public virtual ActionBar ActionBar => actionBar ??= new ActionBar(this);
         public virtual MenuInflater MenuInflater => menuInflater ??= new MenuInflater(this);
         public virtual LayoutInflater LayoutInflater => layoutInflater ??= LayoutInflater.FromContext(this);
-        public bool IsFinishing { get; private set; }
+        internal bool IsFinishing { get; private set; }
         public virtual View CurrentFocus => Window.CurrentFocus;
 
         // The window manager and its display come with the stand-in device.
@@ -110,9 +110,7 @@ namespace Android.App
 
         public void StartActivityForResult(Intent intent, int requestCode) => ActivityThread.StartActivity(this, intent, requestCode);
 
-        public void SetResult(Result resultCode) => SetResult(resultCode, null);
-
-        public void SetResult(Result resultCode, Intent data)
+        internal void SetResult(Result resultCode, Intent data)
         {
             this.resultCode = resultCode;
             resultData = data;

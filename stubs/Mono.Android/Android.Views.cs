@@ -357,7 +357,7 @@ namespace Android.Views
         }
 
         // The context the inflated views get.
-        public virtual Context Context { get; }
+        internal Context Context { get; }
 
         public static LayoutInflater FromContext(Context context) => new PhoneLayoutInflater(context);
 
