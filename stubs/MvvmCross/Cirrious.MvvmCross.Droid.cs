@@ -18,7 +18,9 @@ using Cirrious.CrossCore.Droid.Views;
 using Cirrious.CrossCore.Exceptions;
 using Cirrious.CrossCore.IoC;
 using Cirrious.CrossCore.Platform;
+using Cirrious.MvvmCross.Binding.Binders;
 using Cirrious.MvvmCross.Binding.Bindings.Target.Construction;
+using Cirrious.MvvmCross.Binding.Droid.BindingContext;
 using Cirrious.MvvmCross.Binding.Droid.Views;
 using Cirrious.MvvmCross.Droid.Platform;
 using Cirrious.MvvmCross.Droid.Views;
@@ -80,9 +82,14 @@ namespace Cirrious.MvvmCross.Droid.Platform
             Mvx.RegisterSingleton<IMvxViewsContainer>(new MvxViewsContainer());
             InitializeViewLookup();
 
-            // TODO(h-b1): the binding engine's target-factory registry (registered as
-            // IMvxTargetBindingFactoryRegistry) goes through FillTargetFactories here, and its
-            // converters are collected from ValueConverterAssemblies.
+            // The registry keeps the standard targets apart, so the app's registrations win.
+            var registry = new MvxTargetBindingFactoryRegistry();
+            Mvx.RegisterSingleton<IMvxTargetBindingFactoryRegistry>(registry);
+            FillTargetFactories(registry);
+
+            var converters = new MvxValueConverterRegistry();
+            converters.AddOrOverwriteFrom(ValueConverterAssemblies);
+            Mvx.RegisterSingleton<IMvxValueConverterLookup>(converters);
 
             var viewTypes = new MvxTypeCache<View>();
             Mvx.RegisterSingleton<IMvxTypeCache<View>>(viewTypes);
@@ -258,7 +265,7 @@ namespace Cirrious.MvvmCross.Droid.Views
         public static View BindingInflate(LayoutInflater inflater, int resourceId, ViewGroup root, bool attachToRoot, object dataContext)
         {
             var view = inflater.Inflate(resourceId, root, attachToRoot);
-            // TODO(h-b1): MvxBindingEngine.Bind(view, dataContext);
+            MvxBindingEngine.Bind(view, dataContext);
             return view;
         }
     }

@@ -19,6 +19,7 @@ using Xunit;
 namespace TorbenoMobile.Tests
 {
     // Views are built in code with the MvxBind text the layout inflater would record.
+    [Collection(MvxStartTests.Collection)]
     public class BindingTests
     {
         private readonly Context context = new ContextWrapper(null);

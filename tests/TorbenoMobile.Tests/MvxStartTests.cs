@@ -5,6 +5,7 @@ using Android.App;
 using Android.Content;
 using Android.OS;
 using Cirrious.CrossCore;
+using Cirrious.CrossCore.Droid.Platform;
 using Cirrious.MvvmCross.Droid.Platform;
 using Cirrious.MvvmCross.Droid.Views;
 using Cirrious.MvvmCross.ViewModels;
@@ -17,8 +18,12 @@ namespace TorbenoMobile.Tests
     // The MvvmCross start on the stand-in device: the set-up found by reflection, the view-model
     // loader and main-thread dispatching. The set-up of this assembly is found first because the
     // started activity lives here.
+    [Collection(Collection)]
     public class MvxStartTests
     {
+        // The classes that register in the process-wide Mvx container run one after another.
+        public const string Collection = "Mvx container";
+
         static readonly Instrumentation Device = new Instrumentation();
 
         static ProjectView StartProjectView()
@@ -35,6 +40,29 @@ namespace TorbenoMobile.Tests
             Assert.Same(Mvx.Resolve<ICatalog>(), viewModel.Catalog);
             Assert.Same(Device.TargetContext, viewModel.Context);
             Assert.True(viewModel.Started);
+        }
+
+        [Fact]
+        public void ShowViewModelStartsTheMappedViewFromTheTopActivity()
+        {
+            var project = StartProjectView();
+
+            ((ProjectViewModel)project.ViewModel).ShowDetail();
+            Device.WaitForIdleSync();
+
+            var top = Assert.IsType<DetailView>(Mvx.Resolve<IMvxAndroidCurrentTopActivity>().Activity);
+            Assert.Same(Mvx.Resolve<ICatalog>(), Assert.IsType<DetailViewModel>(top.ViewModel).Catalog);
+        }
+
+        [Fact]
+        public void TabChildActivityGetsTheViewModelInstanceOfItsIntent()
+        {
+            var tabs = (ProjectTabsView)Device.StartActivitySync(new Intent(Device.TargetContext, typeof(ProjectTabsView)));
+            var detail = new DetailViewModel(new BasicCatalog());
+
+            var child = Device.StartActivitySync(tabs.CreateIntentFor(detail));
+
+            Assert.Same(detail, ((DetailView)child).ViewModel);
         }
 
         [Fact]
@@ -77,9 +105,36 @@ namespace TorbenoMobile.Tests
             {
                 Started = true;
             }
+
+            public void ShowDetail()
+            {
+                ShowViewModel<DetailViewModel>();
+            }
+        }
+
+        public class DetailViewModel : MvxViewModel
+        {
+            public DetailViewModel(ICatalog catalog)
+            {
+                Catalog = catalog;
+            }
+
+            public ICatalog Catalog { get; }
+        }
+
+        public class ProjectTabsViewModel : MvxViewModel
+        {
         }
 
         public class ProjectView : MvxActivity
+        {
+        }
+
+        public class ProjectTabsView : MvxTabActivity
+        {
+        }
+
+        public class DetailView : MvxActivity
         {
         }
 
@@ -104,7 +159,12 @@ namespace TorbenoMobile.Tests
 
             protected override void InitializeViewLookup()
             {
-                Mvx.Resolve<IMvxViewsContainer>().AddAll(new Dictionary<Type, Type> { { typeof(ProjectViewModel), typeof(ProjectView) } });
+                Mvx.Resolve<IMvxViewsContainer>().AddAll(new Dictionary<Type, Type>
+                {
+                    { typeof(ProjectViewModel), typeof(ProjectView) },
+                    { typeof(DetailViewModel), typeof(DetailView) },
+                    { typeof(ProjectTabsViewModel), typeof(ProjectTabsView) },
+                });
             }
         }
     }
