@@ -121,14 +121,54 @@ namespace Android.OS
 
         internal bool IsIdle => queue.Count == 0;
 
-        // As on Android, an exception thrown by posted work is not caught by the looper.
+        // As on Android, an exception thrown by posted work is not caught by the looper. As in
+        // Xamarin.Android, awaits on the main thread continue on it.
         void Loop()
         {
+            SynchronizationContext.SetSynchronizationContext(new LooperSynchronizationContext(this));
             foreach (var action in queue.GetConsumingEnumerable())
             {
                 action();
             }
         }
+    }
+
+    sealed class LooperSynchronizationContext : SynchronizationContext
+    {
+        readonly Looper looper;
+
+        internal LooperSynchronizationContext(Looper looper)
+        {
+            this.looper = looper;
+        }
+
+        public override void Post(SendOrPostCallback d, object state) => looper.Enqueue(() => d(state));
+
+        public override void Send(SendOrPostCallback d, object state)
+        {
+            if (looper.IsCurrentThread)
+            {
+                d(state);
+                return;
+            }
+            using (var done = new ManualResetEventSlim())
+            {
+                looper.Enqueue(() =>
+                {
+                    try
+                    {
+                        d(state);
+                    }
+                    finally
+                    {
+                        done.Set();
+                    }
+                });
+                done.Wait();
+            }
+        }
+
+        public override SynchronizationContext CreateCopy() => this;
     }
 
     public class Handler : Java.Lang.Object
