@@ -30,7 +30,7 @@ namespace Torbeno.Mobile
             get { return bus; }
         }
 
-        public IBouncer Bouncer { get; set; }
+        public IBouncer Bouncer { get; set; } = new Bouncer();
 
         private readonly Torbeno.Mobile.NorroTor.AppState state;
         public Torbeno.Mobile.NorroTor.AppState State

@@ -1,5 +1,8 @@
-// Stand-in for Xamarin.Essentials (Android build): the geolocation, platform and main-thread members the app calls.
+// Stand-in for Xamarin.Essentials (Android build): the geolocation, platform, main-thread and secure-storage members the app calls.
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text.Json;
 using System.Threading.Tasks;
 using Android.App;
 using Android.Content.PM;
@@ -96,6 +99,72 @@ namespace Xamarin.Essentials
             else
             {
                 new Handler(Looper.MainLooper).Post(action);
+            }
+        }
+    }
+
+    // The device's secure storage: on the stand-in device a file in the device data folder (the
+    // Personal folder), keeping each key's text as it was set.
+    public static class SecureStorage
+    {
+        static readonly object padlock = new object();
+
+        static string FilePath => Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), "securestorage.json");
+
+        static Dictionary<string, string> Load()
+        {
+            return File.Exists(FilePath) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(FilePath)) : new Dictionary<string, string>();
+        }
+
+        static void Store(Dictionary<string, string> values)
+        {
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(values));
+        }
+
+        public static Task<string> GetAsync(string key)
+        {
+            if (string.IsNullOrWhiteSpace(key))
+            {
+                throw new ArgumentNullException(nameof(key));
+            }
+
+            lock (padlock)
+            {
+                return Task.FromResult(Load().TryGetValue(key, out var value) ? value : null);
+            }
+        }
+
+        public static Task SetAsync(string key, string value)
+        {
+            if (string.IsNullOrWhiteSpace(key))
+            {
+                throw new ArgumentNullException(nameof(key));
+            }
+            if (value == null)
+            {
+                throw new ArgumentNullException(nameof(value));
+            }
+
+            lock (padlock)
+            {
+                var values = Load();
+                values[key] = value;
+                Store(values);
+            }
+            return Task.CompletedTask;
+        }
+
+        public static bool Remove(string key)
+        {
+            lock (padlock)
+            {
+                var values = Load();
+                if (!values.Remove(key))
+                {
+                    return false;
+                }
+                Store(values);
+                return true;
             }
         }
     }
