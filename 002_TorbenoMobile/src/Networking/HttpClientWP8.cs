@@ -99,7 +99,8 @@ namespace Torbeno.Mobile.Networking
                 {
                     var part = new StringContent(field.Value ?? "", Encoding.UTF8);
                     part.Headers.ContentType = null;
-                    content.Add(part, field.Key);
+                    part.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data") { Name = Quote(field.Key) };
+                    content.Add(part);
                 }
                 foreach (var fileUri in fileUris ?? Enumerable.Empty<Uri>())
                 {
@@ -109,8 +110,9 @@ namespace Torbeno.Mobile.Networking
                         throw new FileNotFoundException("File does not exists at [ " + fileUri.OriginalString + " ].", fileUri.OriginalString);
                     }
                     var part = new StreamContent(stream);
+                    part.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data") { Name = Quote("file"), FileName = Quote(await getFileName(fileUri).ConfigureAwait(false)) };
                     part.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
-                    content.Add(part, "file", await getFileName(fileUri).ConfigureAwait(false));
+                    content.Add(part);
                 }
                 var request = new HttpRequestMessage(HttpMethod.Post, uri) { Content = content };
                 return await SendAsync(request, observe, response => response.Content.ReadAsStringAsync(), CancellationToken.None).ConfigureAwait(false);
@@ -124,6 +126,11 @@ namespace Torbeno.Mobile.Networking
                 Content = new StringContent(json ?? "", Encoding.UTF8, "application/json")
             };
             return SendAsync(request, observe, response => response.Content.ReadAsStringAsync(), CancellationToken.None);
+        }
+
+        private static string Quote(string value)
+        {
+            return "\"" + value + "\"";
         }
 
         public void Dispose()
