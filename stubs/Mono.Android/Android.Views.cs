@@ -98,13 +98,16 @@ namespace Android.Views
         internal Drawable Background { get; private set; }
         internal IOnTouchListener TouchListener { get; private set; }
 
+        // The MvxBind text of this view's layout element: the layout inflater records it, MvvmCross binds it.
+        public string BindingText { get; set; }
+
         // The window a view is attached to comes with the stand-in device.
         public IBinder WindowToken => throw new NotImplementedException();
 
         public event EventHandler Click;
         public event EventHandler<LongClickEventArgs> LongClick;
 
-        internal virtual bool PerformClick()
+        public virtual bool PerformClick()
         {
             if (Click == null)
             {
@@ -239,11 +242,11 @@ namespace Android.Views
         {
         }
 
-        internal int ChildCount => children.Count;
+        public int ChildCount => children.Count;
 
         public View GetChildAt(int index) => index >= 0 && index < children.Count ? children[index] : null;
 
-        internal void AddView(View child)
+        public void AddView(View child)
         {
             if (child.Parent != null)
             {
@@ -348,12 +351,31 @@ namespace Android.Views
         public int Width { get; }
     }
 
-    // The inflater of a context and building views from the app's layout XML come with the stand-in device.
+    // The inflater of a context: its views get that context.
     public abstract class LayoutInflater : Java.Lang.Object
     {
-        public static LayoutInflater FromContext(Context context) => throw new NotImplementedException();
+        protected LayoutInflater(Context context)
+        {
+            Context = context;
+        }
 
-        public virtual View Inflate(int resource, ViewGroup root) => throw new NotImplementedException();
+        // The context the inflated views get.
+        internal Context Context { get; }
+
+        public static LayoutInflater FromContext(Context context) => new PhoneLayoutInflater(context);
+
+        public virtual View Inflate(int resource, ViewGroup root) => Inflate(resource, root, root != null);
+
+        // Building views from the app's layout XML comes with the stand-in device.
+        public virtual View Inflate(int resource, ViewGroup root, bool attachToRoot) => throw new NotImplementedException();
+    }
+
+    internal sealed class PhoneLayoutInflater : LayoutInflater
+    {
+        internal PhoneLayoutInflater(Context context)
+            : base(context)
+        {
+        }
     }
 
     public class MenuInflater : Java.Lang.Object
