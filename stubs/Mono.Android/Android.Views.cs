@@ -95,16 +95,22 @@ namespace Android.Views
         public bool VerticalScrollBarEnabled { get; set; } = true;
         public bool ScrollbarFadingEnabled { get; set; } = true;
         public ScrollbarStyles ScrollBarStyle { get; set; }
-        internal Drawable Background { get; private set; }
+        public Drawable Background { get; set; }
+        internal int BackgroundResource { get; private set; }
+        public ViewGroup.LayoutParams LayoutParameters { get; set; }
         internal IOnTouchListener TouchListener { get; private set; }
+
+        // The MvxBind text of this view's layout element: the layout inflater records it, MvvmCross binds it.
+        public string BindingText { get; set; }
 
         // The window a view is attached to comes with the stand-in device.
         public IBinder WindowToken => throw new NotImplementedException();
 
         public event EventHandler Click;
         public event EventHandler<LongClickEventArgs> LongClick;
+        public event EventHandler<FocusChangeEventArgs> FocusChange;
 
-        internal virtual bool PerformClick()
+        public virtual bool PerformClick()
         {
             if (Click == null)
             {
@@ -138,11 +144,21 @@ namespace Android.Views
 
         public bool RequestFocus()
         {
-            IsFocused = true;
+            SetFocused(true);
             return true;
         }
 
-        public void ClearFocus() => IsFocused = false;
+        public void ClearFocus() => SetFocused(false);
+
+        void SetFocused(bool hasFocus)
+        {
+            if (IsFocused == hasFocus)
+            {
+                return;
+            }
+            IsFocused = hasFocus;
+            FocusChange?.Invoke(this, new FocusChangeEventArgs(hasFocus));
+        }
 
         internal void Layout(int l, int t, int r, int b)
         {
@@ -159,6 +175,12 @@ namespace Android.Views
         }
 
         public virtual void SetBackgroundColor(Color color) => Background = new ColorDrawable(color);
+
+        public void SetBackgroundResource(int resid) => BackgroundResource = resid;
+
+        // Measuring needs the layout pass of the stand-in device.
+        public void Measure(int widthMeasureSpec, int heightMeasureSpec) => throw new NotImplementedException();
+        public int MeasuredHeight => throw new NotImplementedException();
 
         public void SetOnTouchListener(IOnTouchListener l) => TouchListener = l;
 
@@ -239,11 +261,23 @@ namespace Android.Views
         {
         }
 
-        internal int ChildCount => children.Count;
+        public class LayoutParams : Java.Lang.Object
+        {
+            public LayoutParams(int width, int height)
+            {
+                Width = width;
+                Height = height;
+            }
+
+            public int Width { get; set; }
+            public int Height { get; set; }
+        }
+
+        public int ChildCount => children.Count;
 
         public View GetChildAt(int index) => index >= 0 && index < children.Count ? children[index] : null;
 
-        internal void AddView(View child)
+        public void AddView(View child)
         {
             if (child.Parent != null)
             {
@@ -348,12 +382,31 @@ namespace Android.Views
         public int Width { get; }
     }
 
-    // The inflater of a context and building views from the app's layout XML come with the stand-in device.
+    // The inflater of a context: its views get that context.
     public abstract class LayoutInflater : Java.Lang.Object
     {
-        public static LayoutInflater FromContext(Context context) => throw new NotImplementedException();
+        protected LayoutInflater(Context context)
+        {
+            Context = context;
+        }
 
-        public virtual View Inflate(int resource, ViewGroup root) => throw new NotImplementedException();
+        // The context the inflated views get.
+        internal Context Context { get; }
+
+        public static LayoutInflater FromContext(Context context) => new PhoneLayoutInflater(context);
+
+        public virtual View Inflate(int resource, ViewGroup root) => Inflate(resource, root, root != null);
+
+        // Building views from the app's layout XML comes with the stand-in device.
+        public virtual View Inflate(int resource, ViewGroup root, bool attachToRoot) => throw new NotImplementedException();
+    }
+
+    internal sealed class PhoneLayoutInflater : LayoutInflater
+    {
+        internal PhoneLayoutInflater(Context context)
+            : base(context)
+        {
+        }
     }
 
     public class MenuInflater : Java.Lang.Object
