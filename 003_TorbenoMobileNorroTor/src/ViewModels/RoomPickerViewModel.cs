@@ -74,7 +74,7 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
             menuItemQRScan.Click += menuItemQRScan_Click;
             menuItems.Add(menuItemQRScan);
 
-            this.ItemsInternal = (IEnumerable<ApplicationBarMenuItem>)menuItems;
+            this.ItemsInternal = menuItems;
 
             SetLoopValues(roomIdentifier);
 
