@@ -4,8 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Threading.Tasks;
 
-using Torbeno.Extensions;
-using Torbeno.Logging;
 using Torbeno.Mobile.Data;
 using SQLite;
 

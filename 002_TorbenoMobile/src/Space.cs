@@ -11,7 +11,6 @@ using System.Net.Http.Handlers;
 using System.IO;
 using System.Collections.Concurrent;
 using Torbeno.Mobile.NorroTor;
-using Torbeno.Logging;
 
 namespace Torbeno.Mobile
 {

@@ -1,7 +1,5 @@
 using System;
-using Torbeno.Mobile.Client;
 using Torbeno.Mobile.Core;
-using Torbeno.Mobile.Localization;
 
 namespace Torbeno.Mobile
 {

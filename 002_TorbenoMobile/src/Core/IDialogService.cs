@@ -11,11 +11,9 @@ using PageFiles;
 using System.Security.Policy;
 
 using System.Threading.Tasks;
-using Torbeno.Hal.Operation;
 using Torbeno.Mobile.Data;
 using Torbeno.Mobile.Platform;
 using Torbeno.Mobile.NorroTor.ViewModels;
-using Torbeno.Mobile.PageFiles;
 using IdentityModel.OidcClient;
 
 namespace Torbeno.Mobile.Core

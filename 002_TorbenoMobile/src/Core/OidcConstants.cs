@@ -1,5 +1,4 @@
 using IdentityModel.OidcClient;
-using Torbeno.Mobile.Services;
 using System.Net.Http;
 using Newtonsoft.Json;
 using Cirrious.CrossCore;

@@ -4,7 +4,6 @@ namespace Torbeno.Mobile.Data
     using Torbeno.Dto;
     using Torbeno.Mobile;
     using Torbeno.Mobile.NorroTor;
-    using Torbeno.Utils;
     using System;
     using System.Collections.Generic;
     using System.Linq;

@@ -1,8 +1,5 @@
 using System;
 using Torbeno.Dto;
-using Torbeno.Models;
-using Torbeno.Requests;
-using Torbeno.Responses;
 
 namespace Torbeno.Mobile.Data
 {

@@ -1,4 +1,3 @@
-using Torbeno.Net;
 using System;
 using System.Threading.Tasks;
 

@@ -1,9 +1,7 @@
 using Android.Graphics;
 using Cirrious.MvvmCross.ViewModels;
-using Torbeno.Mobile.NorroTor.Resources;
 using Torbeno.Mobile.NorroTor.ViewModels;
 using Torbeno.Mobile.NorroTor.ViewModels.Tree3;
-using Torbeno.Scripting.JavaScript.Compiled;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,7 +9,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using WorkSpace;
 using Xamarin.Essentials;
 using XColor = Android.Graphics.Color;
 

@@ -1,4 +1,3 @@
-using WorkSpace;
 
 namespace Torbeno.Mobile.NorroTor
 {

@@ -1,11 +1,9 @@
 using Cirrious.MvvmCross.ViewModels;
-using Torbeno.Mobile.NorroTor.Resources;
 using Torbeno.Mobile.NorroTor.ViewModels;
 using System;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
-using WorkSpace;
 
 namespace Torbeno.Mobile.NorroTor
 {

@@ -10,8 +10,6 @@ using Android.Graphics;
 using Android.Media;
 using Android.Text;
 using Newtonsoft.Json;
-using Torbeno.Common;
-using Torbeno.Common.Networking;
 using Torbeno.Dto;
 using Torbeno.Mobile.Data;
 using Torbeno.Mobile.Networking;

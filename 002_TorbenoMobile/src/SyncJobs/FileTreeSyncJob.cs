@@ -1,11 +1,9 @@
 using Newtonsoft.Json;
 using PageFiles.Tree;
 using Torbeno.Dto;
-using Torbeno.Mobile.Common.NorroTor.UserMessages;
 using Torbeno.Mobile.Data;
 using Torbeno.Mobile.Networking;
 using Torbeno.Mobile.NorroTor;
-using Torbeno.Mobile.NorroTor.UserMessages;
 using Torbeno.Mobile.NorroTor.ViewModels;
 using NorroTor;
 using System;
@@ -18,7 +16,6 @@ using System.Reactive.Concurrency;
 using System.Reactive.Subjects;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Threading;
 
 
 namespace Torbeno.Mobile.SyncJobs

@@ -7,7 +7,6 @@ using Torbeno.Dto;
 using Torbeno.Mobile.Data;
 using Torbeno.Mobile.Networking;
 using Torbeno.Mobile.NorroTor;
-using Torbeno.Mobile.NorroTor.UserMessages;
 
 
 namespace Torbeno.Mobile.SyncJobs

@@ -8,7 +8,6 @@ using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using NLog;
-using Torbeno.Common.IO;
 using Torbeno.Dto;
 using Torbeno.Mobile.Data;
 using Torbeno.Mobile.Networking;

@@ -8,7 +8,6 @@ using Torbeno.Mobile.Data;
 using Torbeno.Mobile.Networking;
 using Torbeno.Mobile.NorroTor;
 using System.Reactive.Subjects;
-using Torbeno.Mobile.Components;
 using ServiceStack.Text;
 
 namespace Torbeno.Mobile.SyncJobs

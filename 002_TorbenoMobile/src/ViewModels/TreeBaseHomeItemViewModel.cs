@@ -1,7 +1,6 @@
 using System.Reactive.Concurrency;
 using Torbeno;
 using Torbeno.Mobile.Core;
-using Torbeno.Mobile.ViewModels.Interfaces;
 
 namespace Torbeno.Mobile.ViewModels
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Xml.Serialization;
-using Torbeno.Mobile.NorroTor.Views.Tree3;
 using Torbeno.Mobile.NorroTor.ViewModels.Tree3;
 
 namespace Torbeno.Mobile.NorroTor.ViewModels

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Serialization;
 using System.Threading;
-using Torbeno.Mobile.NorroTor.Views.Tree3;
 using Torbeno.Mobile.NorroTor.ViewModels.Tree3;
 using System.Windows.Input;
 using Android.Views;

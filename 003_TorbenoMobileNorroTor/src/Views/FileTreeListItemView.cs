@@ -5,7 +5,6 @@ using Android.Views;
 using Cirrious.MvvmCross.Views;
 using Cirrious.MvvmCross.Droid.Views;
 using Torbeno.Mobile.NorroTor.ViewModels;
-using Torbeno.Mobile.Api.UIModels.Tree3;
 
 namespace Torbeno.Mobile.NorroTor.Views
 {

@@ -6,7 +6,6 @@ using Android.Widget;
 using Cirrious.MvvmCross.Binding.BindingContext;
 using Cirrious.MvvmCross.Droid.Views;
 using Torbeno.Mobile.NorroTor.ViewModels;
-using Torbeno.Mobile.Api.MasterData;
 
 namespace Torbeno.Mobile.NorroTor.Views
 {

@@ -8,7 +8,6 @@ using Android.Webkit;
 using Cirrious.MvvmCross.Binding.BindingContext;
 using Cirrious.MvvmCross.Droid.Fragging.Fragments;
 using static Android.Views.ViewGroup;
-using Torbeno.Common.Resources;
 using Torbeno.Mobile.NorroTor.ViewModels;
 using Android.Content.PM;
 using Java.IO;

@@ -17,7 +17,6 @@ using View = Android.Views.View;
 using Point = System.Drawing.Point;
 using Rect = Android.Graphics.Rect;
 using String = System.String;
-using Torbeno.Mobile.Camera.Views;
 using NLog;
 using Cirrious.CrossCore;
 using Cirrious.CrossCore.Droid.Platform;

@@ -1,4 +1,3 @@
-using Torbeno.Mobile.Core.Messages;
 using Torbeno.Mobile.Data;
 using Torbeno.Mobile.NorroTor.ViewModels;
 using Torbeno.Mobile.NorroTor.ViewModels.Tree3;
@@ -17,7 +16,6 @@ using Size = System.Drawing.Size;
 using Cirrious.CrossCore;
 using System.Collections;
 using Torbeno.Mobile.Core;
-using Torbeno.Mobile.NorroTor.ViewModels.Builder;
 using Torbeno.Mobile.SyncJobs;
 using System.Collections.ObjectModel;
 using Android.Content;

@@ -1,5 +1,4 @@
 using System;
-using Gcn;
 
 namespace Torbeno.Mobile.NorroTor.ViewModels
 {

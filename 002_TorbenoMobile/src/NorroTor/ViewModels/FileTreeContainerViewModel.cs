@@ -9,9 +9,6 @@ using Torbeno.Mobile.Core;
 using Torbeno.Mobile.Data;
 using Torbeno.Mobile.NorroTor.ViewModels.Tree3;
 using Torbeno.Mobile.NorroTor.Views;
-using Torbeno.Mobile.RemoteInterface;
-using Torbeno.Mobile.RemoteInterface.DataContainer;
-using Torbeno.Mobile.RemoteInterface.Util;
 
 namespace Torbeno.Mobile.NorroTor.ViewModels
 {

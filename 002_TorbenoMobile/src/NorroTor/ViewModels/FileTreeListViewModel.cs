@@ -7,7 +7,6 @@ using PageFiles.Tree;
 using Torbeno;
 using Torbeno.Mobile.Core;
 using Torbeno.Mobile.Data;
-using Torbeno.Model;
 using Torbeno.Mobile.NorroTor.ViewModels.Tree3;
 using System;
 using System.Collections.Generic;

@@ -1,11 +1,7 @@
 using Cirrious.MvvmCross.ViewModels;
 using Torbeno.Mobile.Data;
-using Torbeno.Mobile.NorroTor.Modules.Tree;
-using Torbeno.Mobile.NorroTor.Report;
 using Torbeno.Mobile.NorroTor.ViewModels.Tree3;
 using Torbeno.Mobile.ViewModels;
-using Torbeno.Mobile.ViewModels.ForeignObject;
-using Torbeno.Mobile.Views;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using System.IO.Compression;
-using OfflineStorage;
 using Torbeno;
 using System.Net.Http;
 

@@ -1,5 +1,3 @@
-using Torbeno.Mobile.NorroTor.Properties;
-using Torbeno.Mobile.NorroTor.Views.Tree3;
 using System;
 using System.Windows.Input;
 

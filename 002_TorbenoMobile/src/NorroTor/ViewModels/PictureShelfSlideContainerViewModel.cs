@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using Torbeno.Mobile.Common;
-using Torbeno.Mobile.Common.Responsive;
 
 namespace Torbeno.Mobile.NorroTor.ViewModels
 {

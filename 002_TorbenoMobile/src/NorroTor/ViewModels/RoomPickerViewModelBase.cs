@@ -2,7 +2,6 @@ using Torbeno.Mobile.NorroTor.ViewModels.Tree3;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Gcn;
 
 namespace Torbeno.Mobile.NorroTor.ViewModels
 {

@@ -2,11 +2,9 @@ using System;
 using Cirrious.CrossCore;
 using Cirrious.CrossCore.Droid.Platform;
 using Cirrious.MvvmCross.ViewModels;
-using Torbeno.Mobile.Commands;
 using Torbeno.Mobile.Core;
 using Torbeno.Mobile.Data;
 
-using Torbeno.Mobile.Views.Controls;
 
 namespace Torbeno.Mobile.NorroTor.ViewModels
 {

@@ -1,6 +1,5 @@
 using System.Reactive.Linq;
 using System.Windows;
-using Torbeno.Data;
 using Torbeno.Mobile.Core;
 
 namespace Torbeno.Mobile.NorroTor.ViewModels

@@ -7,12 +7,10 @@ using System.Windows.Input;
 using Cirrious.CrossCore;
 using Cirrious.CrossCore.Droid.Platform;
 using Cirrious.MvvmCross.ViewModels;
-using Torbeno.Mobile.Commands;
 using Torbeno.Mobile.Core;
 using Torbeno.Mobile.Data;
 using Torbeno.Mobile.ViewModels.Settings;
 
-using Torbeno.Mobile.Views.Controls;
 
 namespace Torbeno.Mobile.NorroTor.ViewModels
 {

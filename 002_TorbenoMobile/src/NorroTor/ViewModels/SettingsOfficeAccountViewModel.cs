@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using Cirrious.CrossCore;
 using Cirrious.MvvmCross.ViewModels;
-using Torbeno.AndroidFragging.Interfaces;
 using Android.App;
 using Android.Content;
 using Android.OS;
@@ -21,7 +20,6 @@ using Cirrious.MvvmCross.Plugins.JsonLocalization;
 using NLog;
 using Torbeno;
 using Torbeno.Mobile.Core;
-using Torbeno.Mobile.Ps.ViewModels;
 using ServiceStack.Text;
 
 namespace Torbeno.Mobile.NorroTor.ViewModels

@@ -5,11 +5,6 @@ using System.Windows;
 using System.Windows.Input;
 using Cirrious.MvvmCross;
 using Torbeno.Mobile.Core;
-using Torbeno.Mobile.NorroTor.Services;
-using Torbeno.Mobile.NorroTor.Services.iOs;
-using Torbeno.Mobile.Core.Views;
-using Torbeno.Mobile.NorroTor.Views.Mobile;
-using Torbeno.Mobile.NorroTor.Services.Android;
 using Android.App;
 
 namespace Torbeno.Mobile.NorroTor.ViewModels

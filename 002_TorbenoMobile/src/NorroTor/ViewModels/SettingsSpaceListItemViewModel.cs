@@ -1,9 +1,7 @@
 using Cirrious.MvvmCross;
-using Torbeno.Mobile.NorroTor.Services;
 using System;
 using System.Linq;
 using System.Windows.Input;
-using Torbeno.Mobile.NorroTor.Services.Android;
 
 namespace Torbeno.Mobile.NorroTor.ViewModels
 {

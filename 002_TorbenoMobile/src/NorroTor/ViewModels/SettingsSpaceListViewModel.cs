@@ -3,16 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using Torbeno.Mobile.NorroTor.Services;
 using Cirrious.MvvmCross;
 using static Torbeno.Tree3Info;
 using Torbeno.Mobile.Networking;
 using Torbeno.Mobile.Data;
-using Torbeno.Mobile.Core.Views;
-using Torbeno.Mobile.NorroTor.Services.Android;
-using Torbeno.Mobile.NorroTor.Services.iOs;
 using Torbeno.Mobile.NorroTor.Views;
-using Torbeno.Mobile.NorroTor.Views.Mobile;
 using System.Windows.Input;
 
 namespace Torbeno.Mobile.NorroTor.ViewModels

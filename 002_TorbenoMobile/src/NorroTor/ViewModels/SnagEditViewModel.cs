@@ -11,7 +11,6 @@ using Torbeno.Mobile.NorroTor.ViewModels.Tree3;
 using Torbeno.Mobile.ViewModels;
 using Torbeno.Mobile.ViewModels.Tree3;
 using System.Collections.Generic;
-using Torbeno.Mobile.Views.Tree3;
 using System.Windows;
 
 namespace Torbeno.Mobile.NorroTor.ViewModels

@@ -1,4 +1,3 @@
-using Torbeno.Mobile.AndroidLocalization;
 using Torbeno.Mobile.NorroTor.ViewModels.Tree3;
 using System;
 using System.Linq;

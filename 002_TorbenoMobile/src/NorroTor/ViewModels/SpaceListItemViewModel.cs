@@ -4,7 +4,6 @@ using System.Windows.Input;
 
 using Cirrious.MvvmCross.ViewModels;
 
-using Torbeno.Mobile.Common.Helper;
 
 namespace Torbeno.Mobile.NorroTor.ViewModels
 {

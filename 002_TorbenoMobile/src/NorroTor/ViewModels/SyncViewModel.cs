@@ -31,9 +31,7 @@ using Android.Widget;
 using System.Reactive.Linq;
 using Android.Preferences;
 
-using System.Runtime.Remoting.Contexts;
 using Android.Content;
-using Torbeno.Mobile.Networking.Objects;
 
 namespace Torbeno.Mobile.NorroTor.ViewModels
 {

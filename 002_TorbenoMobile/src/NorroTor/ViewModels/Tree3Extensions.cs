@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Torbeno.Mobile.NorroTor.Services;
 using static Torbeno.Tree3Info;
 
 namespace Torbeno.Mobile.NorroTor.ViewModels

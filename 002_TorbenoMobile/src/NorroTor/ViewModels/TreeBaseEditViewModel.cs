@@ -1,5 +1,4 @@
 using Cirrious.MvvmCross.ViewModels;
-using Gcn;
 using Torbeno.Mobile.NorroTor.ViewModels.Tree3;
 using Torbeno.Mobile.ViewModels.Tree3;
 using System;

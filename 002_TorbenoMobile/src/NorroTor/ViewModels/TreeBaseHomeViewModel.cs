@@ -1,4 +1,3 @@
-using Gcn;
 using Torbeno.Interface;
 using Torbeno.Mobile.Data;
 using System;

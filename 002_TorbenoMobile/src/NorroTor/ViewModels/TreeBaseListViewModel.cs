@@ -1,6 +1,4 @@
-using Gcn;
 using Torbeno.Mobile.Data;
-using Torbeno.Sdk;
 using System;
 using System.Linq;
 

@@ -1,6 +1,5 @@
 using System;
 using System.IO.Compression;
-using OfflineStorage;
 using Torbeno;
 
 namespace Torbeno.Mobile.NorroTor.ViewModels

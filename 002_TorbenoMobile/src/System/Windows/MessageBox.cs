@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using Cirrious.CrossCore;
 using Torbeno.Mobile.Core;
-using Torbeno.Mobile.Localization;
 
 namespace System.Windows
 {

@@ -12,17 +12,9 @@ using Android.Runtime;
 using Android.Widget;
 using Cirrious.CrossCore;
 using Cirrious.MvvmCross.ViewModels;
-using Torbeno.Extensions;
-using Torbeno.Mobile.Controls;
 using Torbeno.Mobile.Core;
-using Torbeno.Mobile.Core.Service;
-using Torbeno.Mobile.Core.Service.Clients;
-using Torbeno.Mobile.Modules.Stammdaten.Common.Model;
-using Torbeno.Mobile.Modules.Stammdaten.Common.Services;
-using Torbeno.Mobile.Modules_Settings.Model.Settings;
 using Torbeno.Mobile.NorroTor.ViewModels;
 using Torbeno.Mobile.NorroTor.ViewModels.Tree3;
-using Torbeno.Mobile.NorroTor.ViewModels.Tree3.Xam.Android.Views;
 
 namespace Torbeno.Mobile.ViewModels.Settings
 {

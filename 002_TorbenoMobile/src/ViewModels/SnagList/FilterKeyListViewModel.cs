@@ -1,7 +1,6 @@
 using Cirrious.MvvmCross.ViewModels;
 using Torbeno.Mobile.NorroTor;
 using Torbeno.Mobile.Core;
-using Torbeno.Common;
 
 namespace Torbeno.Mobile.ViewModels.SnagList
 {

@@ -7,11 +7,9 @@ using Cirrious.CrossCore;
 using Cirrious.MvvmCross.ViewModels;
 using Torbeno.Mobile.NorroTor;
 using Torbeno.Mobile.Core;
-using Torbeno.Common;
 using System.Windows;
 using static Torbeno.Tree3Info;
 using Torbeno.Mobile.NorroTor.ViewModels.Tree3;
-using Torbeno.Mobile.NorroTor.ViewModels.ScreenControl;
 
 namespace Torbeno.Mobile.ViewModels.SnagList
 {

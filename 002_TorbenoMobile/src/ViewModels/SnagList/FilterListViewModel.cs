@@ -6,17 +6,9 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using Torbeno.Mobile.Common.Utils;
-using Torbeno.Mobile.ViewModels.Snag2List;
-using Torbeno.Mobile.ViewModels.SnagList.ListTemplate;
-using Torbeno.Mobile.ViewModels.WorkListDetail;
-using Torbeno.MobilePublic.NorroTor.ViewModels.Tree3;
 using static Torbeno.Tree3Info;
 using Torbeno.Mobile.NorroTor.ViewModels;
 using Torbeno.Mobile.NorroTor.ViewModels.Tree3;
-using Torbeno.Mobile.NorroTor.ViewModels.Tree3.Room;
-using Torbeno.Mobile.NorroTor.Views.Tree3;
-using Torbeno.Mobile.Views.Tree3;
 using ServiceStack.Text;
 
 namespace Torbeno.Mobile.ViewModels.SnagList

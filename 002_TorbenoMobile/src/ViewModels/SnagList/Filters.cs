@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Torbeno.Mobile.Common.ViewModels;
 using Torbeno.Mobile.NorroTor.ViewModels.Tree3;
 
 namespace Torbeno.Mobile.ViewModels.SnagList

@@ -1,5 +1,4 @@
 using Cirrious.MvvmCross.ViewModels;
-using Torbeno.Mobile.Common.Localization;
 using System;
 using Torbeno.Mobile.NorroTor.ViewModels.Tree3;
 using System.Threading.Tasks;
