@@ -332,11 +332,13 @@ namespace Android.App
         // Waits until the main looper has run everything posted to it, including what that posted.
         public void WaitForIdleSync()
         {
+            // Checked on the main thread itself, where no other posted work can be running.
+            bool idle = false;
             do
             {
-                RunOnMainSync(() => { });
+                RunOnMainSync(() => idle = Looper.MainLooper.IsIdle);
             }
-            while (!Looper.MainLooper.IsIdle);
+            while (!idle);
         }
     }
 
