@@ -30,14 +30,14 @@ namespace Torbeno.Mobile
 			this.manager = new SnagManager(Source.Space, this);
 		}
 
-		public async Task<Tree3Info.UpItemAnswer> UploadChanges(Tree3Info.UpChangesUp changes, IEnumerable<ImageInfo> images, Action<TaskObservables> observe)
+		public async Task<Tree3Info.UpItemAnswer> UploadChanges(Tree3Info.UpChangesUp changes, IEnumerable<ImageInfo> images, Action<TaskObservables> observe = null)
 		{
 			var json = Serializer.SerializeObject(changes);
 			var up = new UrlParameter("upJson", json);
 			var paths = await GetRelativePathsAsync(Source, images);
 			return await PostAsync<Tree3Info.UpItemAnswer>("upTree3ChangedItem", null, paths, "psMangel", observe, up);
 		}
-		public async Task<Tree3Info.UpItemAnswer> UploadNewRecords(Tree3Info.UpNewItemUp fresh, IEnumerable<ImageInfo> images, Action<TaskObservables> observe)
+		public async Task<Tree3Info.UpItemAnswer> UploadNewRecords(Tree3Info.UpNewItemUp fresh, IEnumerable<ImageInfo> images, Action<TaskObservables> observe = null)
 		{
 			var json = Serializer.SerializeObject(fresh);
 			var up = new UrlParameter("upJson", json);

@@ -243,9 +243,9 @@ namespace Torbeno.Mobile.Data
 			}
 		}
 
-		protected async Task<string> GetRemoteStringAsync(string mode, int apiVersion, string syncSessionKey, Action<TaskObservables> observe, CancellationToken cancellationToken, params UrlParameter[] parameters)
+		protected async Task<string> GetRemoteStringAsync(string mode, int apiVersion = -1, string syncSessionKey = null, Action<TaskObservables> observe = null, CancellationToken cancellationToken = default, params UrlParameter[] arguments)
 		{
-			var uri = GetRequestUri(mode, apiVersion, syncSessionKey, parameters);
+			var uri = GetRequestUri(mode, apiVersion, syncSessionKey, arguments);
 
 			using (var http = await HttpFactoryAsync())
 			{
@@ -485,18 +485,29 @@ namespace Torbeno.Mobile.Data
 			return PostAsync<T>(mode, -1, null, localPath, relativePaths, observe, form);
 		}
 
-		public Task<T> PostAsync<T>(string mode, int apiVersion, string syncSessionKey, string localPath, IEnumerable<string> relativePaths, Action<TaskObservables> observe, params UrlParameter[] form)
+		public Task<T> PostAsync<T>(string mode, int apiVersion, string syncSessionKey, string localPath, IEnumerable<string> relativePaths = null, Action<TaskObservables> observe = null, params UrlParameter[] form)
 		{
 			return PostAsync<T>(mode, apiVersion, syncSessionKey, localPath, relativePaths, observe, false, form);
 		}
 
 		public Task<T> PostAsync<T>(string mode, int apiVersion, string syncSessionKey, string localPath, IEnumerable<string> relativePaths, Action<TaskObservables> observe, bool throwOnEmptyRemoteResponse, params UrlParameter[] form)
 		{
+			return PostAsync<T>(mode, apiVersion, syncSessionKey, localPath, relativePaths, observe, throwOnEmptyRemoteResponse, new UrlParameter[0], form);
+		}
+
+		// getParameters go into the query string of the POST, form into its body.
+		public Task<T> PostAsync<T>(string mode, string localPath, UrlParameter[] getParameters)
+		{
+			return PostAsync<T>(mode, -1, null, localPath, null, null, false, getParameters, new UrlParameter[0]);
+		}
+
+		public Task<T> PostAsync<T>(string mode, int apiVersion, string syncSessionKey, string localPath, IEnumerable<string> relativePaths, Action<TaskObservables> observe, bool throwOnEmptyRemoteResponse, UrlParameter[] getParameters, params UrlParameter[] form)
+		{
 			return FetchAsync<T>(-1, localPath,
 				() => Space.GetStreamAsync(localPath),
 				async () =>
 				{
-					var uri = GetRequestUri(mode, apiVersion, syncSessionKey);
+					var uri = GetRequestUri(mode, apiVersion, syncSessionKey, getParameters);
 					string result;
 					using (var http = await HttpFactoryAsync())
 					{
@@ -530,7 +541,7 @@ namespace Torbeno.Mobile.Data
 			);
 		}
 
-		public Task<T> PostAsyncAbsolut<T>(string mode, int apiVersion, string syncSessionKey, string localPath, IEnumerable<string> absolutePaths, Action<TaskObservables> observe, bool throwOnEmptyRemoteResponse, IFileAccess fs, params UrlParameter[] form)
+		public Task<T> PostAsyncAbsolut<T>(string mode, int apiVersion, string syncSessionKey, string localPath, IEnumerable<string> absolutePaths, IFileAccess fs, Action<TaskObservables> observe = null, bool throwOnEmptyRemoteResponse = false, params UrlParameter[] form)
 		{
 			return FetchAsync<T>(-1, localPath,
 				() => throw new NotSupportedException(),
@@ -555,6 +566,11 @@ namespace Torbeno.Mobile.Data
 		public Task<T> GetAsync<T>(string mode, string localPath, Action<TaskObservables> observe, params UrlParameter[] parameters)
 		{
 			return GetAsync<T>(mode, -1, null, localPath, observe, CancellationToken.None, parameters);
+		}
+
+		public Task<T> GetAsync<T>(string mode, string localPath = null, Action<TaskObservables> observe = null, int apiVersion = -1, string syncSessionKey = null, CancellationToken cancellationToken = default, params UrlParameter[] arguments)
+		{
+			return GetAsync<T>(mode, apiVersion, syncSessionKey, localPath, observe, cancellationToken, arguments);
 		}
 
 		public Task<T> GetAsync<T>(string mode, int apiVersion, string syncSessionKey, string localPath, Action<TaskObservables> observe, CancellationToken cancellationToken, params UrlParameter[] parameters)

@@ -63,13 +63,13 @@ namespace Torbeno.Mobile.Data
         }
 
         // ReSharper disable once MemberCanBePrivate.Global
-        protected Task<T> PostAsync<T>(string mode, string relativePath, IEnumerable<string> filePaths, string recordName, Action<TaskObservables> observe, params UrlParameter[] parameters)
+        protected Task<T> PostAsync<T>(string mode, string relativePath, IEnumerable<string> filePaths, string recordName, Action<TaskObservables> observe = null, params UrlParameter[] parameters)
         {
             return Source.PostAsync<T>(mode, GetRelativePath(relativePath, recordName), filePaths, observe, GetParameters(recordName, parameters));
         }
 
         // ReSharper disable once MemberCanBePrivate.Global
-        protected Task<T> GetAsync<T>(string mode, string relativePath, string recordName, Action<TaskObservables> observe, params UrlParameter[] parameters)
+        protected Task<T> GetAsync<T>(string mode, string relativePath, string recordName, Action<TaskObservables> observe = null, params UrlParameter[] parameters)
         {
             return Source.GetAsync<T>(mode, GetRelativePath(relativePath, recordName), observe, GetParameters(recordName, parameters));
         }

@@ -1,7 +1,6 @@
 using Torbeno.Common;
 using Torbeno.Interface;
 using Torbeno.Mobile.Data;
-using Torbeno.Mobile.DataSourceHelper;
 using Torbeno.Mobile.Networking;
 using Torbeno.Mobile.NorroTor;
 
