@@ -288,7 +288,7 @@ namespace Torbeno.Mobile.Data
 			}
 		}
 
-		public async Task<byte[]> GetRemoteFileAsync3(Uri url, Action<TaskObservables> observe)
+		public async Task<byte[]> GetRemoteFileAsync3(Uri url, Action<TaskObservables> observe = null)
 		{
 			using (var http = await HttpFactoryAsync())
 			{

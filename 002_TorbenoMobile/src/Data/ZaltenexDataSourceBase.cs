@@ -142,7 +142,7 @@ namespace Torbeno.Mobile.Data {
 		/// builds previews for them offline. Every id must be a key in the existence map, or the
 		/// lookup throws.
 		/// </summary>
-		public static async Task FetchAnyMissingImagesAsync(CancellationToken? ct, ZaltenexDataSource offline, ZaltenexDataSource online, Subject<string> messages, Subject<double> progress, List<int> imageIds, TaskScheduler scheduler, bool diaryDS) {
+		public static async Task FetchAnyMissingImagesAsync(CancellationToken? ct, ZaltenexDataSource offline, ZaltenexDataSource online, Subject<string> messages, Subject<double> progress, List<int> imageIds, TaskScheduler scheduler, bool diaryDS = false) {
 			IDictionary<int, bool> imageExistenceMap;
 			if (diaryDS) {
 				imageExistenceMap = await offline.Diary.ExistImagesAsync(imageIds);
