@@ -1,4 +1,3 @@
-using Torbeno.Common;
 using Torbeno.Interface;
 using Torbeno.Mobile.Networking;
 using Torbeno.Mobile.NorroTor;

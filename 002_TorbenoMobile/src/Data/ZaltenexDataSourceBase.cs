@@ -1,4 +1,3 @@
-using Torbeno.Common;
 using Torbeno.Interface;
 using Torbeno.Mobile.Data;
 using Torbeno.Mobile.Networking;
