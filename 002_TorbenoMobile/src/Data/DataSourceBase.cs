@@ -4,7 +4,6 @@ using Cirrious.CrossCore.Platform;
 using IdentityModel.OidcClient.Results;
 using PageFiles.Tree;
 using Torbeno.Mobile.Core;
-using Torbeno.Mobile.Models;
 using Torbeno.Mobile.Networking;
 using System;
 using System.Collections.Generic;
@@ -20,7 +19,6 @@ using System.Threading.Tasks;
 using Android.Graphics;
 using Cirrious.CrossCore;
 using Microsoft.IdentityModel.Tokens;
-using Torbeno.Common.Android;
 using Torbeno;
 using Torbeno.Dto;
 using Torbeno.Mobile.NorroTor;
@@ -243,9 +241,9 @@ namespace Torbeno.Mobile.Data
 			}
 		}
 
-		protected async Task<string> GetRemoteStringAsync(string mode, int apiVersion, string syncSessionKey, Action<TaskObservables> observe, CancellationToken cancellationToken, params UrlParameter[] parameters)
+		protected async Task<string> GetRemoteStringAsync(string mode, int apiVersion = -1, string syncSessionKey = null, Action<TaskObservables> observe = null, CancellationToken cancellationToken = default, params UrlParameter[] arguments)
 		{
-			var uri = GetRequestUri(mode, apiVersion, syncSessionKey, parameters);
+			var uri = GetRequestUri(mode, apiVersion, syncSessionKey, arguments);
 
 			using (var http = await HttpFactoryAsync())
 			{
@@ -288,7 +286,7 @@ namespace Torbeno.Mobile.Data
 			}
 		}
 
-		public async Task<byte[]> GetRemoteFileAsync3(Uri url, Action<TaskObservables> observe)
+		public async Task<byte[]> GetRemoteFileAsync3(Uri url, Action<TaskObservables> observe = null)
 		{
 			using (var http = await HttpFactoryAsync())
 			{
@@ -485,18 +483,29 @@ namespace Torbeno.Mobile.Data
 			return PostAsync<T>(mode, -1, null, localPath, relativePaths, observe, form);
 		}
 
-		public Task<T> PostAsync<T>(string mode, int apiVersion, string syncSessionKey, string localPath, IEnumerable<string> relativePaths, Action<TaskObservables> observe, params UrlParameter[] form)
+		public Task<T> PostAsync<T>(string mode, int apiVersion, string syncSessionKey, string localPath, IEnumerable<string> relativePaths = null, Action<TaskObservables> observe = null, params UrlParameter[] form)
 		{
 			return PostAsync<T>(mode, apiVersion, syncSessionKey, localPath, relativePaths, observe, false, form);
 		}
 
 		public Task<T> PostAsync<T>(string mode, int apiVersion, string syncSessionKey, string localPath, IEnumerable<string> relativePaths, Action<TaskObservables> observe, bool throwOnEmptyRemoteResponse, params UrlParameter[] form)
 		{
+			return PostAsync<T>(mode, apiVersion, syncSessionKey, localPath, relativePaths, observe, throwOnEmptyRemoteResponse, new UrlParameter[0], form);
+		}
+
+		// getParameters go into the query string of the POST, form into its body.
+		public Task<T> PostAsync<T>(string mode, string localPath, UrlParameter[] getParameters)
+		{
+			return PostAsync<T>(mode, -1, null, localPath, null, null, false, getParameters, new UrlParameter[0]);
+		}
+
+		public Task<T> PostAsync<T>(string mode, int apiVersion, string syncSessionKey, string localPath, IEnumerable<string> relativePaths, Action<TaskObservables> observe, bool throwOnEmptyRemoteResponse, UrlParameter[] getParameters, params UrlParameter[] form)
+		{
 			return FetchAsync<T>(-1, localPath,
 				() => Space.GetStreamAsync(localPath),
 				async () =>
 				{
-					var uri = GetRequestUri(mode, apiVersion, syncSessionKey);
+					var uri = GetRequestUri(mode, apiVersion, syncSessionKey, getParameters);
 					string result;
 					using (var http = await HttpFactoryAsync())
 					{
@@ -530,7 +539,7 @@ namespace Torbeno.Mobile.Data
 			);
 		}
 
-		public Task<T> PostAsyncAbsolut<T>(string mode, int apiVersion, string syncSessionKey, string localPath, IEnumerable<string> absolutePaths, Action<TaskObservables> observe, bool throwOnEmptyRemoteResponse, IFileAccess fs, params UrlParameter[] form)
+		public Task<T> PostAsyncAbsolut<T>(string mode, int apiVersion, string syncSessionKey, string localPath, IEnumerable<string> absolutePaths, IFileAccess fs, Action<TaskObservables> observe = null, bool throwOnEmptyRemoteResponse = false, params UrlParameter[] form)
 		{
 			return FetchAsync<T>(-1, localPath,
 				() => throw new NotSupportedException(),
@@ -555,6 +564,11 @@ namespace Torbeno.Mobile.Data
 		public Task<T> GetAsync<T>(string mode, string localPath, Action<TaskObservables> observe, params UrlParameter[] parameters)
 		{
 			return GetAsync<T>(mode, -1, null, localPath, observe, CancellationToken.None, parameters);
+		}
+
+		public Task<T> GetAsync<T>(string mode, string localPath = null, Action<TaskObservables> observe = null, int apiVersion = -1, string syncSessionKey = null, CancellationToken cancellationToken = default, params UrlParameter[] arguments)
+		{
+			return GetAsync<T>(mode, apiVersion, syncSessionKey, localPath, observe, cancellationToken, arguments);
 		}
 
 		public Task<T> GetAsync<T>(string mode, int apiVersion, string syncSessionKey, string localPath, Action<TaskObservables> observe, CancellationToken cancellationToken, params UrlParameter[] parameters)
