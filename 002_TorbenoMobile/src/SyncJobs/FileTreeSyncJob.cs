@@ -52,7 +52,7 @@ namespace Torbeno.Mobile.SyncJobs
 
         public override async Task ExecuteAsync(bool skipNonEssentials)
         {
-            UserMessages.OnNext(Context.Tr(en: "Get file tree", de: "Hole Dateibaum", fr: "Charger l'arborescence des fichiers"));
+            UserMessages.OnNext(Context.Tr("Get file tree", "Hole Dateibaum", "Charger l'arborescence des fichiers"));
             // get file tree
             var rootNode = await OnlineDataSource.GetFileTree(os =>
                 os.Received.Subscribe(e => Progress.OnNext(e.ProgressPercentage / 100d))
@@ -69,7 +69,7 @@ namespace Torbeno.Mobile.SyncJobs
             if (!skipNonEssentials)
                 await DeleteOldFilesAsync(rootNode);
 
-            UserMessages.OnNext(Context.Tr(en: "Finished", de: "Fertig", fr: "Fini"));
+            UserMessages.OnNext(Context.Tr("Finished", "Fertig", "Fini"));
         }
 
         private async Task FetchFilesAsync(RootNode rootNode)

@@ -415,7 +415,7 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
                     var DL = new List<DiaryListItemViewModel>();
                     foreach (var v in tList)
                     {
-                        var dr = await diaryManager.CreateNew(null, v.Id, HPI.MemberId);
+                        var dr = await diaryManager.CreateNew(null, v.Id, HPI.MemberId, null, false);
                         var vm = GetDiaryListItemViewModel(TreeInfo, ui, dr);
                         DL.Add(vm);
                     }

@@ -324,7 +324,7 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
                     }
                     else
                     {
-                        if (!String.IsNullOrWhiteSpace(Snag.Record.GetValueOrDefault("Char049")))  // Dann ist eine Markierung vorhanden
+                        if (!String.IsNullOrWhiteSpace(Snag.Record.GetValueOrDefault<string>("Char049")))  // Dann ist eine Markierung vorhanden
                         {
                             buttonShowMark.IconUri = new Uri("Content/Icons/appbar.map_dis.png", UriKind.Relative);
                             buttonSetMarking.IsEnabled = false;
@@ -501,7 +501,7 @@ Die bisherige Methode, durch die einen Planausschnitt als ""Screenshot"" einem M
             else
             {
                 // Jetzt untersuchen wir ob es ein Feld Char049 gibt das überhaupt einen Wert hält
-                if (!String.IsNullOrWhiteSpace(Snag.Record.GetValueOrDefault("Char049")))  // Dann ist eine Markierung vorhanden
+                if (!String.IsNullOrWhiteSpace(Snag.Record.GetValueOrDefault<string>("Char049")))  // Dann ist eine Markierung vorhanden
                 {
                     await MessageBox.ShowAsync("Auf dem Server ist eine Markierung für diesen Mangel vorhanden. " +
                               "In der App können Sie diese nicht anzeigen lassen," +

@@ -862,7 +862,7 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
             Torbeno.Mobile.Core.IDialogService dserv = Cirrious.CrossCore.Mvx.Resolve<Torbeno.Mobile.Core.IDialogService>();
             // The spinner is closed only after loading finishes. An exception escaping Initialize
             // would leave it open.
-            ProgressDialog pd = dserv.ShowWaitSpinner("Daten werden geladen");
+            ProgressDialog pd = dserv.ShowWaitSpinner("Daten werden geladen", "");
 
 
             if (Snags == null)
@@ -1268,7 +1268,7 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
         private async Task DuplicateRecord(SnagRecord snag, AppState state)
         {
             Torbeno.Mobile.Core.IDialogService dsrv = Cirrious.CrossCore.Mvx.Resolve<Torbeno.Mobile.Core.IDialogService>();
-            ProgressDialog pd = dsrv.ShowWaitSpinner("Eintrag wird kopiert...");
+            ProgressDialog pd = dsrv.ShowWaitSpinner("Eintrag wird kopiert...", "");
 
             Dictionary<String, ImageInfo> images = new Dictionary<string, ImageInfo>();
             ZaltenexDataSource ds = this.Context.DataSource;

@@ -18,7 +18,7 @@ namespace System.Windows
 			return MessageBoxResult.OK;
 		}
 
-		public static async Task<MessageBoxResult> ShowAsync(string messageBoxText, string caption, string OKButton, string CancelButton, bool removefocus = true)
+		public static async Task<MessageBoxResult> ShowAsync(string messageBoxText, string caption, string OKButton, string CancelButton = "", bool removefocus = true)
 		{
 			var ckay = await Mvx.Resolve<IDialogService>().ShowAsync(messageBoxText, caption, OKButton, CancelButton, removefocus);
 			if (ckay == true)

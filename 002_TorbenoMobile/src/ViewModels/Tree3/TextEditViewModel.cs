@@ -23,7 +23,7 @@ namespace Torbeno.Mobile.ViewModels.Tree3
         /// Same defaulting as the autocomplete field: a non-null default replaces a null or
         /// whitespace-only stored value.
         /// </summary>
-        public TextEditViewModel(Tree3Value<string> treeValue, bool disabled, String defaultValue)
+        public TextEditViewModel(Tree3Value<string> treeValue, bool disabled, String defaultValue = null)
             : base(treeValue)
         {
             IsEnabled = !disabled;

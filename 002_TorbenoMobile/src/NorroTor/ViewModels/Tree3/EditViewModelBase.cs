@@ -149,7 +149,7 @@ namespace Torbeno.Mobile.NorroTor.ViewModels.Tree3
 
         private System.Windows.TextWrapping _Wrapping = System.Windows.TextWrapping.NoWrap;
 
-        public NumberEditViewModel(Tree3Value<double?> treeValue, bool disabled, double? defaultValue)
+        public NumberEditViewModel(Tree3Value<double?> treeValue, bool disabled, double? defaultValue = null)
             : base(treeValue)
         {
             IsEnabled = !disabled;
