@@ -266,7 +266,7 @@ namespace Android.App
         public override Context ApplicationContext => ActivityThread.Application;
         public override void StartActivity(Intent intent) => ActivityThread.StartActivity(null, intent, -1);
 
-        // Assets, resources, files, packages, system services and receivers come with the stand-in device.
+        // Assets, resources, files, packages, the other system services and receivers come with the stand-in device.
         public override AssetManager Assets => throw new NotImplementedException();
         public override ContentResolver ContentResolver => throw new NotImplementedException();
         public override PackageManager PackageManager => throw new NotImplementedException();
@@ -279,8 +279,10 @@ namespace Android.App
         public override Java.IO.File FilesDir => throw new NotImplementedException();
         public override Java.IO.File GetExternalFilesDir(string type) => throw new NotImplementedException();
         public override Java.IO.File[] GetExternalFilesDirs(string type) => throw new NotImplementedException();
-        public override Java.Lang.Object GetSystemService(string name) => throw new NotImplementedException();
+        public override Java.Lang.Object GetSystemService(string name) => name == ConnectivityService ? connectivityManager : throw new NotImplementedException();
         public override Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter) => throw new NotImplementedException();
+
+        readonly Android.Net.ConnectivityManager connectivityManager = new Android.Net.ConnectivityManager();
     }
 
     // What a host (the example host, tests) drives the app through, as Android's test runner does.

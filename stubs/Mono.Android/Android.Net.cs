@@ -1,5 +1,6 @@
 // Stand-in for the Android platform (Mono.Android): Android.Net (Uri, connectivity).
 using System;
+using System.Net.NetworkInformation;
 using System.Text;
 using Android.OS;
 
@@ -93,7 +94,7 @@ namespace Android.Net
         Wifi = 1,
     }
 
-    // The device's networks come with the stand-in device.
+    // The device's one network is the machine's: Wi-Fi, connected while an interface other than loopback is up.
     public class ConnectivityManager : Java.Lang.Object
     {
         public const string ConnectivityAction = "android.net.conn.CONNECTIVITY_CHANGE";
@@ -102,8 +103,17 @@ namespace Android.Net
         {
         }
 
-        public NetworkInfo ActiveNetworkInfo => throw new NotImplementedException();
-        public NetworkInfo GetNetworkInfo(ConnectivityType networkType) => throw new NotImplementedException();
+        // As on Android, null while no network is connected.
+        public NetworkInfo ActiveNetworkInfo => NetworkInterface.GetIsNetworkAvailable() ? GetNetworkInfo(ConnectivityType.Wifi) : null;
+
+        public NetworkInfo GetNetworkInfo(ConnectivityType networkType)
+        {
+            if (networkType != ConnectivityType.Wifi)
+            {
+                return null;
+            }
+            return new NetworkInfo(networkType, NetworkInterface.GetIsNetworkAvailable() ? NetworkInfo.State.Connected : NetworkInfo.State.Disconnected);
+        }
     }
 
     public class NetworkInfo : Java.Lang.Object
