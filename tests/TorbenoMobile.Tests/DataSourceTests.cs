@@ -2,10 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Threading.Tasks;
+using Android.App;
+using Android.Net;
 using Torbeno.Mobile;
 using Torbeno.Mobile.Data;
 using Torbeno.Mobile.Networking;
@@ -23,7 +22,7 @@ namespace TorbenoMobile.Tests
         [Fact]
         public async Task RequestUriCarriesTheLoginAndTheExtraParametersEscapedAndOnce()
         {
-            using var server = new LoopbackServer();
+            using var server = new ProjectServer();
             using var app = await AppOnDevice.StartAsync();
             var online = app.Context.GetDataSource(new ServerSettings { Host = server.Url, ProjectName = "Bau 7", UserName = "ute", Password = "p&w=1 +" }, RetrievalMode.Remote);
             var file = new UrlParameter("fileName", "Plan EG/1&2 ä.pdf");
@@ -51,7 +50,7 @@ namespace TorbenoMobile.Tests
         [Fact]
         public async Task AnswersAreReadWrappedOrBareAndAnErrorBodyFails()
         {
-            using var server = new LoopbackServer();
+            using var server = new ProjectServer();
             using var app = await AppOnDevice.StartAsync();
             const string refused = "{\"status\":\"error\",\"msg\":\"Zugang gesperrt\",\"data\":null}";
             server.Bodies["getHomePageInfo"] = "{\"status\":\"ok\",\"msg\":null,\"data\":{\"ProjNameLong\":\"Neubau Nord\"}}";
@@ -103,7 +102,7 @@ namespace TorbenoMobile.Tests
                 var sysInfo = new UserSystemInfo { Platform = "android", OSVersion = "14", AppVersionNr = "2.3.2" };
                 var watchStorage = new SDCardRemovedBroadcastReceiver();
                 app.Context = new AppContext(
-                    app.State, (ap, ap2FA) => new HttpClientWP8(ap, ap2FA), new NetworkingAndroid(null, null, new NetworkStatusBroadcastReceiver()),
+                    app.State, (ap, ap2FA) => new HttpClientWP8(ap, ap2FA), new NetworkingAndroid(null, (ConnectivityManager)new Instrumentation().TargetContext.GetSystemService(Android.Content.Context.ConnectivityService), new NetworkStatusBroadcastReceiver()),
                     new JsonSerializerWP7(), () => new FileSystemAndroid(app.State.SaveOnSDCard),
                     sysInfo,
                     new WatchStorageAndroid(watchStorage));
@@ -135,24 +134,26 @@ namespace TorbenoMobile.Tests
 
     // A project server on a free loopback port: answers each mode with its body (empty if none)
     // and keeps the request URLs.
-    sealed class LoopbackServer : IDisposable
+    sealed class ProjectServer : IDisposable
     {
-        private readonly HttpListener listener = new HttpListener();
+        private readonly LoopbackServer server;
 
         public Dictionary<string, string> Bodies { get; } = new Dictionary<string, string>();
         public List<string> RawUrls { get; } = new List<string>();
-        public string Url { get; }
+        public string Url => server.BaseUrl;
 
-        public LoopbackServer()
+        public ProjectServer()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Url = "http://127.0.0.1:" + port;
-            listener.Prefixes.Add(Url + "/");
-            listener.Start();
-            Task.Run(ServeAsync);
+            server = new LoopbackServer(c =>
+            {
+                lock (RawUrls)
+                {
+                    RawUrls.Add(c.Request.RawUrl);
+                }
+                Bodies.TryGetValue(c.Request.QueryString["mode"] ?? "", out var body);
+                c.Response.ContentType = "application/json; charset=utf-8";
+                LoopbackServer.Write(c.Response, 200, body ?? "");
+            });
         }
 
         public string[] Query(int request)
@@ -161,35 +162,9 @@ namespace TorbenoMobile.Tests
             return raw.Substring(raw.IndexOf('?') + 1).Split('&');
         }
 
-        private async Task ServeAsync()
-        {
-            while (true)
-            {
-                HttpListenerContext context;
-                try
-                {
-                    context = await listener.GetContextAsync();
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-                lock (RawUrls)
-                {
-                    RawUrls.Add(context.Request.RawUrl);
-                }
-                Bodies.TryGetValue(context.Request.QueryString["mode"] ?? "", out var body);
-                var bytes = Encoding.UTF8.GetBytes(body ?? "");
-                context.Response.ContentType = "application/json; charset=utf-8";
-                context.Response.ContentLength64 = bytes.Length;
-                await context.Response.OutputStream.WriteAsync(bytes);
-                context.Response.Close();
-            }
-        }
-
         public void Dispose()
         {
-            listener.Close();
+            server.Dispose();
         }
     }
 }
