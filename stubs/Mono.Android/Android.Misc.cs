@@ -147,6 +147,19 @@ namespace Android.Text.Style
 
 namespace Android.Runtime
 {
+    // Names the app's generated Resource class; the device reads layout and id names from it.
+    [AttributeUsage(AttributeTargets.Assembly)]
+    public sealed class ResourceDesignerAttribute : Attribute
+    {
+        public ResourceDesignerAttribute(string fullName)
+        {
+            FullName = fullName;
+        }
+
+        public string FullName { get; }
+        public bool IsApplication { get; set; }
+    }
+
     public class RaiseThrowableEventArgs : EventArgs
     {
         internal RaiseThrowableEventArgs(System.Exception exception)
