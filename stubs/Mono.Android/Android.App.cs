@@ -266,12 +266,12 @@ namespace Android.App
         public override Context ApplicationContext => ActivityThread.Application;
         public override void StartActivity(Intent intent) => ActivityThread.StartActivity(null, intent, -1);
 
-        // Assets, resources, files, packages, the other system services and receivers come with the stand-in device.
+        // Assets, files, packages, the other system services and receivers come with the stand-in device.
         public override AssetManager Assets => throw new NotImplementedException();
         public override ContentResolver ContentResolver => throw new NotImplementedException();
         public override PackageManager PackageManager => throw new NotImplementedException();
-        public override string PackageName => throw new NotImplementedException();
-        public override Resources Resources => throw new NotImplementedException();
+        public override string PackageName => AppPackage.PackageName;
+        public override Resources Resources => resources;
         public override Java.IO.File CacheDir => throw new NotImplementedException();
         public override Java.IO.File CodeCacheDir => throw new NotImplementedException();
         public override Java.IO.File DataDir => throw new NotImplementedException();
@@ -283,6 +283,18 @@ namespace Android.App
         public override Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter) => throw new NotImplementedException();
 
         readonly Android.Net.ConnectivityManager connectivityManager = new Android.Net.ConnectivityManager();
+
+        // A medium-density (1 dp = 1 px) portrait screen in the machine's locale.
+        readonly Resources resources = new Resources(
+            new Android.Util.DisplayMetrics { Density = 1, DensityDpi = Android.Util.DisplayMetricsDensity.Medium, WidthPixels = 480, HeightPixels = 800 },
+            new Configuration { FontScale = 1, Orientation = Orientation.Portrait, Locale = MachineLocale() });
+
+        static Java.Util.Locale MachineLocale()
+        {
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            var dash = culture.Name.IndexOf('-');
+            return new Java.Util.Locale(culture.TwoLetterISOLanguageName, dash < 0 ? "" : culture.Name.Substring(dash + 1));
+        }
     }
 
     // What a host (the example host, tests) drives the app through, as Android's test runner does.

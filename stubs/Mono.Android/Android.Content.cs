@@ -2,6 +2,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Xml.Linq;
 using Android.Content.PM;
 using Android.Content.Res;
 using Android.Database;
@@ -360,8 +363,189 @@ namespace Android.Content.Res
         public virtual Configuration Configuration { get; }
         public virtual DisplayMetrics DisplayMetrics { get; }
 
-        // String resources and resource names come with the stand-in device's resource tables.
-        internal string GetString(int id) => throw new NotImplementedException();
-        public int GetIdentifier(string name, string defType, string defPackage) => throw new NotImplementedException();
+        internal string GetString(int id) => AppPackage.GetString(id);
+
+        // As on Android, 0 when there is no such resource; the framework package has only its ids.
+        public int GetIdentifier(string name, string defType, string defPackage)
+        {
+            if (defPackage == "android")
+            {
+                return defType == "id" ? AppPackage.FrameworkId(name) : 0;
+            }
+            return defPackage == null || defPackage == AppPackage.PackageName ? AppPackage.GetId(defType, name) : 0;
+        }
+    }
+
+    // The app package as the device reads it: resource ids and names from the app's generated Resource
+    // class (the assembly whose ResourceDesignerAttribute has IsApplication), and the layouts, menus,
+    // values and manifest embedded in that assembly as "layout/<Name>.xml", "menu/<Name>.xml",
+    // "values/<File>.xml" and "AndroidManifest.xml". Read once, when first asked.
+    internal static class AppPackage
+    {
+        // The Resource class's nested classes and the resource types they hold.
+        static readonly Dictionary<string, string> ResourceTypes = new Dictionary<string, string>
+        {
+            ["Layout"] = "layout", ["Id"] = "id", ["Menu"] = "menu", ["Drawable"] = "drawable", ["String"] = "string", ["Style"] = "style",
+        };
+
+        // File resources keep their C# casing, but aapt and references to them ignore it.
+        static readonly HashSet<string> FileTypes = new HashSet<string> { "layout", "menu", "drawable" };
+
+        static readonly object Lock = new object();
+        static Assembly assembly;
+        static Dictionary<int, (string Type, string Name)> names;
+        static Dictionary<(string Type, string Name), int> ids;
+        static Dictionary<(string Type, string Name), int> idsIgnoringCase;
+        static Dictionary<string, string> strings;
+        static string packageName;
+
+        static Assembly Assembly
+        {
+            get
+            {
+                lock (Lock)
+                {
+                    if (assembly == null)
+                    {
+                        Load();
+                    }
+                    return assembly;
+                }
+            }
+        }
+
+        static void Load()
+        {
+            foreach (var candidate in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                var designer = candidate.IsDynamic ? null : candidate.GetCustomAttribute<Android.Runtime.ResourceDesignerAttribute>();
+                if (designer == null || !designer.IsApplication)
+                {
+                    continue;
+                }
+                var resource = candidate.GetType(designer.FullName, true);
+                var byId = new Dictionary<int, (string, string)>();
+                var byName = new Dictionary<(string, string), int>();
+                var byNameIgnoringCase = new Dictionary<(string, string), int>();
+                foreach (var nested in resource.GetNestedTypes())
+                {
+                    if (!ResourceTypes.TryGetValue(nested.Name, out var type))
+                    {
+                        continue;
+                    }
+                    foreach (var field in nested.GetFields(BindingFlags.Public | BindingFlags.Static))
+                    {
+                        if (field.IsLiteral && field.FieldType == typeof(int))
+                        {
+                            var id = (int)field.GetRawConstantValue();
+                            byId[id] = (type, field.Name);
+                            byName[(type, field.Name)] = id;
+                            byNameIgnoringCase[(type, field.Name.ToLowerInvariant())] = id;
+                        }
+                    }
+                }
+                names = byId;
+                ids = byName;
+                idsIgnoringCase = byNameIgnoringCase;
+                assembly = candidate;
+                return;
+            }
+            throw new InvalidOperationException("No loaded assembly carries [assembly: ResourceDesigner(..., IsApplication = true)]: the app is not loaded");
+        }
+
+        internal static string PackageName
+        {
+            get
+            {
+                lock (Lock)
+                {
+                    return packageName ??= (string)Xml("AndroidManifest.xml").Root.Attribute("package");
+                }
+            }
+        }
+
+        // 0 when the package has no such resource.
+        internal static int GetId(string type, string name)
+        {
+            _ = Assembly;
+            if (ids.TryGetValue((type, name), out var id))
+            {
+                return id;
+            }
+            return FileTypes.Contains(type) && idsIgnoringCase.TryGetValue((type, name.ToLowerInvariant()), out id) ? id : 0;
+        }
+
+        // The field of the stand-in's Android.Resource.Id with that name; 0 when there is none.
+        internal static int FrameworkId(string name)
+        {
+            var field = typeof(Android.Resource.Id).GetFields().FirstOrDefault(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase));
+            return field == null ? 0 : (int)field.GetRawConstantValue();
+        }
+
+        // "@layout/x", "@id/x", "@+id/x", "@android:id/x", "@drawable/x", "@menu/x", "@string/x", "@style/x" as its id.
+        internal static int ResolveReference(string reference)
+        {
+            var slash = reference.IndexOf('/');
+            if (!reference.StartsWith("@") || slash < 0)
+            {
+                throw new ArgumentException("Not a resource reference: " + reference);
+            }
+            var type = reference.Substring(1, slash - 1).TrimStart('+');
+            var name = reference.Substring(slash + 1);
+            var id = type == "android:id" ? FrameworkId(name) : GetId(type, name);
+            if (id == 0)
+            {
+                throw new InvalidOperationException("No resource " + reference + " in the app's Resource class");
+            }
+            return id;
+        }
+
+        // A text attribute: "@string/x" is the string resource, anything else the literal itself.
+        internal static string Text(string value)
+        {
+            return value.StartsWith("@string/") ? GetString(ResolveReference(value)) : value;
+        }
+
+        internal static string GetString(int id)
+        {
+            var name = NameOf(id, "string");
+            lock (Lock)
+            {
+                if (strings == null)
+                {
+                    var values = new Dictionary<string, string>();
+                    foreach (var file in Assembly.GetManifestResourceNames().Where(n => n.StartsWith("values/")))
+                    {
+                        foreach (var s in Xml(file).Root.Elements("string"))
+                        {
+                            values[(string)s.Attribute("name")] = s.Value;
+                        }
+                    }
+                    strings = values;
+                }
+                return strings.TryGetValue(name, out var text) ? text : throw new InvalidOperationException("String resource " + name + " is not in the app's values files");
+            }
+        }
+
+        // The embedded XML file of a layout or menu id.
+        internal static XDocument Xml(int id, string type) => Xml(type + "/" + NameOf(id, type) + ".xml");
+
+        static string NameOf(int id, string type)
+        {
+            _ = Assembly;
+            if (!names.TryGetValue(id, out var entry) || entry.Type != type)
+            {
+                throw new InvalidOperationException("Resource ID #0x" + id.ToString("x") + " is not a " + type + " of the app");
+            }
+            return entry.Name;
+        }
+
+        static XDocument Xml(string resourceName)
+        {
+            using (var stream = Assembly.GetManifestResourceStream(resourceName) ?? throw new InvalidOperationException("The app package has no " + resourceName))
+            {
+                return XDocument.Load(stream);
+            }
+        }
     }
 }

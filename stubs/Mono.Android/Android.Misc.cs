@@ -15,6 +15,7 @@ namespace Android.Util
     public interface IAttributeSet
     {
         int GetAttributeResourceValue(string namespaceURI, string attribute, int defaultValue);
+        string GetAttributeValue(string namespaceURI, string name);
     }
 
     public enum DisplayMetricsDensity

@@ -1,7 +1,14 @@
 // Stand-in for the Android platform (Mono.Android): Android.Views (view tree, window, menus, input) and Android.Views.InputMethods.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Xml.Linq;
 using Android.Content;
+using Android.Content.Res;
 using Android.Graphics;
 using Android.Graphics.Drawables;
 using Android.OS;
@@ -60,6 +67,8 @@ namespace Android.Views
 
     public class View : Java.Lang.Object
     {
+        public const int NoId = -1;
+
         public View(Context context)
         {
             Context = context;
@@ -78,7 +87,7 @@ namespace Android.Views
         public Context Context { get; }
         public virtual ViewStates Visibility { get; set; }
         public virtual bool Enabled { get; set; } = true;
-        internal int Id { get; set; } = -1;
+        internal int Id { get; set; } = NoId;
         internal ViewGroup Parent { get; set; }
         internal bool IsFocused { get; private set; }
 
@@ -263,6 +272,9 @@ namespace Android.Views
 
         public class LayoutParams : Java.Lang.Object
         {
+            public const int MatchParent = -1;
+            public const int WrapContent = -2;
+
             public LayoutParams(int width, int height)
             {
                 Width = width;
@@ -382,23 +394,193 @@ namespace Android.Views
         public int Width { get; }
     }
 
-    // The inflater of a context: its views get that context.
+    // The inflater of a context: builds views from the app's layout XML, and its views get that context.
+    // As Android's PhoneLayoutInflater: the Factory is asked first; otherwise a name without a dot is a
+    // class of Android.Widget, Android.Views or Android.Webkit, a dotted name a full class name. The view
+    // is made with its (Context, IAttributeSet) constructor, else its (Context) one; then the device applies
+    // id, text, hint, visibility, enabled, checked, the layout size and local:MvxBind (as View.BindingText).
     public abstract class LayoutInflater : Java.Lang.Object
     {
+        internal const string AndroidNs = "http://schemas.android.com/apk/res/android";
+        internal const string ResAutoNs = "http://schemas.android.com/apk/res-auto";
+
+        static readonly string[] ShortNamePrefixes = { "Android.Widget.", "Android.Views.", "Android.Webkit." };
+        static readonly ConcurrentDictionary<string, Type> ViewTypes = new ConcurrentDictionary<string, Type>();
+
         protected LayoutInflater(Context context)
         {
             Context = context;
         }
 
+        // As on Android, a clone keeps the original's factory.
+        protected LayoutInflater(LayoutInflater original, Context newContext)
+        {
+            Context = newContext;
+            Factory = original.Factory;
+        }
+
         // The context the inflated views get.
-        internal Context Context { get; }
+        public Context Context { get; }
+
+        // Asked first for every element; null means not handled.
+        public IFactory Factory { get; set; }
 
         public static LayoutInflater FromContext(Context context) => new PhoneLayoutInflater(context);
 
+        public abstract LayoutInflater CloneInContext(Context newContext);
+
         public virtual View Inflate(int resource, ViewGroup root) => Inflate(resource, root, root != null);
 
-        // Building views from the app's layout XML comes with the stand-in device.
-        public virtual View Inflate(int resource, ViewGroup root, bool attachToRoot) => throw new NotImplementedException();
+        public virtual View Inflate(int resource, ViewGroup root, bool attachToRoot)
+        {
+            var element = AppPackage.Xml(resource, "layout").Root;
+            if (element.Name.LocalName == "merge")
+            {
+                if (root == null || !attachToRoot)
+                {
+                    throw new InvalidOperationException("<merge /> can be used only with a valid ViewGroup root and attachToRoot=true");
+                }
+                InflateChildren(element, root);
+                return root;
+            }
+            var view = CreateView(element);
+            if (root != null)
+            {
+                view.LayoutParameters = LayoutParamsOf(element);
+            }
+            InflateChildren(element, view);
+            if (root != null && attachToRoot)
+            {
+                root.AddView(view);
+                return root;
+            }
+            return view;
+        }
+
+        void InflateChildren(XElement element, View parent)
+        {
+            foreach (var child in element.Elements())
+            {
+                var group = parent as ViewGroup ?? throw new InvalidOperationException(parent.GetType().Name + " is no ViewGroup and cannot hold <" + child.Name.LocalName + ">");
+                var view = CreateView(child);
+                view.LayoutParameters = LayoutParamsOf(child);
+                InflateChildren(child, view);
+                group.AddView(view);
+            }
+        }
+
+        View CreateView(XElement element)
+        {
+            var name = element.Name.LocalName;
+            var attrs = new XmlAttributeSet(element);
+            var view = Factory?.OnCreateView(name, Context, attrs) ?? CreateView(ViewType(name), Context, attrs);
+            ApplyAttributes(view, attrs);
+            return view;
+        }
+
+        static Type ViewType(string name)
+        {
+            return ViewTypes.GetOrAdd(name, n =>
+            {
+                var candidates = n.Contains('.')
+                    ? AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).Select(a => a.GetType(n))
+                    : ShortNamePrefixes.Select(prefix => typeof(View).Assembly.GetType(prefix + n));
+                return candidates.FirstOrDefault(t => t != null && typeof(View).IsAssignableFrom(t))
+                    ?? throw new InvalidOperationException("Error inflating class " + n + ": no such view class");
+            });
+        }
+
+        // The (Context, IAttributeSet) constructor if the type has one, else the (Context) one.
+        internal static View CreateView(Type type, Context context, IAttributeSet attrs)
+        {
+            var withAttrs = type.GetConstructor(new[] { typeof(Context), typeof(IAttributeSet) });
+            var constructor = withAttrs ?? type.GetConstructor(new[] { typeof(Context) })
+                ?? throw new InvalidOperationException("Error inflating class " + type.FullName + ": no (Context, IAttributeSet) or (Context) constructor");
+            try
+            {
+                return (View)constructor.Invoke(withAttrs != null ? new object[] { context, attrs } : new object[] { context });
+            }
+            catch (TargetInvocationException e)
+            {
+                ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+                throw;
+            }
+        }
+
+        static void ApplyAttributes(View view, XmlAttributeSet attrs)
+        {
+            if (attrs.GetAttributeValue(AndroidNs, "id") != null)
+            {
+                view.Id = attrs.GetAttributeResourceValue(AndroidNs, "id", View.NoId);
+            }
+            var text = attrs.GetAttributeValue(AndroidNs, "text");
+            if (text != null && view is Widget.TextView textView)
+            {
+                textView.Text = AppPackage.Text(text);
+            }
+            var hint = attrs.GetAttributeValue(AndroidNs, "hint");
+            if (hint != null && view is Widget.TextView hintView)
+            {
+                hintView.Hint = AppPackage.Text(hint);
+            }
+            switch (attrs.GetAttributeValue(AndroidNs, "visibility"))
+            {
+                case "visible":
+                    view.Visibility = ViewStates.Visible;
+                    break;
+                case "invisible":
+                    view.Visibility = ViewStates.Invisible;
+                    break;
+                case "gone":
+                    view.Visibility = ViewStates.Gone;
+                    break;
+            }
+            var enabled = attrs.GetAttributeValue(AndroidNs, "enabled");
+            if (enabled != null)
+            {
+                view.Enabled = bool.Parse(enabled);
+            }
+            var isChecked = attrs.GetAttributeValue(AndroidNs, "checked");
+            if (isChecked != null && view is Widget.CompoundButton button)
+            {
+                button.Checked = bool.Parse(isChecked);
+            }
+            var binding = attrs.GetAttributeValue(ResAutoNs, "MvxBind");
+            if (binding != null)
+            {
+                view.BindingText = binding;
+            }
+        }
+
+        // match_parent (-1), wrap_content (-2), or a size in px; dp and sp count in density-independent pixels.
+        ViewGroup.LayoutParams LayoutParamsOf(XElement element)
+        {
+            return new ViewGroup.LayoutParams(Size(element, "layout_width"), Size(element, "layout_height"));
+        }
+
+        int Size(XElement element, string name)
+        {
+            var value = (string)element.Attribute(XName.Get(name, AndroidNs));
+            switch (value)
+            {
+                case null:
+                    return 0;
+                case "match_parent":
+                case "fill_parent":
+                    return ViewGroup.LayoutParams.MatchParent;
+                case "wrap_content":
+                    return ViewGroup.LayoutParams.WrapContent;
+            }
+            var length = value.TakeWhile(c => char.IsDigit(c) || c == '.').Count();
+            var size = float.Parse(value.Substring(0, length), CultureInfo.InvariantCulture);
+            var unit = value.Substring(length);
+            return (int)(unit == "px" ? size : size * Context.Resources.DisplayMetrics.Density);
+        }
+
+        public interface IFactory
+        {
+            View OnCreateView(string name, Context context, IAttributeSet attrs);
+        }
     }
 
     internal sealed class PhoneLayoutInflater : LayoutInflater
@@ -407,16 +589,63 @@ namespace Android.Views
             : base(context)
         {
         }
+
+        PhoneLayoutInflater(LayoutInflater original, Context newContext)
+            : base(original, newContext)
+        {
+        }
+
+        public override LayoutInflater CloneInContext(Context newContext) => new PhoneLayoutInflater(this, newContext);
     }
 
+    // The attributes of one layout or menu element, as written in the XML.
+    internal sealed class XmlAttributeSet : IAttributeSet
+    {
+        readonly XElement element;
+
+        internal XmlAttributeSet(XElement element)
+        {
+            this.element = element;
+        }
+
+        public string GetAttributeValue(string namespaceURI, string name)
+        {
+            var attribute = namespaceURI == null
+                ? element.Attributes().FirstOrDefault(a => !a.IsNamespaceDeclaration && a.Name.LocalName == name)
+                : element.Attribute(XName.Get(name, namespaceURI));
+            return attribute?.Value;
+        }
+
+        // A reference ("@layout/x", "@+id/x", "@android:id/x" ...) as its resource id; anything else is the default.
+        public int GetAttributeResourceValue(string namespaceURI, string attribute, int defaultValue)
+        {
+            var value = GetAttributeValue(namespaceURI, attribute);
+            return value != null && value.StartsWith("@") ? AppPackage.ResolveReference(value) : defaultValue;
+        }
+    }
+
+    // Reads the app's menu XML: each <item> is added with group 0, its id, orderInCategory, title and visibility.
     public class MenuInflater : Java.Lang.Object
     {
         internal MenuInflater(Context context)
         {
         }
 
-        // Reading menu resources comes with the stand-in device.
-        public virtual void Inflate(int menuRes, IMenu menu) => throw new NotImplementedException();
+        public virtual void Inflate(int menuRes, IMenu menu)
+        {
+            foreach (var element in AppPackage.Xml(menuRes, "menu").Root.Elements("item"))
+            {
+                var attrs = new XmlAttributeSet(element);
+                var order = attrs.GetAttributeValue(LayoutInflater.AndroidNs, "orderInCategory");
+                var title = attrs.GetAttributeValue(LayoutInflater.AndroidNs, "title");
+                var item = menu.Add(0, attrs.GetAttributeResourceValue(LayoutInflater.AndroidNs, "id", 0), order == null ? 0 : int.Parse(order, CultureInfo.InvariantCulture), title == null ? null : AppPackage.Text(title));
+                var visible = attrs.GetAttributeValue(LayoutInflater.AndroidNs, "visible");
+                if (visible != null)
+                {
+                    item.SetVisible(bool.Parse(visible));
+                }
+            }
+        }
     }
 
     public interface IMenu

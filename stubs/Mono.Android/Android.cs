@@ -15,6 +15,7 @@ namespace Android
     {
         public static class Id
         {
+            public const int Tabcontent = 16908305;
             public const int Tabhost = 16908306;
             public const int Tabs = 16908307;
             public const int Title = 16908310;

@@ -38,6 +38,15 @@ namespace Cirrious.CrossCore
             }
         }
 
+        public static bool CanResolve<T>()
+            where T : class
+        {
+            lock (Lock)
+            {
+                return Registrations.ContainsKey(typeof(T));
+            }
+        }
+
         public static T Resolve<T>()
             where T : class
         {

@@ -8,6 +8,7 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
 using System.Windows.Input;
 using Android.Content;
 using Android.Util;
@@ -16,14 +17,17 @@ using Android.Widget;
 using Cirrious.CrossCore;
 using Cirrious.CrossCore.Converters;
 using Cirrious.CrossCore.Core;
+using Cirrious.CrossCore.IoC;
 using Cirrious.CrossCore.Platform;
 using Cirrious.MvvmCross.Binding.Binders;
 using Cirrious.MvvmCross.Binding.Bindings;
 using Cirrious.MvvmCross.Binding.Bindings.Source;
 using Cirrious.MvvmCross.Binding.Bindings.Target;
 using Cirrious.MvvmCross.Binding.Bindings.Target.Construction;
+using Cirrious.MvvmCross.Binding.Droid.Binders;
 using Cirrious.MvvmCross.Binding.Droid.BindingContext;
 using Cirrious.MvvmCross.Binding.Droid.Target;
+using Cirrious.MvvmCross.Binding.Droid.Views;
 
 namespace Cirrious.CrossCore.Converters
 {
@@ -759,6 +763,59 @@ namespace Cirrious.MvvmCross.Binding.Droid.Target
     }
 }
 
+namespace Cirrious.MvvmCross.Binding.Droid.Binders
+{
+    // The layout inflater factory of bound layouts: "Mvx.<Name>" is the binding view of that name, other
+    // names are looked up in the view-type cache that MvxAndroidSetup.FillViewTypes filled (short names,
+    // full names); anything else is left to the device's inflater.
+    internal sealed class MvxAndroidViewFactory : LayoutInflater.IFactory
+    {
+        private const string MvxPrefix = "Mvx.";
+
+        // A clone of the inflater, in the same context, that asks this factory first.
+        public static LayoutInflater BindingInflater(LayoutInflater inflater)
+        {
+            var clone = inflater.CloneInContext(inflater.Context);
+            clone.Factory = new MvxAndroidViewFactory();
+            return clone;
+        }
+
+        public View OnCreateView(string name, Context context, IAttributeSet attrs)
+        {
+            var type = Resolve(name);
+            if (type == null)
+                return null;
+            var withAttrs = type.GetConstructor(new[] { typeof(Context), typeof(IAttributeSet) });
+            var constructor = withAttrs ?? type.GetConstructor(new[] { typeof(Context) });
+            if (constructor == null)
+                throw new InvalidOperationException("Error inflating class " + type.FullName + ": no (Context, IAttributeSet) or (Context) constructor");
+            try
+            {
+                return (View)constructor.Invoke(withAttrs != null ? new object[] { context, attrs } : new object[] { context });
+            }
+            catch (TargetInvocationException e)
+            {
+                ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+                throw;
+            }
+        }
+
+        // Before the set-up has filled the cache (the splash screen), only the Mvx names are known.
+        private static Type Resolve(string name)
+        {
+            if (name.StartsWith(MvxPrefix, StringComparison.Ordinal))
+                return typeof(MvxListView).Assembly.GetType("Cirrious.MvvmCross.Binding.Droid.Views." + name.Substring(MvxPrefix.Length));
+            if (!Mvx.CanResolve<IMvxTypeCache<View>>())
+                return null;
+            var cache = (MvxTypeCache<View>)Mvx.Resolve<IMvxTypeCache<View>>();
+            Type type;
+            if (name.Contains("."))
+                return cache.FullNameCache.TryGetValue(name, out type) || cache.LowerCaseFullNameCache.TryGetValue(name.ToLowerInvariant(), out type) ? type : null;
+            return cache.NameCache.TryGetValue(name, out type) ? type : null;
+        }
+    }
+}
+
 namespace Cirrious.MvvmCross.Binding.Droid.BindingContext
 {
     // The bindings of one view tree (a layout, or a list row) to one data context.
@@ -929,7 +986,7 @@ namespace Cirrious.MvvmCross.Binding.Droid.Views
                 row.Context.DataContext = dataContext;
                 return convertView;
             }
-            var view = LayoutInflater.FromContext(Context).Inflate(templateId, null);
+            var view = MvxAndroidViewFactory.BindingInflater(LayoutInflater.FromContext(Context)).Inflate(templateId, null);
             _rows.Add(view, new RowBinding { TemplateId = templateId, Context = MvxBindingEngine.Bind(view, dataContext) });
             return view;
         }

@@ -20,6 +20,7 @@ using Cirrious.CrossCore.IoC;
 using Cirrious.CrossCore.Platform;
 using Cirrious.MvvmCross.Binding.Binders;
 using Cirrious.MvvmCross.Binding.Bindings.Target.Construction;
+using Cirrious.MvvmCross.Binding.Droid.Binders;
 using Cirrious.MvvmCross.Binding.Droid.BindingContext;
 using Cirrious.MvvmCross.Binding.Droid.Views;
 using Cirrious.MvvmCross.Droid.Platform;
@@ -261,12 +262,16 @@ namespace Cirrious.MvvmCross.Droid.Views
             MvxIntentResultSource.OnResult(new MvxIntentResultEventArgs(requestCode, resultCode, data));
         }
 
-        // The inflater's context (the activity) is the views' Context.
+        // Inflated by a clone of the inflater that knows the MvvmCross view names; its context (the
+        // activity) is the views' Context. Only the new views are bound, then attached if asked.
         public static View BindingInflate(LayoutInflater inflater, int resourceId, ViewGroup root, bool attachToRoot, object dataContext)
         {
-            var view = inflater.Inflate(resourceId, root, attachToRoot);
+            var view = MvxAndroidViewFactory.BindingInflater(inflater).Inflate(resourceId, root, false);
             MvxBindingEngine.Bind(view, dataContext);
-            return view;
+            if (root == null || !attachToRoot)
+                return view;
+            root.AddView(view);
+            return root;
         }
     }
 
