@@ -240,10 +240,11 @@ namespace Android.App
             return intent.ComponentType ?? throw new NotImplementedException("No activity class in intent " + intent.Action);
         }
 
-        // Runs on the main looper.
-        internal static Activity Launch(Type type, Intent intent, Activity resultTo, int requestCode)
+        // Runs on the main looper. An embedded activity (a tab's) has its activity group as Parent.
+        internal static Activity Launch(Type type, Intent intent, Activity resultTo, int requestCode, Activity parent = null)
         {
             var activity = (Activity)System.Activator.CreateInstance(type);
+            activity.Parent = parent;
             activity.Attach(Application.BaseContext, intent, resultTo, requestCode);
             activity.PerformCreate(null);
             activity.PerformResume();
@@ -370,6 +371,14 @@ namespace Android.App
     public class TabActivity : ActivityGroup
     {
         public TabHost TabHost => FindViewById<TabHost>(Android.Resource.Id.Tabhost);
+
+        // As Android's onContentChanged: the content's TabHost shows its tabs' activities through this group.
+        public override void SetContentView(View view)
+        {
+            base.SetContentView(view);
+            var host = TabHost ?? throw new InvalidOperationException("Your content must have a TabHost whose id attribute is 'android.R.id.tabhost'");
+            host.Setup(LocalActivityManager);
+        }
     }
 
     public class LocalActivityManager : Java.Lang.Object
@@ -385,8 +394,21 @@ namespace Android.App
         internal Activity Parent { get; }
         internal bool SingleMode { get; }
 
-        // The embedded activities by id; starting them from intents comes with the stand-in device.
+        // The embedded activities by id.
         internal Dictionary<string, Activity> Activities => activities;
+
+        // As on Android, the activity already started under the id is kept if its intent names the same
+        // class; otherwise the intent's activity is created (OnCreate, OnResume) with the group as Parent.
+        public Window StartActivity(string id, Intent intent)
+        {
+            var type = ActivityThread.ComponentOf(intent);
+            if (!activities.TryGetValue(id, out var activity) || activity.GetType() != type)
+            {
+                activity = ActivityThread.Launch(type, intent, null, -1, Parent);
+                activities[id] = activity;
+            }
+            return activity.Window;
+        }
 
         public Window DestroyActivity(string id, bool finish)
         {

@@ -502,10 +502,15 @@ namespace Android.Widget
         public int TabCount => ChildCount;
     }
 
+    // Tabs of a TabWidget (id android:id/tabs); as on Android, a tab that becomes current has its intent's
+    // activity started by the LocalActivityManager given to Setup and its window shown in the FrameLayout
+    // android:id/tabcontent, the previous tab's content hidden.
     public class TabHost : FrameLayout
     {
         readonly List<TabSpec> tabSpecs = new List<TabSpec>();
         int currentTab = -1;
+        Android.App.LocalActivityManager localActivityManager;
+        View currentContent;
 
         public TabHost(Context context)
             : base(context)
@@ -531,6 +536,7 @@ namespace Android.Widget
                     return;
                 }
                 currentTab = value;
+                ShowContent(tabSpecs[value]);
                 TabChanged?.Invoke(this, new TabChangeEventArgs(CurrentTabTag));
             }
         }
@@ -538,6 +544,45 @@ namespace Android.Widget
         public string CurrentTabTag => currentTab >= 0 && currentTab < tabSpecs.Count ? tabSpecs[currentTab].Tag : null;
 
         public TabSpec NewTabSpec(string tag) => new TabSpec(this, tag);
+
+        public void Setup(Android.App.LocalActivityManager activityGroup)
+        {
+            if (TabWidget == null)
+            {
+                throw new InvalidOperationException("Your TabHost must have a TabWidget whose id attribute is 'android.R.id.tabs'");
+            }
+            if (TabContent == null)
+            {
+                throw new InvalidOperationException("Your TabHost must have a FrameLayout whose id attribute is 'android.R.id.tabcontent'");
+            }
+            localActivityManager = activityGroup;
+        }
+
+        FrameLayout TabContent => FindViewById<FrameLayout>(Android.Resource.Id.Tabcontent);
+
+        void ShowContent(TabSpec spec)
+        {
+            if (spec.ContentIntent == null || localActivityManager == null)
+            {
+                return;
+            }
+            var content = localActivityManager.StartActivity(spec.Tag, spec.ContentIntent).DecorView;
+            if (spec.LaunchedView != null && spec.LaunchedView != content && spec.LaunchedView.Parent != null)
+            {
+                TabContent.RemoveView(spec.LaunchedView);
+            }
+            spec.LaunchedView = content;
+            if (currentContent != null && currentContent != content)
+            {
+                currentContent.Visibility = ViewStates.Gone;
+            }
+            if (content.Parent == null)
+            {
+                TabContent.AddView(content);
+            }
+            content.Visibility = ViewStates.Visible;
+            currentContent = content;
+        }
 
         public void AddTab(TabSpec tabSpec)
         {
@@ -553,8 +598,10 @@ namespace Android.Widget
         public void ClearAllTabs()
         {
             TabWidget?.RemoveAllViews();
+            TabContent?.RemoveAllViews();
             tabSpecs.Clear();
             currentTab = -1;
+            currentContent = null;
         }
 
         public void SetCurrentTabByTag(string tag)
@@ -579,6 +626,7 @@ namespace Android.Widget
             internal string Tag { get; }
             internal string Label { get; private set; }
             internal Intent ContentIntent { get; private set; }
+            internal View LaunchedView { get; set; }
 
             public TabSpec SetIndicator(string label)
             {
