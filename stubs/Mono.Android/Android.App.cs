@@ -240,10 +240,11 @@ namespace Android.App
             return intent.ComponentType ?? throw new NotImplementedException("No activity class in intent " + intent.Action);
         }
 
-        // Runs on the main looper.
-        internal static Activity Launch(Type type, Intent intent, Activity resultTo, int requestCode)
+        // Runs on the main looper. An embedded activity (a tab's) has its activity group as Parent.
+        internal static Activity Launch(Type type, Intent intent, Activity resultTo, int requestCode, Activity parent = null)
         {
             var activity = (Activity)System.Activator.CreateInstance(type);
+            activity.Parent = parent;
             activity.Attach(Application.BaseContext, intent, resultTo, requestCode);
             activity.PerformCreate(null);
             activity.PerformResume();
@@ -266,12 +267,12 @@ namespace Android.App
         public override Context ApplicationContext => ActivityThread.Application;
         public override void StartActivity(Intent intent) => ActivityThread.StartActivity(null, intent, -1);
 
-        // Assets, resources, files, packages, the other system services and receivers come with the stand-in device.
+        // Assets, files, packages, the other system services and receivers come with the stand-in device.
         public override AssetManager Assets => throw new NotImplementedException();
         public override ContentResolver ContentResolver => throw new NotImplementedException();
         public override PackageManager PackageManager => throw new NotImplementedException();
-        public override string PackageName => throw new NotImplementedException();
-        public override Resources Resources => throw new NotImplementedException();
+        public override string PackageName => AppPackage.PackageName;
+        public override Resources Resources => resources;
         public override Java.IO.File CacheDir => throw new NotImplementedException();
         public override Java.IO.File CodeCacheDir => throw new NotImplementedException();
         public override Java.IO.File DataDir => throw new NotImplementedException();
@@ -283,6 +284,18 @@ namespace Android.App
         public override Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter) => throw new NotImplementedException();
 
         readonly Android.Net.ConnectivityManager connectivityManager = new Android.Net.ConnectivityManager();
+
+        // A medium-density (1 dp = 1 px) portrait screen in the machine's locale.
+        readonly Resources resources = new Resources(
+            new Android.Util.DisplayMetrics { Density = 1, DensityDpi = Android.Util.DisplayMetricsDensity.Medium, WidthPixels = 480, HeightPixels = 800 },
+            new Configuration { FontScale = 1, Orientation = Orientation.Portrait, Locale = MachineLocale() });
+
+        static Java.Util.Locale MachineLocale()
+        {
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            var dash = culture.Name.IndexOf('-');
+            return new Java.Util.Locale(culture.TwoLetterISOLanguageName, dash < 0 ? "" : culture.Name.Substring(dash + 1));
+        }
     }
 
     // What a host (the example host, tests) drives the app through, as Android's test runner does.
@@ -358,6 +371,14 @@ namespace Android.App
     public class TabActivity : ActivityGroup
     {
         public TabHost TabHost => FindViewById<TabHost>(Android.Resource.Id.Tabhost);
+
+        // As Android's onContentChanged: the content's TabHost shows its tabs' activities through this group.
+        public override void SetContentView(View view)
+        {
+            base.SetContentView(view);
+            var host = TabHost ?? throw new InvalidOperationException("Your content must have a TabHost whose id attribute is 'android.R.id.tabhost'");
+            host.Setup(LocalActivityManager);
+        }
     }
 
     public class LocalActivityManager : Java.Lang.Object
@@ -373,8 +394,21 @@ namespace Android.App
         internal Activity Parent { get; }
         internal bool SingleMode { get; }
 
-        // The embedded activities by id; starting them from intents comes with the stand-in device.
+        // The embedded activities by id.
         internal Dictionary<string, Activity> Activities => activities;
+
+        // As on Android, the activity already started under the id is kept if its intent names the same
+        // class; otherwise the intent's activity is created (OnCreate, OnResume) with the group as Parent.
+        public Window StartActivity(string id, Intent intent)
+        {
+            var type = ActivityThread.ComponentOf(intent);
+            if (!activities.TryGetValue(id, out var activity) || activity.GetType() != type)
+            {
+                activity = ActivityThread.Launch(type, intent, null, -1, Parent);
+                activities[id] = activity;
+            }
+            return activity.Window;
+        }
 
         public Window DestroyActivity(string id, bool finish)
         {
