@@ -264,6 +264,43 @@ namespace Cirrious.MvvmCross.Binding.Bindings.Target
         }
     }
 
+    // Binds an EventHandler event of the target to a command: each time the event is raised the command runs.
+    public class MvxEventHandlerEventInfoTargetBinding : MvxTargetBinding
+    {
+        private readonly EventInfo _targetEvent;
+        private readonly EventHandler _handler;
+        private ICommand _command;
+
+        public MvxEventHandlerEventInfoTargetBinding(object target, EventInfo targetEvent)
+            : base(target)
+        {
+            _targetEvent = targetEvent;
+            _handler = OnEvent;
+            _targetEvent.AddEventHandler(target, _handler);
+        }
+
+        public override Type TargetType
+        {
+            get { return typeof(ICommand); }
+        }
+
+        public override void SetValue(object value)
+        {
+            _command = value as ICommand;
+        }
+
+        private void OnEvent(object sender, EventArgs e)
+        {
+            if (_command != null && _command.CanExecute(null))
+                _command.Execute(null);
+        }
+
+        protected override void Dispose(bool isDisposing)
+        {
+            _targetEvent.RemoveEventHandler(Target, _handler);
+        }
+    }
+
     public class MvxPropertyInfoTargetBinding<TView> : MvxPropertyInfoTargetBinding
         where TView : class
     {
@@ -343,6 +380,12 @@ namespace Cirrious.MvvmCross.Binding.Bindings.Target.Construction
                 var property = MvxValueCoercion.FindProperty(target.GetType(), targetName);
                 if (property != null && property.CanWrite)
                     binding = new MvxPropertyInfoTargetBinding(target, property);
+            }
+            if (binding == null)
+            {
+                var targetEvent = target.GetType().GetEvent(targetName);
+                if (targetEvent != null && targetEvent.EventHandlerType == typeof(EventHandler))
+                    binding = new MvxEventHandlerEventInfoTargetBinding(target, targetEvent);
             }
             return binding != null;
         }
