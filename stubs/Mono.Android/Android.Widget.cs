@@ -113,6 +113,7 @@ namespace Android.Widget
         internal int CurrentTextColor { get; private set; } = Color.Black.ToArgb();
         internal Typeface Typeface { get; private set; }
         internal TypefaceStyle TypefaceStyle { get; private set; }
+        public string Hint { get; set; }
         public IMovementMethod MovementMethod { get; set; }
 
         public void SetTextColor(Color color) => CurrentTextColor = color.ToArgb();
