@@ -15,20 +15,37 @@ namespace Torbeno.Mobile
         }
         public partial class Id
         {
-            public const int fragmentHost = 2131099648;
+            public const int be_listView = 2131099650;
+            public const int content_frame_Diary = 2131099649;
+            public const int fragmentHost = 2131099651;
+            public const int sl_listView = 2131099652;
+            public const int slv_listView = 2131099648;
         }
         public partial class Layout
         {
-            public const int SettingsAddAccountView = 2130837504;
-            public const int settingsContainer = 2130837505;
-            public const int SettingsGeneralView = 2130837506;
-            public const int SettingsHomeView = 2130837507;
-            public const int SettingsOfficeAccountView = 2130837508;
-            public const int SettingsSpaceEditView = 2130837509;
-            public const int SettingsSpaceListItem = 2130837510;
-            public const int SettingsSpaceListView = 2130837511;
-            public const int SpaceListItem = 2130837512;
-            public const int SpaceListItemOffice = 2130837513;
+            public const int DateGroupItem = 2130837504;
+            public const int DiaryCopyListItem = 2130837505;
+            public const int DiaryCopyListView = 2130837506;
+            public const int DiaryEditView = 2130837507;
+            public const int DiaryListContainerView = 2130837508;
+            public const int DiaryListItem = 2130837509;
+            public const int DiaryListView = 2130837510;
+            public const int EditFieldItem = 2130837511;
+            public const int FilterListItem = 2130837512;
+            public const int FilterListView = 2130837513;
+            public const int ImageEditItem = 2130837514;
+            public const int RoomListItem = 2130837515;
+            public const int RoomPickerView = 2130837516;
+            public const int SelectableItem = 2130837517;
+            public const int SelectionItem = 2130837518;
+            public const int SnagEditView = 2130837519;
+            public const int SnagImageView = 2130837520;
+            public const int SnagListItem = 2130837521;
+            public const int SnagListMain = 2130837522;
+            public const int SnagListView = 2130837523;
+            public const int SnagPresetGroupItem = 2130837524;
+            public const int SnagPresetItem = 2130837525;
+            public const int SnagPresets = 2130837526;
         }
         public partial class String
         {
