@@ -110,6 +110,7 @@ namespace Android.Widget
             }
         }
 
+        public string Hint { get; set; }
         internal int CurrentTextColor { get; private set; } = Color.Black.ToArgb();
         internal Typeface Typeface { get; private set; }
         internal TypefaceStyle TypefaceStyle { get; private set; }
