@@ -50,6 +50,17 @@ namespace Torbeno.Mobile.NorroTor.Views
             // An alpha of 1 out of 255 makes the background almost fully transparent.
             mWebView.SetBackgroundColor(Color.Argb(1, 255, 255, 255));
 
+            // The server's answer arrives as an HTML page in FileList, which no binding can put
+            // into the web view, so it is loaded here whenever it changes.
+            var vm = (QRCodeScanServerCheckViewModel)ViewModel;
+            vm.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == nameof(QRCodeScanServerCheckViewModel.FileList))
+                    Activity?.RunOnUiThread(() => mWebView.LoadDataWithBaseURL(null, vm.FileList, "text/html; charset=UTF-8", "UTF-8", null));
+            };
+            if (!string.IsNullOrEmpty(vm.FileList))
+                mWebView.LoadDataWithBaseURL(null, vm.FileList, "text/html; charset=UTF-8", "UTF-8", null);
+
             return thisView;
         }
 
