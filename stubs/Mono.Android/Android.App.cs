@@ -116,8 +116,8 @@ namespace Android.App
             resultData = data;
         }
 
-        // Hands the result to the activity that started this one for a result; taking it off the
-        // device's screen stack comes with the stand-in device.
+        // Takes the activity off the device's screens and hands the result to the activity that
+        // started this one for a result.
         public virtual void Finish()
         {
             if (IsFinishing)
@@ -125,6 +125,7 @@ namespace Android.App
                 return;
             }
             IsFinishing = true;
+            ActivityThread.Screens.Remove(this);
             if (resultTo != null)
             {
                 ActivityThread.DeliverResult(resultTo, requestCode, resultCode, resultData);
@@ -241,10 +242,17 @@ namespace Android.App
         }
 
         // Runs on the main looper. An embedded activity (a tab's) has its activity group as Parent.
+        // The full-screen activities not finished, the top one last.
+        internal static readonly List<Activity> Screens = new List<Activity>();
+
         internal static Activity Launch(Type type, Intent intent, Activity resultTo, int requestCode, Activity parent = null)
         {
             var activity = (Activity)System.Activator.CreateInstance(type);
             activity.Parent = parent;
+            if (parent == null)
+            {
+                Screens.Add(activity);
+            }
             activity.Attach(Application.BaseContext, intent, resultTo, requestCode);
             activity.PerformCreate(null);
             activity.PerformResume();
@@ -457,8 +465,21 @@ namespace Android.App
         public void SetTitle(string title) => Title = title;
         public void SetCancelable(bool flag) => Cancelable = flag;
 
-        public void Show() => IsShowing = true;
-        public void Dismiss() => IsShowing = false;
+        // The dialogs on screen, the newest last.
+        internal static readonly List<Dialog> Showing = new List<Dialog>();
+
+        public void Show()
+        {
+            IsShowing = true;
+            Showing.Remove(this);
+            Showing.Add(this);
+        }
+
+        public void Dismiss()
+        {
+            IsShowing = false;
+            Showing.Remove(this);
+        }
 
         public event EventHandler CancelEvent;
 
@@ -620,7 +641,11 @@ namespace Android.App
                 dialog.SetCancelable(Cancelable);
                 foreach (var pair in Buttons)
                 {
-                    dialog.buttons[pair.Key] = new Button(Context) { Text = pair.Value.Text };
+                    // As on Android, the builder's handler runs and the dialog closes unless the app sets
+                    // its own click handler on the button.
+                    var which = pair.Key;
+                    var handler = pair.Value.Handler;
+                    dialog.buttons[which] = new Button(Context) { Text = pair.Value.Text, DefaultClick = () => { handler?.Invoke(dialog, new DialogClickEventArgs(which)); dialog.Dismiss(); } };
                 }
                 return dialog;
             }

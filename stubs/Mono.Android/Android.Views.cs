@@ -119,11 +119,15 @@ namespace Android.Views
         public event EventHandler<LongClickEventArgs> LongClick;
         public event EventHandler<FocusChangeEventArgs> FocusChange;
 
+        // What a click does when the app set no click handler (a dialog button's own handling).
+        internal Action DefaultClick { get; set; }
+
         public virtual bool PerformClick()
         {
             if (Click == null)
             {
-                return false;
+                DefaultClick?.Invoke();
+                return DefaultClick != null;
             }
             Click(this, EventArgs.Empty);
             return true;

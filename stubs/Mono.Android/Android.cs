@@ -1,4 +1,7 @@
 // Stand-in for the Android platform (Mono.Android): the Android namespace (Manifest permissions, framework resource ids).
+// The host example plays the rest of Android: it reads the device's screens and dialogs.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("AndroidHost")]
+
 namespace Android
 {
     public static class Manifest

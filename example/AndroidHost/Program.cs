@@ -1,0 +1,336 @@
+// The host's part of Android for a run of the app on the stand-in device: it sets up the device data
+// folder, starts the launcher activity as Android does, then reads one command a line from standard
+// input and after each prints the top screen. Commands (a view is named by its id or its text):
+//   tap <view>          click a view (a check box toggles)
+//   type <view> <text>  put text into a field (named by id or hint)
+//   tab <title>         choose a tab of the tab screen
+//   menu <title>        choose an options-menu item
+//   row <n> [<list>]    choose row n (from 0) of a list or spinner
+//   dialog <text>       press a dialog button or choose a dialog item
+//   back                the back key
+//   quit
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using Android.App;
+using Android.Content;
+using Android.Views;
+using Android.Webkit;
+using Android.Widget;
+
+namespace AndroidHost
+{
+    public static class Program
+    {
+        static readonly Instrumentation Device = new Instrumentation();
+        static readonly Dictionary<int, string> IdNames = typeof(Torbeno.Mobile.Resource.Id)
+            .GetFields(BindingFlags.Public | BindingFlags.Static).GroupBy(f => (int)f.GetRawConstantValue())
+            .ToDictionary(g => g.Key, g => g.First().Name);
+        static readonly Dictionary<Activity, MenuBuilder> Menus = new Dictionary<Activity, MenuBuilder>();
+
+        public static int Main(string[] args)
+        {
+            // The device data folder holds the app's files: Personal is $HOME/Documents here.
+            var dataFolder = Path.GetFullPath(args.Length > 0 ? args[0] : "device");
+            Environment.SetEnvironmentVariable("HOME", dataFolder);
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.DoNotVerify));
+
+            var launcher = typeof(Torbeno.Mobile.Resource).Assembly.GetTypes()
+                .Single(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
+            Device.StartActivitySync(new Intent(Device.TargetContext, launcher));
+            Console.WriteLine(Settle());
+            string line;
+            while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
+            {
+                if (line.Trim().Length == 0)
+                    continue;
+                Console.WriteLine("> " + line);
+                try
+                {
+                    string error = null;
+                    Device.RunOnMainSync(() => error = Execute(line.Trim()));
+                    if (error != null)
+                        Console.WriteLine("! " + error);
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("! " + e.GetType().Name + ": " + e.Message);
+                }
+                Console.WriteLine(Settle());
+            }
+            return 0;
+        }
+
+        // Waits until the app's background work has come to rest: the screen stays the same for a while.
+        static string Settle()
+        {
+            string last = null;
+            for (int i = 0; i < 100; i++)
+            {
+                Device.WaitForIdleSync();
+                Thread.Sleep(150);
+                string screen = null;
+                Device.RunOnMainSync(() => screen = Describe());
+                if (screen == last)
+                    return screen;
+                last = screen;
+            }
+            return last;
+        }
+
+        static Activity TopScreen => ActivityThread.Screens.LastOrDefault();
+
+        // The activity that gets the back key: the tab content of a tab screen, else the screen itself.
+        static Activity Focused
+        {
+            get
+            {
+                var activity = TopScreen;
+                while (activity is ActivityGroup group && activity is TabActivity tabs && tabs.TabHost != null
+                    && group.LocalActivityManager.Activities.TryGetValue(tabs.TabHost.CurrentTabTag ?? "", out var child))
+                    activity = child;
+                return activity;
+            }
+        }
+
+        static string Execute(string line)
+        {
+            var space = line.IndexOf(' ');
+            var verb = space < 0 ? line : line.Substring(0, space);
+            var rest = space < 0 ? "" : line.Substring(space + 1).Trim();
+            var dialog = Dialog.Showing.LastOrDefault();
+            switch (verb)
+            {
+                case "dialog":
+                    return dialog == null ? "no dialog" : AnswerDialog(dialog, rest);
+                case "back":
+                    if (dialog != null)
+                    {
+                        if (dialog.Cancelable)
+                            dialog.Cancel();
+                        return null;
+                    }
+                    Focused?.OnBackPressed();
+                    return null;
+                case "tab":
+                    var host = (TopScreen as TabActivity)?.TabHost;
+                    var titles = host == null ? new List<string>() : Views(host.TabWidget).OfType<TextView>().Select(v => v.Text).ToList();
+                    var index = titles.IndexOf(rest);
+                    if (index < 0)
+                        return "no tab " + rest;
+                    host.CurrentTab = index;
+                    return null;
+                case "menu":
+                    var menu = OptionsMenu(TopScreen);
+                    var item = Items(menu).FirstOrDefault(i => i.Title == rest && i.IsVisible);
+                    if (item == null)
+                        return "no menu item " + rest;
+                    TopScreen.OnOptionsItemSelected(item);
+                    return null;
+            }
+            var views = Views(Root).ToList();
+            switch (verb)
+            {
+                case "tap":
+                    var view = Find(views, rest);
+                    if (view == null)
+                        return "no view " + rest;
+                    if (view is CompoundButton box)
+                        box.Toggle();
+                    // As on Android, a tap lands on the nearest view that handles clicks.
+                    for (var v = view; v != null; v = v.Parent as View)
+                        if (v.PerformClick())
+                            return null;
+                    return view is CompoundButton ? null : "nothing handles a tap on " + rest;
+                case "type":
+                    var split = rest.IndexOf(' ');
+                    var name = split < 0 ? rest : rest.Substring(0, split);
+                    var field = views.OfType<EditText>().FirstOrDefault(e => IdName(e) == name || e.Hint == name);
+                    if (field == null)
+                        return "no field " + name;
+                    field.Text = split < 0 ? "" : rest.Substring(split + 1);
+                    return null;
+                case "row":
+                    var parts = rest.Split(' ', 2);
+                    var list = parts.Length > 1 ? views.OfType<AdapterView>().FirstOrDefault(a => IdName(a) == parts[1]) : views.OfType<AdapterView>().FirstOrDefault();
+                    if (list == null || !int.TryParse(parts[0], out var n) || n < 0 || n >= list.Count)
+                        return "no row " + rest;
+                    if (list is Spinner spinner)
+                    {
+                        spinner.SetSelection(n);
+                        return null;
+                    }
+                    var row = list.RawAdapter.GetView(n, null, list);
+                    if (!row.PerformClick())
+                        list.PerformItemClick(row, n, n);
+                    return null;
+            }
+            return "unknown command " + verb;
+        }
+
+        static string AnswerDialog(Dialog dialog, string text)
+        {
+            if (dialog is AlertDialog alert)
+            {
+                foreach (DialogButtonType which in Enum.GetValues(typeof(DialogButtonType)))
+                {
+                    var button = alert.GetButton((int)which);
+                    if (button != null && button.Text == text)
+                    {
+                        button.PerformClick();
+                        return null;
+                    }
+                }
+                var source = alert.Source;
+                var items = source?.Items ?? source?.ItemsFormatted?.Select(i => i.ToString()).ToArray();
+                var index = items == null ? -1 : Array.IndexOf(items, text);
+                if (index >= 0)
+                {
+                    if (source.MultiChoiceHandler != null)
+                    {
+                        source.CheckedItems[index] = !source.CheckedItems[index];
+                        source.MultiChoiceHandler(dialog, new DialogMultiChoiceClickEventArgs(index, source.CheckedItems[index]));
+                    }
+                    else
+                    {
+                        source.ItemsHandler?.Invoke(dialog, new DialogClickEventArgs(index));
+                        if (source.CheckedItem < 0)
+                            dialog.Dismiss();
+                    }
+                    return null;
+                }
+                var inView = source?.View == null ? null : Find(Views(source.View).ToList(), text);
+                if (inView != null)
+                {
+                    if (inView is CompoundButton box)
+                        box.Toggle();
+                    inView.PerformClick();
+                    return null;
+                }
+            }
+            return "no dialog button or item " + text;
+        }
+
+        static MenuBuilder OptionsMenu(Activity activity)
+        {
+            if (!Menus.TryGetValue(activity, out var menu))
+            {
+                menu = new MenuBuilder();
+                activity.OnCreateOptionsMenu(menu);
+                Menus[activity] = menu;
+            }
+            activity.OnPrepareOptionsMenu(menu);
+            return menu;
+        }
+
+        static IEnumerable<MenuItemImpl> Items(MenuBuilder menu)
+        {
+            for (int i = 0; i < menu.Size(); i++)
+            {
+                var item = (MenuItemImpl)menu.GetItem(i);
+                yield return item;
+                if (item.SubMenuBuilder != null)
+                    foreach (var sub in Items(item.SubMenuBuilder))
+                        yield return sub;
+            }
+        }
+
+        static View Root => TopScreen?.Window.DecorView;
+
+        // The visible views, depth first.
+        static IEnumerable<View> Views(View view)
+        {
+            if (view == null || view.Visibility != ViewStates.Visible)
+                yield break;
+            yield return view;
+            if (view is ViewGroup group && !(view is AdapterView))
+                for (int i = 0; i < group.ChildCount; i++)
+                    foreach (var child in Views(group.GetChildAt(i)))
+                        yield return child;
+        }
+
+        static View Find(List<View> views, string name) =>
+            views.FirstOrDefault(v => IdName(v) == name) ?? views.OfType<TextView>().FirstOrDefault(v => v.Text == name);
+
+        static string IdName(View view) => IdNames.TryGetValue(view.Id, out var name) ? name : null;
+
+        static string Describe()
+        {
+            var text = new StringBuilder();
+            var screen = TopScreen;
+            if (screen == null)
+                return "(no screen)";
+            text.Append("== ").Append(Focused.GetType().Name);
+            if (screen.ActionBar.TitleFormatted != null)
+                text.Append(" \"").Append(screen.ActionBar.TitleFormatted).Append('"');
+            text.AppendLine();
+            if (screen is TabActivity tabs && tabs.TabHost != null)
+            {
+                var titles = Views(tabs.TabHost.TabWidget).OfType<TextView>().Select((v, i) => (i == tabs.TabHost.CurrentTab ? "*" : "") + v.Text);
+                text.AppendLine("tabs: " + string.Join(" | ", titles));
+            }
+            foreach (var view in Views(Root))
+                DescribeView(text, view, "  ");
+            if (Menus.TryGetValue(screen, out var menu))
+                text.AppendLine("menu: " + string.Join(" | ", Items(menu).Where(i => i.IsVisible).Select(i => i.Title)));
+            foreach (var dialog in Dialog.Showing)
+                DescribeDialog(text, dialog);
+            return text.ToString().TrimEnd();
+        }
+
+        static void DescribeView(StringBuilder text, View view, string indent)
+        {
+            var id = IdName(view);
+            var label = view.GetType().Name + (id == null ? "" : "#" + id);
+            switch (view)
+            {
+                case AdapterView list:
+                    text.AppendLine(indent + label + " (" + list.Count + " rows)");
+                    for (int i = 0; i < list.Count; i++)
+                    {
+                        var row = list.RawAdapter.GetView(i, null, list);
+                        var texts = Views(row).OfType<TextView>().Select(t => t.Text).Where(t => !string.IsNullOrEmpty(t));
+                        text.AppendLine(indent + "  " + i + ": " + string.Join(" / ", texts));
+                    }
+                    break;
+                case CompoundButton box:
+                    text.AppendLine(indent + label + " [" + (box.Checked ? "x" : " ") + "] \"" + box.Text + "\"");
+                    break;
+                case EditText field:
+                    text.AppendLine(indent + label + " [" + field.Text + "]" + (string.IsNullOrEmpty(field.Hint) ? "" : " (" + field.Hint + ")"));
+                    break;
+                case TextView label2 when !string.IsNullOrEmpty(label2.Text) || id != null:
+                    text.AppendLine(indent + label + " \"" + label2.Text + "\"");
+                    break;
+                case WebView web when id != null:
+                    text.AppendLine(indent + label + " " + web.Url);
+                    break;
+            }
+        }
+
+        static void DescribeDialog(StringBuilder text, Dialog dialog)
+        {
+            text.AppendLine("dialog: " + dialog.Title);
+            if (dialog is AlertDialog alert)
+            {
+                if (!string.IsNullOrEmpty(alert.Message))
+                    text.AppendLine("  " + alert.Message);
+                var source = alert.Source;
+                var items = source?.Items ?? source?.ItemsFormatted?.Select(i => i.ToString()).ToArray();
+                if (items != null)
+                    for (int i = 0; i < items.Length; i++)
+                        text.AppendLine("  - " + (source.CheckedItems != null ? (source.CheckedItems[i] ? "[x] " : "[ ] ") : "") + items[i]);
+                if (source?.View != null)
+                    foreach (var view in Views(source.View))
+                        DescribeView(text, view, "  ");
+                var buttons = Enum.GetValues(typeof(DialogButtonType)).Cast<DialogButtonType>()
+                    .Select(w => alert.GetButton((int)w)?.Text).Where(t => t != null);
+                text.AppendLine("  buttons: " + string.Join(" | ", buttons));
+            }
+        }
+    }
+}
