@@ -17,6 +17,9 @@ namespace Torbeno.Mobile.NorroTor.Views
         protected override void OnViewModelSet()
         {
             SetContentView(Resource.Layout.HelpView);
+            ShowHelpSite();
+            // The help text changes after a sync.
+            ((ViewModels.HelpViewModel)ViewModel).PropertyChanged += (s, e) => { if (e.PropertyName == "Html") RunOnUiThread(ShowHelpSite); };
         }
         private void startThread()
         {
@@ -25,8 +28,9 @@ namespace Torbeno.Mobile.NorroTor.Views
 
         private void ShowHelpSite()
         {
-            
-
+            // The help text is HTML, which no binding hands to a WebView.
+            wv = FindViewById<WebView>(Resource.Id.webView1);
+            wv.LoadDataWithBaseURL(null, ((ViewModels.HelpViewModel)ViewModel).Html, "text/html; charset=UTF-8", "UTF-8", null);
         }
         private void HandleLoadPageFinished(object sender, EventArgs e)
         {
