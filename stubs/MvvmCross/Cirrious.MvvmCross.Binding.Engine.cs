@@ -1014,7 +1014,13 @@ namespace Cirrious.MvvmCross.Binding.Droid.Views
 
         public override View GetView(int position, View convertView, ViewGroup parent)
         {
-            return GetBoundView(convertView, ItemTemplateId, GetRawItem(position));
+            return GetBindableView(convertView, GetRawItem(position), ItemTemplateId);
+        }
+
+        // Every row passes here, as in MvvmCross 3; a subclass may pick another template per item.
+        protected virtual View GetBindableView(View convertView, object dataContext, int templateId)
+        {
+            return GetBoundView(convertView, templateId, dataContext);
         }
 
         // A row made for the same template is re-pointed at the new item; otherwise the template is
@@ -1068,9 +1074,16 @@ namespace Cirrious.MvvmCross.Binding.Droid.Views
         private object _selectedItem;
 
         public MvxListView(Context context, IAttributeSet attrs)
+            : this(context, attrs, new MvxAdapter(context))
+        {
+        }
+
+        // As in MvvmCross 3, a subclass may hand in its own adapter; it gets the MvxItemTemplate.
+        public MvxListView(Context context, IAttributeSet attrs, MvxAdapter adapter)
             : base(context, attrs)
         {
-            _adapter = new MvxAdapter(context) { ItemTemplateId = MvxAdapterViewHelpers.TemplateId(attrs, "MvxItemTemplate") };
+            _adapter = adapter;
+            _adapter.ItemTemplateId = MvxAdapterViewHelpers.TemplateId(attrs, "MvxItemTemplate");
             Adapter = _adapter;
             base.ItemClick += OnItemClick;
         }
