@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Threading.Tasks;
 using System.Windows.Input;
 using Android.Content;
 using Android.Views;
@@ -16,6 +17,8 @@ using Cirrious.MvvmCross.ViewModels;
 using DeapExtensions.Binding.Droid.Views;
 using Torbeno;
 using Torbeno.Mobile;
+using Torbeno.Mobile.NorroTor;
+using Torbeno.Mobile.NorroTor.ViewModels;
 using Xunit;
 
 namespace TorbenoMobile.Tests
@@ -50,6 +53,27 @@ namespace TorbenoMobile.Tests
             vm.Note = Value("neu");
             vm.Note.Value = "vom Modell";
             Assert.Equal("vom Modell", field.Text);
+        }
+
+        [Fact]
+        public async Task TagTypedIntoTheAppLayoutIsAddedAndTheScreenGoesBack()
+        {
+            using var app = await AppOnDevice.StartAsync();
+            var frame = new FrameScreen();
+            var shelf = new PictureShelfAddMiscTagViewModel(app.Context, frame.Navigation, null, tag => { });
+            string added = null;
+            var addTag = new PictureShelfAddMiscTagViewModel(app.Context, frame.Navigation, null, tag => added = tag);
+            frame.Navigation.Go(shelf);
+            frame.Navigation.Go(addTag);
+            var view = LayoutInflater.FromContext(context).Inflate(Resource.Layout.PictureShelfAddMiscTagView, null);
+            MvxBindingEngine.Bind(view, addTag);
+
+            view.FindViewById<EditText>(Resource.Id.editText1).Text = "Gerüst";
+            Assert.Equal("Gerüst", addTag.NewMiscTagValue);
+            view.FindViewById<Button>(Resource.Id.btn_one).PerformClick();
+
+            Assert.Equal("Gerüst", added);
+            Assert.Same(shelf, frame.Active);
         }
 
         [Fact]

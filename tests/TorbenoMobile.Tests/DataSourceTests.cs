@@ -90,6 +90,7 @@ namespace TorbenoMobile.Tests
 
         public AppState State { get; private set; }
         public AppContext Context { get; private set; }
+        public string Home => home;
 
         public static async Task<AppOnDevice> StartAsync()
         {
