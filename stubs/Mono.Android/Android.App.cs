@@ -73,8 +73,8 @@ namespace Android.App
         internal bool IsFinishing { get; private set; }
         public virtual View CurrentFocus => Window.CurrentFocus;
 
-        // The window manager and its display come with the stand-in device.
-        public virtual IWindowManager WindowManager => throw new NotImplementedException();
+        // The device's window manager, its display as wide as the screen's metrics.
+        public virtual IWindowManager WindowManager => (IWindowManager)GetSystemService(WindowService);
 
         public bool RequestWindowFeature(WindowFeatures featureId) => Window.RequestFeature(featureId);
 
@@ -105,8 +105,12 @@ namespace Android.App
             }
         }
 
-        // Permissions come with the stand-in device.
-        public void RequestPermissions(string[] permissions, int requestCode) => throw new NotImplementedException();
+        // Every permission is granted: as after the user's answer, the result comes later on the main looper.
+        public void RequestPermissions(string[] permissions, int requestCode)
+        {
+            var grants = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(permissions, _ => Permission.Granted));
+            new Handler(Looper.MainLooper).Post(() => OnRequestPermissionsResult(requestCode, permissions, grants));
+        }
 
         public void StartActivityForResult(Intent intent, int requestCode) => ActivityThread.StartActivity(this, intent, requestCode);
 
@@ -275,34 +279,109 @@ namespace Android.App
         public override Context ApplicationContext => ActivityThread.Application;
         public override void StartActivity(Intent intent) => ActivityThread.StartActivity(null, intent, -1);
 
-        // Assets, files, packages, the other system services and receivers come with the stand-in device.
-        public override AssetManager Assets => throw new NotImplementedException();
-        public override ContentResolver ContentResolver => throw new NotImplementedException();
-        public override PackageManager PackageManager => throw new NotImplementedException();
+        // Assets and packages are read from the app assembly; files are folders of the device data folder
+        // ($HOME, see Android.OS.Environment), made when first asked for.
+        public override AssetManager Assets => assets;
+        public override ContentResolver ContentResolver => contentResolver;
+        public override PackageManager PackageManager => packageManager;
         public override string PackageName => AppPackage.PackageName;
         public override Resources Resources => resources;
-        public override Java.IO.File CacheDir => throw new NotImplementedException();
-        public override Java.IO.File CodeCacheDir => throw new NotImplementedException();
-        public override Java.IO.File DataDir => throw new NotImplementedException();
-        public override Java.IO.File ExternalCacheDir => throw new NotImplementedException();
-        public override Java.IO.File FilesDir => throw new NotImplementedException();
-        public override Java.IO.File GetExternalFilesDir(string type) => throw new NotImplementedException();
-        public override Java.IO.File[] GetExternalFilesDirs(string type) => throw new NotImplementedException();
-        public override Java.Lang.Object GetSystemService(string name) => name == ConnectivityService ? connectivityManager : throw new NotImplementedException();
-        public override Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter) => throw new NotImplementedException();
+        public override Java.IO.File CacheDir => Android.OS.Environment.DeviceFolder("cache");
+        public override Java.IO.File CodeCacheDir => Android.OS.Environment.DeviceFolder("code_cache");
+        public override Java.IO.File DataDir => Android.OS.Environment.DeviceFolder();
+        public override Java.IO.File ExternalCacheDir => Android.OS.Environment.DeviceFolder("sdcard", "Android", "data", PackageName, "cache");
+
+        // As Xamarin.Android, the files folder is Environment.SpecialFolder.Personal.
+        public override Java.IO.File FilesDir => Android.OS.Environment.Folder(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal, System.Environment.SpecialFolderOption.DoNotVerify));
+
+        // One external storage, no SD card: the type's folder under the app's external files folder.
+        public override Java.IO.File GetExternalFilesDir(string type) => string.IsNullOrEmpty(type)
+            ? Android.OS.Environment.DeviceFolder("sdcard", "Android", "data", PackageName, "files")
+            : Android.OS.Environment.DeviceFolder("sdcard", "Android", "data", PackageName, "files", type);
+
+        public override Java.IO.File[] GetExternalFilesDirs(string type) => new[] { GetExternalFilesDir(type) };
+
+        public override Java.Lang.Object GetSystemService(string name) => name switch
+        {
+            ConnectivityService => connectivityManager,
+            InputMethodService => inputMethodManager,
+            WindowService => windowManager,
+            _ => throw new NotImplementedException("System service " + name),
+        };
+
+        // The receivers registered with the device; a broadcast reaches those whose filter has its action.
+        internal static readonly List<(BroadcastReceiver Receiver, IntentFilter Filter)> Receivers = new List<(BroadcastReceiver, IntentFilter)>();
+
+        // As for a receiver of a broadcast that is not sticky, no intent is returned.
+        public override Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter)
+        {
+            lock (Receivers)
+            {
+                Receivers.Add((receiver, filter));
+            }
+            return null;
+        }
+
+        // Sends the intent to the matching receivers, each OnReceive on the main looper.
+        internal static void SendBroadcast(Intent intent)
+        {
+            lock (Receivers)
+            {
+                foreach (var (receiver, filter) in Receivers)
+                {
+                    if (System.Linq.Enumerable.Contains(filter.Actions, intent.Action))
+                    {
+                        new Handler(Looper.MainLooper).Post(() => receiver.OnReceive(ActivityThread.Application, intent));
+                    }
+                }
+            }
+        }
+
+        readonly AssetManager assets = new PackageAssetManager();
+        readonly ContentResolver contentResolver = new DeviceContentResolver();
+        readonly PackageManager packageManager = new DevicePackageManager();
+        readonly Android.Views.InputMethods.InputMethodManager inputMethodManager = new Android.Views.InputMethods.InputMethodManager();
+        readonly DeviceWindowManager windowManager = new DeviceWindowManager();
 
         readonly Android.Net.ConnectivityManager connectivityManager = new Android.Net.ConnectivityManager();
 
         // A medium-density (1 dp = 1 px) portrait screen in the machine's locale.
         readonly Resources resources = new Resources(
             new Android.Util.DisplayMetrics { Density = 1, DensityDpi = Android.Util.DisplayMetricsDensity.Medium, WidthPixels = 480, HeightPixels = 800 },
-            new Configuration { FontScale = 1, Orientation = Orientation.Portrait, Locale = MachineLocale() });
+            new Configuration { FontScale = 1, Orientation = Orientation.Portrait, Locale = Java.Util.Locale.Default });
 
-        static Java.Util.Locale MachineLocale()
+        sealed class DeviceWindowManager : Java.Lang.Object, IWindowManager
         {
-            var culture = System.Globalization.CultureInfo.CurrentCulture;
-            var dash = culture.Name.IndexOf('-');
-            return new Java.Util.Locale(culture.TwoLetterISOLanguageName, dash < 0 ? "" : culture.Name.Substring(dash + 1));
+            public Display DefaultDisplay => new Display(ActivityThread.Application.Resources.DisplayMetrics.WidthPixels);
+        }
+    }
+
+    // The device's content providers (media store, other apps' files) come with the camera and picker step.
+    internal sealed class DeviceContentResolver : ContentResolver
+    {
+        public override Android.Database.ICursor Query(Android.Net.Uri uri, string[] projection, string selection, string[] selectionArgs, string sortOrder) => throw new NotImplementedException();
+        public override Android.Net.Uri Insert(Android.Net.Uri url, ContentValues values) => throw new NotImplementedException();
+        public override System.IO.Stream OpenOutputStream(Android.Net.Uri uri) => throw new NotImplementedException();
+        public override System.IO.Stream OpenInputStream(Android.Net.Uri uri) => throw new NotImplementedException();
+    }
+
+    // The app's assets, embedded in the app assembly as "assets/<path>".
+    internal sealed class PackageAssetManager : AssetManager
+    {
+        public override System.IO.Stream Open(string fileName, Access accessMode) => AppPackage.Asset(fileName);
+    }
+
+    // The app package is the only one installed; its version comes from the manifest.
+    internal sealed class DevicePackageManager : PackageManager
+    {
+        public override PackageInfo GetPackageInfo(string packageName, PackageInfoFlags flags)
+        {
+            if (packageName != AppPackage.PackageName)
+            {
+                throw new NameNotFoundException(packageName);
+            }
+            var (code, name) = AppPackage.Version;
+            return new PackageInfo { VersionCode = code, LongVersionCode = code, VersionName = name };
         }
     }
 

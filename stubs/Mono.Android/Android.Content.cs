@@ -20,6 +20,7 @@ namespace Android.Content
         public const string ConnectivityService = "connectivity";
         public const string InputMethodService = "input_method";
         public const string LocationService = "location";
+        public const string WindowService = "window";
 
         public abstract Context ApplicationContext { get; }
         public abstract AssetManager Assets { get; }
@@ -316,6 +317,14 @@ namespace Android.Content.PM
     public abstract class PackageManager : Java.Lang.Object
     {
         public abstract PackageInfo GetPackageInfo(string packageName, PackageInfoFlags flags);
+
+        public class NameNotFoundException : Exception
+        {
+            public NameNotFoundException(string name)
+                : base(name)
+            {
+            }
+        }
     }
 }
 
@@ -525,6 +534,36 @@ namespace Android.Content.Res
                 }
                 return strings.TryGetValue(name, out var text) ? text : throw new InvalidOperationException("String resource " + name + " is not in the app's values files");
             }
+        }
+
+        // The manifest's android:versionCode and android:versionName.
+        internal static (int Code, string Name) Version
+        {
+            get
+            {
+                XNamespace android = Android.Views.LayoutInflater.AndroidNs;
+                var root = Xml("AndroidManifest.xml").Root;
+                return ((int?)root.Attribute(android + "versionCode") ?? 0, (string)root.Attribute(android + "versionName"));
+            }
+        }
+
+        // The asset at the path (under the app's Assets folder); as on Android, a missing one throws.
+        internal static Stream Asset(string path)
+        {
+            return Assembly.GetManifestResourceStream("assets/" + path.TrimStart('/')) ?? throw new FileNotFoundException(path);
+        }
+
+        // The paths of the FileProvider with the authority (its android.support.FILE_PROVIDER_PATHS
+        // meta-data in the manifest, the XML embedded as "xml/<Name>.xml"): element name, name and path of each.
+        internal static IEnumerable<(string Kind, string Name, string Path)> FileProviderPaths(string authority)
+        {
+            XNamespace android = Android.Views.LayoutInflater.AndroidNs;
+            var provider = Xml("AndroidManifest.xml").Descendants("provider").FirstOrDefault(p => ((string)p.Attribute(android + "authorities"))?.Split(';').Contains(authority) == true)
+                ?? throw new ArgumentException("Couldn't find meta-data for provider with authority " + authority);
+            var meta = provider.Elements("meta-data").First(m => (string)m.Attribute(android + "name") == "android.support.FILE_PROVIDER_PATHS");
+            var reference = (string)meta.Attribute(android + "resource");
+            var paths = Xml("xml/" + reference.Substring(reference.IndexOf('/') + 1) + ".xml");
+            return paths.Root.Elements().Select(e => (e.Name.LocalName, (string)e.Attribute("name"), (string)e.Attribute("path") ?? "")).ToList();
         }
 
         // The embedded XML file of a layout or menu id.

@@ -90,8 +90,13 @@ namespace Android.Text
 
     public static class Html
     {
-        // Turning HTML into styled text comes with the stand-in device.
-        public static ISpanned FromHtml(string source) => throw new NotImplementedException();
+        // Plain text only: tags dropped, <br> and </p> as line breaks, entities decoded.
+        public static ISpanned FromHtml(string source)
+        {
+            var text = System.Text.RegularExpressions.Regex.Replace(source ?? "", @"<br\s*/?>|</p\s*>", "\n", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            text = System.Text.RegularExpressions.Regex.Replace(text, "<[^>]*>", "");
+            return new SpannableString(System.Net.WebUtility.HtmlDecode(text));
+        }
     }
 
     public class TextChangedEventArgs : EventArgs
@@ -283,19 +288,30 @@ namespace Android.Provider
         }
     }
 
-    // The device's settings tables come with the stand-in device.
+    // The settings tables of the stand-in phone: fixed ids and names; null for a setting it has not.
     public static class Settings
     {
         public static class Global
         {
-            public static string GetString(ContentResolver resolver, string name) => throw new NotImplementedException();
+            static readonly Dictionary<string, string> Table = new Dictionary<string, string>
+            {
+                ["device_name"] = "Stand-in Phone",
+            };
+
+            public static string GetString(ContentResolver resolver, string name) => Table.TryGetValue(name, out var value) ? value : null;
         }
 
         public static class Secure
         {
             public const string AndroidId = "android_id";
 
-            public static string GetString(ContentResolver resolver, string name) => throw new NotImplementedException();
+            static readonly Dictionary<string, string> Table = new Dictionary<string, string>
+            {
+                [AndroidId] = "5374616e642d696e",
+                ["bluetooth_name"] = "Stand-in Phone",
+            };
+
+            public static string GetString(ContentResolver resolver, string name) => Table.TryGetValue(name, out var value) ? value : null;
         }
     }
 }

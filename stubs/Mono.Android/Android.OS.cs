@@ -50,40 +50,60 @@ namespace Android.OS
         UpsideDownCake = 34,
     }
 
-    // Device identity and version come with the stand-in device.
+    // A fixed stand-in phone on Android 13.
     public static class Build
     {
-        public static string Manufacturer => throw new NotImplementedException();
-        public static string Model => throw new NotImplementedException();
+        public static string Manufacturer => "Torbeno";
+        public static string Model => "Stand-in Phone";
 
         public static class VERSION
         {
-            public static BuildVersionCodes SdkInt => throw new NotImplementedException();
-            public static string Release => throw new NotImplementedException();
+            public static BuildVersionCodes SdkInt => BuildVersionCodes.Tiramisu;
+            public static string Release => "13";
         }
     }
 
-    // Storage locations come with the stand-in device.
+    // The device data folder is $HOME (the host sets it) and is the app's own data folder; "data" in it
+    // stands for Android's /data and "sdcard" for the one external storage (there is no SD card).
     public static class Environment
     {
-        public static Java.IO.File DataDirectory => throw new NotImplementedException();
-        public static Java.IO.File ExternalStorageDirectory => throw new NotImplementedException();
-    }
+        public static Java.IO.File DataDirectory => DeviceFolder("data");
+        public static Java.IO.File ExternalStorageDirectory => DeviceFolder("sdcard");
 
-    public class StatFs : Java.Lang.Object
-    {
-        // File system statistics come with the stand-in device.
-        public StatFs(string path)
+        // The folder of the device data folder at the relative path, made if missing.
+        internal static Java.IO.File DeviceFolder(params string[] parts)
         {
-            throw new NotImplementedException();
+            var home = System.Environment.GetEnvironmentVariable("HOME") ?? throw new InvalidOperationException("HOME is not set: the device has no data folder");
+            return Folder(System.IO.Path.Combine(home, System.IO.Path.Combine(parts)));
         }
 
-        public int AvailableBlocks => throw new NotImplementedException();
-        public int BlockCount => throw new NotImplementedException();
-        public int BlockSize => throw new NotImplementedException();
-        public long AvailableBlocksLong => throw new NotImplementedException();
-        public long BlockCountLong => throw new NotImplementedException();
-        public long BlockSizeLong => throw new NotImplementedException();
+        internal static Java.IO.File Folder(string path)
+        {
+            System.IO.Directory.CreateDirectory(path);
+            return new Java.IO.File(path);
+        }
+    }
+
+    // The statistics of the real file system the path is on, in blocks of 4096 bytes.
+    public class StatFs : Java.Lang.Object
+    {
+        const int Block = 4096;
+        readonly long available;
+        readonly long total;
+
+        public StatFs(string path)
+        {
+            var drive = new System.IO.DriveInfo(System.IO.Path.GetFullPath(path));
+            available = drive.AvailableFreeSpace / Block;
+            total = drive.TotalSize / Block;
+        }
+
+        public int AvailableBlocks => (int)Math.Min(available, int.MaxValue);
+        public int BlockCount => (int)Math.Min(total, int.MaxValue);
+        public int BlockSize => Block;
+        public long AvailableBlocksLong => available;
+        public long BlockCountLong => total;
+        public long BlockSizeLong => Block;
     }
 
     // The main looper: one thread that runs posted work in order and is the UI thread.
@@ -267,7 +287,17 @@ namespace Android.OS
         {
         }
 
-        // Running on a worker and posting the result to the main looper comes with the stand-in device.
-        public AsyncTask<TParams, TProgress, TResult> Execute(params TParams[] @params) => throw new NotImplementedException();
+        // As on Android, the work runs on a pool thread and the result is posted to the main looper.
+        // An exception of the work is not caught, as on Android where it ends the app.
+        public AsyncTask<TParams, TProgress, TResult> Execute(params TParams[] @params)
+        {
+            var looper = Looper.MainLooper;
+            ThreadPool.QueueUserWorkItem(_ =>
+            {
+                var result = DoInBackground(Array.ConvertAll(@params ?? new TParams[0], p => p as Java.Lang.Object));
+                looper.Enqueue(() => OnPostExecute(result));
+            });
+            return this;
+        }
     }
 }

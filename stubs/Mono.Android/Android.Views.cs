@@ -112,8 +112,8 @@ namespace Android.Views
         // The MvxBind text of this view's layout element: the layout inflater records it, MvvmCross binds it.
         public string BindingText { get; set; }
 
-        // The window a view is attached to comes with the stand-in device.
-        public IBinder WindowToken => throw new NotImplementedException();
+        // The stand-in device has one window token for its screen.
+        public IBinder WindowToken => WindowTokenBinder.Screen;
 
         public event EventHandler Click;
         public event EventHandler<LongClickEventArgs> LongClick;
@@ -381,6 +381,12 @@ namespace Android.Views
         public virtual void SetSoftInputMode(SoftInput mode) => SoftInputMode = mode;
 
         internal View FindViewById(int id) => DecorView.FindViewById(id);
+    }
+
+    // The token of the device's one window.
+    sealed class WindowTokenBinder : Java.Lang.Object, IBinder
+    {
+        internal static readonly WindowTokenBinder Screen = new WindowTokenBinder();
     }
 
     public interface IWindowManager
@@ -870,14 +876,27 @@ namespace Android.Views.InputMethods
         Forced = 2,
     }
 
-    // The soft keyboard comes with the stand-in device.
+    // The soft keyboard of the stand-in device is only shown or hidden; as on Android, hiding tells
+    // whether it was shown.
     public class InputMethodManager : Java.Lang.Object
     {
         internal InputMethodManager()
         {
         }
 
-        public bool HideSoftInputFromWindow(IBinder windowToken, HideSoftInputFlags flags) => throw new NotImplementedException();
-        public bool ShowSoftInput(View view, ShowFlags flags) => throw new NotImplementedException();
+        internal bool KeyboardShown { get; private set; }
+
+        public bool HideSoftInputFromWindow(IBinder windowToken, HideSoftInputFlags flags)
+        {
+            var wasShown = KeyboardShown;
+            KeyboardShown = false;
+            return wasShown;
+        }
+
+        public bool ShowSoftInput(View view, ShowFlags flags)
+        {
+            KeyboardShown = true;
+            return true;
+        }
     }
 }

@@ -1,6 +1,8 @@
 // Stand-in for the Android platform (Mono.Android): Android.Webkit (WebView, its settings and client).
 using System;
+using System.Collections.Generic;
 using Android.Content;
+using Android.OS;
 using Android.Util;
 using Android.Views;
 
@@ -82,7 +84,8 @@ namespace Android.Webkit
         }
     }
 
-    // Keeps its settings and client; loading pages and running script come with the stand-in device.
+    // Keeps its settings and client and records what it is asked to load; nothing is rendered and no
+    // script runs. As a page load would, a load calls the client's OnPageFinished later on the main looper.
     public class WebView : ViewGroup
     {
         public WebView(Context context)
@@ -100,25 +103,78 @@ namespace Android.Webkit
         internal int InitialScale { get; private set; }
         internal WebViewClient Client { get; private set; }
 
+        // The page's data and its MIME type when loaded as data; the base URL it was loaded with.
+        internal string Data { get; private set; }
+        internal string MimeType { get; private set; }
+        internal string BaseUrl { get; private set; }
+
+        // The scripts asked to run (javascript: URLs and EvaluateJavascript), oldest first.
+        internal List<string> Scripts { get; } = new List<string>();
+        internal Dictionary<string, Java.Lang.Object> JavascriptInterfaces { get; } = new Dictionary<string, Java.Lang.Object>();
+
         public void SetWebViewClient(WebViewClient client) => Client = client;
         public void SetInitialScale(int scaleInPercent) => InitialScale = scaleInPercent;
 
-        public void LoadUrl(string url) => throw new NotImplementedException();
-        public void LoadData(string data, string mimeType, string encoding) => throw new NotImplementedException();
-        public void LoadDataWithBaseURL(string baseUrl, string data, string mimeType, string encoding, string historyUrl) => throw new NotImplementedException();
-        public void EvaluateJavascript(string script, IValueCallback resultCallback) => throw new NotImplementedException();
-        public void AddJavascriptInterface(Java.Lang.Object obj, string interfaceName) => throw new NotImplementedException();
+        // As on Android, a javascript: URL runs in the current page and loads nothing.
+        public void LoadUrl(string url)
+        {
+            if (url.StartsWith("javascript:", StringComparison.OrdinalIgnoreCase))
+            {
+                Scripts.Add(url.Substring("javascript:".Length));
+                return;
+            }
+            Load(url, null, null, null);
+        }
+
+        public void LoadData(string data, string mimeType, string encoding) =>
+            Load("data:" + mimeType + (encoding == "base64" ? ";base64" : "") + "," + data, data, mimeType, null);
+
+        public void LoadDataWithBaseURL(string baseUrl, string data, string mimeType, string encoding, string historyUrl) =>
+            Load(historyUrl ?? "about:blank", data, mimeType, baseUrl);
+
+        // No script engine: the callback gets no value.
+        public void EvaluateJavascript(string script, IValueCallback resultCallback)
+        {
+            Scripts.Add(script);
+            if (resultCallback != null)
+            {
+                new Handler(Looper.MainLooper).Post(() => resultCallback.OnReceiveValue(null));
+            }
+        }
+
+        public void AddJavascriptInterface(Java.Lang.Object obj, string interfaceName) => JavascriptInterfaces[interfaceName] = obj;
+
+        void Load(string url, string data, string mimeType, string baseUrl)
+        {
+            Url = url;
+            Data = data;
+            MimeType = mimeType;
+            BaseUrl = baseUrl;
+            new Handler(Looper.MainLooper).Post(() => Client?.OnPageFinished(this, url));
+        }
     }
 
-    // The device's MIME table comes with the stand-in device.
+    // A small MIME table of the types the app opens and shares, by lower-case extension.
     public class MimeTypeMap : Java.Lang.Object
     {
+        static readonly Dictionary<string, string> Types = new Dictionary<string, string>
+        {
+            ["bmp"] = "image/bmp", ["gif"] = "image/gif", ["jpeg"] = "image/jpeg", ["jpg"] = "image/jpeg", ["png"] = "image/png", ["webp"] = "image/webp",
+            ["pdf"] = "application/pdf", ["zip"] = "application/zip", ["xml"] = "text/xml", ["json"] = "application/json",
+            ["txt"] = "text/plain", ["csv"] = "text/comma-separated-values", ["htm"] = "text/html", ["html"] = "text/html",
+            ["doc"] = "application/msword", ["docx"] = "application/vnd.openxmlformats-officedocument.wordprocessingml.document",
+            ["xls"] = "application/vnd.ms-excel", ["xlsx"] = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet",
+            ["ppt"] = "application/vnd.ms-powerpoint", ["pptx"] = "application/vnd.openxmlformats-officedocument.presentationml.presentation",
+            ["mp3"] = "audio/mpeg", ["mp4"] = "video/mp4", ["3gp"] = "video/3gpp",
+        };
+
         MimeTypeMap()
         {
         }
 
         public static MimeTypeMap Singleton { get; } = new MimeTypeMap();
 
-        public string GetMimeTypeFromExtension(string extension) => throw new NotImplementedException();
+        // As on Android, null for an unknown extension.
+        public string GetMimeTypeFromExtension(string extension) => extension != null && Types.TryGetValue(extension.ToLowerInvariant(), out var type) ? type : null;
     }
 }

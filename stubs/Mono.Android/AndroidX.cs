@@ -1,6 +1,7 @@
 // Stand-in for the Android platform (Mono.Android): the AndroidX support types used by the app (fragments, compat helpers).
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Android.App;
 using Android.Content;
 using Android.Content.PM;
@@ -17,16 +18,47 @@ namespace AndroidX.Core.Content
         {
         }
 
-        // The device's grant table comes with the stand-in device.
-        public static Permission CheckSelfPermission(Context context, string permission) => throw new NotImplementedException();
+        // The stand-in device grants every permission.
+        public static Permission CheckSelfPermission(Context context, string permission) => Permission.Granted;
 
         public static Java.IO.File[] GetExternalFilesDirs(Context context, string type) => context.GetExternalFilesDirs(type);
     }
 
     public class FileProvider : Java.Lang.Object
     {
-        // The provider's path configuration comes with the stand-in device.
-        public static Uri GetUriForFile(Context context, string authority, Java.IO.File file) => throw new NotImplementedException();
+        // As AndroidX: content://<authority>/<name>/<file path below the root> for the provider path whose
+        // root holds the file (the most specific one); a file outside every root is refused.
+        public static Uri GetUriForFile(Context context, string authority, Java.IO.File file)
+        {
+            var path = System.IO.Path.GetFullPath(file.Path);
+            string bestName = null, bestRoot = null;
+            foreach (var (kind, name, rootPath) in AppPackage.FileProviderPaths(authority))
+            {
+                var root = System.IO.Path.GetFullPath(System.IO.Path.Combine(RootOf(context, kind), rootPath)).TrimEnd('/');
+                if (path.StartsWith(root + "/", StringComparison.Ordinal) && (bestRoot == null || root.Length > bestRoot.Length))
+                {
+                    bestName = name;
+                    bestRoot = root;
+                }
+            }
+            if (bestRoot == null)
+            {
+                throw new ArgumentException("Failed to find configured root that contains " + path);
+            }
+            var rest = string.Join("/", path.Substring(bestRoot.Length + 1).Split('/').Select(System.Uri.EscapeDataString));
+            return Uri.Parse("content://" + authority + "/" + System.Uri.EscapeDataString(bestName) + "/" + rest);
+        }
+
+        static string RootOf(Context context, string kind) => kind switch
+        {
+            "root-path" => "/",
+            "files-path" => context.FilesDir.Path,
+            "cache-path" => context.CacheDir.Path,
+            "external-path" => Android.OS.Environment.ExternalStorageDirectory.Path,
+            "external-files-path" => context.GetExternalFilesDir(null).Path,
+            "external-cache-path" => context.ExternalCacheDir.Path,
+            _ => throw new ArgumentException("Unknown provider path element " + kind),
+        };
     }
 }
 

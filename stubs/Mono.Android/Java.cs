@@ -46,13 +46,19 @@ namespace Java.Lang
 
         public static Runtime GetRuntime() => current;
 
-        // Running a device command comes with the stand-in device.
-        public Process Exec(string command) => throw new NotImplementedException();
+        // The stand-in phone runs no shell commands: each runs and prints nothing (as "mount" on a
+        // device that hides its mount table).
+        public Process Exec(string command) => new DeviceProcess();
     }
 
     public abstract class Process : Object
     {
         public abstract Stream InputStream { get; }
+    }
+
+    sealed class DeviceProcess : Process
+    {
+        public override Stream InputStream { get; } = new MemoryStream(new byte[0], false);
     }
 }
 
@@ -145,8 +151,15 @@ namespace Java.Text
 
         internal string Pattern { get; }
 
-        // Java's number formatting (HALF_EVEN, device locale) comes with the stand-in device.
-        public string Format(double number) => throw new NotImplementedException();
+        // As Java, rounded half to even in the device locale; only the "#" and "0" patterns .NET reads
+        // alike. Java writes "0" where the pattern leaves no digit.
+        public string Format(double number)
+        {
+            var dot = Pattern.IndexOf('.');
+            var decimals = dot < 0 ? 0 : Pattern.Length - dot - 1;
+            var text = Math.Round(number, decimals, MidpointRounding.ToEven).ToString(Pattern, System.Globalization.CultureInfo.CurrentCulture);
+            return text.Length == 0 || text == "-" ? "0" : text;
+        }
     }
 }
 
@@ -160,8 +173,16 @@ namespace Java.Util
             Country = country ?? "";
         }
 
-        // The device locale comes with the stand-in device.
-        public static Locale Default => throw new NotImplementedException();
+        // The device locale is the machine's culture.
+        public static Locale Default
+        {
+            get
+            {
+                var culture = System.Globalization.CultureInfo.CurrentCulture;
+                var dash = culture.Name.IndexOf('-');
+                return new Locale(culture.TwoLetterISOLanguageName, dash < 0 ? "" : culture.Name.Substring(dash + 1));
+            }
+        }
 
         public string Language { get; }
 
@@ -170,10 +191,20 @@ namespace Java.Util
 
     public abstract class TimeZone : Java.Lang.Object
     {
-        // The device time zone comes with the stand-in device.
-        public static TimeZone Default => throw new NotImplementedException();
+        // The device time zone is the machine's.
+        public static TimeZone Default => new DeviceTimeZone(TimeZoneInfo.Local.Id);
 
         public abstract string ID { get; }
+    }
+
+    sealed class DeviceTimeZone : TimeZone
+    {
+        internal DeviceTimeZone(string id)
+        {
+            ID = id;
+        }
+
+        public override string ID { get; }
     }
 }
 
