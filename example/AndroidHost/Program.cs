@@ -139,9 +139,7 @@ namespace AndroidHost
                     var view = Find(views, rest);
                     if (view == null)
                         return "no view " + rest;
-                    if (view is CompoundButton box)
-                        box.Toggle();
-                    // As on Android, a tap lands on the nearest view that handles clicks.
+                    // As on Android, a tap lands on the nearest view that handles clicks (a check box toggles itself).
                     for (var v = view; v != null; v = v.Parent as View)
                         if (v.PerformClick())
                             return null;
@@ -206,8 +204,6 @@ namespace AndroidHost
                 var inView = source?.View == null ? null : Find(Views(source.View).ToList(), text);
                 if (inView != null)
                 {
-                    if (inView is CompoundButton box)
-                        box.Toggle();
                     inView.PerformClick();
                     return null;
                 }

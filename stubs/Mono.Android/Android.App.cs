@@ -306,6 +306,7 @@ namespace Android.App
             ConnectivityService => connectivityManager,
             InputMethodService => inputMethodManager,
             WindowService => windowManager,
+            LocationService => locationManager,
             _ => throw new NotImplementedException("System service " + name),
         };
 
@@ -342,6 +343,7 @@ namespace Android.App
         readonly PackageManager packageManager = new DevicePackageManager();
         readonly Android.Views.InputMethods.InputMethodManager inputMethodManager = new Android.Views.InputMethods.InputMethodManager();
         readonly DeviceWindowManager windowManager = new DeviceWindowManager();
+        readonly Android.Locations.LocationManager locationManager = new Android.Locations.LocationManager();
 
         readonly Android.Net.ConnectivityManager connectivityManager = new Android.Net.ConnectivityManager();
 

@@ -198,7 +198,7 @@ namespace Android.Database
 
 namespace Android.Locations
 {
-    // The device's location settings come with the stand-in device.
+    // The stand-in phone's location settings: the GPS and network providers are on.
     public class LocationManager : Java.Lang.Object
     {
         public const string GpsProvider = "gps";
@@ -208,7 +208,7 @@ namespace Android.Locations
         {
         }
 
-        public bool IsProviderEnabled(string provider) => throw new NotImplementedException();
+        public bool IsProviderEnabled(string provider) => provider == GpsProvider || provider == NetworkProvider;
     }
 }
 
