@@ -30,7 +30,6 @@ namespace AndroidHost
         static readonly Dictionary<int, string> IdNames = typeof(Torbeno.Mobile.Resource.Id)
             .GetFields(BindingFlags.Public | BindingFlags.Static).GroupBy(f => (int)f.GetRawConstantValue())
             .ToDictionary(g => g.Key, g => g.First().Name);
-        static readonly Dictionary<Activity, MenuBuilder> Menus = new Dictionary<Activity, MenuBuilder>();
 
         public static int Main(string[] args)
         {
@@ -213,12 +212,8 @@ namespace AndroidHost
 
         static MenuBuilder OptionsMenu(Activity activity)
         {
-            if (!Menus.TryGetValue(activity, out var menu))
-            {
-                menu = new MenuBuilder();
-                activity.OnCreateOptionsMenu(menu);
-                Menus[activity] = menu;
-            }
+            // The device made the menu when the activity started; as on Android, it is prepared each time it opens.
+            var menu = activity.PerformCreateOptionsMenu();
             activity.OnPrepareOptionsMenu(menu);
             return menu;
         }
@@ -271,7 +266,7 @@ namespace AndroidHost
             }
             foreach (var view in Views(Root))
                 DescribeView(text, view, "  ");
-            if (Menus.TryGetValue(screen, out var menu))
+            if (screen.OptionsMenu is MenuBuilder menu)
                 text.AppendLine("menu: " + string.Join(" | ", Items(menu).Where(i => i.IsVisible).Select(i => i.Title)));
             foreach (var dialog in Dialog.Showing)
                 DescribeDialog(text, dialog);

@@ -146,6 +146,20 @@ namespace Android.App
         }
 
         internal void PerformCreate(Bundle savedInstanceState) => OnCreate(savedInstanceState);
+
+        // The options menu of the action bar: as on Android, made once (and prepared) after the activity
+        // first shows, and prepared again each time it opens.
+        internal MenuBuilder OptionsMenu { get; private set; }
+
+        internal MenuBuilder PerformCreateOptionsMenu()
+        {
+            if (OptionsMenu == null)
+            {
+                OptionsMenu = new MenuBuilder();
+                OnCreateOptionsMenu(OptionsMenu);
+            }
+            return OptionsMenu;
+        }
         internal void PerformResume() => OnResume();
         internal void PerformActivityResult(int requestCode, Result resultCode, Intent data) => OnActivityResult(requestCode, resultCode, data);
 
@@ -260,6 +274,16 @@ namespace Android.App
             activity.Attach(Application.BaseContext, intent, resultTo, requestCode);
             activity.PerformCreate(null);
             activity.PerformResume();
+            if (parent == null)
+            {
+                new Handler(Looper.MainLooper).Post(() =>
+                {
+                    if (!activity.IsFinishing)
+                    {
+                        activity.OnPrepareOptionsMenu(activity.PerformCreateOptionsMenu());
+                    }
+                });
+            }
             return activity;
         }
 
