@@ -173,12 +173,16 @@ namespace Java.Util
             Country = country ?? "";
         }
 
-        // The device locale is the machine's culture.
+        // The device locale is the machine's culture; English for the invariant one, as Java on a "C" locale.
         public static Locale Default
         {
             get
             {
                 var culture = System.Globalization.CultureInfo.CurrentCulture;
+                if (culture.Name.Length == 0)
+                {
+                    return new Locale("en", "");
+                }
                 var dash = culture.Name.IndexOf('-');
                 return new Locale(culture.TwoLetterISOLanguageName, dash < 0 ? "" : culture.Name.Substring(dash + 1));
             }
