@@ -160,6 +160,7 @@ namespace Android.App
             }
             return OptionsMenu;
         }
+
         internal void PerformResume() => OnResume();
         internal void PerformActivityResult(int requestCode, Result resultCode, Intent data) => OnActivityResult(requestCode, resultCode, data);
 
