@@ -840,6 +840,9 @@ namespace Android.Views
 
     public class ViewConfiguration : Java.Lang.Object
     {
+        // As Android's field of that name, which apps set by reflection; the stand-in phone has no menu key.
+        bool sHasPermanentMenuKey;
+
         ViewConfiguration()
         {
         }

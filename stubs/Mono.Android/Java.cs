@@ -28,8 +28,21 @@ namespace Java.Lang
 
         internal Type Type { get; }
 
-        // Java reflection on framework internals has no counterpart here.
-        public Reflect.Field GetDeclaredField(string name) => throw new NotImplementedException();
+        // Java reflection on a framework internal: the stand-in type's field of that name, as Java throws
+        // NoSuchFieldException when there is none.
+        public Reflect.Field GetDeclaredField(string name)
+        {
+            var field = Type.GetField(name, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.DeclaredOnly);
+            return field == null ? throw new NoSuchFieldException(name) : new Reflect.Field(field);
+        }
+    }
+
+    public class NoSuchFieldException : Exception
+    {
+        public NoSuchFieldException(string name)
+            : base(name)
+        {
+        }
     }
 
     public interface ICharSequence
@@ -66,13 +79,24 @@ namespace Java.Lang.Reflect
 {
     public sealed class Field : Java.Lang.Object
     {
-        Field()
+        readonly System.Reflection.FieldInfo field;
+
+        internal Field(System.Reflection.FieldInfo field)
         {
+            this.field = field;
         }
 
         public bool Accessible { get; set; }
 
-        public void SetBoolean(Java.Lang.Object obj, bool value) => throw new NotImplementedException();
+        // As Java, a private field needs Accessible set first.
+        public void SetBoolean(Java.Lang.Object obj, bool value)
+        {
+            if (!field.IsPublic && !Accessible)
+            {
+                throw new InvalidOperationException("IllegalAccessException: " + field.Name);
+            }
+            field.SetValue(field.IsStatic ? null : obj, value);
+        }
     }
 }
 
