@@ -191,9 +191,9 @@ namespace Android.Views
 
         public void SetBackgroundResource(int resid) => BackgroundResource = resid;
 
-        // Measuring needs the layout pass of the stand-in device.
-        public void Measure(int widthMeasureSpec, int heightMeasureSpec) => throw new NotImplementedException();
-        public int MeasuredHeight => throw new NotImplementedException();
+        // The stand-in device has no layout pass: a view measures as its fixed layout height, else 0.
+        public void Measure(int widthMeasureSpec, int heightMeasureSpec) => MeasuredHeight = LayoutParameters != null && LayoutParameters.Height > 0 ? LayoutParameters.Height : 0;
+        public int MeasuredHeight { get; private set; }
 
         public void SetOnTouchListener(IOnTouchListener l) => TouchListener = l;
 
