@@ -28,8 +28,21 @@ namespace Java.Lang
 
         internal Type Type { get; }
 
-        // Java reflection on framework internals has no counterpart here.
-        public Reflect.Field GetDeclaredField(string name) => throw new NotImplementedException();
+        // Java reflection on a framework internal: the stand-in type's field of that name, as Java throws
+        // NoSuchFieldException when there is none.
+        public Reflect.Field GetDeclaredField(string name)
+        {
+            var field = Type.GetField(name, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.DeclaredOnly);
+            return field == null ? throw new NoSuchFieldException(name) : new Reflect.Field(field);
+        }
+    }
+
+    public class NoSuchFieldException : Exception
+    {
+        public NoSuchFieldException(string name)
+            : base(name)
+        {
+        }
     }
 
     public interface ICharSequence
@@ -46,13 +59,19 @@ namespace Java.Lang
 
         public static Runtime GetRuntime() => current;
 
-        // Running a device command comes with the stand-in device.
-        public Process Exec(string command) => throw new NotImplementedException();
+        // The stand-in phone runs no shell commands: each runs and prints nothing (as "mount" on a
+        // device that hides its mount table).
+        public Process Exec(string command) => new DeviceProcess();
     }
 
     public abstract class Process : Object
     {
         public abstract Stream InputStream { get; }
+    }
+
+    sealed class DeviceProcess : Process
+    {
+        public override Stream InputStream { get; } = new MemoryStream(new byte[0], false);
     }
 }
 
@@ -60,13 +79,24 @@ namespace Java.Lang.Reflect
 {
     public sealed class Field : Java.Lang.Object
     {
-        Field()
+        readonly System.Reflection.FieldInfo field;
+
+        internal Field(System.Reflection.FieldInfo field)
         {
+            this.field = field;
         }
 
         public bool Accessible { get; set; }
 
-        public void SetBoolean(Java.Lang.Object obj, bool value) => throw new NotImplementedException();
+        // As Java, a private field needs Accessible set first.
+        public void SetBoolean(Java.Lang.Object obj, bool value)
+        {
+            if (!field.IsPublic && !Accessible)
+            {
+                throw new InvalidOperationException("IllegalAccessException: " + field.Name);
+            }
+            field.SetValue(field.IsStatic ? null : obj, value);
+        }
     }
 }
 
@@ -145,8 +175,15 @@ namespace Java.Text
 
         internal string Pattern { get; }
 
-        // Java's number formatting (HALF_EVEN, device locale) comes with the stand-in device.
-        public string Format(double number) => throw new NotImplementedException();
+        // As Java, rounded half to even in the device locale; only the "#" and "0" patterns .NET reads
+        // alike. Java writes "0" where the pattern leaves no digit.
+        public string Format(double number)
+        {
+            var dot = Pattern.IndexOf('.');
+            var decimals = dot < 0 ? 0 : Pattern.Length - dot - 1;
+            var text = Math.Round(number, decimals, MidpointRounding.ToEven).ToString(Pattern, System.Globalization.CultureInfo.CurrentCulture);
+            return text.Length == 0 || text == "-" ? "0" : text;
+        }
     }
 }
 
@@ -160,8 +197,20 @@ namespace Java.Util
             Country = country ?? "";
         }
 
-        // The device locale comes with the stand-in device.
-        public static Locale Default => throw new NotImplementedException();
+        // The device locale is the machine's culture; English for the invariant one, as Java on a "C" locale.
+        public static Locale Default
+        {
+            get
+            {
+                var culture = System.Globalization.CultureInfo.CurrentCulture;
+                if (culture.Name.Length == 0)
+                {
+                    return new Locale("en", "");
+                }
+                var dash = culture.Name.IndexOf('-');
+                return new Locale(culture.TwoLetterISOLanguageName, dash < 0 ? "" : culture.Name.Substring(dash + 1));
+            }
+        }
 
         public string Language { get; }
 
@@ -170,10 +219,20 @@ namespace Java.Util
 
     public abstract class TimeZone : Java.Lang.Object
     {
-        // The device time zone comes with the stand-in device.
-        public static TimeZone Default => throw new NotImplementedException();
+        // The device time zone is the machine's.
+        public static TimeZone Default => new DeviceTimeZone(TimeZoneInfo.Local.Id);
 
         public abstract string ID { get; }
+    }
+
+    sealed class DeviceTimeZone : TimeZone
+    {
+        internal DeviceTimeZone(string id)
+        {
+            ID = id;
+        }
+
+        public override string ID { get; }
     }
 }
 
