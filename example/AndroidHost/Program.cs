@@ -38,7 +38,7 @@ namespace AndroidHost
             Environment.SetEnvironmentVariable("HOME", dataFolder);
             Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.DoNotVerify));
 
-            var launcher = typeof(Torbeno.Mobile.Resource).Assembly.GetTypes()
+            launcher = typeof(Torbeno.Mobile.Resource).Assembly.GetTypes()
                 .Single(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
             Device.StartActivitySync(new Intent(Device.TargetContext, launcher));
             Console.WriteLine(Settle());
@@ -64,22 +64,25 @@ namespace AndroidHost
             return 0;
         }
 
-        // Waits until the app's background work has come to rest: the screen stays the same for a while.
+        // Waits until the app's background work has come to rest: the launcher (the splash screen
+        // shown while the app sets up) has gone and the screen stays the same for a second.
         static string Settle()
         {
             string last = null;
-            for (int i = 0; i < 100; i++)
+            int same = 0;
+            for (int i = 0; i < 400 && same < 7; i++)
             {
                 Device.WaitForIdleSync();
                 Thread.Sleep(150);
                 string screen = null;
                 Device.RunOnMainSync(() => screen = Describe());
-                if (screen == last)
-                    return screen;
+                same = screen == last && TopScreen?.GetType() != launcher ? same + 1 : 0;
                 last = screen;
             }
             return last;
         }
+
+        static Type launcher;
 
         static Activity TopScreen => ActivityThread.Screens.LastOrDefault();
 
