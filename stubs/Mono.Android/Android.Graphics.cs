@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using SkiaSharp;
 
 namespace Android.Graphics
 {
@@ -332,32 +333,255 @@ namespace Android.Graphics
         }
     }
 
-    // Path geometry (length, position along the path) comes with the stand-in device's graphics.
+    // The stand-in device's graphics run through SkiaSharp: paints, paths and bitmaps turn into their Skia counterparts.
+    static class Skia
+    {
+        internal static SKPath ToSKPath(Path path)
+        {
+            var sk = new SKPath { FillType = SKPathFillType.Winding };
+            foreach (var op in path.Ops)
+            {
+                switch (op.Verb)
+                {
+                    case Path.Verb.Move:
+                        sk.MoveTo(op.X, op.Y);
+                        break;
+                    case Path.Verb.Line:
+                        sk.LineTo(op.X, op.Y);
+                        break;
+                    case Path.Verb.Circle:
+                        sk.AddCircle(op.X, op.Y, op.Radius, SKPathDirection.Clockwise);
+                        break;
+                    case Path.Verb.Close:
+                        sk.Close();
+                        break;
+                }
+            }
+            return sk;
+        }
+
+        internal static SKPaint ToSKPaint(Paint paint)
+        {
+            var sk = new SKPaint();
+            if (paint == null)
+            {
+                return sk;
+            }
+            sk.IsAntialias = paint.AntiAlias;
+            sk.Color = new SKColor(unchecked((uint)paint.Color.ToArgb()));
+            sk.StrokeWidth = paint.StrokeWidth;
+            sk.Style = paint.CurrentStyle == Paint.Style.Stroke ? SKPaintStyle.Stroke
+                : paint.CurrentStyle == Paint.Style.FillAndStroke ? SKPaintStyle.StrokeAndFill : SKPaintStyle.Fill;
+            sk.StrokeCap = paint.StrokeCap == Paint.Cap.Round ? SKStrokeCap.Round : SKStrokeCap.Butt;
+            sk.StrokeJoin = paint.StrokeJoin == Paint.Join.Round ? SKStrokeJoin.Round : SKStrokeJoin.Miter;
+            if (paint.ColorFilter is PorterDuffColorFilter filter && filter.Mode == PorterDuff.Mode.SrcIn)
+            {
+                sk.ColorFilter = SKColorFilter.CreateBlendMode(new SKColor(unchecked((uint)filter.Color.ToArgb())), SKBlendMode.SrcIn);
+            }
+            return sk;
+        }
+
+        internal static SKSamplingOptions Sampling(bool filter) =>
+            filter ? new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.None) : new SKSamplingOptions(SKFilterMode.Nearest, SKMipmapMode.None);
+
+        // Android decodes an opaque picture into RGB_565 when asked to; anything with alpha stays ARGB_8888.
+        internal static SKImageInfo DecodeInfo(SKCodec codec, int width, int height, Bitmap.Config preferred)
+        {
+            return preferred == Bitmap.Config.Rgb565 && codec.Info.AlphaType == SKAlphaType.Opaque
+                ? new SKImageInfo(width, height, SKColorType.Rgb565, SKAlphaType.Opaque)
+                : new SKImageInfo(width, height, SKImageInfo.PlatformColorType, SKAlphaType.Premul);
+        }
+
+        // One side after sampling, as Android's codecs give it: 1 when the sample size exceeds the side.
+        internal static int Sampled(int side, int sampleSize) => sampleSize > side ? 1 : side / sampleSize;
+
+        internal static SKBitmap Scale(SKBitmap source, int width, int height, bool filter)
+        {
+            var scaled = new SKBitmap(new SKImageInfo(width, height, source.ColorType, source.AlphaType));
+            scaled.Erase(SKColors.Transparent);
+            using (var canvas = new SKCanvas(scaled))
+            using (var image = SKImage.FromBitmap(source))
+            {
+                canvas.DrawImage(image, new SKRect(0, 0, width, height), Sampling(filter));
+            }
+            return scaled;
+        }
+
+        // JPEG scales natively by 8, 4 or 2 (each side rounded up); the rest of the sample size then takes every
+        // n-th pixel, as Android's sampled codec does.
+        static int NativeSample(SKCodec codec, int sampleSize)
+        {
+            if (codec.EncodedFormat != SKEncodedImageFormat.Jpeg)
+            {
+                return 1;
+            }
+            return sampleSize % 8 == 0 ? 8 : sampleSize % 4 == 0 ? 4 : sampleSize % 2 == 0 ? 2 : 1;
+        }
+
+        internal static SKSizeI SampledSize(SKCodec codec, int sampleSize, out SKSizeI nativeSize)
+        {
+            var native = NativeSample(codec, sampleSize);
+            nativeSize = native == 1 ? codec.Info.Size : codec.GetScaledDimensions(1f / native);
+            return new SKSizeI(Sampled(nativeSize.Width, sampleSize / native), Sampled(nativeSize.Height, sampleSize / native));
+        }
+
+        // Decodes the whole picture at a sample size; null when the codec fails.
+        internal static SKBitmap Decode(SKCodec codec, int sampleSize, Bitmap.Config preferred, out SKSizeI size)
+        {
+            size = SampledSize(codec, sampleSize, out var nativeSize);
+            if (size.Width <= 0 || size.Height <= 0)
+            {
+                return null;
+            }
+            var decoded = new SKBitmap(DecodeInfo(codec, nativeSize.Width, nativeSize.Height, preferred));
+            var result = codec.GetPixels(decoded.Info, decoded.GetPixels());
+            if (result != SKCodecResult.Success && result != SKCodecResult.IncompleteInput)
+            {
+                decoded.Dispose();
+                return null;
+            }
+            if (size == nativeSize)
+            {
+                return decoded;
+            }
+            using (decoded)
+            {
+                return Scale(decoded, size.Width, size.Height, false);
+            }
+        }
+
+        internal static byte[] ReadAll(Stream stream)
+        {
+            using (var copy = new MemoryStream())
+            {
+                stream.CopyTo(copy);
+                return copy.ToArray();
+            }
+        }
+    }
+
+    // Length and positions along a path's first contour, through Skia's path measure.
     public class PathMeasure : Java.Lang.Object
     {
+        SKPathMeasure measure;
+
         public PathMeasure()
         {
         }
 
-        public float Length => throw new NotImplementedException();
-        public void SetPath(Path path, bool forceClosed) => throw new NotImplementedException();
-        public bool GetPosTan(float distance, float[] pos, float[] tan) => throw new NotImplementedException();
-    }
+        public float Length => measure?.Length ?? 0;
 
-    // Pixels (decode, scale, draw, encode) come with the stand-in device's graphics.
-    public sealed class Bitmap : Java.Lang.Object
-    {
-        Bitmap()
+        public void SetPath(Path path, bool forceClosed)
         {
+            measure?.Dispose();
+            measure = null;
+            if (path != null)
+            {
+                using (var sk = Skia.ToSKPath(path))
+                {
+                    measure = new SKPathMeasure(sk, forceClosed);
+                }
+            }
         }
 
-        public int Width => throw new NotImplementedException();
-        public int Height => throw new NotImplementedException();
+        public bool GetPosTan(float distance, float[] pos, float[] tan)
+        {
+            if (measure == null || !measure.GetPositionAndTangent(distance, out var position, out var tangent))
+            {
+                return false;
+            }
+            if (pos != null)
+            {
+                pos[0] = position.X;
+                pos[1] = position.Y;
+            }
+            if (tan != null)
+            {
+                tan[0] = tangent.X;
+                tan[1] = tangent.Y;
+            }
+            return true;
+        }
+    }
 
-        public static Bitmap CreateBitmap(int width, int height, Config config) => throw new NotImplementedException();
-        public static Bitmap CreateScaledBitmap(Bitmap src, int dstWidth, int dstHeight, bool filter) => throw new NotImplementedException();
-        public bool Compress(CompressFormat format, int quality, Stream stream) => throw new NotImplementedException();
-        public void Recycle() => throw new NotImplementedException();
+    // Pixels held in a Skia bitmap; Recycle frees them.
+    public sealed class Bitmap : Java.Lang.Object
+    {
+        Bitmap(SKBitmap pixels)
+        {
+            Pixels = pixels;
+            Width = pixels.Width;
+            Height = pixels.Height;
+        }
+
+        internal static Bitmap Wrap(SKBitmap pixels) => pixels == null ? null : new Bitmap(pixels);
+
+        internal SKBitmap Pixels { get; private set; }
+        internal bool IsRecycled => Pixels == null;
+
+        internal SKBitmap Live => Pixels ?? throw new InvalidOperationException("Canvas: trying to use a recycled bitmap " + this);
+
+        public int Width { get; }
+        public int Height { get; }
+
+        public static Bitmap CreateBitmap(int width, int height, Config config)
+        {
+            if (width <= 0 || height <= 0)
+            {
+                throw new ArgumentException("width and height must be > 0");
+            }
+            var info = config == Config.Rgb565
+                ? new SKImageInfo(width, height, SKColorType.Rgb565, SKAlphaType.Opaque)
+                : new SKImageInfo(width, height, SKImageInfo.PlatformColorType, SKAlphaType.Premul);
+            var pixels = new SKBitmap(info);
+            pixels.Erase(SKColors.Transparent);
+            return new Bitmap(pixels);
+        }
+
+        // As on Android, the same size returns the source itself.
+        public static Bitmap CreateScaledBitmap(Bitmap src, int dstWidth, int dstHeight, bool filter)
+        {
+            if (dstWidth <= 0 || dstHeight <= 0)
+            {
+                throw new ArgumentException("width and height must be > 0");
+            }
+            if (src.Width == dstWidth && src.Height == dstHeight)
+            {
+                return src;
+            }
+            return new Bitmap(Skia.Scale(src.Live, dstWidth, dstHeight, filter));
+        }
+
+        public bool Compress(CompressFormat format, int quality, Stream stream)
+        {
+            if (quality < 0 || quality > 100)
+            {
+                throw new ArgumentException("quality must be 0..100");
+            }
+            if (stream == null)
+            {
+                throw new ArgumentNullException(nameof(stream));
+            }
+            if (Pixels == null)
+            {
+                throw new InvalidOperationException("Can't compress a recycled bitmap");
+            }
+            using (var data = Pixels.Encode(SKEncodedImageFormat.Jpeg, quality))
+            {
+                if (data == null)
+                {
+                    return false;
+                }
+                data.SaveTo(stream);
+                return true;
+            }
+        }
+
+        public void Recycle()
+        {
+            Pixels?.Dispose();
+            Pixels = null;
+        }
 
         public sealed class CompressFormat : Java.Lang.Object
         {
@@ -387,11 +611,76 @@ namespace Android.Graphics
         }
     }
 
+    // Decodes through Skia's codecs. Like Android: an unreadable picture gives null, OutWidth/OutHeight
+    // give the sampled size (-1 on failure), and InScaled with InDensity/InTargetDensity scales the result.
     public static class BitmapFactory
     {
-        public static Bitmap DecodeFile(string pathName) => throw new NotImplementedException();
-        public static Bitmap DecodeStream(Stream stream) => throw new NotImplementedException();
-        public static Bitmap DecodeStream(Stream stream, Rect outPadding, Options opts) => throw new NotImplementedException();
+        public static Bitmap DecodeFile(string pathName)
+        {
+            try
+            {
+                using (var stream = File.OpenRead(pathName))
+                {
+                    return DecodeStream(stream, null, null);
+                }
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        public static Bitmap DecodeStream(Stream stream) => DecodeStream(stream, null, null);
+
+        public static Bitmap DecodeStream(Stream stream, Rect outPadding, Options opts)
+        {
+            if (opts != null)
+            {
+                opts.OutWidth = -1;
+                opts.OutHeight = -1;
+            }
+            if (stream == null)
+            {
+                return null;
+            }
+            using (var data = SKData.CreateCopy(Skia.ReadAll(stream)))
+            using (var codec = SKCodec.Create(data))
+            {
+                if (codec == null)
+                {
+                    return null;
+                }
+                var sampleSize = opts == null || opts.InSampleSize < 1 ? 1 : opts.InSampleSize;
+                if (opts != null && opts.InJustDecodeBounds)
+                {
+                    var bounds = Skia.SampledSize(codec, sampleSize, out _);
+                    opts.OutWidth = bounds.Width;
+                    opts.OutHeight = bounds.Height;
+                    return null;
+                }
+                var pixels = Skia.Decode(codec, sampleSize, opts?.InPreferredConfig, out var size);
+                if (pixels == null)
+                {
+                    return null;
+                }
+                if (opts != null)
+                {
+                    opts.OutWidth = size.Width;
+                    opts.OutHeight = size.Height;
+                    if (opts.InScaled && opts.InDensity != 0 && opts.InTargetDensity != 0 && opts.InDensity != opts.InTargetDensity)
+                    {
+                        var scale = (float)opts.InTargetDensity / opts.InDensity;
+                        var width = (int)(size.Width * scale + 0.5f);
+                        var height = (int)(size.Height * scale + 0.5f);
+                        using (pixels)
+                        {
+                            pixels = width > 0 && height > 0 ? Skia.Scale(pixels, width, height, true) : null;
+                        }
+                    }
+                }
+                return Bitmap.Wrap(pixels);
+            }
+        }
 
         public class Options : Java.Lang.Object
         {
@@ -406,39 +695,157 @@ namespace Android.Graphics
         }
     }
 
+    // Reads the picture's size up front and decodes the whole picture once, on the first region asked for;
+    // each region is then cut from it and sampled down.
     public sealed class BitmapRegionDecoder : Java.Lang.Object
     {
-        BitmapRegionDecoder()
+        SKCodec codec;
+        SKBitmap full;
+
+        BitmapRegionDecoder(byte[] bytes)
         {
+            using (var data = SKData.CreateCopy(bytes))
+            {
+                codec = SKCodec.Create(data) ?? throw new IOException("Image format not supported");
+            }
+            Width = codec.Info.Width;
+            Height = codec.Info.Height;
         }
 
-        public static BitmapRegionDecoder NewInstance(string pathName, bool isShareable) => throw new NotImplementedException();
-        public static BitmapRegionDecoder NewInstance(Stream @is, bool isShareable) => throw new NotImplementedException();
+        public static BitmapRegionDecoder NewInstance(string pathName, bool isShareable) => new BitmapRegionDecoder(File.ReadAllBytes(pathName));
+        public static BitmapRegionDecoder NewInstance(Stream @is, bool isShareable) => new BitmapRegionDecoder(Skia.ReadAll(@is));
 
-        public int Width => throw new NotImplementedException();
-        public int Height => throw new NotImplementedException();
-        public bool IsRecycled => throw new NotImplementedException();
-        public Bitmap DecodeRegion(Rect rect, BitmapFactory.Options options) => throw new NotImplementedException();
-        public void Recycle() => throw new NotImplementedException();
+        public int Width { get; }
+        public int Height { get; }
+        public bool IsRecycled => codec == null;
+
+        public Bitmap DecodeRegion(Rect rect, BitmapFactory.Options options)
+        {
+            if (codec == null)
+            {
+                throw new InvalidOperationException("decodeRegion called on recycled region decoder");
+            }
+            if (rect.Right <= 0 || rect.Bottom <= 0 || rect.Left >= Width || rect.Top >= Height)
+            {
+                throw new ArgumentException("rectangle is outside the image");
+            }
+            if (full == null)
+            {
+                full = Skia.Decode(codec, 1, null, out _) ?? throw new IOException("Failed to decode the image");
+            }
+            var sampleSize = options == null || options.InSampleSize < 1 ? 1 : options.InSampleSize;
+            var width = Skia.Sampled(rect.Right - rect.Left, sampleSize);
+            var height = Skia.Sampled(rect.Bottom - rect.Top, sampleSize);
+            var region = new SKBitmap(Skia.DecodeInfo(codec, width, height, options?.InPreferredConfig));
+            region.Erase(SKColors.Transparent);
+            // The part of the rect inside the picture, and where it lands in the region.
+            var inside = SKRectI.Intersect(new SKRectI(rect.Left, rect.Top, rect.Right, rect.Bottom), new SKRectI(0, 0, Width, Height));
+            float scaleX = (float)width / (rect.Right - rect.Left);
+            float scaleY = (float)height / (rect.Bottom - rect.Top);
+            var dst = new SKRect((inside.Left - rect.Left) * scaleX, (inside.Top - rect.Top) * scaleY,
+                (inside.Right - rect.Left) * scaleX, (inside.Bottom - rect.Top) * scaleY);
+            using (var canvas = new SKCanvas(region))
+            using (var image = SKImage.FromBitmap(full))
+            {
+                canvas.DrawImage(image, SKRect.Create(inside.Left, inside.Top, inside.Width, inside.Height), dst, Skia.Sampling(true));
+            }
+            return Bitmap.Wrap(region);
+        }
+
+        public void Recycle()
+        {
+            full?.Dispose();
+            full = null;
+            codec?.Dispose();
+            codec = null;
+        }
     }
 
+    // Draws into the bitmap set by SetBitmap; without one it is 0 x 0 and drawing does nothing.
     public class Canvas : Java.Lang.Object
     {
+        SKCanvas surface;
+
         public Canvas()
         {
         }
 
         internal Bitmap Bitmap { get; private set; }
 
-        public int Width => throw new NotImplementedException();
-        public int Height => throw new NotImplementedException();
+        public int Width => Bitmap?.Width ?? 0;
+        public int Height => Bitmap?.Height ?? 0;
 
-        public void SetBitmap(Bitmap bitmap) => Bitmap = bitmap;
+        public void SetBitmap(Bitmap bitmap)
+        {
+            surface?.Dispose();
+            surface = bitmap == null ? null : new SKCanvas(bitmap.Live);
+            Bitmap = bitmap;
+        }
 
-        public void DrawBitmap(Bitmap bitmap, Rect src, Rect dst, Paint paint) => throw new NotImplementedException();
-        public void DrawCircle(float cx, float cy, float radius, Paint paint) => throw new NotImplementedException();
-        public void DrawPath(Path path, Paint paint) => throw new NotImplementedException();
-        public void DrawText(string text, float x, float y, Paint paint) => throw new NotImplementedException();
+        SKCanvas Surface
+        {
+            get
+            {
+                if (surface != null && Bitmap.IsRecycled)
+                {
+                    throw new InvalidOperationException("Canvas: trying to use a recycled bitmap " + Bitmap);
+                }
+                return surface;
+            }
+        }
+
+        public void DrawBitmap(Bitmap bitmap, Rect src, Rect dst, Paint paint)
+        {
+            var pixels = bitmap.Live;
+            if (Surface == null)
+            {
+                return;
+            }
+            var source = src == null ? SKRect.Create(0, 0, pixels.Width, pixels.Height) : new SKRect(src.Left, src.Top, src.Right, src.Bottom);
+            using (var image = SKImage.FromBitmap(pixels))
+            using (var sk = Skia.ToSKPaint(paint))
+            {
+                Surface.DrawImage(image, source, new SKRect(dst.Left, dst.Top, dst.Right, dst.Bottom), Skia.Sampling(paint != null && paint.FilterBitmap), sk);
+            }
+        }
+
+        public void DrawCircle(float cx, float cy, float radius, Paint paint)
+        {
+            if (Surface == null)
+            {
+                return;
+            }
+            using (var sk = Skia.ToSKPaint(paint))
+            {
+                Surface.DrawCircle(cx, cy, radius, sk);
+            }
+        }
+
+        public void DrawPath(Path path, Paint paint)
+        {
+            if (Surface == null)
+            {
+                return;
+            }
+            using (var sk = Skia.ToSKPath(path))
+            using (var skPaint = Skia.ToSKPaint(paint))
+            {
+                Surface.DrawPath(sk, skPaint);
+            }
+        }
+
+        public void DrawText(string text, float x, float y, Paint paint)
+        {
+            if (Surface == null)
+            {
+                return;
+            }
+            using (var font = new SKFont(SKTypeface.Default, paint.TextSize))
+            using (var sk = Skia.ToSKPaint(paint))
+            {
+                Surface.DrawText(text, x, y, SKTextAlign.Left, font, sk);
+            }
+        }
     }
 }
 
