@@ -672,10 +672,9 @@ namespace Android.Graphics
                         var scale = (float)opts.InTargetDensity / opts.InDensity;
                         var width = (int)(size.Width * scale + 0.5f);
                         var height = (int)(size.Height * scale + 0.5f);
-                        using (pixels)
-                        {
-                            pixels = width > 0 && height > 0 ? Skia.Scale(pixels, width, height, true) : null;
-                        }
+                        var unscaled = pixels;
+                        pixels = width > 0 && height > 0 ? Skia.Scale(unscaled, width, height, true) : null;
+                        unscaled.Dispose();
                     }
                 }
                 return Bitmap.Wrap(pixels);
