@@ -8,7 +8,9 @@ using Xunit;
 namespace TorbenoMobile.Tests
 {
     // The app as Android starts it: the host example launches the splash activity on the stand-in
-    // device in a process of its own, with the device data folder a test prepared.
+    // device in a process of its own, with the device data folder a test prepared (HOME is set
+    // for the test process too, so the classes that prepare one run one after another).
+    [Collection(MvxStartTests.Collection)]
     public class AppStartTests
     {
         // Runs the host on the device folder with the commands, and returns what it printed.
