@@ -120,7 +120,7 @@ namespace AndroidHost
                     return null;
                 case "tab":
                     var host = (TopScreen as TabActivity)?.TabHost;
-                    var titles = host == null ? new List<string>() : Views(host.TabWidget).OfType<TextView>().Select(v => v.Text).ToList();
+                    var titles = host == null ? new List<string>() : TabTitles(host).ToList();
                     var index = titles.IndexOf(rest);
                     if (index < 0)
                         return "no tab " + rest;
@@ -241,10 +241,17 @@ namespace AndroidHost
             if (view == null || view.Visibility != ViewStates.Visible)
                 yield break;
             yield return view;
-            if (view is ViewGroup group && !(view is AdapterView))
+            if (view is ViewGroup group && !(view is AdapterView) && !(view is TabWidget))
                 for (int i = 0; i < group.ChildCount; i++)
                     foreach (var child in Views(group.GetChildAt(i)))
                         yield return child;
+        }
+
+        // The tab indicators' titles (android:id/title).
+        static IEnumerable<string> TabTitles(TabHost host)
+        {
+            for (int i = 0; i < host.TabWidget.ChildCount; i++)
+                yield return host.TabWidget.GetChildAt(i).FindViewById<TextView>(Android.Resource.Id.Title)?.Text;
         }
 
         static View Find(List<View> views, string name) =>
@@ -264,7 +271,7 @@ namespace AndroidHost
             text.AppendLine();
             if (screen is TabActivity tabs && tabs.TabHost != null)
             {
-                var titles = Views(tabs.TabHost.TabWidget).OfType<TextView>().Select((v, i) => (i == tabs.TabHost.CurrentTab ? "*" : "") + v.Text);
+                var titles = TabTitles(tabs.TabHost).Select((t, i) => (i == tabs.TabHost.CurrentTab ? "*" : "") + t);
                 text.AppendLine("tabs: " + string.Join(" | ", titles));
             }
             foreach (var view in Views(Root))
@@ -300,8 +307,10 @@ namespace AndroidHost
                 case TextView label2 when !string.IsNullOrEmpty(label2.Text) || id != null:
                     text.AppendLine(indent + label + " \"" + label2.Text + "\"");
                     break;
-                case WebView web when id != null:
-                    text.AppendLine(indent + label + " " + web.Url);
+                case WebView web:
+                    // A loaded page shows as its text, else as its address.
+                    var page = web.Data == null ? web.Url : Android.Text.Html.FromHtml(web.Data).ToString().Replace('\n', ' ').Trim();
+                    text.AppendLine(indent + label + " " + (page.Length > 300 ? page.Substring(0, 300) + "..." : page));
                     break;
             }
         }
