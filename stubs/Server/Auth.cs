@@ -231,7 +231,7 @@ namespace Torbeno.Server
             session["Verified"] = false;
             DataFolder.Write(TwoFactorPath, sessions);
             var email = DataFolder.Str(session, "Email");
-            var mail = Path.Combine(data.Root, "mail", string.Concat(email.Select(c => DataFolder.IsPlainName(c.ToString()) ? c : '_')) + ".txt");
+            var mail = Path.Combine(data.Root, "mail", string.Concat(email.Select(c => c == '.' || DataFolder.IsPlainName(c.ToString()) ? c : '_')) + ".txt");
             Directory.CreateDirectory(Path.GetDirectoryName(mail));
             File.AppendAllText(mail, DateTime.UtcNow.ToString("O") + " Ihr Zugangscode für " + DataFolder.Str(session, "Login") + ": " + code + Environment.NewLine);
             Console.Error.WriteLine("2FA code for " + email + ": " + code);

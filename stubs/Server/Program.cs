@@ -16,7 +16,7 @@ namespace Torbeno.Server
 {
     /// <summary>
     /// Server &lt;data folder&gt; [&lt;port&gt;], or --data &lt;folder&gt; with --port &lt;port&gt; or
-    /// --urls http://127.0.0.1:&lt;port&gt;. Port 0 (the default) takes a free port. The first line
+    /// --urls http://127.0.0.1:&lt;port&gt; (also as --name=value). Port 0 (the default) takes a free port. The first line
     /// on standard output is the address it listens on.
     /// </summary>
     public static class Program
@@ -24,6 +24,7 @@ namespace Torbeno.Server
         public static int Main(string[] args)
         {
             string dataDir = null, port = null, urls = null;
+            args = args.SelectMany(a => a.StartsWith("--") && a.Contains('=') ? a.Split('=', 2) : new[] { a }).ToArray();
             var loose = args.ToList();
             for (var i = 0; i + 1 < args.Length; i++)
             {
