@@ -2,7 +2,7 @@
 // folder, starts the launcher activity as Android does, then reads one command a line from standard
 // input and after each prints the top screen. Commands (a view is named by its id or its text):
 //   tap <view>          click a view (a check box toggles)
-//   type <view> <text>  put text into a field (named by id or hint)
+//   type <view> <text>  put text into a field (named by id, hint or the label before it)
 //   tab <title>         choose a tab of the tab screen
 //   menu <title>        choose an options-menu item
 //   row <n> [<list>]    choose row n (from 0) of a list or spinner
@@ -149,7 +149,9 @@ namespace AndroidHost
                 case "type":
                     var split = rest.IndexOf(' ');
                     var name = split < 0 ? rest : rest.Substring(0, split);
-                    var field = views.OfType<EditText>().FirstOrDefault(e => IdName(e) == name || e.Hint == name);
+                    // A field is named by its id, its hint or the label just before it.
+                    var field = views.OfType<EditText>().FirstOrDefault(e => IdName(e) == name || e.Hint == name
+                        || (views.Take(views.IndexOf(e)).LastOrDefault(v => v is TextView && !(v is EditText)) as TextView)?.Text == name);
                     if (field == null)
                         return "no field " + name;
                     field.Text = split < 0 ? "" : rest.Substring(split + 1);

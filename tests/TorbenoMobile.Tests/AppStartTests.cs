@@ -31,6 +31,57 @@ namespace TorbenoMobile.Tests
             return output.Result;
         }
 
+        // The server replacement on a copy of its sample project, on a free loopback port.
+        sealed class ProjectServer : System.IDisposable
+        {
+            private readonly Process process;
+            private readonly string data = Path.Combine(Path.GetTempPath(), "server-" + System.Guid.NewGuid().ToString("N"));
+
+            public ProjectServer()
+            {
+                foreach (var file in Directory.GetFiles(Path.Combine(System.AppContext.BaseDirectory, "ServerSample"), "*", SearchOption.AllDirectories))
+                {
+                    var target = Path.Combine(data, Path.GetRelativePath(Path.Combine(System.AppContext.BaseDirectory, "ServerSample"), file));
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    File.Copy(file, target);
+                }
+                process = Process.Start(new ProcessStartInfo("dotnet", Path.Combine(System.AppContext.BaseDirectory, "Server.dll") + " \"" + data + "\" 0")
+                {
+                    RedirectStandardOutput = true,
+                    UseShellExecute = false,
+                });
+                Url = process.StandardOutput.ReadLine();
+            }
+
+            public string Url { get; }
+
+            public void Dispose()
+            {
+                process.Kill();
+                process.WaitForExit();
+                Directory.Delete(data, true);
+            }
+        }
+
+        // What the host printed after the last command.
+        static string LastScreen(string output) => output.Substring(output.LastIndexOf("\n> "));
+
+        [Fact]
+        public async Task ProjectRoomAddedInSetupAndSynchronisedShowsTheServerFileTree()
+        {
+            using var server = new ProjectServer();
+            using var app = await AppOnDevice.StartAsync();
+
+            var output = RunHost(app.Home, "dialog Bestätigen", "tab Setup", "menu Neues Projekt...",
+                "type Server " + server.Url, "type Projekt demo", "type User demo", "type Password demo",
+                "tap Überprüfen", "tap Speichern", "tap Als aktiv setzen", "tab Sync", "tap Synchronisieren", "dialog OK", "tab Dateien");
+
+            Assert.Contains("TextView \"Login OK\"", output);
+            var files = LastScreen(output);
+            Assert.Contains("0: Dokumente / 1 Dateien", files);
+            Assert.Contains("1: Pläne / 2 Dateien", files);
+        }
+
         [Fact]
         public async Task MainPageStartedThroughTheAppShowsTheTabsOfTheCachedHomePageInfo()
         {
