@@ -8,7 +8,12 @@
 //   row <n> [<list>]    choose row n (from 0) of a list or spinner
 //   dialog <text>       press a dialog button or choose a dialog item
 //   back                the back key
+//   open <url>          the browser goes to the address: the app's activity whose intent filter takes
+//                       it gets a VIEW intent (the sign-in's redirect to the app)
 //   quit
+// After each screen it prints the intents the app started since the last command that no activity of
+// the app takes (camera, gallery, browser, mail, dial, viewers; see Android.App.Device), one
+// "started: <action> <data>" line each.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -41,7 +46,7 @@ namespace AndroidHost
             launcher = typeof(Torbeno.Mobile.Resource).Assembly.GetTypes()
                 .Single(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
             Device.StartActivitySync(new Intent(Device.TargetContext, launcher));
-            Console.WriteLine(Settle());
+            Console.WriteLine(Settle() + Started());
             string line;
             while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
             {
@@ -59,9 +64,24 @@ namespace AndroidHost
                 {
                     Console.WriteLine("! " + e.GetType().Name + ": " + e.Message);
                 }
-                Console.WriteLine(Settle());
+                Console.WriteLine(Settle() + Started());
             }
             return 0;
+        }
+
+        static int startedShown;
+
+        // The intents started since the last call, a line each.
+        static string Started()
+        {
+            var text = new StringBuilder();
+            lock (Android.App.Device.Started)
+            {
+                foreach (var intent in Android.App.Device.Started.Skip(startedShown))
+                    text.Append(Environment.NewLine + "started: " + intent.Action + " " + intent.Data);
+                startedShown = Android.App.Device.Started.Count;
+            }
+            return text.ToString();
         }
 
         // Waits until the app's background work has come to rest: the launcher (the splash screen
@@ -125,6 +145,13 @@ namespace AndroidHost
                     if (index < 0)
                         return "no tab " + rest;
                     host.CurrentTab = index;
+                    return null;
+                case "open":
+                    var view = new Intent(Intent.ActionView, Android.Net.Uri.Parse(rest));
+                    var type = Android.App.Device.AppActivityFor(view);
+                    if (type == null)
+                        return "no activity of the app takes " + rest;
+                    ActivityThread.Launch(type, view, null, -1);
                     return null;
                 case "menu":
                     var menu = OptionsMenu(TopScreen);

@@ -247,17 +247,22 @@ namespace Android.App
             }
         }
 
-        // As on Android, the activity is created later, on the main looper.
+        // As on Android, the activity is created later, on the main looper. An implicit intent that no
+        // activity of the app takes goes to the phone's own parts (Device: camera, gallery, no app).
         internal static void StartActivity(Activity caller, Intent intent, int requestCode)
         {
-            var type = ComponentOf(intent);
+            var type = intent.ComponentType ?? Device.AppActivityFor(intent);
+            if (type == null)
+            {
+                Device.Start(requestCode >= 0 ? caller : null, intent, requestCode);
+                return;
+            }
             new Handler(Looper.MainLooper).Post(() => Launch(type, intent, requestCode >= 0 ? caller : null, requestCode));
         }
 
         internal static Type ComponentOf(Intent intent)
         {
-            // Resolving implicit intents (camera, picker, browser, mail) comes with the stand-in device.
-            return intent.ComponentType ?? throw new NotImplementedException("No activity class in intent " + intent.Action);
+            return intent.ComponentType ?? Device.AppActivityFor(intent) ?? throw new ActivityNotFoundException("No Activity found to handle " + intent.Action + " " + intent.Data);
         }
 
         // Runs on the main looper. An embedded activity (a tab's) has its activity group as Parent.
@@ -381,15 +386,6 @@ namespace Android.App
         {
             public Display DefaultDisplay => new Display(ActivityThread.Application.Resources.DisplayMetrics.WidthPixels);
         }
-    }
-
-    // The device's content providers (media store, other apps' files) come with the camera and picker step.
-    internal sealed class DeviceContentResolver : ContentResolver
-    {
-        public override Android.Database.ICursor Query(Android.Net.Uri uri, string[] projection, string selection, string[] selectionArgs, string sortOrder) => throw new NotImplementedException();
-        public override Android.Net.Uri Insert(Android.Net.Uri url, ContentValues values) => throw new NotImplementedException();
-        public override System.IO.Stream OpenOutputStream(Android.Net.Uri uri) => throw new NotImplementedException();
-        public override System.IO.Stream OpenInputStream(Android.Net.Uri uri) => throw new NotImplementedException();
     }
 
     // The app's assets, embedded in the app assembly as "assets/<path>".

@@ -408,7 +408,7 @@ namespace Android.Content.Res
         static Dictionary<string, string> strings;
         static string packageName;
 
-        static Assembly Assembly
+        internal static Assembly Assembly
         {
             get
             {

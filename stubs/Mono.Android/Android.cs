@@ -1,6 +1,9 @@
 // Stand-in for the Android platform (Mono.Android): the Android namespace (Manifest permissions, framework resource ids).
 // The host example plays the rest of Android: it reads the device's screens and dialogs.
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("AndroidHost")]
+// The phone's GPS and camera (Android.App.Device) are read by the stand-ins of the libraries that use them.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Xamarin.Essentials")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("ZXing.Net.Mobile")]
 
 namespace Android
 {

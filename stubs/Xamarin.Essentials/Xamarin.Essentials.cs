@@ -41,17 +41,43 @@ namespace Xamarin.Essentials
         public DateTimeOffset Timestamp { get; set; }
     }
 
-    // GPS is a device: positions come from the stand-in device.
+    // GPS is a device: the stand-in phone's position is in its settings file (see Android.App.Device), a
+    // fresh fix each time it is asked. A phone without a fix answers null; here at once, not after the
+    // request's timeout.
     public static class Geolocation
     {
         public static Task<Location> GetLastKnownLocationAsync()
         {
-            throw new NotImplementedException();
+            return Task.FromResult(DevicePosition());
         }
 
         public static Task<Location> GetLocationAsync(GeolocationRequest request)
         {
-            throw new NotImplementedException();
+            return Task.FromResult(DevicePosition());
+        }
+
+        static Location DevicePosition()
+        {
+            if (!File.Exists(Device.SettingsFile))
+            {
+                return null;
+            }
+            using (var settings = JsonDocument.Parse(File.ReadAllText(Device.SettingsFile)))
+            {
+                var root = settings.RootElement;
+                if (!root.TryGetProperty("Latitude", out var latitude) || !root.TryGetProperty("Longitude", out var longitude))
+                {
+                    return null;
+                }
+                return new Location
+                {
+                    Latitude = latitude.GetDouble(),
+                    Longitude = longitude.GetDouble(),
+                    Altitude = root.TryGetProperty("Altitude", out var altitude) ? altitude.GetDouble() : (double?)null,
+                    Accuracy = root.TryGetProperty("Accuracy", out var accuracy) ? accuracy.GetDouble() : (double?)null,
+                    Timestamp = DateTimeOffset.Now,
+                };
+            }
         }
     }
 
