@@ -78,7 +78,7 @@ namespace AndroidHost
             lock (Android.App.Device.Started)
             {
                 foreach (var intent in Android.App.Device.Started.Skip(startedShown))
-                    text.Append(Environment.NewLine + "started: " + intent.Action + " " + intent.Data);
+                    text.Append(Environment.NewLine + ("started: " + intent.Action + " " + intent.Data).TrimEnd());
                 startedShown = Android.App.Device.Started.Count;
             }
             return text.ToString();
