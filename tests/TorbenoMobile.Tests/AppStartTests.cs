@@ -13,71 +13,16 @@ namespace TorbenoMobile.Tests
     [Collection(MvxStartTests.Collection)]
     public class AppStartTests
     {
-        // Runs the host on the device folder with the commands, and returns what it printed.
-        static string RunHost(string home, params string[] commands)
-        {
-            var start = new ProcessStartInfo("dotnet", Path.Combine(System.AppContext.BaseDirectory, "AndroidHost.dll") + " \"" + home + "\"")
-            {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                UseShellExecute = false,
-            };
-            using var host = Process.Start(start);
-            var output = host.StandardOutput.ReadToEndAsync();
-            foreach (var command in commands)
-                host.StandardInput.WriteLine(command);
-            host.StandardInput.WriteLine("quit");
-            Assert.True(host.WaitForExit(120000), "the host did not end");
-            return output.Result;
-        }
-
-        // The server replacement on a copy of its sample project, on a free loopback port.
-        sealed class ProjectServer : System.IDisposable
-        {
-            private readonly Process process;
-            private readonly string data = Path.Combine(Path.GetTempPath(), "server-" + System.Guid.NewGuid().ToString("N"));
-
-            public ProjectServer()
-            {
-                foreach (var file in Directory.GetFiles(Path.Combine(System.AppContext.BaseDirectory, "ServerSample"), "*", SearchOption.AllDirectories))
-                {
-                    var target = Path.Combine(data, Path.GetRelativePath(Path.Combine(System.AppContext.BaseDirectory, "ServerSample"), file));
-                    Directory.CreateDirectory(Path.GetDirectoryName(target));
-                    File.Copy(file, target);
-                }
-                process = Process.Start(new ProcessStartInfo("dotnet", Path.Combine(System.AppContext.BaseDirectory, "Server.dll") + " \"" + data + "\" 0")
-                {
-                    RedirectStandardOutput = true,
-                    UseShellExecute = false,
-                });
-                Url = process.StandardOutput.ReadLine();
-            }
-
-            public string Url { get; }
-
-            public void Dispose()
-            {
-                process.Kill();
-                process.WaitForExit();
-                Directory.Delete(data, true);
-            }
-        }
-
-        // What the host printed after the last command.
-        static string LastScreen(string output) => output.Substring(output.LastIndexOf("\n> "));
-
         [Fact]
         public async Task ProjectRoomAddedInSetupAndSynchronisedShowsTheServerFileTree()
         {
-            using var server = new ProjectServer();
+            using var server = new AppOnHost.ProjectServerProcess();
             using var app = await AppOnDevice.StartAsync();
 
-            var output = RunHost(app.Home, "dialog Bestätigen", "tab Setup", "menu Neues Projekt...",
-                "type Server " + server.Url, "type Projekt demo", "type User demo", "type Password demo",
-                "tap Überprüfen", "tap Speichern", "tap Als aktiv setzen", "tab Sync", "tap Synchronisieren", "dialog OK", "tab Dateien");
+            var output = AppOnHost.Run(app.Home, AppOnHost.AddProjectRoomAndSync(server.Url, "tab Dateien"));
 
             Assert.Contains("TextView \"Login OK\"", output);
-            var files = LastScreen(output);
+            var files = AppOnHost.LastScreen(output);
             Assert.Contains("0: Dokumente / 1 Dateien", files);
             Assert.Contains("1: Pläne / 2 Dateien", files);
         }
@@ -89,7 +34,7 @@ namespace TorbenoMobile.Tests
             var space = await app.AddCurrentSpaceAsync(new ServerSettings { Host = "http://127.0.0.1:9", ProjectName = "P", UserName = "u", Password = "x" });
             await space.WriteTextAsync("HomePageInfo.json", "{\"status\":\"ok\",\"msg\":null,\"data\":{\"ModulSiteDiary\":true}}");
 
-            var output = RunHost(app.Home);
+            var output = AppOnHost.Run(app.Home);
 
             Assert.Contains("== HomeView", output);
             var tabs = output.Split('\n').Last(l => l.StartsWith("tabs: "));
