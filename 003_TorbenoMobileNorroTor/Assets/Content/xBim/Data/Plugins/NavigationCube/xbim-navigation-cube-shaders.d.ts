@@ -1,0 +1,1 @@
+// Stand-in placeholder for the xBim viewer's xbim-navigation-cube-shaders.d.ts (the renderer is not rebuilt).

@@ -1,0 +1,1 @@
+// Stand-in placeholder for the xBim viewer's xbim-navigation-cube-textures.d.ts (the renderer is not rebuilt).

@@ -1,0 +1,1 @@
+// Stand-in placeholder for the xBim viewer's xbim-navigation-cube.js (the renderer is not rebuilt).

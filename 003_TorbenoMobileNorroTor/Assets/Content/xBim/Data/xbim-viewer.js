@@ -1,0 +1,1 @@
+// Stand-in placeholder for the xBim viewer's xbim-viewer.js (the renderer is not rebuilt).
