@@ -1,8 +1,9 @@
 // The host's part of Android for a run of the app on the stand-in device: it sets up the device data
 // folder, starts the launcher activity as Android does, then reads one command a line from standard
 // input and after each prints the top screen. Commands (a view is named by its id or its text):
-//   tap <view>          click a view (a check box toggles)
-//   type <view> <text>  put text into a field (named by id, hint or the label before it)
+//   tap <view>          click a view (a check box toggles; one without text is named by the label after
+//                       it); also one in a list row
+//   type <view> <text>  put text into a field (named by id, hint or the label before it), also one in a list row
 //   tab <title>         choose a tab of the tab screen
 //   menu <title>        choose an options-menu item
 //   row <n> [<list>]    choose row n (from 0) of a list or spinner
@@ -165,7 +166,7 @@ namespace AndroidHost
             switch (verb)
             {
                 case "tap":
-                    var view = Find(views, rest);
+                    var view = Find(views, rest) ?? RowViews(views).Select(r => Find(r, rest)).FirstOrDefault(v => v != null);
                     if (view == null)
                         return "no view " + rest;
                     // As on Android, a tap lands on the nearest view that handles clicks (a check box toggles itself).
@@ -176,9 +177,7 @@ namespace AndroidHost
                 case "type":
                     var split = rest.IndexOf(' ');
                     var name = split < 0 ? rest : rest.Substring(0, split);
-                    // A field is named by its id, its hint or the label just before it.
-                    var field = views.OfType<EditText>().FirstOrDefault(e => IdName(e) == name || e.Hint == name
-                        || (views.Take(views.IndexOf(e)).LastOrDefault(v => v is TextView && !(v is EditText)) as TextView)?.Text == name);
+                    var field = FindField(views, name) ?? RowViews(views).Select(r => FindField(r, name)).FirstOrDefault(f => f != null);
                     if (field == null)
                         return "no field " + name;
                     field.Text = split < 0 ? "" : rest.Substring(split + 1);
@@ -283,8 +282,24 @@ namespace AndroidHost
                 yield return host.TabWidget.GetChildAt(i).FindViewById<TextView>(Android.Resource.Id.Title)?.Text;
         }
 
+        // A field is named by its id, its hint or the label just before it.
+        static EditText FindField(List<View> views, string name) =>
+            views.OfType<EditText>().FirstOrDefault(e => IdName(e) == name || e.Hint == name
+                || (views.Take(views.IndexOf(e)).LastOrDefault(v => v is TextView && !(v is EditText)) as TextView)?.Text == name);
+
+        // The views of each row of the lists (and of lists in rows), for a view or field not on the screen
+        // itself (rows are made on demand).
+        static IEnumerable<List<View>> RowViews(List<View> views) =>
+            views.OfType<AdapterView>().Where(a => !(a is Spinner))
+                .SelectMany(list => Enumerable.Range(0, list.Count).Select(i => Views(list.RawAdapter.GetView(i, null, list)).ToList()))
+                .SelectMany(row => new[] { row }.Concat(RowViews(row)));
+
+        // A view is named by its id or its text, a check box without text also by the label just after it.
         static View Find(List<View> views, string name) =>
-            views.FirstOrDefault(v => IdName(v) == name) ?? views.OfType<TextView>().FirstOrDefault(v => v.Text == name);
+            views.FirstOrDefault(v => IdName(v) == name)
+            ?? views.OfType<CompoundButton>().FirstOrDefault(b => string.IsNullOrEmpty(b.Text)
+                && (views.Skip(views.IndexOf(b) + 1).FirstOrDefault(v => v is TextView && !(v is EditText)) as TextView)?.Text == name)
+            ?? views.OfType<TextView>().FirstOrDefault(v => v.Text == name);
 
         static string IdName(View view) => IdNames.TryGetValue(view.Id, out var name) ? name : null;
 
