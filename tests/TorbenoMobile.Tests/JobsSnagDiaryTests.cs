@@ -1,0 +1,177 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.Json.Nodes;
+using Xunit;
+
+namespace TorbenoMobile.Tests
+{
+    // The snag list and edit (tab "Mängel") and the site diary (tab "Bautagebuch") on the host, in the
+    // sample project synchronised once from the server replacement; each test works on a copy of that
+    // device folder.
+    public class JobsSnagDiaryTests : IClassFixture<JobsSnagDiaryTests.SyncedProject>
+    {
+        private readonly SyncedProject project;
+
+        public JobsSnagDiaryTests(SyncedProject project)
+        {
+            this.project = project;
+        }
+
+        // Job 14.
+        [Fact]
+        public void SnagListIsSearchedSortedByRoomAndFilteredByType()
+        {
+            var output = AppOnHost.Run(project.NewDevice(), "tab Mängel", "type Suche Dusche", "tap Suchen", "tap Leeren",
+                "menu Sortieren...", "dialog Raumnummer", "menu Filter...", "row 2", "dialog Restleistung", "dialog OK", "menu Übernehmen");
+
+            var rows = Rows(After(output, "tap Suchen"));
+            Assert.Equal(new[] { "2 / Fliese fehlt / A-OG-01 / Muster Bau GmbH / 11/30/2026" }, rows);
+            Assert.Equal(new[] { "1 / Putzriss", "2 / Fliese fehlt" }, Rows(After(output, "dialog Raumnummer")).Select(Head));
+            Assert.Equal(new[] { "2 / Fliese fehlt" }, Rows(AppOnHost.LastScreen(output)).Select(Head));
+        }
+
+        // Job 15: a new snag with a text and a camera photo is kept on the device and sent by the next sync.
+        [Fact]
+        public void NewSnagWithACameraPhotoIsListedAndReachesTheServerOnSync()
+        {
+            var home = project.NewDevice();
+            Directory.CreateDirectory(Path.Combine(home, "device", "camera"));
+            File.WriteAllBytes(Path.Combine(home, "device", "camera", "1.jpg"), Jpeg());
+
+            var output = AppOnHost.Run(home, "tab Mängel", "menu Neuer Eintrag...", "type Kurzbeschreibung Steckdose lose",
+                "tap Kein Bild", "back", "tab Sync", "tap Synchronisieren");
+
+            Assert.Contains("started: android.media.action.IMAGE_CAPTURE", After(output, "tap Kein Bild"));
+            Assert.Contains("0: Neu / Steckdose lose", After(output, "back"));
+            var tree = JsonNode.Parse(File.ReadAllText(Path.Combine(project.Server.Data, "projects", "demo", "trees", "psMaengel", "psMangel.json")));
+            var item = tree["Items"].AsArray().Single(i => (string)i["Values"]["treeName"] == "Steckdose lose");
+            Assert.Equal("3", (string)item["Values"]["treeNum1"]);
+            using var picture = SkiaSharp.SKBitmap.Decode(Path.Combine(project.Server.Data, "projects", "demo", "pictures", (string)item["Values"]["Int001"] + ".jpg"));
+            Assert.Equal((32, 24), (picture.Width, picture.Height));
+        }
+
+        // Job 15: duplicating a snag lists a new one with the original's texts.
+        [Fact]
+        public void DuplicatedSnagIsListedAsNewWithTheOriginalsTexts()
+        {
+            var output = AppOnHost.Run(project.NewDevice(), "tab Mängel", "row 1", "menu Duplizieren...", "dialog OK", "back", "back");
+
+            var copy = After(output, "back");
+            Assert.Contains("0: Nr. / Neu", copy);
+            Assert.Contains("9: Kurzbeschreibung / Putzriss", copy);
+            var rows = Rows(AppOnHost.LastScreen(output));
+            Assert.Equal(3, rows.Length);
+            Assert.Contains(rows, r => r.StartsWith("Neu / Putzriss / A-EG-01"));
+        }
+
+        // Job 17.
+        [Fact]
+        public void DiscardingAllChangesDropsNewSnagsAndEditsAndKeepsTheServersSnags()
+        {
+            var output = AppOnHost.Run(project.NewDevice(), "tab Mängel", "row 1", "type Bemerkung Loch gebohrt", "back",
+                "menu Neuer Eintrag...", "type Kurzbeschreibung Steckdose lose", "back",
+                "menu Alle Änderungen verwerfen...", "dialog OK");
+
+            var before = Rows(After(output, "back", 1));
+            Assert.Equal(3, before.Length);
+            Assert.EndsWith(" / !", before[2]);
+            Assert.Equal(new[] { "2 / Fliese fehlt / A-OG-01 / Muster Bau GmbH / 11/30/2026", "1 / Putzriss / A-EG-01 / Muster Bau GmbH / 12/18/2026" },
+                Rows(AppOnHost.LastScreen(output)));
+        }
+
+        // Jobs 25 and 26: a new entry is listed under its day, the filter by type shows only the
+        // other type, and the entry can be deleted again.
+        [Fact]
+        public void NewDiaryEntryIsListedUnderItsDayFilteredByTypeAndDeleted()
+        {
+            var today = DateTime.UtcNow.ToString("dd.MM.yyyy");
+            var output = AppOnHost.Run(project.NewDevice(), "tab Bautagebuch", "menu Neuer Eintrag...", "dialog Behinderung",
+                "type Behinderungsgrund Kran defekt", "back", "menu Filter...", "row 0", "dialog Tagesbericht", "dialog OK", "back",
+                "menu Filter...", "menu Zurücksetzen", "back", "row 1", "menu Löschen...", "dialog OK");
+
+            var listed = Rows(After(output, "back"));
+            Assert.Equal(4, listed.Length);
+            Assert.StartsWith(today + " / KW ", listed[0]);
+            Assert.StartsWith("Neu / Behinderung / DN / " + today.Substring(0, 5), listed[1]);
+            Assert.Equal(new[] { "01.12.2026 / KW 49 / Kopieren", "1 / Tagesbericht / DN / 01.12" }, Rows(After(output, "back", 1)));
+            Assert.Equal(4, Rows(After(output, "back", 2)).Length);
+            Assert.Equal(new[] { "01.12.2026 / KW 49 / Kopieren", "1 / Tagesbericht / DN / 01.12" }, Rows(AppOnHost.LastScreen(output)));
+        }
+
+        // Job 27.
+        [Fact]
+        public void ChosenEntryOfADayIsCopiedToTodayAsANewEntry()
+        {
+            var today = DateTime.UtcNow.ToString("dd.MM.yyyy");
+            var output = AppOnHost.Run(project.NewDevice(), "tab Bautagebuch", "tap Kopieren", "tap Tagesbericht", "tap Kopieren");
+
+            Assert.Contains("TextView \"" + today + "\"", After(output, "tap Kopieren"));
+            var rows = Rows(AppOnHost.LastScreen(output));
+            Assert.Equal(4, rows.Length);
+            Assert.StartsWith(today + " / KW ", rows[0]);
+            Assert.StartsWith("Neu / Tagesbericht / DN / " + today.Substring(0, 5), rows[1]);
+        }
+
+        // What the host printed after the n-th (from 0) run of the command.
+        private static string After(string output, string command, int n = 0)
+        {
+            var screens = output.Split("\n> ").Skip(1).Where(s => s.StartsWith(command + "\n")).ToList();
+            return screens[n];
+        }
+
+        // The rows of the screen's first list ("n: texts" lines), without their numbers.
+        private static string[] Rows(string screen)
+        {
+            var lines = screen.Split('\n').Select(l => l.TrimEnd()).ToList();
+            var start = lines.FindIndex(l => l.EndsWith(" rows)"));
+            return lines.Skip(start + 1).TakeWhile(l => l.StartsWith("    ")).Select(l => l.Substring(l.IndexOf(": ") + 2)).ToArray();
+        }
+
+        private static string Head(string row) => string.Join(" / ", row.Split(" / ").Take(2));
+
+        private static byte[] Jpeg()
+        {
+            using var bitmap = new SkiaSharp.SKBitmap(32, 24);
+            bitmap.Erase(SkiaSharp.SKColors.OrangeRed);
+            return bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Jpeg, 90).ToArray();
+        }
+
+        // The sample project added in Setup and synchronised once; copies of its device folder for the tests.
+        public sealed class SyncedProject : IDisposable
+        {
+            private readonly string home = Path.Combine(Path.GetTempPath(), "synced-" + Guid.NewGuid().ToString("N"));
+            private readonly System.Collections.Generic.List<string> copies = new System.Collections.Generic.List<string>();
+
+            public SyncedProject()
+            {
+                Server = new AppOnHost.ProjectServerProcess();
+                Directory.CreateDirectory(home);
+                var output = AppOnHost.Run(home, AppOnHost.AddProjectRoomAndSync(Server.Url, "tab Mängel"));
+                Assert.Contains("1: 1 / Putzriss", AppOnHost.LastScreen(output));
+            }
+
+            internal AppOnHost.ProjectServerProcess Server { get; }
+
+            public string NewDevice()
+            {
+                var copy = Path.Combine(Path.GetTempPath(), "device-" + Guid.NewGuid().ToString("N"));
+                foreach (var file in Directory.GetFiles(home, "*", SearchOption.AllDirectories))
+                {
+                    var target = Path.Combine(copy, Path.GetRelativePath(home, file));
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    File.Copy(file, target);
+                }
+                copies.Add(copy);
+                return copy;
+            }
+
+            public void Dispose()
+            {
+                Server.Dispose();
+                foreach (var folder in copies.Append(home))
+                    Directory.Delete(folder, true);
+            }
+        }
+    }
+}
