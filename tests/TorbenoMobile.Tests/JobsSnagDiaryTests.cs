@@ -65,6 +65,18 @@ namespace TorbenoMobile.Tests
             Assert.Contains(rows, r => r.StartsWith("Neu / Putzriss / A-EG-01"));
         }
 
+        // Job 15: a preset chosen for a new snag fills in its values.
+        [Fact]
+        public void PresetChosenForANewSnagFillsItsShortDescription()
+        {
+            var output = AppOnHost.Run(project.NewDevice(), "tab Mängel", "menu Neuer Eintrag...", "menu Vorlagen...", "row 0", "tap Putzschaden");
+
+            Assert.Contains("0: Putzschaden / Mangel", After(output, "row 0"));
+            var edit = AppOnHost.LastScreen(output);
+            Assert.Contains("0: Nr. / Neu", edit);
+            Assert.Contains("9: Kurzbeschreibung / Putzschaden", edit);
+        }
+
         // Job 17.
         [Fact]
         public void DiscardingAllChangesDropsNewSnagsAndEditsAndKeepsTheServersSnags()
@@ -111,6 +123,20 @@ namespace TorbenoMobile.Tests
             Assert.Equal(4, rows.Length);
             Assert.StartsWith(today + " / KW ", rows[0]);
             Assert.StartsWith("Neu / Tagesbericht / DN / " + today.Substring(0, 5), rows[1]);
+        }
+
+        // Job 27: a full day gets the preset number of entries of each type (1 and 3 for the first two).
+        [Fact]
+        public void FullDayAddsTheSetNumberOfEntriesOfEachTypeToToday()
+        {
+            var today = DateTime.UtcNow.ToString("dd.MM.yyyy");
+            var output = AppOnHost.Run(project.NewDevice(), "tab Bautagebuch", "menu Neuer Eintrag...", "dialog Kompletten Tag hinzufügen", "tap Einfügen");
+
+            var rows = Rows(AppOnHost.LastScreen(output));
+            Assert.StartsWith(today + " / KW ", rows[0]);
+            var added = rows.Skip(1).TakeWhile(r => r.StartsWith("Neu / ")).Select(Head).ToList();
+            Assert.Equal(new[] { "Neu / Behinderung", "Neu / Behinderung", "Neu / Behinderung", "Neu / Tagesbericht" }, added);
+            Assert.Equal(7, rows.Length);
         }
 
         // What the host printed after the n-th (from 0) run of the command.
