@@ -5,7 +5,8 @@
 //   type <view> <text>  put text into a field (named by id, hint or the label before it)
 //   tab <title>         choose a tab of the tab screen
 //   menu <title>        choose an options-menu item
-//   row <n> [<list>]    choose row n (from 0) of a list or spinner
+//   row <n> [<list>]    choose row n (from 0) of a list or spinner, named by id or type (in a row with a check box: toggle it)
+//   link <url>          tap the link to the address in the page a web view shows
 //   dialog <text>       press a dialog button or choose a dialog item
 //   back                the back key
 //   open <url>          the browser goes to the address: the app's activity whose intent filter takes
@@ -13,13 +14,14 @@
 //   quit
 // After each screen it prints the intents the app started since the last command that no activity of
 // the app takes (camera, gallery, browser, mail, dial, viewers; see Android.App.Device), one
-// "started: <action> <data>" line each.
+// "started: <action> <data>" line each (a chooser adds its target).
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Android.App;
 using Android.Content;
@@ -78,10 +80,21 @@ namespace AndroidHost
             lock (Android.App.Device.Started)
             {
                 foreach (var intent in Android.App.Device.Started.Skip(startedShown))
-                    text.Append(Environment.NewLine + ("started: " + intent.Action + " " + intent.Data).TrimEnd());
+                    text.Append(Environment.NewLine + "started: " + Line(intent));
                 startedShown = Android.App.Device.Started.Count;
             }
             return text.ToString();
+        }
+
+        // An intent's action and data; a chooser's also its target's action, type and text extras.
+        static string Line(Intent intent)
+        {
+            var line = (intent.Action + " " + intent.Data).TrimEnd();
+            if (intent.Extras?.Map.TryGetValue("android.intent.extra.INTENT", out var target) == true && target is Intent send)
+                line += " " + Line(send) + (send.Type == null ? "" : " " + send.Type) + string.Concat((send.Extras?.Map ?? new Dictionary<string, object>())
+                    .Select(e => (Name: e.Key.Replace("android.intent.extra.", ""), Value: e.Value is string[] values ? string.Join(",", values) : e.Value as string))
+                    .Where(e => e.Value != null).Select(e => " " + e.Name + "=" + e.Value));
+            return line;
         }
 
         // Waits until the app's background work has come to rest: the launcher (the splash screen
@@ -183,9 +196,17 @@ namespace AndroidHost
                         return "no field " + name;
                     field.Text = split < 0 ? "" : rest.Substring(split + 1);
                     return null;
+                case "link":
+                    // The user taps a link of the page the web view shows: its client may take it, else the view loads it.
+                    var web = views.OfType<WebView>().LastOrDefault(w => w.Data != null && w.Data.Contains("href=\"" + rest + "\""));
+                    if (web == null)
+                        return "no link " + rest;
+                    if (web.Client?.ShouldOverrideUrlLoading(web, rest) != true)
+                        web.LoadUrl(rest);
+                    return null;
                 case "row":
                     var parts = rest.Split(' ', 2);
-                    var list = parts.Length > 1 ? views.OfType<AdapterView>().FirstOrDefault(a => IdName(a) == parts[1]) : views.OfType<AdapterView>().FirstOrDefault();
+                    var list = parts.Length > 1 ? views.OfType<AdapterView>().FirstOrDefault(a => IdName(a) == parts[1] || a.GetType().Name == parts[1]) : views.OfType<AdapterView>().FirstOrDefault();
                     if (list == null || !int.TryParse(parts[0], out var n) || n < 0 || n >= list.Count)
                         return "no row " + rest;
                     if (list is Spinner spinner)
@@ -194,7 +215,11 @@ namespace AndroidHost
                         return null;
                     }
                     var row = list.RawAdapter.GetView(n, null, list);
-                    if (!row.PerformClick())
+                    // A row with a check box: the tap lands on the box, which toggles.
+                    var box = Views(row).OfType<CompoundButton>().FirstOrDefault();
+                    if (box != null)
+                        box.PerformClick();
+                    else if (!row.PerformClick())
                         list.PerformItemClick(row, n, n);
                     return null;
             }
@@ -323,7 +348,7 @@ namespace AndroidHost
                     for (int i = 0; i < list.Count; i++)
                     {
                         var row = list.RawAdapter.GetView(i, null, list);
-                        var texts = Views(row).OfType<TextView>().Select(t => t.Text).Where(t => !string.IsNullOrEmpty(t));
+                        var texts = Views(row).OfType<TextView>().Select(t => t is CompoundButton c ? (c.Checked ? "[x] " : "[ ] ") + t.Text : t.Text).Where(t => !string.IsNullOrEmpty(t));
                         text.AppendLine(indent + "  " + i + ": " + string.Join(" / ", texts));
                     }
                     break;
@@ -337,9 +362,14 @@ namespace AndroidHost
                     text.AppendLine(indent + label + " \"" + label2.Text + "\"");
                     break;
                 case WebView web:
-                    // A loaded page shows as its text, else as its address.
-                    var page = web.Data == null ? web.Url : Android.Text.Html.FromHtml(web.Data).ToString().Replace('\n', ' ').Trim();
+                    // A loaded page shows as its text (without its style sheets and scripts), else as its address;
+                    // the last script it was asked to run follows on one line, as far as its last 200 characters.
+                    var page = web.Data == null ? web.Url : Android.Text.Html.FromHtml(Regex.Replace(web.Data, "<(style|script)\\b.*?</\\1>", "",
+                        RegexOptions.Singleline | RegexOptions.IgnoreCase)).ToString().Replace('\n', ' ').Trim();
                     text.AppendLine(indent + label + " " + (page.Length > 300 ? page.Substring(0, 300) + "..." : page));
+                    var script = web.Scripts.Count == 0 ? null : Regex.Replace(web.Scripts[web.Scripts.Count - 1], "\\s+", " ").Trim();
+                    if (script != null)
+                        text.AppendLine(indent + "  script: " + (script.Length > 200 ? "..." + script.Substring(script.Length - 200) : script));
                     break;
             }
         }
