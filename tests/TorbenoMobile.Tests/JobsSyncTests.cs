@@ -1,0 +1,152 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace TorbenoMobile.Tests
+{
+    // A fresh device folder for a host run (the host sets HOME in its own process only).
+    sealed class DeviceFolder : IDisposable
+    {
+        public string Home { get; } = Path.Combine(Path.GetTempPath(), "device-" + Guid.NewGuid().ToString("N"));
+
+        public DeviceFolder() => Directory.CreateDirectory(Home);
+
+        public void Dispose() => Directory.Delete(Home, true);
+
+        // The commands that confirm the privacy agreement and add the server's project "demo" in Setup
+        // without synchronising it, made the active room if asked.
+        public static string[] AddProjectRoom(string serverUrl, bool activate) => new[]
+        {
+            "dialog Bestätigen", "tab Setup", "menu Neues Projekt...",
+            "type Server " + serverUrl, "type Projekt demo", "type User demo", "type Password demo", "tap Speichern",
+        }.Concat(activate ? new[] { "tap Als aktiv setzen" } : new[] { "back" }).ToArray();
+
+        // The names of the files the server received in its upload sessions.
+        public static string[] Uploads(AppOnHost.ProjectServerProcess server)
+        {
+            var uploads = Path.Combine(server.Data, "projects", "demo", "uploads");
+            return Directory.Exists(uploads) ? Directory.GetFiles(uploads, "*", SearchOption.AllDirectories).Select(Path.GetFileName).ToArray() : new string[0];
+        }
+    }
+
+    // Tab "Sync": the current room, several rooms, diagnostic files (jobs 8-10).
+    public class SyncJobsTests
+    {
+        [Fact]
+        public void SyncOfTheCurrentRoomBacksItUpOnTheServerAndOpensTheModulesTheServerGrants()
+        {
+            using var server = new AppOnHost.ProjectServerProcess();
+            using var device = new DeviceFolder();
+
+            var output = AppOnHost.Run(device.Home, AppOnHost.AddProjectRoomAndSync(server.Url));
+
+            Assert.Contains("TextView \"Synchronisierung erfolgreich abgeschlossen\"", output);
+            var start = AppOnHost.LastScreen(output);
+            Assert.Contains("== HomeView \"DEMO-PROJEKT NEUBAU NORD\"", start);
+            Assert.Contains("Mängel | Bautagebuch | Fotos | Mitglieder | QR Planscan", start);
+            Assert.Contains("UserSystemInfo.json", DeviceFolder.Uploads(server));
+        }
+
+        [Fact]
+        public void SyncOfSeveralRoomsSyncsEachCheckedRoomWithItsServerAndSumsUp()
+        {
+            using var first = new AppOnHost.ProjectServerProcess();
+            using var second = new AppOnHost.ProjectServerProcess();
+            using var device = new DeviceFolder();
+
+            var output = AppOnHost.Run(device.Home, DeviceFolder.AddProjectRoom(first.Url, false)
+                .Concat(DeviceFolder.AddProjectRoom(second.Url, false).Skip(1))
+                .Concat(new[] { "tab Sync", "menu Mehrere Projekträume synchronisieren...",
+                    "row 0 MvxListView", "row 1 MvxListView", "row 2 MvxListView", "tap Synchronisieren" }).ToArray());
+
+            var screen = AppOnHost.LastScreen(output);
+            Assert.Contains("Synchronisiere Projektraum 2 aus 2: demo", screen);
+            Assert.Contains("Ergebnisse der Synchronisierung: \nErfolgreich: demo\nErfolgreich: demo\n", screen.Replace("\r", ""));
+            Assert.Contains("UserSystemInfo.json", DeviceFolder.Uploads(first));
+            Assert.Contains("UserSystemInfo.json", DeviceFolder.Uploads(second));
+        }
+
+        [Fact]
+        public void DiagnosticFilesAreSentToTheServerOfTheCurrentRoom()
+        {
+            using var server = new AppOnHost.ProjectServerProcess();
+            using var device = new DeviceFolder();
+
+            var output = AppOnHost.Run(device.Home, DeviceFolder.AddProjectRoom(server.Url, true)
+                .Concat(new[] { "tab Sync", "menu Diagnostikdateien verschicken...", "dialog OK" }).ToArray());
+
+            Assert.Contains("TextView \"Fertig\"", AppOnHost.LastScreen(output));
+            var uploads = DeviceFolder.Uploads(server);
+            Assert.Contains("StorageInfo.txt", uploads);
+            Assert.Contains(uploads, f => f.EndsWith("-general.txt"));
+        }
+    }
+
+    // Tabs "Start", "Hilfe" and "Zaltenex" (jobs 11-13).
+    public class StartHelpWebJobsTests
+    {
+        [Fact]
+        public void StartTilesAndHelpMenuSwitchToTheirTabs()
+        {
+            using var server = new AppOnHost.ProjectServerProcess();
+            using var device = new DeviceFolder();
+
+            var output = AppOnHost.Run(device.Home, AppOnHost.AddProjectRoomAndSync(server.Url, "row 5", "tab Start", "menu Hilfe"));
+
+            var snags = output.Substring(output.IndexOf("\n> row 5"));
+            Assert.Contains("== SnagListContainerView \"Mängel\"", snags);
+            Assert.Contains("1 / Putzriss / A-EG-01", snags);
+            Assert.Contains("== HelpView \"Hilfe\"", AppOnHost.LastScreen(output));
+        }
+
+        [Fact]
+        public void HelpShowsTheProjectsHelpTextAndMoreOpensItsHelpFolder()
+        {
+            using var server = new AppOnHost.ProjectServerProcess();
+            using var device = new DeviceFolder();
+
+            var output = AppOnHost.Run(device.Home, AppOnHost.AddProjectRoomAndSync(server.Url, "tab Dateien", "tab Hilfe", "menu Mehr..."));
+
+            var help = output.Substring(output.IndexOf("\n> tab Hilfe"));
+            Assert.Contains("WebView#webView1 Hilfe zum Demo-Projekt: Mängel erfassen", help);
+            var files = AppOnHost.LastScreen(output);
+            Assert.Contains("== FileTreeContainerView \"Dokumente\"", files);
+            Assert.Contains("0: Baustellenordnung.txt", files);
+        }
+
+        [Fact]
+        public void WebPortalOpensTheServersLoginPageAndSignsInWithTheRoomsLogin()
+        {
+            using var server = new AppOnHost.ProjectServerProcess();
+            using var device = new DeviceFolder();
+
+            var output = AppOnHost.Run(device.Home, DeviceFolder.AddProjectRoom(server.Url, true).Append("tab Zaltenex").ToArray());
+
+            var portal = AppOnHost.LastScreen(output);
+            Assert.Contains("WebView#webView1 " + server.Url + "/login.aspx?noAutoLogin=true", portal);
+            Assert.Contains("login('demo', 'demo', 'demo');", portal);
+        }
+    }
+
+    // Tab "Mitglieder" (job 28).
+    public class MemberDirectoryJobsTests
+    {
+        [Fact]
+        public void MemberDetailShowsTheServersPageAndItsPhoneAndMailLinksOpenDialerAndMail()
+        {
+            using var server = new AppOnHost.ProjectServerProcess();
+            using var device = new DeviceFolder();
+
+            var output = AppOnHost.Run(device.Home, AppOnHost.AddProjectRoomAndSync(server.Url, "tab Mitglieder", "row 2",
+                "link tel:+49891234567", "link mailto:meier@demo.example?subject=Baustelle"));
+
+            var list = output.Substring(output.IndexOf("\n> tab Mitglieder"));
+            Assert.Contains("0: Muster Bau GmbH\n", list.Replace("\r", ""));
+            Assert.Contains("2: Hans Meier / Polier", list);
+            Assert.Contains("WebView#WebView Hans Meier, Polier +49 89 1234567 meier@demo.example", output.Substring(output.IndexOf("\n> row 2")));
+            Assert.Contains("started: android.intent.action.DIAL tel:+49891234567", output);
+            Assert.Contains("started: android.intent.action.CHOOSER android.intent.action.SEND message/rfc822 EMAIL=meier@demo.example SUBJECT=Baustelle", output);
+        }
+    }
+}
