@@ -22,6 +22,13 @@ namespace TorbenoMobile.Tests
             "type Server " + serverUrl, "type Projekt demo", "type User demo", "type Password demo", "tap Speichern",
         }.Concat(activate ? new[] { "tap Als aktiv setzen" } : new[] { "back" }).ToArray();
 
+        // The server's member demo gets another password.
+        public static void ChangePassword(AppOnHost.ProjectServerProcess server, string password)
+        {
+            var members = Path.Combine(server.Data, "projects", "demo", "users.json");
+            File.WriteAllText(members, File.ReadAllText(members).Replace("\"Login\": \"demo\", \"Password\": \"demo\"", "\"Login\": \"demo\", \"Password\": \"" + password + "\""));
+        }
+
         // The names of the files the server received in its upload sessions.
         public static string[] Uploads(AppOnHost.ProjectServerProcess server)
         {
@@ -49,6 +56,21 @@ namespace TorbenoMobile.Tests
         }
 
         [Fact]
+        public void SyncRefusedByTheServerEndsWithErrorsAndSaysSo()
+        {
+            using var server = new AppOnHost.ProjectServerProcess();
+            using var device = new DeviceFolder();
+            AppOnHost.Run(device.Home, DeviceFolder.AddProjectRoom(server.Url, true));
+            DeviceFolder.ChangePassword(server, "neu");
+
+            var screen = AppOnHost.LastScreen(AppOnHost.Run(device.Home, "tab Sync", "tap Synchronisieren"));
+
+            Assert.Contains("TextView \"Synchronisierung mit Fehlern beendet\"", screen);
+            Assert.Contains("Login und/oder Passwort sind nicht korrekt.", screen);
+            Assert.Contains("Fehler beim Synchronisieren. Bitte überprüfen Sie Ihre Zugangsdaten", screen);
+        }
+
+        [Fact]
         public void SyncOfSeveralRoomsSyncsEachCheckedRoomWithItsServerAndSumsUp()
         {
             using var first = new AppOnHost.ProjectServerProcess();
@@ -58,13 +80,18 @@ namespace TorbenoMobile.Tests
             var output = AppOnHost.Run(device.Home, DeviceFolder.AddProjectRoom(first.Url, false)
                 .Concat(DeviceFolder.AddProjectRoom(second.Url, false).Skip(1))
                 .Concat(new[] { "tab Sync", "menu Mehrere Projekträume synchronisieren...",
-                    "row 0 MvxListView", "row 1 MvxListView", "row 2 MvxListView", "tap Synchronisieren" }).ToArray());
+                    "row 0 MvxListView", "row 1 MvxListView", "row 2 MvxListView", "tap Synchronisieren",
+                    "menu Mehrere Projekträume synchronisieren..." }).ToArray());
 
-            var screen = AppOnHost.LastScreen(output);
+            var screen = output.Substring(output.IndexOf("\n> tap Synchronisieren"));
             Assert.Contains("Synchronisiere Projektraum 2 aus 2: demo", screen);
             Assert.Contains("Ergebnisse der Synchronisierung: \nErfolgreich: demo\nErfolgreich: demo\n", screen.Replace("\r", ""));
             Assert.Contains("UserSystemInfo.json", DeviceFolder.Uploads(first));
             Assert.Contains("UserSystemInfo.json", DeviceFolder.Uploads(second));
+            // The list opened again has the rooms of the last run checked.
+            var again = AppOnHost.LastScreen(output);
+            Assert.Contains("1: [x] DEMO / (" + first.Url + ")", again);
+            Assert.Contains("2: [x] DEMO / (" + second.Url + ")", again);
         }
 
         [Fact]
@@ -116,16 +143,18 @@ namespace TorbenoMobile.Tests
         }
 
         [Fact]
-        public void WebPortalOpensTheServersLoginPageAndSignsInWithTheRoomsLogin()
+        public void WebPortalOpensTheServersLoginPageAndSignsInWithTheRoomsLoginQuotesEscaped()
         {
             using var server = new AppOnHost.ProjectServerProcess();
             using var device = new DeviceFolder();
+            DeviceFolder.ChangePassword(server, "geh'eim");
 
-            var output = AppOnHost.Run(device.Home, DeviceFolder.AddProjectRoom(server.Url, true).Append("tab Zaltenex").ToArray());
+            var output = AppOnHost.Run(device.Home, DeviceFolder.AddProjectRoom(server.Url, true)
+                .Select(c => c == "type Password demo" ? "type Password geh'eim" : c).Append("tab Zaltenex").ToArray());
 
             var portal = AppOnHost.LastScreen(output);
             Assert.Contains("WebView#webView1 " + server.Url + "/login.aspx?noAutoLogin=true", portal);
-            Assert.Contains("login('demo', 'demo', 'demo');", portal);
+            Assert.Contains("login('demo', 'demo', 'geh\\'eim');", portal);
         }
     }
 
