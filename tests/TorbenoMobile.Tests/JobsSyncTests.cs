@@ -71,6 +71,33 @@ namespace TorbenoMobile.Tests
         }
 
         [Fact]
+        public void SyncAndDiagnosticFilesWithoutPrivacyConsentAskForItAndSendNothing()
+        {
+            using var server = new AppOnHost.ProjectServerProcess();
+            using var device = new DeviceFolder();
+
+            var output = AppOnHost.Run(device.Home, new[] { "dialog Abbrechen", "dialog OK" }
+                .Concat(DeviceFolder.AddProjectRoom(server.Url, true).Skip(1))
+                .Concat(new[] { "tab Sync", "tap Synchronisieren", "dialog Abbrechen", "dialog OK", "menu Diagnostikdateien verschicken..." }).ToArray());
+
+            Assert.Contains("Zugangsdaten wurden gespeichert.", output);
+            Assert.Contains("dialog: Datenschutzvereinbarung", output.Substring(output.IndexOf("\n> tap Synchronisieren")));
+            Assert.Contains("dialog: Datenschutzvereinbarung", AppOnHost.LastScreen(output));
+            Assert.Empty(DeviceFolder.Uploads(server));
+        }
+
+        [Fact]
+        public void SyncOfSeveralRoomsWithNoneCheckedSaysSo()
+        {
+            using var device = new DeviceFolder();
+
+            var output = AppOnHost.Run(device.Home, "dialog Bestätigen", "tab Sync", "menu Mehrere Projekträume synchronisieren...",
+                "row 0 MvxListView", "tap Synchronisieren");
+
+            Assert.Contains("TextView \"Kein Projektraum zur Synchronisierung ausgewählt!\"", AppOnHost.LastScreen(output));
+        }
+
+        [Fact]
         public void SyncOfSeveralRoomsSyncsEachCheckedRoomWithItsServerAndSumsUp()
         {
             using var first = new AppOnHost.ProjectServerProcess();
@@ -162,18 +189,19 @@ namespace TorbenoMobile.Tests
     public class MemberDirectoryJobsTests
     {
         [Fact]
-        public void MemberDetailShowsTheServersPageAndItsPhoneAndMailLinksOpenDialerAndMail()
+        public void MemberFoundBySearchShowsTheServersPageAndItsPhoneAndMailLinksOpenDialerAndMail()
         {
             using var server = new AppOnHost.ProjectServerProcess();
             using var device = new DeviceFolder();
 
-            var output = AppOnHost.Run(device.Home, AppOnHost.AddProjectRoomAndSync(server.Url, "tab Mitglieder", "row 2",
+            var output = AppOnHost.Run(device.Home, AppOnHost.AddProjectRoomAndSync(server.Url, "tab Mitglieder", "type Suche meier", "row 1",
                 "link tel:+49891234567", "link mailto:meier@demo.example?subject=Baustelle"));
 
-            var list = output.Substring(output.IndexOf("\n> tab Mitglieder"));
-            Assert.Contains("0: Muster Bau GmbH\n", list.Replace("\r", ""));
-            Assert.Contains("2: Hans Meier / Polier", list);
-            Assert.Contains("WebView#WebView Hans Meier, Polier +49 89 1234567 meier@demo.example", output.Substring(output.IndexOf("\n> row 2")));
+            var list = output.Substring(output.IndexOf("\n> tab Mitglieder")).Replace("\r", "");
+            Assert.Contains("(3 rows)\n    0: Muster Bau GmbH\n    1: Demo Nutzer / Bauleitung\n    2: Hans Meier / Polier\n", list);
+            // The search keeps the matching members under their company's header.
+            Assert.Contains("(2 rows)\n    0: Muster Bau GmbH\n    1: Hans Meier / Polier\n", list);
+            Assert.Contains("WebView#WebView Hans Meier, Polier +49 89 1234567 meier@demo.example", output.Substring(output.IndexOf("\n> row 1")));
             Assert.Contains("started: android.intent.action.DIAL tel:+49891234567", output);
             Assert.Contains("started: android.intent.action.CHOOSER android.intent.action.SEND message/rfc822 EMAIL=meier@demo.example SUBJECT=Baustelle", output);
         }
