@@ -56,18 +56,23 @@ namespace TorbenoMobile.Tests
         }
 
         [Fact]
-        public void SyncRefusedByTheServerEndsWithErrorsAndSaysSo()
+        public void SyncAndDiagnosticFilesRefusedByTheServerEndWithErrorsAndSaySo()
         {
             using var server = new AppOnHost.ProjectServerProcess();
             using var device = new DeviceFolder();
             AppOnHost.Run(device.Home, DeviceFolder.AddProjectRoom(server.Url, true));
             DeviceFolder.ChangePassword(server, "neu");
 
-            var screen = AppOnHost.LastScreen(AppOnHost.Run(device.Home, "tab Sync", "tap Synchronisieren"));
+            var output = AppOnHost.Run(device.Home, "tab Sync", "tap Synchronisieren", "back", "menu Diagnostikdateien verschicken...", "dialog OK");
 
-            Assert.Contains("TextView \"Synchronisierung mit Fehlern beendet\"", screen);
-            Assert.Contains("Login und/oder Passwort sind nicht korrekt.", screen);
-            Assert.Contains("Fehler beim Synchronisieren. Bitte überprüfen Sie Ihre Zugangsdaten", screen);
+            var sync = output.Substring(output.IndexOf("\n> tap Synchronisieren"), output.IndexOf("\n> back") - output.IndexOf("\n> tap Synchronisieren"));
+            Assert.Contains("TextView \"Synchronisierung mit Fehlern beendet\"", sync);
+            Assert.Contains("Login und/oder Passwort sind nicht korrekt.", sync);
+            Assert.Contains("Fehler beim Synchronisieren. Bitte überprüfen Sie Ihre Zugangsdaten", sync);
+            var diagnostics = AppOnHost.LastScreen(output);
+            Assert.Contains("TextView \"Übertragen von Diagnostikdateien mit Fehlern beendet\"", diagnostics);
+            Assert.Contains("Login und/oder Passwort sind nicht korrekt.", diagnostics);
+            Assert.Empty(DeviceFolder.Uploads(server));
         }
 
         [Fact]
