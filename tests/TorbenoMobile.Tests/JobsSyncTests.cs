@@ -6,11 +6,11 @@ using Xunit;
 namespace TorbenoMobile.Tests
 {
     // A fresh device folder for a host run (the host sets HOME in its own process only).
-    sealed class DeviceFolder : IDisposable
+    sealed class JobsDevice : IDisposable
     {
         public string Home { get; } = Path.Combine(Path.GetTempPath(), "device-" + Guid.NewGuid().ToString("N"));
 
-        public DeviceFolder() => Directory.CreateDirectory(Home);
+        public JobsDevice() => Directory.CreateDirectory(Home);
 
         public void Dispose() => Directory.Delete(Home, true);
 
@@ -37,14 +37,14 @@ namespace TorbenoMobile.Tests
         }
     }
 
-    // Tab "Sync": the current room, several rooms, diagnostic files (jobs 8-10).
+    // Tab "Sync": the current room and diagnostic files (jobs 8 and 10).
     public class SyncJobsTests
     {
         [Fact]
         public void SyncOfTheCurrentRoomBacksItUpOnTheServerAndOpensTheModulesTheServerGrants()
         {
             using var server = new AppOnHost.ProjectServerProcess();
-            using var device = new DeviceFolder();
+            using var device = new JobsDevice();
 
             var output = AppOnHost.Run(device.Home, AppOnHost.AddProjectRoomAndSync(server.Url));
 
@@ -52,16 +52,16 @@ namespace TorbenoMobile.Tests
             var start = AppOnHost.LastScreen(output);
             Assert.Contains("== HomeView \"DEMO-PROJEKT NEUBAU NORD\"", start);
             Assert.Contains("Mängel | Bautagebuch | Fotos | Mitglieder | QR Planscan", start);
-            Assert.Contains("UserSystemInfo.json", DeviceFolder.Uploads(server));
+            Assert.Contains("UserSystemInfo.json", JobsDevice.Uploads(server));
         }
 
         [Fact]
         public void SyncAndDiagnosticFilesRefusedByTheServerEndWithErrorsAndSaySo()
         {
             using var server = new AppOnHost.ProjectServerProcess();
-            using var device = new DeviceFolder();
-            AppOnHost.Run(device.Home, DeviceFolder.AddProjectRoom(server.Url, true));
-            DeviceFolder.ChangePassword(server, "neu");
+            using var device = new JobsDevice();
+            AppOnHost.Run(device.Home, JobsDevice.AddProjectRoom(server.Url, true));
+            JobsDevice.ChangePassword(server, "neu");
 
             var output = AppOnHost.Run(device.Home, "tab Sync", "tap Synchronisieren", "back", "menu Diagnostikdateien verschicken...", "dialog OK");
 
@@ -72,29 +72,48 @@ namespace TorbenoMobile.Tests
             var diagnostics = AppOnHost.LastScreen(output);
             Assert.Contains("TextView \"Übertragen von Diagnostikdateien mit Fehlern beendet\"", diagnostics);
             Assert.Contains("Login und/oder Passwort sind nicht korrekt.", diagnostics);
-            Assert.Empty(DeviceFolder.Uploads(server));
+            Assert.Empty(JobsDevice.Uploads(server));
         }
 
         [Fact]
         public void SyncAndDiagnosticFilesWithoutPrivacyConsentAskForItAndSendNothing()
         {
             using var server = new AppOnHost.ProjectServerProcess();
-            using var device = new DeviceFolder();
+            using var device = new JobsDevice();
 
             var output = AppOnHost.Run(device.Home, new[] { "dialog Abbrechen", "dialog OK" }
-                .Concat(DeviceFolder.AddProjectRoom(server.Url, true).Skip(1))
+                .Concat(JobsDevice.AddProjectRoom(server.Url, true).Skip(1))
                 .Concat(new[] { "tab Sync", "tap Synchronisieren", "dialog Abbrechen", "dialog OK", "menu Diagnostikdateien verschicken..." }).ToArray());
 
             Assert.Contains("Zugangsdaten wurden gespeichert.", output);
             Assert.Contains("dialog: Datenschutzvereinbarung", output.Substring(output.IndexOf("\n> tap Synchronisieren")));
             Assert.Contains("dialog: Datenschutzvereinbarung", AppOnHost.LastScreen(output));
-            Assert.Empty(DeviceFolder.Uploads(server));
+            Assert.Empty(JobsDevice.Uploads(server));
         }
 
         [Fact]
+        public void DiagnosticFilesAreSentToTheServerOfTheCurrentRoom()
+        {
+            using var server = new AppOnHost.ProjectServerProcess();
+            using var device = new JobsDevice();
+
+            var output = AppOnHost.Run(device.Home, JobsDevice.AddProjectRoom(server.Url, true)
+                .Concat(new[] { "tab Sync", "menu Diagnostikdateien verschicken...", "dialog OK" }).ToArray());
+
+            Assert.Contains("TextView \"Fertig\"", AppOnHost.LastScreen(output));
+            var uploads = JobsDevice.Uploads(server);
+            Assert.Contains("StorageInfo.txt", uploads);
+            Assert.Contains(uploads, f => f.EndsWith("-general.txt"));
+        }
+    }
+
+    // Tab "Sync", menu "Mehrere Projekträume synchronisieren..." (job 9).
+    public class MultiRoomSyncJobsTests
+    {
+        [Fact]
         public void SyncOfSeveralRoomsWithNoneCheckedSaysSo()
         {
-            using var device = new DeviceFolder();
+            using var device = new JobsDevice();
 
             var output = AppOnHost.Run(device.Home, "dialog Bestätigen", "tab Sync", "menu Mehrere Projekträume synchronisieren...",
                 "row 0 MvxListView", "tap Synchronisieren");
@@ -107,10 +126,10 @@ namespace TorbenoMobile.Tests
         {
             using var first = new AppOnHost.ProjectServerProcess();
             using var second = new AppOnHost.ProjectServerProcess();
-            using var device = new DeviceFolder();
+            using var device = new JobsDevice();
 
-            var output = AppOnHost.Run(device.Home, DeviceFolder.AddProjectRoom(first.Url, false)
-                .Concat(DeviceFolder.AddProjectRoom(second.Url, false).Skip(1))
+            var output = AppOnHost.Run(device.Home, JobsDevice.AddProjectRoom(first.Url, false)
+                .Concat(JobsDevice.AddProjectRoom(second.Url, false).Skip(1))
                 .Concat(new[] { "tab Sync", "menu Mehrere Projekträume synchronisieren...",
                     "row 0 MvxListView", "row 1 MvxListView", "row 2 MvxListView", "tap Synchronisieren",
                     "menu Mehrere Projekträume synchronisieren..." }).ToArray());
@@ -118,27 +137,12 @@ namespace TorbenoMobile.Tests
             var screen = output.Substring(output.IndexOf("\n> tap Synchronisieren"));
             Assert.Contains("Synchronisiere Projektraum 2 aus 2: demo", screen);
             Assert.Contains("Ergebnisse der Synchronisierung: \nErfolgreich: demo\nErfolgreich: demo\n", screen.Replace("\r", ""));
-            Assert.Contains("UserSystemInfo.json", DeviceFolder.Uploads(first));
-            Assert.Contains("UserSystemInfo.json", DeviceFolder.Uploads(second));
+            Assert.Contains("UserSystemInfo.json", JobsDevice.Uploads(first));
+            Assert.Contains("UserSystemInfo.json", JobsDevice.Uploads(second));
             // The list opened again has the rooms of the last run checked.
             var again = AppOnHost.LastScreen(output);
             Assert.Contains("1: [x] DEMO / (" + first.Url + ")", again);
             Assert.Contains("2: [x] DEMO / (" + second.Url + ")", again);
-        }
-
-        [Fact]
-        public void DiagnosticFilesAreSentToTheServerOfTheCurrentRoom()
-        {
-            using var server = new AppOnHost.ProjectServerProcess();
-            using var device = new DeviceFolder();
-
-            var output = AppOnHost.Run(device.Home, DeviceFolder.AddProjectRoom(server.Url, true)
-                .Concat(new[] { "tab Sync", "menu Diagnostikdateien verschicken...", "dialog OK" }).ToArray());
-
-            Assert.Contains("TextView \"Fertig\"", AppOnHost.LastScreen(output));
-            var uploads = DeviceFolder.Uploads(server);
-            Assert.Contains("StorageInfo.txt", uploads);
-            Assert.Contains(uploads, f => f.EndsWith("-general.txt"));
         }
     }
 
@@ -149,7 +153,7 @@ namespace TorbenoMobile.Tests
         public void StartTilesAndHelpMenuSwitchToTheirTabs()
         {
             using var server = new AppOnHost.ProjectServerProcess();
-            using var device = new DeviceFolder();
+            using var device = new JobsDevice();
 
             var output = AppOnHost.Run(device.Home, AppOnHost.AddProjectRoomAndSync(server.Url, "row 5", "tab Start", "menu Hilfe"));
 
@@ -163,7 +167,7 @@ namespace TorbenoMobile.Tests
         public void HelpShowsTheProjectsHelpTextAndMoreOpensItsHelpFolder()
         {
             using var server = new AppOnHost.ProjectServerProcess();
-            using var device = new DeviceFolder();
+            using var device = new JobsDevice();
 
             var output = AppOnHost.Run(device.Home, AppOnHost.AddProjectRoomAndSync(server.Url, "tab Dateien", "tab Hilfe", "menu Mehr..."));
 
@@ -178,10 +182,10 @@ namespace TorbenoMobile.Tests
         public void WebPortalOpensTheServersLoginPageAndSignsInWithTheRoomsLoginQuotesEscaped()
         {
             using var server = new AppOnHost.ProjectServerProcess();
-            using var device = new DeviceFolder();
-            DeviceFolder.ChangePassword(server, "geh'eim");
+            using var device = new JobsDevice();
+            JobsDevice.ChangePassword(server, "geh'eim");
 
-            var output = AppOnHost.Run(device.Home, DeviceFolder.AddProjectRoom(server.Url, true)
+            var output = AppOnHost.Run(device.Home, JobsDevice.AddProjectRoom(server.Url, true)
                 .Select(c => c == "type Password demo" ? "type Password geh'eim" : c).Append("tab Zaltenex").ToArray());
 
             var portal = AppOnHost.LastScreen(output);
@@ -197,7 +201,7 @@ namespace TorbenoMobile.Tests
         public void MemberFoundBySearchShowsTheServersPageAndItsPhoneAndMailLinksOpenDialerAndMail()
         {
             using var server = new AppOnHost.ProjectServerProcess();
-            using var device = new DeviceFolder();
+            using var device = new JobsDevice();
 
             var output = AppOnHost.Run(device.Home, AppOnHost.AddProjectRoomAndSync(server.Url, "tab Mitglieder", "type Suche meier", "row 1",
                 "link tel:+49891234567", "link mailto:meier@demo.example?subject=Baustelle"));
