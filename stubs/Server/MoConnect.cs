@@ -298,6 +298,7 @@ namespace Torbeno.Server
                 return;
             }
             ctx.Response.ContentType = "application/octet-stream";
+            ctx.Response.ContentLength = new FileInfo(path).Length;
             await ctx.Response.SendFileAsync(path);
         }
     }
