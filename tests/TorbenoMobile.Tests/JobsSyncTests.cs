@@ -56,6 +56,21 @@ namespace TorbenoMobile.Tests
         }
 
         [Fact]
+        public void QuickSyncBringsTheRecordsButLeavesThePlansOnTheServer()
+        {
+            using var device = new JobsDevice();
+            using (var server = new AppOnHost.ProjectServerProcess())
+                AppOnHost.Run(device.Home, JobsDevice.AddProjectRoom(server.Url, true).Concat(new[] { "tab Sync", "row 1", "tap Synchronisieren", "dialog OK" }).ToArray());
+
+            var output = AppOnHost.Run(device.Home, "tab Mängel", "tab Dateien", "row 1", "row 1");
+
+            Assert.Contains("1: 1 / Putzriss / A-EG-01", output.Substring(output.IndexOf("\n> tab Mängel")));
+            var plan = AppOnHost.LastScreen(output);
+            Assert.Contains("== FileTreeContainerView \"Lageplan.pdf\"", plan);
+            Assert.Contains("Fehler: Wahrscheinlich steht zur Zeit keine Datenverbindung zur Verfügung.", plan);
+        }
+
+        [Fact]
         public void SyncAndDiagnosticFilesRefusedByTheServerEndWithErrorsAndSaySo()
         {
             using var server = new AppOnHost.ProjectServerProcess();
