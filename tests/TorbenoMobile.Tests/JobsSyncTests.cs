@@ -161,8 +161,8 @@ namespace TorbenoMobile.Tests
         }
     }
 
-    // Tabs "Start", "Hilfe" and "Zaltenex" (jobs 11-13).
-    public class StartHelpWebJobsTests
+    // Tabs "Start" and "Hilfe" (jobs 11 and 12).
+    public class StartAndHelpJobsTests
     {
         [Fact]
         public void StartTilesAndHelpMenuSwitchToTheirTabs()
@@ -193,6 +193,11 @@ namespace TorbenoMobile.Tests
             Assert.Contains("0: Baustellenordnung.txt", files);
         }
 
+    }
+
+    // Tab "Zaltenex" (job 13).
+    public class WebPortalJobsTests
+    {
         [Fact]
         public void WebPortalOpensTheServersLoginPageAndSignsInWithTheRoomsLoginQuotesEscaped()
         {
@@ -206,6 +211,20 @@ namespace TorbenoMobile.Tests
             var portal = AppOnHost.LastScreen(output);
             Assert.Contains("WebView#webView1 " + server.Url + "/login.aspx?noAutoLogin=true", portal);
             Assert.Contains("login('demo', 'demo', 'geh\\'eim');", portal);
+        }
+
+        [Fact]
+        public void WebPortalSignsInARoomFromTheOfficeProjectListAsTheOfficeUserWithoutProject()
+        {
+            using var server = new AppOnHost.ProjectServerProcess();
+            using var device = new JobsDevice();
+
+            var output = AppOnHost.Run(device.Home, "dialog Bestätigen", "tab Setup", "menu Bürozugang...", "type Server " + server.Url,
+                "type Benutzer demo", "type Passwort demo", "tap Speichern", "back", "menu Projektliste...", "row 0", "tab Zaltenex");
+
+            var portal = AppOnHost.LastScreen(output);
+            Assert.Contains("WebView#webView1 " + server.Url + "/login.aspx?noAutoLogin=true", portal);
+            Assert.Contains("login('', 'demo', 'demo');", portal);
         }
     }
 
