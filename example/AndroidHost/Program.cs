@@ -168,6 +168,8 @@ namespace AndroidHost
                     var view = Find(views, rest);
                     if (view == null)
                         return "no view " + rest;
+                    if (!view.Enabled)
+                        return "view " + rest + " is disabled";
                     // As on Android, a tap lands on the nearest view that handles clicks (a check box toggles itself).
                     for (var v = view; v != null; v = v.Parent as View)
                         if (v.PerformClick())
@@ -210,6 +212,8 @@ namespace AndroidHost
                     var button = alert.GetButton((int)which);
                     if (button != null && button.Text == text)
                     {
+                        if (!button.Enabled)
+                            return "dialog button " + text + " is disabled";
                         button.PerformClick();
                         return null;
                     }

@@ -59,11 +59,11 @@ namespace TorbenoMobile.Tests
             }
         }
 
-        // The commands that confirm the privacy agreement, add the server's project "demo" in Setup,
+        // The commands that tick and confirm the privacy agreement, add the server's project "demo" in Setup,
         // check, save and activate it and synchronise it, followed by the given ones.
         public static string[] AddProjectRoomAndSync(string serverUrl, params string[] then) => new[]
         {
-            "dialog Bestätigen", "tab Setup", "menu Neues Projekt...",
+            "dialog checkbox", "dialog Bestätigen", "tab Setup", "menu Neues Projekt...",
             "type Server " + serverUrl, "type Projekt demo", "type User demo", "type Password demo",
             "tap Überprüfen", "tap Speichern", "tap Als aktiv setzen", "tab Sync", "tap Synchronisieren", "dialog OK",
         }.Concat(then).ToArray();
