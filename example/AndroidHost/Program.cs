@@ -2,7 +2,7 @@
 // folder, starts the launcher activity as Android does, then reads one command a line from standard
 // input and after each prints the top screen. Commands (a view is named by its id or its text):
 //   tap <view>          click a view (a check box toggles)
-//   type <view> <text>  put text into a field (named by id, hint or the label before it)
+//   type <view> <text>  put text into a field (named by id, hint or the label before it; a dialog's first)
 //   tab <title>         choose a tab of the tab screen
 //   menu <title>        choose an options-menu item
 //   row <n> [<list>]    choose row n (from 0) of a list or spinner
@@ -162,6 +162,9 @@ namespace AndroidHost
                     return null;
             }
             var views = Views(Root).ToList();
+            // A field of the dialog on top (a code to enter) is typed into before those of the screen.
+            if (verb == "type" && (dialog as AlertDialog)?.Source?.View != null)
+                views = Views(((AlertDialog)dialog).Source.View).Concat(views).ToList();
             switch (verb)
             {
                 case "tap":
