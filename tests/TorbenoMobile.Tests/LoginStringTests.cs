@@ -14,7 +14,7 @@ namespace TorbenoMobile.Tests
         const string Password = "PROJECT_LOGIN_PASSWORD_PLACEHOLDER";
 
         // AES-256-CBC then HMAC-SHA256, keys by PBKDF2 (SHA1, 10000) from the password and two 8-byte salts (jobs.md §5.1).
-        static string Encrypt(string text)
+        internal static string Encrypt(string text)
         {
             var cryptSalt = RandomNumberGenerator.GetBytes(8);
             var authSalt = RandomNumberGenerator.GetBytes(8);
