@@ -8,6 +8,7 @@
 //   row <n> [<list>]    choose row n (from 0) of a list or spinner
 //   dialog <text>       press a dialog button or choose a dialog item
 //   back                the back key
+//   wait <ms>           let the time pass (for what the app posted with a delay)
 //   open <url>          the browser goes to the address: the app's activity whose intent filter takes
 //                       it gets a VIEW intent (the sign-in's redirect to the app)
 //   quit
@@ -56,7 +57,11 @@ namespace AndroidHost
                 try
                 {
                     string error = null;
-                    Device.RunOnMainSync(() => error = Execute(line.Trim()));
+                    // A pause lets work the app posted for later (Handler.PostDelayed) come due.
+                    if (line.Trim().StartsWith("wait ") && int.TryParse(line.Trim().Substring(5), out var pause))
+                        Thread.Sleep(pause);
+                    else
+                        Device.RunOnMainSync(() => error = Execute(line.Trim()));
                     if (error != null)
                         Console.WriteLine("! " + error);
                 }
