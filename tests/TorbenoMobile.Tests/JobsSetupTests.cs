@@ -12,9 +12,9 @@ using Xunit;
 
 namespace TorbenoMobile.Tests
 {
-    // Jobs 1, 3, 6 and 7 (jobs.md §2 A): the project rooms of tab Setup, added, listed, searched, checked,
-    // activated, reset and removed, on the host with the server replacement.
-    public class JobsSetupProjectRoomTests
+    // Jobs 1 and 3 (jobs.md §2 A): the project rooms of tab Setup, added by hand, listed and searched, on the
+    // host with the server replacement. (The classes of this file run in parallel.)
+    public class JobsSetupRoomListTests
     {
         [Fact]
         public void SetupListsTheActiveRoomFirstAndTheSearchKeepsTheRoomsOfTheUser()
@@ -48,6 +48,11 @@ namespace TorbenoMobile.Tests
             Assert.Contains("MvxListView (2 rows)", rooms);
         }
 
+    }
+
+    // Jobs 6 and 7 (jobs.md §2 A): a project room edited, checked, activated, removed, reset and its previews checked.
+    public class JobsSetupRoomEditTests
+    {
         [Fact]
         public void EditedRoomIsCheckedAgainstTheServerAndActivated()
         {
@@ -86,23 +91,10 @@ namespace TorbenoMobile.Tests
         }
     }
 
-    // Jobs 2, 4, 5 and 30 (jobs.md §2 A, J): the office account, entered, scanned from a QR code or signed in
-    // through the browser, its two-factor code, and the project list it opens.
+    // Jobs 4, 5 and 30 (jobs.md §2 A, J): the office account, entered or signed in through the browser, its
+    // two-factor code, and the project list it opens.
     public class JobsSetupOfficeTests
     {
-        // A PNG of the QR code of the text, as the stand-in camera sees it.
-        static void PutQrCodeInCamera(string home, string text)
-        {
-            var writer = new ZXing.BarcodeWriterPixelData { Format = ZXing.BarcodeFormat.QR_CODE, Options = new ZXing.Common.EncodingOptions { Width = 400, Height = 400, Margin = 4 } };
-            var pixels = writer.Write(text);
-            using var bitmap = new SKBitmap(new SKImageInfo(pixels.Width, pixels.Height, SKColorType.Bgra8888));
-            Marshal.Copy(pixels.Pixels, 0, bitmap.GetPixels(), pixels.Pixels.Length);
-            var camera = Path.Combine(home, "device", "camera");
-            Directory.CreateDirectory(camera);
-            using var file = File.Create(Path.Combine(camera, "qr.png"));
-            bitmap.Encode(SKEncodedImageFormat.Png, 100).SaveTo(file);
-        }
-
         [Fact]
         public void OfficeAccountEnteredByHandListsTheServersRoomsAndTheTappedOneBecomesActive()
         {
@@ -115,37 +107,6 @@ namespace TorbenoMobile.Tests
             Assert.Contains("0: demo - Demo-Projekt Neubau Nord / demo", SetupHost.ScreenAfter(output, "menu Projektliste..."));
             Assert.Contains("Aktiv / DEMO / DEMO-PROJEKT NEUBAU NORD / demo / (" + server.Url + ")", SetupHost.ScreenAfter(output, "tab Setup", 2));
             Assert.Contains("MvxListView (0 rows)", AppOnHost.LastScreen(output));
-        }
-
-        [Fact]
-        public void KeyExchangeQrCodeSavesTheOfficeAccountAndOpensTheProjectList()
-        {
-            using var server = new AppOnHost.ProjectServerProcess();
-            var home = SetupHost.NewDevice();
-            PutQrCodeInCamera(home, server.Url + "/api/officeapp/kex/demo-kex-1");
-
-            var output = AppOnHost.Run(home, "dialog checkbox", "dialog Bestätigen", "tab Setup", "menu Zugang über QR Code...", "dialog OK");
-
-            Assert.Contains("Anmeldung mit gescannten Zugangsdaten wurde erfolgreich durchgeführt.", SetupHost.ScreenAfter(output, "menu Zugang über QR Code..."));
-            Assert.Contains("0: demo - Demo-Projekt Neubau Nord / demo", AppOnHost.LastScreen(output));
-        }
-
-        [Fact]
-        public void ProjectLoginQrCodeFillsInTheNewRoomAndOtherCodesAreRefused()
-        {
-            var home = SetupHost.NewDevice();
-            PutQrCodeInCamera(home, "torbeno://login?data=" + Uri.EscapeDataString(LoginStringTests.Encrypt("server=bau.server.example&workspace=Neubau&userName=polier&password=geheim")));
-
-            var output = AppOnHost.Run(home, "dialog checkbox", "dialog Bestätigen", "tab Setup", "menu Zugang über QR Code...");
-            PutQrCodeInCamera(home, "https://bau.server.example/Neubau/17");
-            var refused = AppOnHost.Run(home, "tab Setup", "menu Zugang über QR Code...");
-
-            var filled = AppOnHost.LastScreen(output);
-            Assert.Contains("EditText [bau.server.example]", filled);
-            Assert.Contains("EditText [Neubau]", filled);
-            Assert.Contains("EditText [polier]", filled);
-            Assert.Contains("EditText [geheim]", filled);
-            Assert.Contains("Es wurden keine gültige Zugangsdaten erkannt.", AppOnHost.LastScreen(refused));
         }
 
         [Fact]
@@ -185,7 +146,7 @@ namespace TorbenoMobile.Tests
         }
 
         [Fact]
-        public void TwoFactorCodeFromTheMailCompletesTheOfficeLoginAndAWrongOneKeepsTheDialog()
+        public void TwoFactorCodeFromTheMailCompletesTheOfficeLoginForLaterRequestsAndAWrongOneKeepsTheDialog()
         {
             using var server = new AppOnHost.ProjectServerProcess();
             var mail = Path.Combine(server.Data, "mail", "meier@demo.example.txt");
@@ -193,20 +154,98 @@ namespace TorbenoMobile.Tests
             var output = SetupHost.Run(SetupHost.NewDevice(), Script);
             IEnumerable<string> Script(Func<string> printed)
             {
-                foreach (var command in new[] { "dialog checkbox", "dialog Bestätigen", "tab Setup", "menu Bürozugang...", "type Server " + server.Url, "type Benutzer meier", "type Passwort meier", "tap Speichern" })
+                foreach (var command in new[] { "dialog checkbox", "dialog Bestätigen", "tab Setup", "menu Bürozugang...", "type Server " + server.Url, "type Benutzer meier", "type Passwort meier", "tap Überprüfen" })
                     yield return command;
-                var code = SetupHost.WaitFor(() => File.Exists(mail) ? File.ReadAllText(mail).Trim().Split(' ').Last() : null);
+                MailedCode(1);
+                yield return "dialog Abbrechen";
+                yield return "tap Speichern";
+                var code = MailedCode(2);
                 yield return "type input_code 000000";
                 yield return "dialog OK";
                 yield return "type input_code " + code;
                 yield return "dialog OK";
+                yield return "back";
+                yield return "menu Projektliste...";
             }
+            // The code of the n-th mail the server sent.
+            string MailedCode(int n) => SetupHost.WaitFor(() => File.Exists(mail) && File.ReadAllLines(mail).Length >= n ? File.ReadAllLines(mail)[n - 1].Split(' ').Last() : null);
 
-            Assert.Contains("Ein Code wurde an meier@demo.example gesendet.", SetupHost.ScreenAfter(output, "tap Speichern"));
+            Assert.Contains("Ein Code wurde an meier@demo.example gesendet.", SetupHost.ScreenAfter(output, "tap Überprüfen"));
+            Assert.Contains("Prüfung nicht erfolgreich: Abbruch der Zwei-Faktor-Authentifizierung", SetupHost.ScreenAfter(output, "dialog Abbrechen"));
             Assert.Contains("dialog: 2FA-Authentifizierung", SetupHost.ScreenAfter(output, "dialog OK"));
-            var saved = AppOnHost.LastScreen(output);
+            var saved = SetupHost.ScreenAfter(output, "dialog OK", 2);
             Assert.DoesNotContain("dialog:", saved);
             Assert.Contains("Zugangsdaten wurden gespeichert.", saved);
+            var projects = AppOnHost.LastScreen(output);
+            Assert.DoesNotContain("dialog:", projects);
+            Assert.Contains("0: demo - Demo-Projekt Neubau Nord / meier", projects);
+        }
+    }
+
+    // Job 2 and the project login of job 3 (jobs.md §2 A, §5): access codes scanned from a QR code or opened as a link.
+    public class JobsSetupAccessCodeTests
+    {
+        // A PNG of the QR code of the text, as the stand-in camera sees it.
+        static void PutQrCodeInCamera(string home, string text)
+        {
+            var writer = new ZXing.BarcodeWriterPixelData { Format = ZXing.BarcodeFormat.QR_CODE, Options = new ZXing.Common.EncodingOptions { Width = 400, Height = 400, Margin = 4 } };
+            var pixels = writer.Write(text);
+            using var bitmap = new SKBitmap(new SKImageInfo(pixels.Width, pixels.Height, SKColorType.Bgra8888));
+            Marshal.Copy(pixels.Pixels, 0, bitmap.GetPixels(), pixels.Pixels.Length);
+            var camera = Path.Combine(home, "device", "camera");
+            Directory.CreateDirectory(camera);
+            using var file = File.Create(Path.Combine(camera, "qr.png"));
+            bitmap.Encode(SKEncodedImageFormat.Png, 100).SaveTo(file);
+        }
+
+        [Fact]
+        public void KeyExchangeQrCodeSavesTheOfficeAccountAndOpensTheProjectList()
+        {
+            using var server = new AppOnHost.ProjectServerProcess();
+            var home = SetupHost.NewDevice();
+            PutQrCodeInCamera(home, server.Url + "/api/officeapp/kex/demo-kex-1");
+
+            var output = AppOnHost.Run(home, "dialog checkbox", "dialog Bestätigen", "tab Setup", "menu Zugang über QR Code...", "dialog OK");
+            var again = AppOnHost.Run(home, "tab Setup", "menu Zugang über QR Code...");
+
+            Assert.Contains("Anmeldung mit gescannten Zugangsdaten wurde erfolgreich durchgeführt.", SetupHost.ScreenAfter(output, "menu Zugang über QR Code..."));
+            Assert.Contains("0: demo - Demo-Projekt Neubau Nord / demo", AppOnHost.LastScreen(output));
+            // The key is used up.
+            Assert.Contains("Es wurden keine gültige Zugangsdaten erkannt.", AppOnHost.LastScreen(again));
+        }
+
+        [Fact]
+        public void ProjectLoginQrCodeFillsInTheNewRoomAndOtherCodesAreRefused()
+        {
+            var home = SetupHost.NewDevice();
+            PutQrCodeInCamera(home, "torbeno://login?data=" + Uri.EscapeDataString(LoginStringTests.Encrypt("server=bau.server.example&workspace=Neubau&userName=polier&password=geheim")));
+
+            var output = AppOnHost.Run(home, "dialog checkbox", "dialog Bestätigen", "tab Setup", "menu Zugang über QR Code...");
+            PutQrCodeInCamera(home, "https://bau.server.example/Neubau/17");
+            var refused = AppOnHost.Run(home, "tab Setup", "menu Zugang über QR Code...");
+
+            var filled = AppOnHost.LastScreen(output);
+            Assert.Contains("EditText [bau.server.example]", filled);
+            Assert.Contains("EditText [Neubau]", filled);
+            Assert.Contains("EditText [polier]", filled);
+            Assert.Contains("EditText [geheim]", filled);
+            Assert.Contains("Es wurden keine gültige Zugangsdaten erkannt.", AppOnHost.LastScreen(refused));
+        }
+
+        [Fact]
+        public void ProjectLoginLinkOpensTheNewRoomFilledInOnSetup()
+        {
+            var link = "torbeno://login?data=" + Uri.EscapeDataString(LoginStringTests.Encrypt("server=bau.server.example&workspace=Neubau&userName=polier&password=geheim"));
+
+            // MainPageView turns to Setup a moment (1.5 s) after the link opened it.
+            var output = AppOnHost.Run(SetupHost.NewDevice(), "dialog checkbox", "dialog Bestätigen", "open " + link, "wait 2000");
+
+            var filled = AppOnHost.LastScreen(output);
+            Assert.Contains("== SettingsContainerView \"Projektzugang\"", filled);
+            Assert.Contains("EditText [bau.server.example]", filled);
+            Assert.Contains("EditText [Neubau]", filled);
+            Assert.Contains("EditText [polier]", filled);
+            Assert.Contains("EditText [geheim]", filled);
         }
     }
 
