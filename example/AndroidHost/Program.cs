@@ -1,7 +1,7 @@
 // The host's part of Android for a run of the app on the stand-in device: it sets up the device data
 // folder, starts the launcher activity as Android does, then reads one command a line from standard
 // input and after each prints the top screen. Commands (a view is named by its id or its text):
-//   tap <view>          click a view (a check box toggles)
+//   tap <view>          click a view (a check box toggles), or a button in a list row
 //   type <view> <text>  put text into a field (named by id, hint or the label before it; a dialog's first)
 //   tab <title>         choose a tab of the tab screen
 //   menu <title>        choose an options-menu item
@@ -174,6 +174,10 @@ namespace AndroidHost
             {
                 case "tap":
                     var view = Find(views, rest);
+                    // A button in a list row (the first row that has it).
+                    foreach (var rows in views.OfType<AdapterView>().Where(a => !(a is Spinner)))
+                        for (var i = 0; view == null && i < rows.Count; i++)
+                            view = Find(Views(rows.RawAdapter.GetView(i, null, rows)).ToList(), rest);
                     if (view == null)
                         return "no view " + rest;
                     if (!view.Enabled)
