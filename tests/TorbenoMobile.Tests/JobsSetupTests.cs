@@ -99,14 +99,51 @@ namespace TorbenoMobile.Tests
         public void OfficeAccountEnteredByHandListsTheServersRoomsAndTheTappedOneBecomesActive()
         {
             using var server = new AppOnHost.ProjectServerProcess();
+            // Two more rooms of the office account "demo" on the server.
+            foreach (var (room, name) in new[] { ("altbau", "Altbau Süd"), ("neubau", "Neubau West") })
+            {
+                var dir = Path.Combine(server.Data, "projects", room);
+                Directory.CreateDirectory(dir);
+                File.Copy(Path.Combine(server.Data, "projects", "demo", "users.json"), Path.Combine(dir, "users.json"));
+                File.WriteAllText(Path.Combine(dir, "homepage.json"), "{ \"ProjNameLong\": \"" + name + "\" }");
+            }
+
             var output = AppOnHost.Run(SetupHost.NewDevice(), "dialog checkbox", "dialog Bestätigen", "tab Setup",
                 "menu Bürozugang...", "type Server " + server.Url, "type Benutzer demo", "type Passwort demo", "tap Speichern", "back",
-                "menu Projektliste...", "row 0", "tab Setup", "menu Projektliste...");
+                "menu Projektliste...", "type Suche neubau", "row 0", "tab Setup", "menu Projektliste...");
 
             Assert.Contains("Gehen Sie zurück zu ''Einstellungen'' und rufen Sie die Projektliste ab.", SetupHost.ScreenAfter(output, "tap Speichern"));
-            Assert.Contains("0: demo - Demo-Projekt Neubau Nord / demo", SetupHost.ScreenAfter(output, "menu Projektliste..."));
-            Assert.Contains("Aktiv / DEMO / DEMO-PROJEKT NEUBAU NORD / demo / (" + server.Url + ")", SetupHost.ScreenAfter(output, "tab Setup", 2));
-            Assert.Contains("MvxListView (0 rows)", AppOnHost.LastScreen(output));
+            Assert.Contains("MvxListView (3 rows)", SetupHost.ScreenAfter(output, "menu Projektliste..."));
+            // Titles starting with the search text come first, then those containing it.
+            var found = SetupHost.ScreenAfter(output, "type Suche neubau");
+            Assert.Contains("0: neubau - Neubau West / demo\n    1: demo - Demo-Projekt Neubau Nord / demo\n", found);
+            Assert.DoesNotContain("2: ", found);
+            Assert.Contains("== HomeView \"NEUBAU\"", SetupHost.ScreenAfter(output, "row 0"));
+            Assert.Contains("0: Aktiv / NEUBAU / NEUBAU WEST / demo / (" + server.Url + ")", SetupHost.ScreenAfter(output, "tab Setup", 2));
+            var left = AppOnHost.LastScreen(output);
+            Assert.Contains("MvxListView (2 rows)", left);
+            Assert.DoesNotContain("neubau - ", left);
+        }
+
+        [Fact]
+        public void SavedOfficeAccountIsMadeCurrentAgainAndTheOtherDeleted()
+        {
+            using var server = new AppOnHost.ProjectServerProcess();
+            var users = Path.Combine(server.Data, "office", "users.json");
+            File.WriteAllText(users, File.ReadAllText(users).TrimEnd().TrimEnd(']') + ", { \"Login\": \"huber\", \"Password\": \"huber\" } ]");
+
+            var output = AppOnHost.Run(SetupHost.NewDevice(), "dialog checkbox", "dialog Bestätigen", "tab Setup",
+                "menu Bürozugang...", "type Server " + server.Url, "type Benutzer demo", "type Passwort demo", "tap Speichern",
+                "type Benutzer huber", "type Passwort huber", "tap Speichern", "back", "menu Bürozugang...",
+                "tap Als Bürozugang setzen", "dialog OK", "tap Löschen", "dialog OK", "back", "menu Bürozugang...");
+
+            Assert.Contains("0: demo / (" + server.Url + ") / Als Bürozugang setzen / Löschen", SetupHost.ScreenAfter(output, "menu Bürozugang...", 2));
+            var switched = SetupHost.ScreenAfter(output, "dialog OK");
+            Assert.Contains("EditText [demo] (z.B. testarchitekt)", switched);
+            Assert.Contains("0: huber / (" + server.Url + ") / Als Bürozugang setzen / Löschen", switched);
+            var left = AppOnHost.LastScreen(output);
+            Assert.Contains("EditText [demo] (z.B. testarchitekt)", left);
+            Assert.DoesNotContain("Gespeicherte Bürozugänge", left);
         }
 
         [Fact]
