@@ -21,7 +21,7 @@ namespace TorbenoMobile.Tests
         {
             using var server = new AppOnHost.ProjectServerProcess();
             var output = AppOnHost.Run(SetupHost.NewDevice(),
-                SetupHost.AddRoom(server.Url, "meier", "meier", "tap Speichern", "tap Als aktiv setzen", "tab Setup", "type Suche meier").Concat(new[] { "tap Suche leeren" }).ToArray());
+                SetupHost.AddRoom(server.Url, "meier", "meier", "tap Speichern", "tap Als aktiv setzen", "tab Setup", "type Suche meier", "tap Suche leeren"));
 
             var searched = SetupHost.ScreenAfter(output, "type Suche meier");
             Assert.Contains("0: Aktiv / DEMO / meier / (" + server.Url + ")", searched);
@@ -47,7 +47,6 @@ namespace TorbenoMobile.Tests
             var rooms = AppOnHost.LastScreen(output);
             Assert.Contains("MvxListView (2 rows)", rooms);
         }
-
     }
 
     // Jobs 6 and 7 (jobs.md §2 A): a project room edited, checked, activated, removed, reset and its previews checked.
@@ -236,17 +235,20 @@ namespace TorbenoMobile.Tests
         }
 
         [Fact]
-        public void KeyExchangeQrCodeSavesTheOfficeAccountAndOpensTheProjectList()
+        public void KeyExchangeQrCodeSavesTheOfficeAccountWhoseRoomSynchronisesWithTheAccessKey()
         {
             using var server = new AppOnHost.ProjectServerProcess();
             var home = SetupHost.NewDevice();
             PutQrCodeInCamera(home, server.Url + "/api/officeapp/kex/demo-kex-1");
 
-            var output = AppOnHost.Run(home, "dialog checkbox", "dialog Bestätigen", "tab Setup", "menu Zugang über QR Code...", "dialog OK");
+            var output = AppOnHost.Run(home, "dialog checkbox", "dialog Bestätigen", "tab Setup", "menu Zugang über QR Code...", "dialog OK",
+                "row 0", "tab Sync", "tap Synchronisieren", "dialog OK", "tab Dateien");
             var again = AppOnHost.Run(home, "tab Setup", "menu Zugang über QR Code...");
 
             Assert.Contains("Anmeldung mit gescannten Zugangsdaten wurde erfolgreich durchgeführt.", SetupHost.ScreenAfter(output, "menu Zugang über QR Code..."));
-            Assert.Contains("0: demo - Demo-Projekt Neubau Nord / demo", AppOnHost.LastScreen(output));
+            Assert.Contains("0: demo - Demo-Projekt Neubau Nord / demo", SetupHost.ScreenAfter(output, "dialog OK"));
+            // The office login has no password, only the key the exchange gave.
+            Assert.Contains("1: Pläne / 2 Dateien", AppOnHost.LastScreen(output));
             // The key is used up.
             Assert.Contains("Es wurden keine gültige Zugangsdaten erkannt.", AppOnHost.LastScreen(again));
         }
@@ -348,10 +350,21 @@ namespace TorbenoMobile.Tests
     // printed so far (for a code the server mails or an address the app opens in the browser).
     static class SetupHost
     {
+        // A fresh device data folder, deleted when the test process ends.
         public static string NewDevice()
         {
             var home = Path.Combine(Path.GetTempPath(), "device-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(home);
+            AppDomain.CurrentDomain.ProcessExit += (s, e) =>
+            {
+                try
+                {
+                    Directory.Delete(home, true);
+                }
+                catch (IOException)
+                {
+                }
+            };
             return home;
         }
 
