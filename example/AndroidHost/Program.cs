@@ -3,13 +3,15 @@
 // input and after each prints the top screen. Commands (a view is named by its id or its text):
 //   tap <view>          click a view (a check box toggles; one without text is named by the label after
 //                       it); also one in a list row
-//   type <view> <text>  put text into a field (named by id, hint or the label before it), also one in a list row
+//   type <view> <text>  put text into a field (named by id, hint or the label before it; a dialog's
+//                       first), also one in a list row
 //   tab <title>         choose a tab of the tab screen
 //   menu <title>        choose an options-menu item
 //   row <n> [<list>]    choose row n (from 0) of a list or spinner, named by id or type (in a row with a check box: toggle it)
 //   link <url>          tap the link to the address in the page a web view shows
 //   dialog <text>       press a dialog button or choose a dialog item
 //   back                the back key
+//   wait <ms>           let the time pass (for what the app posted with a delay)
 //   open <url>          the browser goes to the address: the app's activity whose intent filter takes
 //                       it gets a VIEW intent (the sign-in's redirect to the app)
 //   quit
@@ -59,7 +61,11 @@ namespace AndroidHost
                 try
                 {
                     string error = null;
-                    Device.RunOnMainSync(() => error = Execute(line.Trim()));
+                    // A pause lets work the app posted for later (Handler.PostDelayed) come due.
+                    if (line.Trim().StartsWith("wait ") && int.TryParse(line.Trim().Substring(5), out var pause))
+                        Thread.Sleep(pause);
+                    else
+                        Device.RunOnMainSync(() => error = Execute(line.Trim()));
                     if (error != null)
                         Console.WriteLine("! " + error);
                 }
@@ -176,12 +182,17 @@ namespace AndroidHost
                     return null;
             }
             var views = Views(Root).ToList();
+            // A field of the dialog on top (a code to enter) is typed into before those of the screen.
+            if (verb == "type" && (dialog as AlertDialog)?.Source?.View != null)
+                views = Views(((AlertDialog)dialog).Source.View).Concat(views).ToList();
             switch (verb)
             {
                 case "tap":
                     var view = Find(views, rest) ?? RowViews(views).Select(r => Find(r, rest)).FirstOrDefault(v => v != null);
                     if (view == null)
                         return "no view " + rest;
+                    if (!view.Enabled)
+                        return "view " + rest + " is disabled";
                     // As on Android, a tap lands on the nearest view that handles clicks (a check box toggles itself).
                     for (var v = view; v != null; v = v.Parent as View)
                         if (v.PerformClick())
@@ -234,6 +245,8 @@ namespace AndroidHost
                     var button = alert.GetButton((int)which);
                     if (button != null && button.Text == text)
                     {
+                        if (!button.Enabled)
+                            return "dialog button " + text + " is disabled";
                         button.PerformClick();
                         return null;
                     }
