@@ -18,7 +18,7 @@ namespace TorbenoMobile.Tests
         // without synchronising it, made the active room if asked.
         public static string[] AddProjectRoom(string serverUrl, bool activate) => new[]
         {
-            "dialog Bestätigen", "tab Setup", "menu Neues Projekt...",
+            "dialog checkbox", "dialog Bestätigen", "tab Setup", "menu Neues Projekt...",
             "type Server " + serverUrl, "type Projekt demo", "type User demo", "type Password demo", "tap Speichern",
         }.Concat(activate ? new[] { "tap Als aktiv setzen" } : new[] { "back" }).ToArray();
 
@@ -130,7 +130,7 @@ namespace TorbenoMobile.Tests
         {
             using var device = new JobsDevice();
 
-            var output = AppOnHost.Run(device.Home, "dialog Bestätigen", "tab Sync", "menu Mehrere Projekträume synchronisieren...",
+            var output = AppOnHost.Run(device.Home, "dialog checkbox", "dialog Bestätigen", "tab Sync", "menu Mehrere Projekträume synchronisieren...",
                 "row 0 MvxListView", "tap Synchronisieren");
 
             Assert.Contains("TextView \"Kein Projektraum zur Synchronisierung ausgewählt!\"", AppOnHost.LastScreen(output));
@@ -219,7 +219,7 @@ namespace TorbenoMobile.Tests
             using var server = new AppOnHost.ProjectServerProcess();
             using var device = new JobsDevice();
 
-            var output = AppOnHost.Run(device.Home, "dialog Bestätigen", "tab Setup", "menu Bürozugang...", "type Server " + server.Url,
+            var output = AppOnHost.Run(device.Home, "dialog checkbox", "dialog Bestätigen", "tab Setup", "menu Bürozugang...", "type Server " + server.Url,
                 "type Benutzer demo", "type Passwort demo", "tap Speichern", "back", "menu Projektliste...", "row 0", "tab Zaltenex");
 
             var portal = AppOnHost.LastScreen(output);
