@@ -298,6 +298,8 @@ namespace Torbeno.Server
                 return;
             }
             ctx.Response.ContentType = "application/octet-stream";
+            // As a web server sends a file: with its length, which the app's download progress reads.
+            ctx.Response.ContentLength = new FileInfo(path).Length;
             await ctx.Response.SendFileAsync(path);
         }
     }
