@@ -6,6 +6,7 @@
 //   tab <title>         choose a tab of the tab screen
 //   menu <title>        choose an options-menu item
 //   row <n> [<list>]    choose row n (from 0) of a list or spinner
+//   check <n> [<list>]  tap the check box in row n of a list
 //   dialog <text>       press a dialog button or choose a dialog item
 //   back                the back key
 //   open <url>          the browser goes to the address: the app's activity whose intent filter takes
@@ -184,10 +185,19 @@ namespace AndroidHost
                     field.Text = split < 0 ? "" : rest.Substring(split + 1);
                     return null;
                 case "row":
+                case "check":
                     var parts = rest.Split(' ', 2);
                     var list = parts.Length > 1 ? views.OfType<AdapterView>().FirstOrDefault(a => IdName(a) == parts[1]) : views.OfType<AdapterView>().FirstOrDefault();
                     if (list == null || !int.TryParse(parts[0], out var n) || n < 0 || n >= list.Count)
                         return "no row " + rest;
+                    if (verb == "check")
+                    {
+                        var box = Views(list.RawAdapter.GetView(n, null, list)).OfType<CompoundButton>().FirstOrDefault();
+                        if (box == null)
+                            return "no check box in row " + rest;
+                        box.PerformClick();
+                        return null;
+                    }
                     if (list is Spinner spinner)
                     {
                         spinner.SetSelection(n);
