@@ -9,6 +9,8 @@
 //   check <n> [<list>]  tap the check box in row n of a list
 //   dialog <text>       press a dialog button or choose a dialog item
 //   back                the back key
+//   wait <text>         wait (up to a minute) until the screen shows the text: for work the app does off
+//                       the main thread (a scan, a download) that outlasts the usual settling
 //   open <url>          the browser goes to the address: the app's activity whose intent filter takes
 //                       it gets a VIEW intent (the sign-in's redirect to the app)
 //   quit
@@ -57,7 +59,10 @@ namespace AndroidHost
                 try
                 {
                     string error = null;
-                    Device.RunOnMainSync(() => error = Execute(line.Trim()));
+                    if (line.Trim().StartsWith("wait "))
+                        error = WaitFor(line.Trim().Substring(5).Trim());
+                    else
+                        Device.RunOnMainSync(() => error = Execute(line.Trim()));
                     if (error != null)
                         Console.WriteLine("! " + error);
                 }
@@ -104,6 +109,20 @@ namespace AndroidHost
         }
 
         static Type launcher;
+
+        static string WaitFor(string text)
+        {
+            for (int i = 0; i < 600; i++)
+            {
+                Device.WaitForIdleSync();
+                string screen = null;
+                Device.RunOnMainSync(() => screen = Describe());
+                if (screen.Contains(text))
+                    return null;
+                Thread.Sleep(100);
+            }
+            return "the screen did not show " + text;
+        }
 
         static Activity TopScreen => ActivityThread.Screens.LastOrDefault();
 
