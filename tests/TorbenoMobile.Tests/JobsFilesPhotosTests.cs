@@ -1,0 +1,228 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using SkiaSharp;
+using Xunit;
+using ZXing;
+using ZXing.QrCode;
+using static TorbenoMobile.Tests.JobsOnHost;
+
+namespace TorbenoMobile.Tests
+{
+    // Jobs 18-24 (files, plan QR check, photos) run through the host on a fresh device folder
+    // against the server replacement's sample project (demo/demo), after adding and synchronising it;
+    // a class for each area so that the areas run in parallel.
+    static class JobsOnHost
+    {
+        // A fresh device folder for one host run, removed afterwards.
+        public sealed class Device : IDisposable
+        {
+            public string Home { get; } = Path.Combine(Path.GetTempPath(), "device-" + Guid.NewGuid().ToString("N"));
+
+            // A picture the phone's camera sees (what it photographs and what the QR scanner reads).
+            public void PutInCamera(string name, byte[] png)
+            {
+                Directory.CreateDirectory(Path.Combine(Home, "device", "camera"));
+                File.WriteAllBytes(Path.Combine(Home, "device", "camera", name), png);
+            }
+
+            public void Dispose()
+            {
+                if (Directory.Exists(Home))
+                    Directory.Delete(Home, true);
+            }
+        }
+
+        // A PNG of the QR code for the text, as printed on a plan.
+        public static byte[] QrCode(string text)
+        {
+            var pixels = new BarcodeWriterPixelData { Format = BarcodeFormat.QR_CODE, Options = new QrCodeEncodingOptions { Width = 300, Height = 300, Margin = 2 } }.Write(text);
+            using var bitmap = new SKBitmap(new SKImageInfo(pixels.Width, pixels.Height, SKColorType.Bgra8888, SKAlphaType.Premul));
+            System.Runtime.InteropServices.Marshal.Copy(pixels.Pixels, 0, bitmap.GetPixels(), pixels.Pixels.Length);
+            using var data = bitmap.Encode(SKEncodedImageFormat.Png, 100);
+            return data.ToArray();
+        }
+
+        // The address a plan's QR code carries: the server's host, the project and the file id.
+        public static string PlanQrText(AppOnHost.ProjectServerProcess server, string project, int fileId) => server.Url + "/" + project + "/" + fileId;
+
+        // The host run on the device after adding and synchronising the server's project, then the commands.
+        public static string Run(AppOnHost.ProjectServerProcess server, Device device, params string[] commands) =>
+            AppOnHost.Run(device.Home, AppOnHost.AddProjectRoomAndSync(server.Url, commands));
+
+        // What the host printed after the last run of the command.
+        public static string ScreenAfter(string output, string command)
+        {
+            var start = output.LastIndexOf("\n> " + command + "\n");
+            var end = output.IndexOf("\n> ", start + 1);
+            return end < 0 ? output.Substring(start) : output.Substring(start, end - start);
+        }
+
+    }
+
+    public class FileTreeJobsTests
+    {
+        // Job 18: a folder opens to its content, and the search finds a file in a subfolder by part of its name.
+        [Fact]
+        public void FileTreeOpensAFolderAndTheSearchFindsAPlanInASubfolder()
+        {
+            using var server = new AppOnHost.ProjectServerProcess();
+            using var device = new Device();
+
+            var output = Run(server, device, "tab Dateien", "row 1", "back", "type Suche grund", "tap Suchen");
+
+            var folder = ScreenAfter(output, "row 1");
+            Assert.Contains("== FileTreeContainerView \"Pläne\"", folder);
+            Assert.Contains("0: EG / 1 Dateien", folder);
+            Assert.Contains("1: Lageplan.pdf / PDF", folder);
+            var found = AppOnHost.LastScreen(output);
+            Assert.Contains("(1 rows)", found);
+            Assert.Contains("0: Grundriss EG.png / PNG", found);
+        }
+
+        // Job 18: a file opened once is offered under "Springe zu", which opens it again from the top folder.
+        [Fact]
+        public void OpenedPlanIsOfferedUnderJumpToAndOpensFromThere()
+        {
+            using var server = new AppOnHost.ProjectServerProcess();
+            using var device = new Device();
+
+            var output = Run(server, device, "tab Dateien", "row 1", "row 0", "row 0", "back", "back", "back", "menu Springe zu", "dialog Grundriss EG.png");
+
+            Assert.Contains("  - Grundriss EG.png", ScreenAfter(output, "menu Springe zu"));
+            Assert.Contains("== FileTreeContainerView \"Grundriss EG.png\"", AppOnHost.LastScreen(output));
+        }
+
+        // Job 19: a folder ticked in sync-mark mode carries the sync mark once the mode is left.
+        [Fact]
+        public void FolderTickedForSyncShowsTheSyncMark()
+        {
+            using var server = new AppOnHost.ProjectServerProcess();
+            using var device = new Device();
+
+            var output = Run(server, device, "tab Dateien", "menu Sync-Markierung", "check 0", "menu Sync-Markierung");
+
+            Assert.Contains("0: Dokumente / 1 Dateien / Sync", AppOnHost.LastScreen(output));
+        }
+
+        // Job 20: a plan opens on its own screen, and "Im Original herunterladen" hands the original file to the phone's viewer.
+        [Fact]
+        public void PlanOpenedAndDownloadedInTheOriginalGoesToThePhonesViewer()
+        {
+            using var server = new AppOnHost.ProjectServerProcess();
+            using var device = new Device();
+
+            var output = Run(server, device, "tab Dateien", "row 1", "row 1", "menu Im Original herunterladen", "dialog OK");
+
+            var plan = ScreenAfter(output, "row 1");
+            Assert.Contains("== FileTreeContainerView \"Lageplan.pdf\"", plan);
+            Assert.Contains("menu: Im Original herunterladen | Zeichnen | Versenden", plan);
+            var last = AppOnHost.LastScreen(output);
+            Assert.DoesNotContain("dialog:", last);
+            Assert.Contains("started: android.intent.action.VIEW", last);
+            Assert.Contains("Lageplan.pdf", last.Split('\n').Single(l => l.StartsWith("started: ")));
+        }
+
+        // Job 20: a file that is no picture (here a text file) is handed to the phone's viewer on opening.
+        [Fact]
+        public void FileThatIsNoPictureOpensInThePhonesViewer()
+        {
+            using var server = new AppOnHost.ProjectServerProcess();
+            using var device = new Device();
+
+            var output = Run(server, device, "tab Dateien", "row 0", "row 0");
+
+            var last = AppOnHost.LastScreen(output);
+            Assert.DoesNotContain("dialog:", last);
+            Assert.Contains("Baustellenordnung.txt", last.Split('\n').Single(l => l.StartsWith("started: android.intent.action.VIEW")));
+        }
+
+    }
+
+    public class PlanQrJobsTests
+    {
+        // Job 21: the scanned QR code of a plan in the synchronised file tree says the plan is current.
+        [Fact]
+        public void ScannedQrCodeOfAPlanInTheFileTreeSaysItIsCurrent()
+        {
+            using var server = new AppOnHost.ProjectServerProcess();
+            using var device = new Device();
+            device.PutInCamera("plan.png", QrCode(PlanQrText(server, "demo", 101)));
+
+            var output = Run(server, device, "tab QR Planscan", "wait Datei ist");
+
+            var last = AppOnHost.LastScreen(output);
+            Assert.Contains("Datei ist Aktuell", last);
+            Assert.Contains("Grundriss EG.png", last);
+        }
+
+        // Job 21: a code for a file the tree does not hold says the plan is not current; one for another project is refused.
+        [Fact]
+        public async Task ScannedQrCodeOfAnUnknownFileOrAnotherProjectIsNotCurrent()
+        {
+            using var server = new AppOnHost.ProjectServerProcess();
+            using var device = new Device();
+            using var other = new Device();
+            device.PutInCamera("plan.png", QrCode(PlanQrText(server, "demo", 999)));
+            other.PutInCamera("plan.png", QrCode(PlanQrText(server, "anderes", 101)));
+
+            var unknown = Task.Run(() => AppOnHost.LastScreen(Run(server, device, "tab QR Planscan", "wait Datei ist")));
+            var otherProject = Task.Run(() => AppOnHost.LastScreen(Run(server, other, "tab QR Planscan", "wait Kein gültiger")));
+
+            Assert.Contains("Datei ist NICHT aktuell", await unknown);
+            Assert.Contains("Kein gültiger Projektraum!", await otherProject);
+        }
+
+        // Job 22: the server check of a scanned plan shows the plan's state as the server has it.
+        [Fact]
+        public void ServerCheckOfAScannedPlanShowsTheServersStatus()
+        {
+            using var server = new AppOnHost.ProjectServerProcess();
+            using var device = new Device();
+            device.PutInCamera("plan.png", QrCode(PlanQrText(server, "demo", 102)));
+
+            var output = Run(server, device, "tab QR Planscan", "wait Datei ist Aktuell", "tap Aktuellen Stand auf dem Server prüfen", "wait Vorabzug");
+
+            var page = AppOnHost.LastScreen(output).Split('\n').Single(l => l.Contains("WebView"));
+            Assert.Contains("DateiPläne\\Lageplan.pdf", page);
+            Assert.Contains("StatusEntwurfKommentarVorabzug", page);
+        }
+
+    }
+
+    public class PhotoJobsTests
+    {
+        // Job 23: a photo on the server's picture shelf shows in the photo grid after a sync.
+        [Fact]
+        public void PhotoOnTheServersShelfShowsInThePhotoGridAfterSync()
+        {
+            using var server = new AppOnHost.ProjectServerProcess();
+            using var device = new Device();
+            File.WriteAllText(Path.Combine(server.Data, "projects", "demo", "shelf.json"),
+                "{ \"AllItems\": [ { \"PictureFileId\": 1, \"PictureExtension\": \".png\", \"Text\": \"Fundament Nordseite\", \"LiableMemberId\": 1, \"SelectedMiscTagValues\": [ \"Rohbau\" ] } ], \"MiscTagValues\": [ \"Rohbau\" ] }");
+
+            var output = Run(server, device, "tab Fotos");
+
+            Assert.Contains("0: Fundament Nordseite / Muster Bau GmbH", AppOnHost.LastScreen(output));
+        }
+
+        // Job 24: a photo taken with "Neu", described and tagged, reaches the server's shelf with the next sync.
+        [Fact]
+        public void PhotoTakenDescribedAndTaggedIsUploadedWithTheNextSync()
+        {
+            using var server = new AppOnHost.ProjectServerProcess();
+            using var device = new Device();
+            device.PutInCamera("foto.png", File.ReadAllBytes(Path.Combine(server.Data, "projects", "demo", "home.png")));
+
+            var output = Run(server, device, "tab Fotos", "menu Neu", "type Beschreibung Riss in Wand", "row 1", "back",
+                "tab Sync", "tap Synchronisieren", "wait Synchronisierung erfolgreich", "tab Fotos");
+
+            Assert.Contains("started: android.media.action.IMAGE_CAPTURE", ScreenAfter(output, "menu Neu"));
+            Assert.Contains("0: Riss in Wand", AppOnHost.LastScreen(output));
+            var shelf = File.ReadAllText(Path.Combine(server.Data, "projects", "demo", "shelf.json"));
+            Assert.Contains("\"Text\": \"Riss in Wand\"", shelf);
+            Assert.Contains("\"Mangel\"", shelf);
+        }
+    }
+}
