@@ -51,10 +51,10 @@ namespace TorbenoMobile.Tests
         public static string Run(AppOnHost.ProjectServerProcess server, Device device, params string[] commands) =>
             AppOnHost.Run(device.Home, AppOnHost.AddProjectRoomAndSync(server.Url, commands));
 
-        // What the host printed after the last run of the command.
-        public static string ScreenAfter(string output, string command)
+        // What the host printed after the last (or the first) run of the command.
+        public static string ScreenAfter(string output, string command, bool first = false)
         {
-            var start = output.LastIndexOf("\n> " + command + "\n");
+            var start = first ? output.IndexOf("\n> " + command + "\n") : output.LastIndexOf("\n> " + command + "\n");
             var end = output.IndexOf("\n> ", start + 1);
             return end < 0 ? output.Substring(start) : output.Substring(start, end - start);
         }
@@ -92,6 +92,19 @@ namespace TorbenoMobile.Tests
 
             Assert.Contains("  - Grundriss EG.png", ScreenAfter(output, "menu Springe zu"));
             Assert.Contains("== FileTreeContainerView \"Grundriss EG.png\"", AppOnHost.LastScreen(output));
+        }
+
+        // Job 18: "Lokale Dateien löschen" deletes the downloaded files below the visible folders, so none are left to delete.
+        [Fact]
+        public void DeletedLocalFilesLeaveNoneToDelete()
+        {
+            using var server = new AppOnHost.ProjectServerProcess();
+            using var device = new Device();
+
+            var output = Run(server, device, "tab Dateien", "menu Lokale Dateien löschen", "dialog OK", "menu Lokale Dateien löschen");
+
+            Assert.Contains("Insgesamt werden 2 lokale Dateien gelöscht.", ScreenAfter(output, "menu Lokale Dateien löschen", first: true));
+            Assert.Contains("Insgesamt werden 0 lokale Dateien gelöscht.", AppOnHost.LastScreen(output));
         }
 
         // Job 19: a folder ticked in sync-mark mode carries the sync mark once the mode is left.
@@ -142,19 +155,22 @@ namespace TorbenoMobile.Tests
 
     public class PlanQrJobsTests
     {
-        // Job 21: the scanned QR code of a plan in the synchronised file tree says the plan is current.
+        // Job 21: the scanned QR code of a plan in the synchronised file tree says the plan is current,
+        // and "Im Dateibaum zeigen" opens the plan in the files tab (opened once before: on the tab's first
+        // opening the jump is lost and the tab shows its top folder).
         [Fact]
-        public void ScannedQrCodeOfAPlanInTheFileTreeSaysItIsCurrent()
+        public void ScannedQrCodeOfAPlanSaysItIsCurrentAndShowsItInTheFileTree()
         {
             using var server = new AppOnHost.ProjectServerProcess();
             using var device = new Device();
             device.PutInCamera("plan.png", QrCode(PlanQrText(server, "demo", 101)));
 
-            var output = Run(server, device, "tab QR Planscan", "wait Datei ist");
+            var output = Run(server, device, "tab Dateien", "tab QR Planscan", "wait Datei ist", "tap Im Dateibaum zeigen");
 
-            var last = AppOnHost.LastScreen(output);
-            Assert.Contains("Datei ist Aktuell", last);
-            Assert.Contains("Grundriss EG.png", last);
+            var scanned = ScreenAfter(output, "wait Datei ist");
+            Assert.Contains("Datei ist Aktuell", scanned);
+            Assert.Contains("Pläne\\EG\\Grundriss EG.png", scanned);
+            Assert.Contains("== FileTreeContainerView \"Grundriss EG.png\"", AppOnHost.LastScreen(output));
         }
 
         // Job 21: a code for a file the tree does not hold says the plan is not current; one for another project is refused.
@@ -219,10 +235,28 @@ namespace TorbenoMobile.Tests
                 "tab Sync", "tap Synchronisieren", "wait Synchronisierung erfolgreich", "tab Fotos");
 
             Assert.Contains("started: android.media.action.IMAGE_CAPTURE", ScreenAfter(output, "menu Neu"));
-            Assert.Contains("0: Riss in Wand", AppOnHost.LastScreen(output));
+            var photos = AppOnHost.LastScreen(output);
+            Assert.Contains("(1 rows)", photos);
+            Assert.Contains("0: Riss in Wand", photos);
             var shelf = File.ReadAllText(Path.Combine(server.Data, "projects", "demo", "shelf.json"));
             Assert.Contains("\"Text\": \"Riss in Wand\"", shelf);
             Assert.Contains("\"Mangel\"", shelf);
+        }
+    
+        // Job 24: "Neu (mit vorh. Werten)" takes a new photo that keeps the description of the one before.
+        [Fact]
+        public void NewPhotoWithPreviousValuesKeepsTheDescription()
+        {
+            using var server = new AppOnHost.ProjectServerProcess();
+            using var device = new Device();
+            device.PutInCamera("foto.png", File.ReadAllBytes(Path.Combine(server.Data, "projects", "demo", "home.png")));
+
+            var output = Run(server, device, "tab Fotos", "menu Neu", "type Beschreibung Riss in Wand", "menu Neu (mit vorh. Werten)", "back");
+
+            Assert.Contains("started: android.media.action.IMAGE_CAPTURE", ScreenAfter(output, "menu Neu (mit vorh. Werten)"));
+            var photos = AppOnHost.LastScreen(output);
+            Assert.Contains("0: Riss in Wand", photos);
+            Assert.Contains("1: Riss in Wand", photos);
         }
     }
 }
