@@ -156,8 +156,7 @@ namespace TorbenoMobile.Tests
     public class PlanQrJobsTests
     {
         // Job 21: the scanned QR code of a plan in the synchronised file tree says the plan is current,
-        // and "Im Dateibaum zeigen" opens the plan in the files tab (opened once before: on the tab's first
-        // opening the jump is lost and the tab shows its top folder).
+        // and "Im Dateibaum zeigen" opens the plan in the files tab (here opened for the first time).
         [Fact]
         public void ScannedQrCodeOfAPlanSaysItIsCurrentAndShowsItInTheFileTree()
         {
@@ -165,7 +164,7 @@ namespace TorbenoMobile.Tests
             using var device = new Device();
             device.PutInCamera("plan.png", QrCode(PlanQrText(server, "demo", 101)));
 
-            var output = Run(server, device, "tab Dateien", "tab QR Planscan", "wait Datei ist", "tap Im Dateibaum zeigen");
+            var output = Run(server, device, "tab QR Planscan", "wait Datei ist", "tap Im Dateibaum zeigen");
 
             var scanned = ScreenAfter(output, "wait Datei ist");
             Assert.Contains("Datei ist Aktuell", scanned);

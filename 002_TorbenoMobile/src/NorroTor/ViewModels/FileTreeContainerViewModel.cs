@@ -69,6 +69,7 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
                 CheckLastViewedFiles(FileTreeInfo);
                 var filelistvm = new FileTreeListViewModel(Context, Navigation, FileTreeInfo, HPI, TreeInfo, GetPickerViewModel, GetMemberPickerViewModel);
                 Navigation.Go(filelistvm);
+                JumpToPath(Navigation, Context);
                 // The spinner is only closed on the success path; an exception before this leaves
                 // it open.
                 dserv.CloseWaitSpinner(pd);
