@@ -51,10 +51,12 @@ namespace TorbenoMobile.Tests
         public static string Run(AppOnHost.ProjectServerProcess server, Device device, params string[] commands) =>
             AppOnHost.Run(device.Home, AppOnHost.AddProjectRoomAndSync(server.Url, commands));
 
-        // What the host printed after the last (or the first) run of the command.
-        public static string ScreenAfter(string output, string command, bool first = false)
+        // What the host printed after the nth run of the command (from 1; the last one when 0).
+        public static string ScreenAfter(string output, string command, int nth = 0)
         {
-            var start = first ? output.IndexOf("\n> " + command + "\n") : output.LastIndexOf("\n> " + command + "\n");
+            var start = output.LastIndexOf("\n> " + command + "\n");
+            for (int i = 0, at = -1; i < nth; i++)
+                start = at = output.IndexOf("\n> " + command + "\n", at + 1);
             var end = output.IndexOf("\n> ", start + 1);
             return end < 0 ? output.Substring(start) : output.Substring(start, end - start);
         }
@@ -103,20 +105,22 @@ namespace TorbenoMobile.Tests
 
             var output = Run(server, device, "tab Dateien", "menu Lokale Dateien löschen", "dialog OK", "menu Lokale Dateien löschen");
 
-            Assert.Contains("Insgesamt werden 2 lokale Dateien gelöscht.", ScreenAfter(output, "menu Lokale Dateien löschen", first: true));
+            Assert.Contains("Insgesamt werden 2 lokale Dateien gelöscht.", ScreenAfter(output, "menu Lokale Dateien löschen", 1));
             Assert.Contains("Insgesamt werden 0 lokale Dateien gelöscht.", AppOnHost.LastScreen(output));
         }
 
-        // Job 19: a folder ticked in sync-mark mode carries the sync mark once the mode is left.
+        // Job 19: a folder ticked in sync-mark mode carries the sync mark once the mode is left; unticked, it loses it.
         [Fact]
-        public void FolderTickedForSyncShowsTheSyncMark()
+        public void FolderTickedForSyncShowsTheSyncMarkAndLosesItWhenUnticked()
         {
             using var server = new AppOnHost.ProjectServerProcess();
             using var device = new Device();
 
-            var output = Run(server, device, "tab Dateien", "menu Sync-Markierung", "check 0", "menu Sync-Markierung");
+            var output = Run(server, device, "tab Dateien", "menu Sync-Markierung", "check 0", "menu Sync-Markierung",
+                "menu Sync-Markierung", "check 0", "menu Sync-Markierung");
 
-            Assert.Contains("0: Dokumente / 1 Dateien / Sync", AppOnHost.LastScreen(output));
+            Assert.Contains("0: Dokumente / 1 Dateien / Sync", ScreenAfter(output, "menu Sync-Markierung", 2));
+            Assert.Contains("0: Dokumente / 1 Dateien\n", AppOnHost.LastScreen(output));
         }
 
         // Job 20: a plan opens on its own screen, and "Im Original herunterladen" hands the original file to the phone's viewer.
@@ -208,18 +212,22 @@ namespace TorbenoMobile.Tests
 
     public class PhotoJobsTests
     {
-        // Job 23: a photo on the server's picture shelf shows in the photo grid after a sync.
+        // Job 23: a photo on the server's picture shelf shows in the photo grid after a sync and opens
+        // without the tag button of unsynchronised photos.
         [Fact]
-        public void PhotoOnTheServersShelfShowsInThePhotoGridAfterSync()
+        public void PhotoOnTheServersShelfShowsInTheGridAfterSyncAndOpensWithoutAddingTags()
         {
             using var server = new AppOnHost.ProjectServerProcess();
             using var device = new Device();
             File.WriteAllText(Path.Combine(server.Data, "projects", "demo", "shelf.json"),
                 "{ \"AllItems\": [ { \"PictureFileId\": 1, \"PictureExtension\": \".png\", \"Text\": \"Fundament Nordseite\", \"LiableMemberId\": 1, \"SelectedMiscTagValues\": [ \"Rohbau\" ] } ], \"MiscTagValues\": [ \"Rohbau\" ] }");
 
-            var output = Run(server, device, "tab Fotos");
+            var output = Run(server, device, "tab Fotos", "row 0");
 
-            Assert.Contains("0: Fundament Nordseite / Muster Bau GmbH", AppOnHost.LastScreen(output));
+            Assert.Contains("0: Fundament Nordseite / Muster Bau GmbH", ScreenAfter(output, "tab Fotos"));
+            var photo = AppOnHost.LastScreen(output);
+            Assert.Contains("EditText [Fundament Nordseite]", photo);
+            Assert.DoesNotContain("Button \"Hinzufügen\"", photo);
         }
 
         // Job 24: a photo taken with "Neu", described and tagged, reaches the server's shelf with the next sync.
@@ -256,6 +264,22 @@ namespace TorbenoMobile.Tests
             var photos = AppOnHost.LastScreen(output);
             Assert.Contains("0: Riss in Wand", photos);
             Assert.Contains("1: Riss in Wand", photos);
+        }
+    
+        // Job 24: where the project requires a room, a photo left without one asks to be discarded, and is gone when it is.
+        [Fact]
+        public void PhotoLeftWithoutTheRequiredRoomIsDiscardedOnConfirmation()
+        {
+            using var server = new AppOnHost.ProjectServerProcess();
+            using var device = new Device();
+            var homePage = Path.Combine(server.Data, "projects", "demo", "homepage.json");
+            File.WriteAllText(homePage, File.ReadAllText(homePage).Replace("\"Foto_RoomIsRequired\": false", "\"Foto_RoomIsRequired\": true"));
+            device.PutInCamera("foto.png", File.ReadAllBytes(Path.Combine(server.Data, "projects", "demo", "home.png")));
+
+            var output = Run(server, device, "tab Fotos", "menu Neu", "type Beschreibung Riss", "back", "dialog Ja");
+
+            Assert.Contains("dialog: Raumauswahl wurde nicht getroffen", ScreenAfter(output, "back"));
+            Assert.Contains("SnagExListView#listViewGroups (0 rows)", AppOnHost.LastScreen(output));
         }
     }
 }
