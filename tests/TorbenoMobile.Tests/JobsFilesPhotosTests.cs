@@ -60,7 +60,6 @@ namespace TorbenoMobile.Tests
             var end = output.IndexOf("\n> ", start + 1);
             return end < 0 ? output.Substring(start) : output.Substring(start, end - start);
         }
-
     }
 
     public class FileTreeJobsTests
