@@ -8,10 +8,13 @@
 //   tab <title>         choose a tab of the tab screen
 //   menu <title>        choose an options-menu item
 //   row <n> [<list>]    choose row n (from 0) of a list or spinner, named by id or type (in a row with a check box: toggle it)
+//   check <n> [<list>]  the same as row: taps the check box of a row that has one
 //   link <url>          tap the link to the address in the page a web view shows
 //   dialog <text>       press a dialog button or choose a dialog item
 //   back                the back key
 //   wait <ms>           let the time pass (for what the app posted with a delay)
+//   wait <text>         wait (up to a minute) until the screen shows the text: for work the app does off
+//                       the main thread (a scan, a download) that outlasts the usual settling
 //   open <url>          the browser goes to the address: the app's activity whose intent filter takes
 //                       it gets a VIEW intent (the sign-in's redirect to the app)
 //   quit
@@ -64,6 +67,8 @@ namespace AndroidHost
                     // A pause lets work the app posted for later (Handler.PostDelayed) come due.
                     if (line.Trim().StartsWith("wait ") && int.TryParse(line.Trim().Substring(5), out var pause))
                         Thread.Sleep(pause);
+                    else if (line.Trim().StartsWith("wait "))
+                        error = WaitFor(line.Trim().Substring(5).Trim());
                     else
                         Device.RunOnMainSync(() => error = Execute(line.Trim()));
                     if (error != null)
@@ -123,6 +128,20 @@ namespace AndroidHost
         }
 
         static Type launcher;
+
+        static string WaitFor(string text)
+        {
+            for (int i = 0; i < 600; i++)
+            {
+                Device.WaitForIdleSync();
+                string screen = null;
+                Device.RunOnMainSync(() => screen = Describe());
+                if (screen.Contains(text))
+                    return null;
+                Thread.Sleep(100);
+            }
+            return "the screen did not show " + text;
+        }
 
         static Activity TopScreen => ActivityThread.Screens.LastOrDefault();
 
@@ -215,6 +234,7 @@ namespace AndroidHost
                         web.LoadUrl(rest);
                     return null;
                 case "row":
+                case "check":
                     var parts = rest.Split(' ', 2);
                     var list = parts.Length > 1 ? views.OfType<AdapterView>().FirstOrDefault(a => IdName(a) == parts[1] || a.GetType().Name == parts[1]) : views.OfType<AdapterView>().FirstOrDefault();
                     if (list == null || !int.TryParse(parts[0], out var n) || n < 0 || n >= list.Count)
