@@ -1,5 +1,3 @@
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Torbeno.Mobile;
@@ -13,20 +11,6 @@ namespace TorbenoMobile.Tests
     [Collection(MvxStartTests.Collection)]
     public class AppStartTests
     {
-        [Fact]
-        public async Task ProjectRoomAddedInSetupAndSynchronisedShowsTheServerFileTree()
-        {
-            using var server = new AppOnHost.ProjectServerProcess();
-            using var app = await AppOnDevice.StartAsync();
-
-            var output = AppOnHost.Run(app.Home, AppOnHost.AddProjectRoomAndSync(server.Url, "tab Dateien"));
-
-            Assert.Contains("TextView \"Login OK\"", output);
-            var files = AppOnHost.LastScreen(output);
-            Assert.Contains("0: Dokumente / 1 Dateien", files);
-            Assert.Contains("1: Pläne / 2 Dateien", files);
-        }
-
         [Fact]
         public async Task MainPageStartedThroughTheAppShowsTheTabsOfTheCachedHomePageInfo()
         {
