@@ -365,7 +365,7 @@ namespace Cirrious.MvvmCross.Binding.Bindings.Target.Construction
         public MvxTargetBindingFactoryRegistry()
         {
             Add(_standard, new MvxCustomBindingFactory<TextView>("Text", view => new MvxTextViewTextTargetBinding(view)));
-            Add(_standard, new MvxCustomBindingFactory<View>("Click", view => new MvxViewClickBinding(view)));
+            Add(_standard, new MvxCustomBindingFactory<View>("Click", view => new MvxEventHandlerEventInfoTargetBinding(view, typeof(View).GetEvent("Click"))));
             Add(_standard, new MvxCustomBindingFactory<View>("Visibility", view => new MvxViewVisibilityBinding(view)));
             Add(_standard, new MvxCustomBindingFactory<View>("Visible", view => new MvxViewVisibilityBinding(view)));
             Add(_standard, new MvxCustomBindingFactory<CompoundButton>("Checked", view => new MvxCompoundButtonCheckedTargetBinding(view)));
@@ -688,39 +688,6 @@ namespace Cirrious.MvvmCross.Binding.Droid.Target
         protected override void Dispose(bool isDisposing)
         {
             View.TextChanged -= OnTextChanged;
-        }
-    }
-
-    // Runs the bound command on a click; the command is read anew whenever its source property changes.
-    public class MvxViewClickBinding : MvxTargetBinding
-    {
-        private ICommand _command;
-
-        public MvxViewClickBinding(View view)
-            : base(view)
-        {
-            view.Click += OnClick;
-        }
-
-        public override Type TargetType
-        {
-            get { return typeof(ICommand); }
-        }
-
-        public override void SetValue(object value)
-        {
-            _command = value as ICommand;
-        }
-
-        private void OnClick(object sender, EventArgs e)
-        {
-            if (_command != null && _command.CanExecute(null))
-                _command.Execute(null);
-        }
-
-        protected override void Dispose(bool isDisposing)
-        {
-            ((View)Target).Click -= OnClick;
         }
     }
 
