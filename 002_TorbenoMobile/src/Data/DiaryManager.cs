@@ -237,8 +237,8 @@ namespace Torbeno.Mobile.Data
             }
             else
             {
-                // A duplicate starts from the original's values, with the PK and Insert fields
-                // cleared by ApplyValues.
+                // A duplicate starts from the original's values, with the PK, Insert and image
+                // fields cleared by ApplyValues.
                 record = Clone(original.Record);
             }
             if (Type != null)
@@ -313,6 +313,8 @@ namespace Torbeno.Mobile.Data
             if (cloning)
             {
                 s["Date007"] = null;
+                // A copy is made without photos: it would share the original's local image files.
+                foreach (var imageField in fields.Where(f => f.IType == Field.ITypeEnum.Image)) s[imageField.Intern] = null;
             }
             record.Values = s;
         }
