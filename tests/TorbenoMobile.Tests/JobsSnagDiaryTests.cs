@@ -93,14 +93,19 @@ namespace TorbenoMobile.Tests
         }
 
         // Jobs 25 and 26: a new entry is listed under its day, the filter by type shows only the
-        // other type, and the entry can be deleted again.
+        // other type, and the entry can be deleted again; a copy of an entry given a photo is made
+        // without it, and both reach the server on the next sync.
         [Fact]
         public void NewDiaryEntryIsListedUnderItsDayFilteredByTypeAndDeleted()
         {
             var today = DateTime.UtcNow.ToString("dd.MM.yyyy");
-            var output = AppOnHost.Run(project.NewDevice(), "tab Bautagebuch", "menu Neuer Eintrag...", "dialog Behinderung",
+            var home = project.NewDevice();
+            Directory.CreateDirectory(Path.Combine(home, "device", "camera"));
+            File.WriteAllBytes(Path.Combine(home, "device", "camera", "1.jpg"), Jpeg());
+            var output = AppOnHost.Run(home, "tab Bautagebuch", "menu Neuer Eintrag...", "dialog Behinderung",
                 "type Behinderungsgrund Kran defekt", "back", "menu Filter...", "row 0", "dialog Tagesbericht", "dialog OK", "back",
-                "menu Filter...", "menu Zurücksetzen", "back", "row 1", "menu Löschen...", "dialog OK");
+                "menu Filter...", "menu Zurücksetzen", "back", "row 1", "menu Löschen...", "dialog OK",
+                "row 1", "tap Kein Bild", "menu Duplizieren...", "dialog OK", "back", "tab Sync", "tap Synchronisieren");
 
             var listed = Rows(After(output, "back"));
             Assert.Equal(4, listed.Length);
@@ -108,7 +113,13 @@ namespace TorbenoMobile.Tests
             Assert.StartsWith("Neu / Behinderung / DN / " + today.Substring(0, 5), listed[1]);
             Assert.Equal(new[] { "01.12.2026 / KW 49 / Kopieren", "1 / Tagesbericht / DN / 01.12" }, Rows(After(output, "back", 1)));
             Assert.Equal(4, Rows(After(output, "back", 2)).Length);
-            Assert.Equal(new[] { "01.12.2026 / KW 49 / Kopieren", "1 / Tagesbericht / DN / 01.12" }, Rows(AppOnHost.LastScreen(output)));
+            Assert.Equal(new[] { "01.12.2026 / KW 49 / Kopieren", "1 / Tagesbericht / DN / 01.12" }, Rows(After(output, "dialog OK", 1)));
+            Assert.Contains("Synchronisierung erfolgreich abgeschlossen", AppOnHost.LastScreen(output));
+            var items = JsonNode.Parse(File.ReadAllText(Path.Combine(project.Server.Data, "projects", "demo", "trees", "psBauTagV2b", "psBaTaItem.json")))["Items"].AsArray()
+                .Where(i => (string)i["Values"]["Char015"] == "Innenputz EG begonnen").ToList();
+            Assert.Equal(2, items.Count);
+            Assert.True(File.Exists(Path.Combine(project.Server.Data, "projects", "demo", "pictures", (string)items.Single(i => (int)i["TreeId"] == 1)["Values"]["Int003"] + ".jpg")));
+            Assert.True(string.IsNullOrEmpty((string)items.Single(i => (int)i["TreeId"] != 1)["Values"]["Int003"]));
         }
 
         // Job 27.
