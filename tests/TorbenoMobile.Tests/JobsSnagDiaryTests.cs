@@ -18,17 +18,20 @@ namespace TorbenoMobile.Tests
             this.project = project;
         }
 
-        // Job 14.
+        // Job 14; the rows of a switched view show the feedback in "Rückmeldung" only.
         [Fact]
         public void SnagListIsSearchedSortedByRoomAndFilteredByType()
         {
             var output = AppOnHost.Run(project.NewDevice(), "tab Mängel", "type Suche Dusche", "tap Suchen", "tap Leeren",
-                "menu Sortieren...", "dialog Raumnummer", "menu Filter...", "row 2", "dialog Restleistung", "dialog OK", "menu Übernehmen");
+                "menu Sortieren...", "dialog Raumnummer", "menu Filter...", "row 2", "dialog Restleistung", "dialog OK", "menu Übernehmen",
+                "menu Schalte Ansicht um", "dialog Rückmeldung", "menu Schalte Ansicht um", "dialog Klein ohne Bilder");
 
             var rows = Rows(After(output, "tap Suchen"));
             Assert.Equal(new[] { "2 / Fliese fehlt / A-OG-01 / Muster Bau GmbH / 11/30/2026" }, rows);
             Assert.Equal(new[] { "1 / Putzriss", "2 / Fliese fehlt" }, Rows(After(output, "dialog Raumnummer")).Select(Head));
-            Assert.Equal(new[] { "2 / Fliese fehlt" }, Rows(AppOnHost.LastScreen(output)).Select(Head));
+            Assert.Equal(new[] { "2 / Fliese fehlt" }, Rows(After(output, "menu Übernehmen")).Select(Head));
+            Assert.Equal(new[] { "2 / Fliese fehlt / A-OG-01 / Muster Bau GmbH / 11/30/2026 / behoben" }, Rows(After(output, "dialog Rückmeldung")));
+            Assert.Equal(new[] { "2 / Fliese fehlt / A-OG-01 / Muster Bau GmbH / 11/30/2026" }, Rows(AppOnHost.LastScreen(output)));
         }
 
         // Job 15: a new snag with a text and a camera photo is kept on the device and sent by the next sync.
