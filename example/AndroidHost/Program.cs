@@ -227,7 +227,7 @@ namespace AndroidHost
                     return null;
                 case "link":
                     // The user taps a link of the page the web view shows: its client may take it, else the view loads it.
-                    var web = views.OfType<WebView>().LastOrDefault(w => w.Data != null && w.Data.Contains("href=\"" + rest + "\""));
+                    var web = views.OfType<WebView>().LastOrDefault(w => w.Html != null && w.Html.Contains("href=\"" + rest + "\""));
                     if (web == null)
                         return "no link " + rest;
                     if (web.Client?.ShouldOverrideUrlLoading(web, rest) != true)
@@ -410,9 +410,10 @@ namespace AndroidHost
                     text.AppendLine(indent + label + " \"" + label2.Text + "\"");
                     break;
                 case WebView web:
-                    // A loaded page shows as its text (without its style sheets and scripts), else as its address;
-                    // the last script it was asked to run follows on one line, as far as its last 200 characters.
-                    var page = web.Data == null ? web.Url : Android.Text.Html.FromHtml(Regex.Replace(web.Data, "<(style|script)\\b.*?</\\1>", "",
+                    // The document the view shows, as it is now, shows as its text (without its title, style sheets and scripts),
+                    // else the address; the last script it was asked to run follows on one line, as far as its last 200 characters.
+                    var html = web.Html;
+                    var page = html == null ? web.Url : Android.Text.Html.FromHtml(Regex.Replace(html, "<(style|script|title)\\b.*?</\\1>", "",
                         RegexOptions.Singleline | RegexOptions.IgnoreCase)).ToString().Replace('\n', ' ').Trim();
                     text.AppendLine(indent + label + " " + (page.Length > 300 ? page.Substring(0, 300) + "..." : page));
                     var script = web.Scripts.Count == 0 ? null : Regex.Replace(web.Scripts[web.Scripts.Count - 1], "\\s+", " ").Trim();

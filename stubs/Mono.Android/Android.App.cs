@@ -454,14 +454,15 @@ namespace Android.App
             error?.Throw();
         }
 
-        // Waits until the main looper has run everything posted to it, including what that posted.
+        // Waits until the main looper has run everything posted to it, including what that posted, and no web
+        // view has a load or script waiting or running.
         public void WaitForIdleSync()
         {
             // Checked on the main thread itself, where no other posted work can be running.
             bool idle = false;
             do
             {
-                RunOnMainSync(() => idle = Looper.MainLooper.IsIdle);
+                RunOnMainSync(() => idle = Looper.MainLooper.IsIdle && Android.Webkit.WebView.Idle);
             }
             while (!idle);
         }

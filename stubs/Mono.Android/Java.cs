@@ -19,6 +19,19 @@ namespace Java.Lang
         }
     }
 
+    // A Java string, as a web view's script hands back its value.
+    public sealed class String : Object
+    {
+        readonly string value;
+
+        internal String(string value)
+        {
+            this.value = value;
+        }
+
+        public override string ToString() => value;
+    }
+
     public sealed class Class : Object
     {
         internal Class(Type type)
