@@ -154,6 +154,21 @@ namespace TorbenoMobile.Tests
             Assert.Contains("Baustellenordnung.txt", last.Split('\n').Single(l => l.StartsWith("started: android.intent.action.VIEW")));
         }
 
+        // Job 20: an IFC model opens in the viewer page the app serves itself, and the page loads the model from there.
+        [Fact]
+        public void IfcModelOpensInTheViewerPageThatLoadsTheModelTheAppServes()
+        {
+            using var server = new AppOnHost.ProjectServerProcess();
+            using var device = new Device();
+
+            var output = Run(server, device, "tab Dateien", "row 2", "row 0");
+
+            var model = AppOnHost.LastScreen(output);
+            Assert.Contains("== FileTreeContainerView \"Tragwerk.ifc\"", model);
+            var size = new FileInfo(Path.Combine(server.Data, "projects", "demo", "files", "Statik", "Tragwerk.ifc.wexbim")).Length;
+            Assert.Contains("WebView#wvIfc IFC-Modell geladen: " + size + " Bytes", model);
+        }
+
     }
 
     public class PlanQrJobsTests

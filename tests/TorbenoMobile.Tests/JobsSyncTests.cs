@@ -208,9 +208,10 @@ namespace TorbenoMobile.Tests
             var output = AppOnHost.Run(device.Home, JobsDevice.AddProjectRoom(server.Url, true)
                 .Select(c => c == "type Password demo" ? "type Password geh'eim" : c).Append("tab Zaltenex").ToArray());
 
+            // The app's script filled in and sent the server's login form: the server answers the signed-in portal page.
             var portal = AppOnHost.LastScreen(output);
-            Assert.Contains("WebView#webView1 " + server.Url + "/login.aspx?noAutoLogin=true", portal);
-            Assert.Contains("login('demo', 'demo', 'geh\\'eim');", portal);
+            Assert.Contains("WebView#webView1 Demo-Projekt Neubau Nord", portal);
+            Assert.Contains("Angemeldet als demo.", portal);
         }
 
         [Fact]
@@ -218,13 +219,16 @@ namespace TorbenoMobile.Tests
         {
             using var server = new AppOnHost.ProjectServerProcess();
             using var device = new JobsDevice();
+            // The room's member demo has another password: only the office account signs in with demo/demo.
+            JobsDevice.ChangePassword(server, "anders");
 
             var output = AppOnHost.Run(device.Home, "dialog checkbox", "dialog Bestätigen", "tab Setup", "menu Bürozugang...", "type Server " + server.Url,
                 "type Benutzer demo", "type Passwort demo", "tap Speichern", "back", "menu Projektliste...", "row 0", "tab Zaltenex");
 
+            // Signed in without a project, the office user goes on from the portal's start page into the room.
             var portal = AppOnHost.LastScreen(output);
-            Assert.Contains("WebView#webView1 " + server.Url + "/login.aspx?noAutoLogin=true", portal);
-            Assert.Contains("login('', 'demo', 'demo');", portal);
+            Assert.Contains("WebView#webView1 Demo-Projekt Neubau Nord", portal);
+            Assert.Contains("Angemeldet als demo.", portal);
         }
     }
 
