@@ -247,10 +247,18 @@ namespace Android.Webkit
             }
         }
 
+        // An address that does not answer shows no page (Android shows its error page there).
         async Task<IDocument> OpenAsync(DocumentRequest request)
         {
-            using var response = await Browser.GetService<IDocumentLoader>().FetchAsync(request).Task;
-            return response == null ? null : await Browser.OpenAsync(response);
+            try
+            {
+                using var response = await Browser.GetService<IDocumentLoader>().FetchAsync(request).Task;
+                return response == null ? null : await Browser.OpenAsync(response);
+            }
+            catch (Exception)
+            {
+                return null;
+            }
         }
 
         // The page is shown once its load event has passed (or after ten seconds at most).
