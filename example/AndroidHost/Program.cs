@@ -1,14 +1,20 @@
 // The host's part of Android for a run of the app on the stand-in device: it sets up the device data
 // folder, starts the launcher activity as Android does, then reads one command a line from standard
-// input and after each prints the top screen. Commands (a view is named by its id or its text):
+// input and after each prints the top screen. Commands (a view is named by its id, its text or its hint,
+// or by its type and its index among the visible views of that type, from 0: ImageView[1], or ImageView
+// for the first):
 //   tap <view>          click a view (a check box toggles; one without text is named by the label after
 //                       it); also one in a list row
-//   type <view> <text>  put text into a field (named by id, hint or the label before it; a dialog's
-//                       first), also one in a list row
+//   tap <view> in row <n> [<list>]  click the view in row n of the list (the first, or named as in row)
+//   type <view> <text>  put text into a field (named also by the label before it, of one word or more; a
+//                       dialog's first), also one in a list row
+//   set <view> <value>  turn a number picker's wheel to the value (a number or a shown value), or a date
+//                       picker (a dialog's first) to the date (dd.MM.yyyy): the app hears of it as on Android
 //   tab <title>         choose a tab of the tab screen
-//   menu <title>        choose an options-menu item
+//   menu <title>        choose an options-menu item (not one the app disabled: "(disabled)" on the menu line)
 //   row <n> [<list>]    choose row n (from 0) of a list or spinner, named by id or type (in a row with a check box: toggle it)
 //   check <n> [<list>]  the same as row: taps the check box of a row that has one
+//   sdcard out          take the SD card out of the phone while the app runs (device/settings.json "SdCard")
 //   link <url>          tap the link to the address in the page a web view shows
 //   dialog <text>       press a dialog button or choose a dialog item
 //   back                the back key
@@ -20,7 +26,9 @@
 //   quit
 // After each screen it prints the intents the app started since the last command that no activity of
 // the app takes (camera, gallery, browser, mail, dial, viewers; see Android.App.Device), one
-// "started: <action> <data>" line each (a chooser adds its target).
+// "started: <action> <data>" line each (a chooser adds its target). A picture shows as its size and the
+// file it came from (below the device folder), a spinner with its chosen item, the action bar and the tab
+// bar with the colours the app gave them.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -197,17 +205,31 @@ namespace AndroidHost
                     var item = Items(menu).FirstOrDefault(i => i.Title == rest && i.IsVisible);
                     if (item == null)
                         return "no menu item " + rest;
+                    if (!item.IsEnabled)
+                        return "menu item " + rest + " is disabled";
                     TopScreen.OnOptionsItemSelected(item);
+                    return null;
+                case "sdcard":
+                    if (rest != "out")
+                        return "sdcard out, not " + rest;
+                    Android.App.Device.TakeOutSdCard();
                     return null;
             }
             var views = Views(Root).ToList();
-            // A field of the dialog on top (a code to enter) is typed into before those of the screen.
-            if (verb == "type" && (dialog as AlertDialog)?.Source?.View != null)
+            // A field of the dialog on top (a code to enter, a date picker) is typed into before those of the screen.
+            if ((verb == "type" || verb == "set") && (dialog as AlertDialog)?.Source?.View != null)
                 views = Views(((AlertDialog)dialog).Source.View).Concat(views).ToList();
             switch (verb)
             {
                 case "tap":
-                    var view = Find(views, rest) ?? RowViews(views).Select(r => Find(r, rest)).FirstOrDefault(v => v != null);
+                    var inRow = Regex.Match(rest, "^(.+) in row (\\d+)(?: (.+))?$");
+                    var rowOf = inRow.Success ? ListNamed(views, inRow.Groups[3].Success ? inRow.Groups[3].Value : null) : null;
+                    if (inRow.Success && (rowOf == null || int.Parse(inRow.Groups[2].Value) >= rowOf.Count))
+                        return "no row " + inRow.Groups[2].Value + (inRow.Groups[3].Success ? " " + inRow.Groups[3].Value : "");
+                    if (inRow.Success)
+                        rest = inRow.Groups[1].Value;
+                    var view = inRow.Success ? Find(Views(rowOf.RawAdapter.GetView(int.Parse(inRow.Groups[2].Value), null, rowOf)).ToList(), rest)
+                        : Find(views, rest) ?? RowViews(views).Select(r => Find(r, rest)).FirstOrDefault(v => v != null);
                     if (view == null)
                         return "no view " + rest;
                     if (!view.Enabled)
@@ -218,12 +240,30 @@ namespace AndroidHost
                             return null;
                     return view is CompoundButton ? null : "nothing handles a tap on " + rest;
                 case "type":
-                    var split = rest.IndexOf(' ');
-                    var name = split < 0 ? rest : rest.Substring(0, split);
-                    var field = FindField(views, name) ?? RowViews(views).Select(r => FindField(r, name)).FirstOrDefault(f => f != null);
+                    var (field, typed) = Named(rest, name => FindField(views, name) ?? RowViews(views).Select(r => FindField(r, name)).FirstOrDefault(f => f != null));
                     if (field == null)
-                        return "no field " + name;
-                    field.Text = split < 0 ? "" : rest.Substring(split + 1);
+                        return "no field " + rest;
+                    field.Text = typed;
+                    return null;
+                case "set":
+                    var (picker, value) = Named(rest, name => Find(views, name) is View v && (v is NumberPicker || v is DatePicker) ? v : null);
+                    if (picker is DatePicker date)
+                    {
+                        if (!DateTime.TryParseExact(value, new[] { "d.M.yyyy", "yyyy-MM-dd" }, null, System.Globalization.DateTimeStyles.None, out var day))
+                            return "no date " + value;
+                        date.UpdateDate(day.Year, day.Month - 1, day.Day);
+                        return null;
+                    }
+                    if (!(picker is NumberPicker wheel))
+                        return "no picker " + rest;
+                    var turned = wheel.DisplayedValues == null ? -1 : Array.IndexOf(wheel.DisplayedValues, value);
+                    if (turned >= 0)
+                        turned += wheel.MinValue;
+                    else if (!int.TryParse(value, out turned))
+                        return "no value " + value;
+                    if (turned < wheel.MinValue || turned > wheel.MaxValue)
+                        return "value " + value + " is not on the wheel";
+                    wheel.Turn(turned);
                     return null;
                 case "link":
                     // The user taps a link of the page the web view shows: its client may take it, else the view loads it.
@@ -236,7 +276,7 @@ namespace AndroidHost
                 case "row":
                 case "check":
                     var parts = rest.Split(' ', 2);
-                    var list = parts.Length > 1 ? views.OfType<AdapterView>().FirstOrDefault(a => IdName(a) == parts[1] || a.GetType().Name == parts[1]) : views.OfType<AdapterView>().FirstOrDefault();
+                    var list = ListNamed(views, parts.Length > 1 ? parts[1] : null);
                     if (list == null || !int.TryParse(parts[0], out var n) || n < 0 || n >= list.Count)
                         return "no row " + rest;
                     if (list is Spinner spinner)
@@ -340,10 +380,36 @@ namespace AndroidHost
                 yield return host.TabWidget.GetChildAt(i).FindViewById<TextView>(Android.Resource.Id.Title)?.Text;
         }
 
-        // A field is named by its id, its hint or the label just before it.
+        // A field is named by its id, its hint, its type and index or the label just before it.
         static EditText FindField(List<View> views, string name) =>
             views.OfType<EditText>().FirstOrDefault(e => IdName(e) == name || e.Hint == name
-                || (views.Take(views.IndexOf(e)).LastOrDefault(v => v is TextView && !(v is EditText)) as TextView)?.Text == name);
+                || (views.Take(views.IndexOf(e)).LastOrDefault(v => v is TextView && !(v is EditText)) as TextView)?.Text == name)
+            ?? OfTypeAt(views, name) as EditText;
+
+        // The view named by the longest start of the words that names one, and the words after it.
+        static (T View, string After) Named<T>(string words, Func<string, T> find) where T : class
+        {
+            for (var end = words.Length; end > 0; end = words.LastIndexOf(' ', end - 1))
+            {
+                var found = find(words.Substring(0, end));
+                if (found != null)
+                    return (found, end < words.Length ? words.Substring(end + 1) : "");
+            }
+            return (null, null);
+        }
+
+        // The view of the type (its class name) with the index among those on the screen: "ImageView[1]";
+        // the type alone names the first.
+        static View OfTypeAt(List<View> views, string name)
+        {
+            var typeAt = Regex.Match(name, "^(\\w+)(?:\\[(\\d+)\\])?$");
+            return typeAt.Success ? views.Where(v => v.GetType().Name == typeAt.Groups[1].Value)
+                .ElementAtOrDefault(typeAt.Groups[2].Success ? int.Parse(typeAt.Groups[2].Value) : 0) : null;
+        }
+
+        // A list named by id, type, or type and index; no name: the first.
+        static AdapterView ListNamed(List<View> views, string name) => name == null ? views.OfType<AdapterView>().FirstOrDefault()
+            : views.OfType<AdapterView>().FirstOrDefault(a => IdName(a) == name || a.GetType().Name == name) ?? OfTypeAt(views, name) as AdapterView;
 
         // The views of each row of the lists (and of lists in rows), for a view or field not on the screen
         // itself (rows are made on demand).
@@ -352,12 +418,15 @@ namespace AndroidHost
                 .SelectMany(list => Enumerable.Range(0, list.Count).Select(i => Views(list.RawAdapter.GetView(i, null, list)).ToList()))
                 .SelectMany(row => new[] { row }.Concat(RowViews(row)));
 
-        // A view is named by its id or its text, a check box without text also by the label just after it.
+        // A view is named by its id, its text, its hint or its type and index, a check box without text also
+        // by the label just after it.
         static View Find(List<View> views, string name) =>
             views.FirstOrDefault(v => IdName(v) == name)
             ?? views.OfType<CompoundButton>().FirstOrDefault(b => string.IsNullOrEmpty(b.Text)
                 && (views.Skip(views.IndexOf(b) + 1).FirstOrDefault(v => v is TextView && !(v is EditText)) as TextView)?.Text == name)
-            ?? views.OfType<TextView>().FirstOrDefault(v => v.Text == name);
+            ?? views.OfType<TextView>().FirstOrDefault(v => v.Text == name)
+            ?? views.OfType<TextView>().FirstOrDefault(v => v.Hint == name)
+            ?? OfTypeAt(views, name);
 
         static string IdName(View view) => IdNames.TryGetValue(view.Id, out var name) ? name : null;
 
@@ -370,16 +439,25 @@ namespace AndroidHost
             text.Append("== ").Append(Focused.GetType().Name);
             if (screen.ActionBar.TitleFormatted != null)
                 text.Append(" \"").Append(screen.ActionBar.TitleFormatted).Append('"');
+            if (screen.ActionBar.BackgroundDrawable is Android.Graphics.Drawables.ColorDrawable bar)
+                text.Append(" (bar ").Append(Colour(bar.Color)).Append(')');
             text.AppendLine();
             if (screen is TabActivity tabs && tabs.TabHost != null)
             {
                 var titles = TabTitles(tabs.TabHost).Select((t, i) => (i == tabs.TabHost.CurrentTab ? "*" : "") + t);
-                text.AppendLine("tabs: " + string.Join(" | ", titles));
+                // The tab bar's colour: the tabs' backgrounds, the chosen one's when it differs.
+                var colours = Enumerable.Range(0, tabs.TabHost.TabWidget.ChildCount)
+                    .Select(i => (Chosen: i == tabs.TabHost.CurrentTab, Colour: (tabs.TabHost.TabWidget.GetChildAt(i).Background as Android.Graphics.Drawables.ColorDrawable)?.Color))
+                    .Where(c => c.Colour != null).ToList();
+                var barColour = colours.Where(c => !c.Chosen).Select(c => Colour(c.Colour.Value)).FirstOrDefault();
+                var chosenColour = colours.Where(c => c.Chosen).Select(c => Colour(c.Colour.Value)).FirstOrDefault();
+                text.AppendLine("tabs: " + string.Join(" | ", titles) + (colours.Count == 0 ? ""
+                    : " (bar " + (barColour ?? chosenColour) + (chosenColour != null && chosenColour != barColour ? ", chosen " + chosenColour : "") + ")"));
             }
             foreach (var view in Views(Root))
                 DescribeView(text, view, "  ");
             if (screen.OptionsMenu is MenuBuilder menu)
-                text.AppendLine("menu: " + string.Join(" | ", Items(menu).Where(i => i.IsVisible).Select(i => i.Title)));
+                text.AppendLine("menu: " + string.Join(" | ", Items(menu).Where(i => i.IsVisible).Select(i => i.Title + (i.IsEnabled ? "" : " (disabled)"))));
             foreach (var dialog in Dialog.Showing)
                 DescribeDialog(text, dialog);
             return text.ToString().TrimEnd();
@@ -392,13 +470,26 @@ namespace AndroidHost
             switch (view)
             {
                 case AdapterView list:
-                    text.AppendLine(indent + label + " (" + list.Count + " rows)");
+                    // A spinner shows its chosen item.
+                    var chosen = list is Spinner && list.SelectedItemPosition >= 0 && list.SelectedItemPosition < list.Count
+                        ? " \"" + RowText(list, list.SelectedItemPosition) + "\"" : "";
+                    text.AppendLine(indent + label + chosen + " (" + list.Count + " rows)");
                     for (int i = 0; i < list.Count; i++)
-                    {
-                        var row = list.RawAdapter.GetView(i, null, list);
-                        var texts = Views(row).OfType<TextView>().Select(t => t is CompoundButton c ? (c.Checked ? "[x] " : "[ ] ") + t.Text : t.Text).Where(t => !string.IsNullOrEmpty(t));
-                        text.AppendLine(indent + "  " + i + ": " + string.Join(" / ", texts));
-                    }
+                        text.AppendLine(indent + "  " + i + ": " + RowText(list, i));
+                    break;
+                case NumberPicker wheel:
+                    var values = wheel.DisplayedValues ?? Enumerable.Range(wheel.MinValue, wheel.MaxValue - wheel.MinValue + 1).Select(v => v.ToString()).ToArray();
+                    var shown = wheel.Value - wheel.MinValue >= 0 && wheel.Value - wheel.MinValue < values.Length ? values[wheel.Value - wheel.MinValue] : wheel.Value.ToString();
+                    text.AppendLine(indent + label + " [" + shown + "] (" + string.Join(" | ", values) + ")");
+                    break;
+                case DatePicker date:
+                    text.AppendLine(indent + label + " [" + new DateTime(date.Year, date.Month + 1, date.DayOfMonth).ToString("dd.MM.yyyy") + "]");
+                    break;
+                case ImageView image when image.ImageBitmap != null || id != null || Background(view) != "":
+                    text.AppendLine(indent + label + (image.ImageBitmap == null ? "" : " picture " + Picture(image.ImageBitmap)) + Background(view));
+                    break;
+                case ViewGroup when Background(view) != "":
+                    text.AppendLine(indent + label + Background(view));
                     break;
                 case CompoundButton box:
                     text.AppendLine(indent + label + " [" + (box.Checked ? "x" : " ") + "] \"" + box.Text + "\"");
@@ -421,6 +512,29 @@ namespace AndroidHost
                     break;
             }
         }
+
+        // The texts of a list's row.
+        static string RowText(AdapterView list, int i)
+        {
+            var row = list.RawAdapter.GetView(i, null, list);
+            var texts = Views(row).OfType<TextView>().Select(t => t is CompoundButton c ? (c.Checked ? "[x] " : "[ ] ") + t.Text : t.Text).Where(t => !string.IsNullOrEmpty(t));
+            return string.Join(" / ", texts);
+        }
+
+        // A picture's size and the file it came from, below the device folder.
+        static string Picture(Android.Graphics.Bitmap bitmap) => bitmap.Width + "x" + bitmap.Height
+            + (bitmap.Source == null ? "" : " from " + Path.GetRelativePath(Environment.GetEnvironmentVariable("HOME"), bitmap.Source));
+
+        // A view's background picture (or drawable resource), "" for none.
+        static string Background(View view) => view.Background is Android.Graphics.Drawables.BitmapDrawable picture && picture.Bitmap != null
+            ? " background " + Picture(picture.Bitmap)
+            : view.BackgroundResource != 0 ? " background drawable/" + DrawableNames.GetValueOrDefault(view.BackgroundResource, view.BackgroundResource.ToString()) : "";
+
+        static readonly Dictionary<int, string> DrawableNames = typeof(Torbeno.Mobile.Resource.Drawable)
+            .GetFields(BindingFlags.Public | BindingFlags.Static).GroupBy(f => (int)f.GetRawConstantValue())
+            .ToDictionary(g => g.Key, g => g.First().Name);
+
+        static string Colour(Android.Graphics.Color colour) => "#" + colour.R.ToString("X2") + colour.G.ToString("X2") + colour.B.ToString("X2");
 
         static void DescribeDialog(StringBuilder text, Dialog dialog)
         {

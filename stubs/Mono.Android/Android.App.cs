@@ -324,12 +324,17 @@ namespace Android.App
         // As Xamarin.Android, the files folder is Environment.SpecialFolder.Personal.
         public override Java.IO.File FilesDir => Android.OS.Environment.Folder(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal, System.Environment.SpecialFolderOption.DoNotVerify));
 
-        // One external storage, no SD card: the type's folder under the app's external files folder.
+        // The type's folder under the app's external files folder of the external storage.
         public override Java.IO.File GetExternalFilesDir(string type) => string.IsNullOrEmpty(type)
             ? Android.OS.Environment.DeviceFolder("sdcard", "Android", "data", PackageName, "files")
             : Android.OS.Environment.DeviceFolder("sdcard", "Android", "data", PackageName, "files", type);
 
-        public override Java.IO.File[] GetExternalFilesDirs(string type) => new[] { GetExternalFilesDir(type) };
+        // With the SD card in, its own folder for the app follows (as Android's second volume).
+        public override Java.IO.File[] GetExternalFilesDirs(string type) => Device.SdCardIn
+            ? new[] { GetExternalFilesDir(type), string.IsNullOrEmpty(type)
+                ? Android.OS.Environment.DeviceFolder("sdcard1", "Android", "data", PackageName, "files")
+                : Android.OS.Environment.DeviceFolder("sdcard1", "Android", "data", PackageName, "files", type) }
+            : new[] { GetExternalFilesDir(type) };
 
         public override Java.Lang.Object GetSystemService(string name) => name switch
         {
@@ -592,21 +597,23 @@ namespace Android.App
         }
     }
 
+    // Shows a DatePicker on the date given, which the user turns to another. As on Android, OK runs the
+    // handler with the picker's date and Cancel ("Abbrechen" on the German phone) cancels the dialog.
     public class DatePickerDialog : AlertDialog
     {
         public DatePickerDialog(Context context, EventHandler<DateSetEventArgs> callBack, int year, int monthOfYear, int dayOfMonth)
             : base(context)
         {
             DateSetHandler = callBack;
-            Year = year;
-            MonthOfYear = monthOfYear;
-            DayOfMonth = dayOfMonth;
+            DatePicker = new Android.Widget.DatePicker(context);
+            DatePicker.UpdateDate(year, monthOfYear, dayOfMonth);
+            Source = new Builder(context).SetView(DatePicker);
+            SetButton(DialogButtonType.Positive, "OK", () => DateSetHandler?.Invoke(this, new DateSetEventArgs(DatePicker.Year, DatePicker.Month, DatePicker.DayOfMonth)));
+            SetButton(DialogButtonType.Negative, "Abbrechen", Cancel);
         }
 
         internal EventHandler<DateSetEventArgs> DateSetHandler { get; }
-        internal int Year { get; }
-        internal int MonthOfYear { get; }
-        internal int DayOfMonth { get; }
+        public Android.Widget.DatePicker DatePicker { get; }
 
         // MonthOfYear counts from 0, as in Android.
         public class DateSetEventArgs : EventArgs
@@ -635,12 +642,16 @@ namespace Android.App
         }
 
         // What the dialog was built from: items, choice handlers and button handlers.
-        internal Builder Source { get; private set; }
+        internal Builder Source { get; private protected set; }
         internal string Message { get; private set; }
 
         public void SetMessage(string message) => Message = message;
 
         public Button GetButton(int whichButton) => buttons.TryGetValue(whichButton, out var b) ? b : null;
+
+        // A button of the dialog's own: its click runs the action and closes the dialog.
+        private protected void SetButton(DialogButtonType which, string text, Action click) =>
+            buttons[(int)which] = new Button(Context) { Text = text, DefaultClick = () => { click(); Dismiss(); } };
 
         public class Builder : Java.Lang.Object
         {

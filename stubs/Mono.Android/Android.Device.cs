@@ -23,7 +23,9 @@ namespace Android.App
     //                         media-store address content://media/external/images/media/<id>; none: cancelled.
     //   device/settings.json  the GPS position (Xamarin.Essentials.Geolocation), e.g.
     //                         {"Latitude": 48.137, "Longitude": 11.575, "Altitude": 520, "Accuracy": 5};
-    //                         no file, or no Latitude and Longitude in it, is a phone without a fix.
+    //                         no file, or no Latitude and Longitude in it, is a phone without a fix;
+    //                         "SdCard": true puts an SD card in the phone (its folder is sdcard1/), false or
+    //                         no entry leaves it out.
     //   sdcard/Pictures/, sdcard/Download/  where media-store entries the app inserts without a path are written.
     // Every other implicit intent (view a file or an address, send, dial, the browser) finds no app: it is
     // recorded in Started and succeeds; one started for a result is answered Canceled.
@@ -34,6 +36,33 @@ namespace Android.App
         internal static string CameraFolder => Path.Combine(Home, "device", "camera");
         internal static string GalleryFolder => Path.Combine(Home, "device", "gallery");
         internal static string SettingsFile => Path.Combine(Home, "device", "settings.json");
+
+        // Whether the SD card is in (the SdCard entry of the settings).
+        internal static bool SdCardIn
+        {
+            get
+            {
+                if (!File.Exists(SettingsFile))
+                {
+                    return false;
+                }
+                using (var settings = System.Text.Json.JsonDocument.Parse(File.ReadAllText(SettingsFile)))
+                {
+                    return settings.RootElement.TryGetProperty("SdCard", out var card) && card.GetBoolean();
+                }
+            }
+        }
+
+        // The user takes the SD card out: the settings say so from now on, and the phone broadcasts
+        // MEDIA_REMOVED for the card's folder.
+        internal static void TakeOutSdCard()
+        {
+            var settings = File.Exists(SettingsFile) ? System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(SettingsFile)) : new System.Text.Json.Nodes.JsonObject();
+            settings["SdCard"] = false;
+            Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile));
+            File.WriteAllText(SettingsFile, settings.ToJsonString());
+            ContextImpl.SendBroadcast(new Intent(Intent.ActionMediaRemoved, Uri.Parse("file://" + Path.Combine(Home, "sdcard1"))));
+        }
 
         // The oldest file of the folder; null when there is none.
         internal static string OldestPicture(string folder)

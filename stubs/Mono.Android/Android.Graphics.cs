@@ -519,6 +519,11 @@ namespace Android.Graphics
         internal SKBitmap Pixels { get; private set; }
         internal bool IsRecycled => Pixels == null;
 
+        // Where the picture came from: the file it was decoded from (a scaled copy keeps it); null for one drawn.
+        internal string Source { get; private set; }
+
+        internal static Bitmap Wrap(SKBitmap pixels, string source) => pixels == null ? null : new Bitmap(pixels) { Source = source };
+
         internal SKBitmap Live => Pixels ?? throw new InvalidOperationException("Canvas: trying to use a recycled bitmap " + this);
 
         public int Width { get; }
@@ -549,7 +554,7 @@ namespace Android.Graphics
             {
                 return src;
             }
-            return new Bitmap(Skia.Scale(src.Live, dstWidth, dstHeight, filter));
+            return new Bitmap(Skia.Scale(src.Live, dstWidth, dstHeight, filter)) { Source = src.Source };
         }
 
         public bool Compress(CompressFormat format, int quality, Stream stream)
@@ -677,7 +682,7 @@ namespace Android.Graphics
                         unscaled.Dispose();
                     }
                 }
-                return Bitmap.Wrap(pixels);
+                return Bitmap.Wrap(pixels, (stream as FileStream)?.Name);
             }
         }
 

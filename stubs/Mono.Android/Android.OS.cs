@@ -64,7 +64,8 @@ namespace Android.OS
     }
 
     // The device data folder is $HOME (the host sets it) and is the app's own data folder; "data" in it
-    // stands for Android's /data and "sdcard" for the one external storage (there is no SD card).
+    // stands for Android's /data, "sdcard" for the external storage and "sdcard1" for the SD card (when it
+    // is in, see Android.App.Device).
     public static class Environment
     {
         public static Java.IO.File DataDirectory => DeviceFolder("data");

@@ -285,9 +285,40 @@ namespace Android.Widget
 
         public void SetOnValueChangedListener(IOnValueChangeListener onValueChangedListener) => ValueChangeListener = onValueChangedListener;
 
+        // The user turns the wheel to the value: as on Android, the listener hears of a change.
+        internal void Turn(int value)
+        {
+            var old = Value;
+            Value = value;
+            if (value != old)
+            {
+                ValueChangeListener?.OnValueChange(this, old, value);
+            }
+        }
+
         public interface IOnValueChangeListener
         {
             void OnValueChange(NumberPicker picker, int oldVal, int newVal);
+        }
+    }
+
+    // The date picker of a DatePickerDialog; Month counts from 0, as on Android.
+    public class DatePicker : FrameLayout
+    {
+        public DatePicker(Context context)
+            : base(context)
+        {
+        }
+
+        public int Year { get; private set; }
+        public int Month { get; private set; }
+        public int DayOfMonth { get; private set; }
+
+        public void UpdateDate(int year, int month, int dayOfMonth)
+        {
+            Year = year;
+            Month = month;
+            DayOfMonth = dayOfMonth;
         }
     }
 
@@ -583,6 +614,8 @@ namespace Android.Widget
             }
             content.Visibility = ViewStates.Visible;
             currentContent = content;
+            // As on Android (in touch mode the tab widget has no focus), the content shown takes the focus.
+            content.RequestFocus();
         }
 
         public void AddTab(TabSpec tabSpec)
