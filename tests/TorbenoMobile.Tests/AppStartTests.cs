@@ -22,7 +22,7 @@ namespace TorbenoMobile.Tests
 
             Assert.Contains("== HomeView", output);
             var tabs = output.Split('\n').Last(l => l.StartsWith("tabs: "));
-            Assert.Equal("tabs: *Start | Sync | Setup | Hilfe | Zaltenex | Dateien | Bautagebuch | Mitglieder", tabs.TrimEnd());
+            Assert.StartsWith("tabs: *Start | Sync | Setup | Hilfe | Zaltenex | Dateien | Bautagebuch | Mitglieder (bar ", tabs);
         }
     }
 }

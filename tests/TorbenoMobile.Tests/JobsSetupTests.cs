@@ -289,7 +289,7 @@ namespace TorbenoMobile.Tests
     }
 
     // Jobs 29, 31 and 32 (jobs.md §2 J): the general settings, the privacy agreement and the fallback from a
-    // missing SD card (the stand-in phone has none).
+    // missing or removed SD card (the stand-in phone has none unless its settings put one in).
     public class JobsSetupSettingsTests
     {
         [Fact]
@@ -328,7 +328,7 @@ namespace TorbenoMobile.Tests
         }
 
         [Fact]
-        public void StorageOnAMissingSdCardFallsBackToThePhoneWithAWarning()
+        public void StorageOnAMissingOrRemovedSdCardFallsBackToThePhoneWithAWarning()
         {
             // (Started on a project with data: without any the start check runs before the view listens; see the report.)
             using var server = new AppOnHost.ProjectServerProcess();
@@ -339,10 +339,17 @@ namespace TorbenoMobile.Tests
 
             var warned = AppOnHost.Run(home);
             var later = AppOnHost.Run(home);
+            // With a card in, the storage moves to it; the card taken out while the app runs moves it back.
+            Directory.CreateDirectory(Path.Combine(home, "device"));
+            File.WriteAllText(Path.Combine(home, "device", "settings.json"), "{\"SdCard\": true}");
+            var removed = AppOnHost.Run(home, "tab Setup", "tap Allgemeine Einstellungen", "tap Daten auf SD-Karte speichern", "dialog Ja", "dialog OK", "sdcard out");
 
             Assert.Contains("Die SD-Karte konnte aber nicht gefunden werden. Die Daten werden automatisch auf internem Speicher gespeichert.", warned);
             Assert.Contains("HomeView \"DEMO-PROJEKT NEUBAU NORD\"", later);
             Assert.DoesNotContain("dialog:", later);
+            Assert.Contains("Die Dateien und Bilder werden ab jetzt auf SD-Karte gespeichert.", SetupHost.ScreenAfter(removed, "dialog Ja"));
+            Assert.Contains("Die SD-Karte wurde unerwartet entfernt!", AppOnHost.LastScreen(removed));
+            Assert.Contains("\"SaveOnSDCard\":false", File.ReadAllText(state));
         }
     }
 

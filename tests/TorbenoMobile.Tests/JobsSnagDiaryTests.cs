@@ -31,7 +31,8 @@ namespace TorbenoMobile.Tests
             Assert.Equal(new[] { "2 / Fliese fehlt" }, Rows(AppOnHost.LastScreen(output)).Select(Head));
         }
 
-        // Job 15: a new snag with a text and a camera photo is kept on the device and sent by the next sync.
+        // Job 15: a new snag with a text, a deadline chosen in the picker and a camera photo is kept on the
+        // device and sent by the next sync.
         [Fact]
         public void NewSnagWithACameraPhotoIsListedAndReachesTheServerOnSync()
         {
@@ -40,13 +41,15 @@ namespace TorbenoMobile.Tests
             File.WriteAllBytes(Path.Combine(home, "device", "camera", "1.jpg"), Jpeg());
 
             var output = AppOnHost.Run(home, "tab Mängel", "menu Neuer Eintrag...", "type Kurzbeschreibung Steckdose lose",
-                "tap Kein Bild", "back", "tab Sync", "tap Synchronisieren");
+                "tap Datum wählen", "set DatePicker 24.12.2026", "dialog OK", "tap Kein Bild", "back", "tab Sync", "tap Synchronisieren");
 
+            Assert.Contains("7: Frist / 12/24/2026", After(output, "dialog OK"));
             Assert.Contains("started: android.media.action.IMAGE_CAPTURE", After(output, "tap Kein Bild"));
             Assert.Contains("0: Neu / Steckdose lose", After(output, "back"));
             var tree = JsonNode.Parse(File.ReadAllText(Path.Combine(project.Server.Data, "projects", "demo", "trees", "psMaengel", "psMangel.json")));
             var item = tree["Items"].AsArray().Single(i => (string)i["Values"]["treeName"] == "Steckdose lose");
             Assert.Equal("3", (string)item["Values"]["treeNum1"]);
+            Assert.Equal("20261224", (string)item["Values"]["Date002"]);
             using var picture = SkiaSharp.SKBitmap.Decode(Path.Combine(project.Server.Data, "projects", "demo", "pictures", (string)item["Values"]["Int001"] + ".jpg"));
             Assert.Equal((32, 24), (picture.Width, picture.Height));
         }
@@ -111,18 +114,18 @@ namespace TorbenoMobile.Tests
             Assert.Equal(new[] { "01.12.2026 / KW 49 / Kopieren", "1 / Tagesbericht / DN / 01.12" }, Rows(AppOnHost.LastScreen(output)));
         }
 
-        // Job 27.
+        // Job 27: the copy goes to the date chosen in the picker (it opens on today).
         [Fact]
-        public void ChosenEntryOfADayIsCopiedToTodayAsANewEntry()
+        public void ChosenEntryOfADayIsCopiedToTheChosenDateAsANewEntry()
         {
             var today = DateTime.UtcNow.ToString("dd.MM.yyyy");
-            var output = AppOnHost.Run(project.NewDevice(), "tab Bautagebuch", "tap Kopieren", "tap Tagesbericht", "tap Kopieren");
+            var output = AppOnHost.Run(project.NewDevice(), "tab Bautagebuch", "tap Kopieren", "tap " + today,
+                "set DatePicker 03.12.2026", "dialog OK", "tap Tagesbericht", "tap Kopieren");
 
-            Assert.Contains("TextView \"" + today + "\"", After(output, "tap Kopieren"));
+            Assert.Contains("DatePicker [" + today + "]", After(output, "tap " + today));
+            Assert.Contains("TextView \"03.12.2026\"", After(output, "dialog OK"));
             var rows = Rows(AppOnHost.LastScreen(output));
-            Assert.Equal(4, rows.Length);
-            Assert.StartsWith(today + " / KW ", rows[0]);
-            Assert.StartsWith("Neu / Tagesbericht / DN / " + today.Substring(0, 5), rows[1]);
+            Assert.Equal(new[] { "03.12.2026 / KW 49 / Kopieren", "Neu / Tagesbericht / DN / 03.12 / !", "01.12.2026 / KW 49 / Kopieren", "1 / Tagesbericht / DN / 01.12" }, rows);
         }
 
         // Job 27: a full day gets the preset number of entries of each type (1 and 3 for the first two).
