@@ -313,7 +313,8 @@ namespace AndroidHost
                 }
                 var source = alert.Source;
                 var items = source?.Items ?? source?.ItemsFormatted?.Select(i => i.ToString()).ToArray();
-                var index = items == null ? -1 : Array.IndexOf(items, text);
+                // An item is named by its text, or by its text without the blanks it is padded with.
+                var index = items == null ? -1 : Array.IndexOf(items, text) >= 0 ? Array.IndexOf(items, text) : Array.FindIndex(items, i => i?.Trim() == text);
                 if (index >= 0)
                 {
                     if (source.MultiChoiceHandler != null)
