@@ -240,7 +240,12 @@ namespace AndroidHost
                             return null;
                     return view is CompoundButton ? null : "nothing handles a tap on " + rest;
                 case "type":
-                    var (field, typed) = Named(rest, name => FindField(views, name) ?? RowViews(views).Select(r => FindField(r, name)).FirstOrDefault(f => f != null));
+                    var (field, typed) = Named(rest, name => FindField(views, name));
+                    if (field == null)
+                    {
+                        var rows = RowViews(views).ToList();
+                        (field, typed) = Named(rest, name => rows.Select(r => FindField(r, name)).FirstOrDefault(f => f != null));
+                    }
                     if (field == null)
                         return "no field " + rest;
                     field.Text = typed;
