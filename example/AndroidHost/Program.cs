@@ -212,6 +212,8 @@ namespace AndroidHost
                 case "sdcard":
                     if (rest != "out")
                         return "sdcard out, not " + rest;
+                    if (!Android.App.Device.SdCardIn)
+                        return "no SD card in the phone";
                     Android.App.Device.TakeOutSdCard();
                     return null;
             }

@@ -613,7 +613,7 @@ namespace Android.App
         }
 
         internal EventHandler<DateSetEventArgs> DateSetHandler { get; }
-        public Android.Widget.DatePicker DatePicker { get; }
+        internal Android.Widget.DatePicker DatePicker { get; }
 
         // MonthOfYear counts from 0, as in Android.
         public class DateSetEventArgs : EventArgs

@@ -305,16 +305,16 @@ namespace Android.Widget
     // The date picker of a DatePickerDialog; Month counts from 0, as on Android.
     public class DatePicker : FrameLayout
     {
-        public DatePicker(Context context)
+        internal DatePicker(Context context)
             : base(context)
         {
         }
 
-        public int Year { get; private set; }
-        public int Month { get; private set; }
-        public int DayOfMonth { get; private set; }
+        internal int Year { get; private set; }
+        internal int Month { get; private set; }
+        internal int DayOfMonth { get; private set; }
 
-        public void UpdateDate(int year, int month, int dayOfMonth)
+        internal void UpdateDate(int year, int month, int dayOfMonth)
         {
             Year = year;
             Month = month;
