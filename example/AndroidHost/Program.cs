@@ -522,11 +522,12 @@ namespace AndroidHost
             }
         }
 
-        // The texts of a list's row.
+        // The texts of a list's row, then its pictures.
         static string RowText(AdapterView list, int i)
         {
             var row = list.RawAdapter.GetView(i, null, list);
-            var texts = Views(row).OfType<TextView>().Select(t => t is CompoundButton c ? (c.Checked ? "[x] " : "[ ] ") + t.Text : t.Text).Where(t => !string.IsNullOrEmpty(t));
+            var texts = Views(row).OfType<TextView>().Select(t => t is CompoundButton c ? (c.Checked ? "[x] " : "[ ] ") + t.Text : t.Text)
+                .Concat(Views(row).OfType<ImageView>().Where(v => v.ImageBitmap != null).Select(v => "picture " + Picture(v.ImageBitmap))).Where(t => !string.IsNullOrEmpty(t));
             return string.Join(" / ", texts);
         }
 

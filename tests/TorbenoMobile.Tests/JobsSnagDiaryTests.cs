@@ -18,20 +18,23 @@ namespace TorbenoMobile.Tests
             this.project = project;
         }
 
-        // Job 14; the rows of a switched view show the feedback in "Rückmeldung" only.
+        // Job 14; the rows of a switched view show no photo in "Klein ohne Bilder" and the feedback in "Rückmeldung".
         [Fact]
         public void SnagListIsSearchedSortedByRoomAndFilteredByType()
         {
             var output = AppOnHost.Run(project.NewDevice(), "tab Mängel", "type Suche Dusche", "tap Suchen", "tap Leeren",
-                "menu Sortieren...", "dialog Raumnummer", "menu Filter...", "row 2", "dialog Restleistung", "dialog OK", "menu Übernehmen",
-                "menu Schalte Ansicht um", "dialog Rückmeldung", "menu Schalte Ansicht um", "dialog Klein ohne Bilder");
+                "menu Sortieren...", "dialog Raumnummer", "menu Schalte Ansicht um", "dialog Klein ohne Bilder",
+                "menu Schalte Ansicht um", "dialog Rückmeldung", "menu Filter...", "row 2", "dialog Restleistung", "dialog OK", "menu Übernehmen");
 
             var rows = Rows(After(output, "tap Suchen"));
             Assert.Equal(new[] { "2 / Fliese fehlt / A-OG-01 / Muster Bau GmbH / 11/30/2026" }, rows);
-            Assert.Equal(new[] { "1 / Putzriss", "2 / Fliese fehlt" }, Rows(After(output, "dialog Raumnummer")).Select(Head));
-            Assert.Equal(new[] { "2 / Fliese fehlt" }, Rows(After(output, "menu Übernehmen")).Select(Head));
-            Assert.Equal(new[] { "2 / Fliese fehlt / A-OG-01 / Muster Bau GmbH / 11/30/2026 / behoben" }, Rows(After(output, "dialog Rückmeldung")));
-            Assert.Equal(new[] { "2 / Fliese fehlt / A-OG-01 / Muster Bau GmbH / 11/30/2026" }, Rows(AppOnHost.LastScreen(output)));
+            var sorted = Rows(After(output, "dialog Raumnummer"));
+            Assert.Equal(new[] { "1 / Putzriss", "2 / Fliese fehlt" }, sorted.Select(Head));
+            Assert.Contains(" / picture ", sorted[0]);
+            var noPictures = Rows(After(output, "dialog Klein ohne Bilder"));
+            Assert.Equal(new[] { "1 / Putzriss", "2 / Fliese fehlt" }, noPictures.Select(Head));
+            Assert.DoesNotContain(noPictures, r => r.Contains("picture"));
+            Assert.Equal(new[] { "2 / Fliese fehlt / A-OG-01 / Muster Bau GmbH / 11/30/2026 / behoben" }, Rows(AppOnHost.LastScreen(output)));
         }
 
         // Job 15: a new snag with a text, a deadline chosen in the picker and a camera photo is kept on the
@@ -93,9 +96,9 @@ namespace TorbenoMobile.Tests
 
             var before = Rows(After(output, "back", 1));
             Assert.Equal(3, before.Length);
-            Assert.EndsWith(" / !", before[2]);
+            Assert.Contains(" / !", before[2]);
             Assert.Equal(new[] { "2 / Fliese fehlt / A-OG-01 / Muster Bau GmbH / 11/30/2026", "1 / Putzriss / A-EG-01 / Muster Bau GmbH / 12/18/2026" },
-                Rows(AppOnHost.LastScreen(output)));
+                Rows(AppOnHost.LastScreen(output)).Select(r => r.Split(" / picture ")[0]));
         }
 
         // Jobs 25 and 26: a new entry is listed under its day, the filter by type shows only the
