@@ -17,6 +17,12 @@
 //                       the main thread (a scan, a download) that outlasts the usual settling
 //   open <url>          the browser goes to the address: the app's activity whose intent filter takes
 //                       it gets a VIEW intent (the sign-in's redirect to the app)
+//   longpress <view> <x> <y>           a finger held down at the point (in the view's pixels) past the
+//                                      long-press timeout, then lifted
+//   drag <view> <x1> <y1> <x2> <y2>    a finger moved from one point to the other (a stroke or a pan); it
+//                                      rests before it lifts, so it flings nothing
+//   pinch <view> <x> <y> <from> <to>   two fingers either side of the point, <from> pixels apart, moved
+//                                      until they are <to> apart (a zoom in or out)
 //   quit
 // After each screen it prints the intents the app started since the last command that no activity of
 // the app takes (camera, gallery, browser, mail, dial, viewers; see Android.App.Device), one
@@ -69,6 +75,8 @@ namespace AndroidHost
                         Thread.Sleep(pause);
                     else if (line.Trim().StartsWith("wait "))
                         error = WaitFor(line.Trim().Substring(5).Trim());
+                    else if (new[] { "longpress", "drag", "pinch" }.Contains(line.Trim().Split(' ')[0]))
+                        error = Touch(line.Trim());
                     else
                         Device.RunOnMainSync(() => error = Execute(line.Trim()));
                     if (error != null)
@@ -98,13 +106,13 @@ namespace AndroidHost
             return text.ToString();
         }
 
-        // An intent's action and data; a chooser's also its target's action, type and text extras.
+        // An intent's action and data; a chooser's also its target's action, type and text and address extras.
         static string Line(Intent intent)
         {
             var line = (intent.Action + " " + intent.Data).TrimEnd();
             if (intent.Extras?.Map.TryGetValue("android.intent.extra.INTENT", out var target) == true && target is Intent send)
                 line += " " + Line(send) + (send.Type == null ? "" : " " + send.Type) + string.Concat((send.Extras?.Map ?? new Dictionary<string, object>())
-                    .Select(e => (Name: e.Key.Replace("android.intent.extra.", ""), Value: e.Value is string[] values ? string.Join(",", values) : e.Value as string))
+                    .Select(e => (Name: e.Key.Replace("android.intent.extra.", ""), Value: e.Value is string[] values ? string.Join(",", values) : e.Value is Android.Net.Uri uri ? uri.ToString() : e.Value as string))
                     .Where(e => e.Value != null).Select(e => " " + e.Name + "=" + e.Value));
             return line;
         }
@@ -254,6 +262,59 @@ namespace AndroidHost
                     return null;
             }
             return "unknown command " + verb;
+        }
+
+        // A finger gesture on a view: its touch events go to the view's DispatchTouchEvent on the main thread
+        // at the times a finger makes them (moves 10 ms apart), so the looper runs what the app timed in between.
+        static string Touch(string line)
+        {
+            var parts = line.Split(' ');
+            var count = parts[0] == "longpress" ? 2 : 4;
+            if (parts.Length < count + 2 || !parts.Skip(parts.Length - count).All(p => float.TryParse(p, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _)))
+                return "usage: " + parts[0] + " <view> " + (count == 2 ? "<x> <y>" : parts[0] == "drag" ? "<x1> <y1> <x2> <y2>" : "<x> <y> <from> <to>");
+            var name = string.Join(" ", parts.Skip(1).Take(parts.Length - 1 - count));
+            var n = parts.Skip(parts.Length - count).Select(p => float.Parse(p, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            View view = null;
+            Device.RunOnMainSync(() => view = Find(Views(Root).ToList(), name));
+            if (view == null)
+                return "no view " + name;
+            var downTime = Environment.TickCount64;
+            void Send(MotionEventActions action, params Android.Graphics.PointF[] points) =>
+                Device.RunOnMainSync(() => view.DispatchTouchEvent(new MotionEvent(downTime, Environment.TickCount64, action, points)));
+            Android.Graphics.PointF At(float x, float y) => new Android.Graphics.PointF(x, y);
+            var second = (MotionEventActions)(1 << (int)MotionEventActions.PointerIndexShift);
+            switch (parts[0])
+            {
+                case "longpress":
+                    Send(MotionEventActions.Down, At(n[0], n[1]));
+                    Thread.Sleep(700);
+                    Send(MotionEventActions.Up, At(n[0], n[1]));
+                    break;
+                case "drag":
+                    Send(MotionEventActions.Down, At(n[0], n[1]));
+                    for (int i = 1; i <= 10; i++)
+                    {
+                        Thread.Sleep(10);
+                        Send(MotionEventActions.Move, At(n[0] + (n[2] - n[0]) * i / 10, n[1] + (n[3] - n[1]) * i / 10));
+                    }
+                    Thread.Sleep(60);
+                    Send(MotionEventActions.Up, At(n[2], n[3]));
+                    break;
+                case "pinch":
+                    Send(MotionEventActions.Down, At(n[0] - n[2] / 2, n[1]));
+                    Send(MotionEventActions.PointerDown | second, At(n[0] - n[2] / 2, n[1]), At(n[0] + n[2] / 2, n[1]));
+                    for (int i = 1; i <= 10; i++)
+                    {
+                        Thread.Sleep(10);
+                        var d = n[2] + (n[3] - n[2]) * i / 10;
+                        Send(MotionEventActions.Move, At(n[0] - d / 2, n[1]), At(n[0] + d / 2, n[1]));
+                    }
+                    Thread.Sleep(60);
+                    Send(MotionEventActions.PointerUp | second, At(n[0] - n[3] / 2, n[1]), At(n[0] + n[3] / 2, n[1]));
+                    Send(MotionEventActions.Up, At(n[0] - n[3] / 2, n[1]));
+                    break;
+            }
+            return null;
         }
 
         static string AnswerDialog(Dialog dialog, string text)

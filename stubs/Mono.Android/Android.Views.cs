@@ -37,6 +37,21 @@ namespace Android.Views
         Down = 130,
     }
 
+    // A touch event's action; for a second finger's down or up it carries that pointer's index above the mask.
+    [Flags]
+    public enum MotionEventActions
+    {
+        Down = 0,
+        Up = 1,
+        Move = 2,
+        Cancel = 3,
+        PointerDown = 5,
+        PointerUp = 6,
+        Mask = 255,
+        PointerIndexMask = 65280,
+        PointerIndexShift = 8,
+    }
+
     public enum Keycode
     {
         Back = 4,
@@ -89,6 +104,8 @@ namespace Android.Views
         public virtual bool Enabled { get; set; } = true;
         internal int Id { get; set; } = NoId;
         internal ViewGroup Parent { get; set; }
+        // Set on a window's decor view: a view below it is shown in that window.
+        internal Window OwnerWindow { get; set; }
         internal bool IsFocused { get; private set; }
 
         public int Left { get; private set; }
@@ -197,9 +214,39 @@ namespace Android.Views
 
         public void SetOnTouchListener(IOnTouchListener l) => TouchListener = l;
 
-        // Redraw and relayout passes come with the stand-in device; there is no pass to schedule here.
+        bool drawPending;
+
+        // As on Android, an invalidated view is drawn by the main looper: the pass gives the view the size of
+        // the window it is shown in and draws it (Draw -> OnDraw) on a canvas over a bitmap of that size. A view
+        // in no window is not drawn.
         public void Invalidate()
         {
+            if (drawPending)
+            {
+                return;
+            }
+            drawPending = true;
+            Looper.MainLooper.Enqueue(() =>
+            {
+                drawPending = false;
+                var root = this;
+                while (root.Parent != null)
+                {
+                    root = root.Parent;
+                }
+                if (root.OwnerWindow == null)
+                {
+                    return;
+                }
+                var metrics = Context.Resources.DisplayMetrics;
+                Layout(0, 0, metrics.WidthPixels, metrics.HeightPixels);
+                var bitmap = Bitmap.CreateBitmap(Width, Height, Bitmap.Config.Argb8888);
+                var canvas = new Canvas();
+                canvas.SetBitmap(bitmap);
+                Draw(canvas);
+                canvas.SetBitmap(null);
+                bitmap.Recycle();
+            });
         }
 
         public void RequestLayout()
@@ -212,8 +259,19 @@ namespace Android.Views
         {
         }
 
-        // Touch dispatch comes with the stand-in device.
-        public virtual bool OnTouchEvent(MotionEvent e) => throw new NotImplementedException();
+        // As on Android, the touch listener of an enabled view gets the event first; when it does not consume
+        // it, OnTouchEvent does.
+        public virtual bool DispatchTouchEvent(MotionEvent e)
+        {
+            if (TouchListener != null && Enabled && TouchListener.OnTouch(this, e))
+            {
+                return true;
+            }
+            return OnTouchEvent(e);
+        }
+
+        // A view that handles no touches declines them.
+        public virtual bool OnTouchEvent(MotionEvent e) => false;
 
         public interface IOnTouchListener
         {
@@ -368,7 +426,7 @@ namespace Android.Views
         internal SoftInput SoftInputMode { get; private set; }
         internal HashSet<WindowFeatures> Features { get; } = new HashSet<WindowFeatures>();
 
-        public View DecorView => decorView ??= new Widget.FrameLayout(Context);
+        public View DecorView => decorView ??= new Widget.FrameLayout(Context) { OwnerWindow = this };
 
         internal View CurrentFocus => DecorView.FindFocus();
 
@@ -790,29 +848,153 @@ namespace Android.Views
         }
     }
 
+    // A touch event as the screen delivers it to a view: its action, the position of each finger down (in the
+    // view's pixels, the first finger first) and the times of the gesture's first down and of this event
+    // (milliseconds of uptime).
     public sealed class MotionEvent : Java.Lang.Object
     {
-        readonly float x;
-        readonly float y;
+        readonly PointF[] pointers;
 
-        internal MotionEvent(float x, float y)
+        internal MotionEvent(long downTime, long eventTime, MotionEventActions action, params PointF[] pointers)
         {
-            this.x = x;
-            this.y = y;
+            DownTime = downTime;
+            EventTime = eventTime;
+            Action = action;
+            this.pointers = pointers;
         }
 
-        public float GetX() => x;
-        public float GetY() => y;
+        public long DownTime { get; }
+        public long EventTime { get; }
+        public MotionEventActions Action { get; }
+        public MotionEventActions ActionMasked => Action & MotionEventActions.Mask;
+        public int ActionIndex => (int)(Action & MotionEventActions.PointerIndexMask) >> (int)MotionEventActions.PointerIndexShift;
+        public int PointerCount => pointers.Length;
+
+        public float GetX() => GetX(0);
+        public float GetY() => GetY(0);
+        public float GetX(int pointerIndex) => pointers[pointerIndex].X;
+        public float GetY(int pointerIndex) => pointers[pointerIndex].Y;
     }
 
+    // Recognises gestures in the touch events it is fed, as Android's does, with the stand-in phone's
+    // ViewConfiguration values (density 1): a long press when the first finger stays down past the
+    // long-press timeout without moving beyond the touch slop (timed on the main looper); a fling when the
+    // finger lifts while moving faster than the minimum fling velocity (measured over the last 100 ms of
+    // moves; a finger that rested 40 ms before lifting has none); a double tap when a down follows a tap
+    // within the double-tap timeout and slop.
     public class GestureDetector : Java.Lang.Object
     {
+        const int LongPressTimeout = 500;
+        const int DoubleTapTimeout = 300;
+        const int DoubleTapMinTime = 40;
+        const float TouchSlop = 8;
+        const float DoubleTapSlop = 100;
+        const float MinimumFlingVelocity = 50;
+        const float MaximumFlingVelocity = 8000;
+
+        readonly Handler handler = new Handler(Looper.MainLooper);
+        readonly List<MotionEvent> moves = new List<MotionEvent>();
+        MotionEvent currentDown;
+        MotionEvent previousTapUp;
+        bool alwaysInTapRegion;
+        bool inLongPress;
+        int longPressGeneration;
+
         public GestureDetector(Context context, IOnGestureListener listener)
         {
             Listener = listener;
+            DoubleTapListener = listener as IOnDoubleTapListener;
         }
 
         internal IOnGestureListener Listener { get; }
+        internal IOnDoubleTapListener DoubleTapListener { get; }
+
+        public bool OnTouchEvent(MotionEvent e)
+        {
+            bool handled = false;
+            switch (e.ActionMasked)
+            {
+                case MotionEventActions.Down:
+                    if (DoubleTapListener != null && previousTapUp != null && currentDown != null && IsDoubleTap(previousTapUp, e))
+                    {
+                        handled = DoubleTapListener.OnDoubleTap(currentDown);
+                    }
+                    currentDown = e;
+                    previousTapUp = null;
+                    alwaysInTapRegion = true;
+                    inLongPress = false;
+                    moves.Clear();
+                    var generation = ++longPressGeneration;
+                    var down = e;
+                    handler.PostDelayed(() =>
+                    {
+                        if (generation == longPressGeneration)
+                        {
+                            inLongPress = true;
+                            Listener.OnLongPress(down);
+                        }
+                    }, LongPressTimeout);
+                    break;
+                case MotionEventActions.PointerDown:
+                    // A second finger ends any tap, long press or double tap.
+                    longPressGeneration++;
+                    alwaysInTapRegion = false;
+                    break;
+                case MotionEventActions.Move:
+                    if (inLongPress || currentDown == null)
+                    {
+                        break;
+                    }
+                    moves.Add(e);
+                    if (alwaysInTapRegion && Distance(currentDown, e) > TouchSlop)
+                    {
+                        alwaysInTapRegion = false;
+                        longPressGeneration++;
+                    }
+                    break;
+                case MotionEventActions.Up:
+                    longPressGeneration++;
+                    if (inLongPress)
+                    {
+                        inLongPress = false;
+                    }
+                    else if (alwaysInTapRegion)
+                    {
+                        previousTapUp = e;
+                    }
+                    else if (currentDown != null && moves.Count > 0)
+                    {
+                        var last = moves[moves.Count - 1];
+                        var first = moves.First(m => m.EventTime >= last.EventTime - 100);
+                        var time = last.EventTime - first.EventTime;
+                        float velocityX = 0, velocityY = 0;
+                        if (e.EventTime - last.EventTime <= 40 && time > 0)
+                        {
+                            velocityX = Math.Clamp((last.GetX() - first.GetX()) * 1000 / time, -MaximumFlingVelocity, MaximumFlingVelocity);
+                            velocityY = Math.Clamp((last.GetY() - first.GetY()) * 1000 / time, -MaximumFlingVelocity, MaximumFlingVelocity);
+                        }
+                        if (Math.Abs(velocityX) > MinimumFlingVelocity || Math.Abs(velocityY) > MinimumFlingVelocity)
+                        {
+                            handled = Listener.OnFling(currentDown, e, velocityX, velocityY);
+                        }
+                    }
+                    break;
+                case MotionEventActions.Cancel:
+                    longPressGeneration++;
+                    inLongPress = false;
+                    previousTapUp = null;
+                    break;
+            }
+            return handled;
+        }
+
+        bool IsDoubleTap(MotionEvent firstUp, MotionEvent secondDown)
+        {
+            var time = secondDown.EventTime - firstUp.EventTime;
+            return time >= DoubleTapMinTime && time <= DoubleTapTimeout && Distance(currentDown, secondDown) < DoubleTapSlop;
+        }
+
+        static float Distance(MotionEvent a, MotionEvent b) => (float)Math.Sqrt(Math.Pow(a.GetX() - b.GetX(), 2) + Math.Pow(a.GetY() - b.GetY(), 2));
 
         public interface IOnGestureListener
         {

@@ -428,6 +428,122 @@ namespace Torbeno.Mobile.NorroTor.Views
             return OnTouchEvent(@event);
 
         }
+        /// <summary>
+        /// Every event goes to the gesture detector first (long press, fling). With DoPaint a finger draws
+        /// a DrawPath of the current DrawType, colour and LineWidth, which joins _drawPaths when the finger
+        /// lifts; the erase tool removes the touched path instead. Without DoPaint one finger pans and two
+        /// fingers pinch-zoom; fitToBounds keeps the scale between MinScale and maxScale.
+        /// </summary>
+        public override bool OnTouchEvent(MotionEvent e)
+        {
+            if (detector != null)
+            {
+                detector.OnTouchEvent(e);
+            }
+            // Until the first frame has placed the image there is nothing to draw on or move.
+            if (vTranslate == null)
+            {
+                return true;
+            }
+            PointF vPoint = new PointF(e.GetX(), e.GetY());
+            if (DoPaint)
+            {
+                switch (e.ActionMasked)
+                {
+                    case MotionEventActions.Down:
+                        startPoint = vPoint;
+                        if (DrawType == DrawTypeEnum.Erase)
+                        {
+                            // RemoveSelectedStep removes the selected _currentPath.
+                            _currentPath = GetTouchedDrawPath(vPoint);
+                            if (_currentPath != null)
+                            {
+                                _currentPath.Selected = true;
+                            }
+                            RemoveSelectedStep();
+                            _currentPath = null;
+                            break;
+                        }
+                        _currentPath = new DrawPath(_indexCount++, LineWidth, DrawType, DrawColor, new Path());
+                        _currentPath.StartPoint = startPoint;
+                        _currentPath.PreviousPoint = startPoint;
+                        _currentPath.Path.MoveTo(startPoint.X, startPoint.Y);
+                        AddPointsToPath(_currentPath, vPoint);
+                        Invalidate();
+                        break;
+                    case MotionEventActions.Move:
+                        if (_currentPath != null)
+                        {
+                            AddPointsToPath(_currentPath, vPoint);
+                            _currentPath.PreviousPoint = vPoint;
+                            Invalidate();
+                        }
+                        break;
+                    case MotionEventActions.Up:
+                        if (_currentPath != null)
+                        {
+                            AddPointsToPath(_currentPath, vPoint);
+                            // The memento that removes it again goes into the history, so the stroke can be undone.
+                            _history.Do(new RemoveDrawPathMemento(_drawPaths.Count, _currentPath).Restore(_drawPaths));
+                            _currentPath = null;
+                            Invalidate();
+                        }
+                        break;
+                }
+                return true;
+            }
+            switch (e.ActionMasked)
+            {
+                case MotionEventActions.Down:
+                    // A touch stops a running fling.
+                    flingMomentum = null;
+                    startPoint = vPoint;
+                    vTranslateStart = new PointF(vTranslate.X, vTranslate.Y);
+                    break;
+                case MotionEventActions.PointerDown:
+                    if (e.PointerCount == 2)
+                    {
+                        isZooming = true;
+                        scaleStart = scale;
+                        vDistStart = distance(e.GetX(0), e.GetX(1), e.GetY(0), e.GetY(1));
+                        vTranslateStart = new PointF(vTranslate.X, vTranslate.Y);
+                        vCenterStart = new PointF((e.GetX(0) + e.GetX(1)) / 2, (e.GetY(0) + e.GetY(1)) / 2);
+                    }
+                    break;
+                case MotionEventActions.Move:
+                    if (isZooming && e.PointerCount >= 2)
+                    {
+                        // The source point under the fingers' first centre follows their centre.
+                        float vDistEnd = distance(e.GetX(0), e.GetX(1), e.GetY(0), e.GetY(1));
+                        scale = Math.Min(maxScale, Math.Max(MinScale, (vDistEnd / vDistStart) * scaleStart));
+                        float vCenterEndX = (e.GetX(0) + e.GetX(1)) / 2;
+                        float vCenterEndY = (e.GetY(0) + e.GetY(1)) / 2;
+                        vTranslate.X = vCenterEndX - (vCenterStart.X - vTranslateStart.X) * (scale / scaleStart);
+                        vTranslate.Y = vCenterEndY - (vCenterStart.Y - vTranslateStart.Y) * (scale / scaleStart);
+                    }
+                    else
+                    {
+                        vTranslate.X = vTranslateStart.X + (vPoint.X - startPoint.X);
+                        vTranslate.Y = vTranslateStart.Y + (vPoint.Y - startPoint.Y);
+                    }
+                    fitToBounds();
+                    refreshRequiredTiles(false);
+                    Invalidate();
+                    break;
+                case MotionEventActions.PointerUp:
+                    // The finger left down pans on from where the image is now.
+                    int vRemaining = e.ActionIndex == 0 ? 1 : 0;
+                    startPoint = new PointF(e.GetX(vRemaining), e.GetY(vRemaining));
+                    vTranslateStart = new PointF(vTranslate.X, vTranslate.Y);
+                    break;
+                case MotionEventActions.Up:
+                    isZooming = false;
+                    refreshRequiredTiles(true);
+                    Invalidate();
+                    break;
+            }
+            return true;
+        }
         protected override void OnDraw(Canvas canvas)
         {
             base.OnDraw(canvas);
