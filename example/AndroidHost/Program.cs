@@ -287,7 +287,7 @@ namespace AndroidHost
             {
                 case "longpress":
                     Send(MotionEventActions.Down, At(n[0], n[1]));
-                    Thread.Sleep(700);
+                    Thread.Sleep(1000);
                     Send(MotionEventActions.Up, At(n[0], n[1]));
                     break;
                 case "drag":

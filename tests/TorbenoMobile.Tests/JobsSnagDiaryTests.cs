@@ -77,6 +77,24 @@ namespace TorbenoMobile.Tests
             Assert.Contains("9: Kurzbeschreibung / Putzschaden", edit);
         }
 
+        // Job 16: a mark set on a plan (long press, "Übernehmen") comes back to the snag without one, and the next
+        // sync brings it to the server at the pressed point of the plan.
+        [Fact]
+        public void MarkSetOnAPlanComesBackToTheSnagAndReachesTheServerOnSync()
+        {
+            var output = AppOnHost.Run(project.NewDevice(), "tab Mängel", "row 0", "menu Markierung setzen", "row 1", "row 0", "row 0",
+                "longpress hatchingScaleView 240 400", "menu Übernehmen", "menu Markierung setzen", "dialog OK", "tab Sync", "tap Synchronisieren");
+
+            Assert.Contains("== SnagListContainerView \"Mangel\"", After(output, "menu Übernehmen"));
+            Assert.Contains("0: Nr. / 2", After(output, "menu Übernehmen"));
+            Assert.Contains("Es ist bereits eine Markierung in diesem Mangel vorhanden.", After(output, "menu Markierung setzen", 1));
+            var tree = JsonNode.Parse(File.ReadAllText(Path.Combine(project.Server.Data, "projects", "demo", "trees", "psMaengel", "psMangel.json")));
+            var mark = tree["Marks"].AsArray().Single(m => (int)m["TreeId"] == 2);
+            // The plan (160 x 120) fills the 480 px wide view, centred in its height: view (240, 400) is its middle.
+            Assert.Equal((80.0, 60.0), ((double)mark["MarkingPosition"]["x"], (double)mark["MarkingPosition"]["y"]));
+            Assert.Equal("Grundriss EG.png", (string)mark["FileName"]);
+        }
+
         // Job 17.
         [Fact]
         public void DiscardingAllChangesDropsNewSnagsAndEditsAndKeepsTheServersSnags()
