@@ -122,23 +122,38 @@ namespace TorbenoMobile.Tests
             Assert.Contains("0: Dokumente / 1 Dateien\n", AppOnHost.LastScreen(output));
         }
 
-        // Job 20: a plan opens on its own screen, and "Im Original herunterladen" hands the original file to the phone's viewer.
+        // Job 20: a plan opens on its own screen; a rectangle drawn on it goes with "Versenden" into the section
+        // JPEG the mail chooser gets; "Im Original herunterladen" hands the original file to the phone's viewer.
         [Fact]
-        public void PlanOpenedAndDownloadedInTheOriginalGoesToThePhonesViewer()
+        public void PlanOpenedDrawnOnSentAndDownloadedInTheOriginal()
         {
             using var server = new AppOnHost.ProjectServerProcess();
             using var device = new Device();
 
-            var output = Run(server, device, "tab Dateien", "row 1", "row 1", "menu Im Original herunterladen", "dialog OK");
+            var output = Run(server, device, "tab Dateien", "row 1", "row 1", "menu Zeichnen", "menu Rechteck", "menu Blau", "menu Breit",
+                "drag hatchingScaleView 100 300 300 500", "menu Versenden", "menu Im Original herunterladen", "dialog OK");
 
             var plan = ScreenAfter(output, "row 1");
             Assert.Contains("== FileTreeContainerView \"Lageplan.pdf\"", plan);
             Assert.Contains("menu: Im Original herunterladen | Zeichnen | Versenden", plan);
+            var sent = ScreenAfter(output, "menu Versenden");
+            var mail = sent.Substring(sent.IndexOf("\nstarted: ") + 1).TrimEnd();
+            Assert.StartsWith("started: android.intent.action.CHOOSER android.intent.action.SEND image/jpeg TEXT=", mail);
+            Assert.EndsWith("STREAM=content://torbeno.mobile.norrotor.provider/attachments/Lageplan_App-Ausschnitt.jpg", mail);
+            // The section is the view (the stand-in phone's 480 x 800 window) with the rectangle's blue edges.
+            using (var section = SKBitmap.Decode(Path.Combine(device.Home, "sdcard", "Android", "data", "torbeno.mobile.norrotor", "files", "zaltenexAttachments", "Lageplan_App-Ausschnitt.jpg")))
+            {
+                Assert.Equal((480, 800), (section.Width, section.Height));
+                Assert.True(IsBlue(section.GetPixel(100, 400)) && IsBlue(section.GetPixel(200, 500)), "no blue edge");
+                Assert.False(IsBlue(section.GetPixel(200, 400)), "blue inside");
+            }
             var last = AppOnHost.LastScreen(output);
             Assert.DoesNotContain("dialog:", last);
             Assert.Contains("started: android.intent.action.VIEW", last);
             Assert.Contains("Lageplan.pdf", last.Split('\n').Single(l => l.StartsWith("started: ")));
         }
+
+        private static bool IsBlue(SKColor color) => color.Blue > 200 && color.Red < 60 && color.Green < 60;
 
         // Job 20: a file that is no picture (here a text file) is handed to the phone's viewer on opening.
         [Fact]
