@@ -244,24 +244,31 @@ namespace TorbenoMobile.Tests
             Assert.DoesNotContain("Button \"Hinzufügen\"", photo);
         }
 
-        // Job 24: a photo taken with "Neu", described and tagged, reaches the server's shelf with the next sync.
+        // Job 24: a photo taken with "Neu", described, tagged and located on a plan ("Verortung setzen": long press,
+        // "Übernehmen"), reaches the server's shelf with its pin with the next sync.
         [Fact]
-        public void PhotoTakenDescribedAndTaggedIsUploadedWithTheNextSync()
+        public void PhotoTakenDescribedTaggedAndLocatedIsUploadedWithTheNextSync()
         {
             using var server = new AppOnHost.ProjectServerProcess();
             using var device = new Device();
             device.PutInCamera("foto.png", File.ReadAllBytes(Path.Combine(server.Data, "projects", "demo", "home.png")));
 
-            var output = Run(server, device, "tab Fotos", "menu Neu", "type Beschreibung Riss in Wand", "row 1", "back",
+            var output = Run(server, device, "tab Fotos", "menu Neu", "type Beschreibung Riss in Wand", "row 1",
+                "menu Verortung setzen", "row 1", "row 0", "row 0", "longpress hatchingScaleView 240 400", "menu Übernehmen", "dialog OK", "back",
                 "tab Sync", "tap Synchronisieren", "wait Synchronisierung erfolgreich", "tab Fotos");
 
             Assert.Contains("started: android.media.action.IMAGE_CAPTURE", ScreenAfter(output, "menu Neu"));
+            Assert.Contains("Markierung ins Foto übernehmen?", ScreenAfter(output, "menu Übernehmen"));
+            Assert.Contains("TextView \"Verortung\"\n  TextView \"gesetzt\"", ScreenAfter(output, "dialog OK"));
             var photos = AppOnHost.LastScreen(output);
             Assert.Contains("(1 rows)", photos);
             Assert.Contains("0: Riss in Wand", photos);
             var shelf = File.ReadAllText(Path.Combine(server.Data, "projects", "demo", "shelf.json"));
             Assert.Contains("\"Text\": \"Riss in Wand\"", shelf);
             Assert.Contains("\"Mangel\"", shelf);
+            // The pin is the middle of the plan (160 x 120), pressed in the middle of the view.
+            var marking = System.Text.Json.Nodes.JsonNode.Parse(shelf)["AllItems"].AsArray().Single(i => (string)i["Text"] == "Riss in Wand")["Marking"];
+            Assert.Equal(("Grundriss EG.png", 80.0, 60.0), ((string)marking["FileName"], (double)marking["MarkingPosition"]["x"], (double)marking["MarkingPosition"]["y"]));
         }
     
         // Job 24: "Neu (mit vorh. Werten)" takes a new photo that keeps the description of the one before.
