@@ -278,9 +278,8 @@ namespace AndroidHost
             Device.RunOnMainSync(() => view = Find(Views(Root).ToList(), name));
             if (view == null)
                 return "no view " + name;
-            var downTime = Environment.TickCount64;
             void Send(MotionEventActions action, params Android.Graphics.PointF[] points) =>
-                Device.RunOnMainSync(() => view.DispatchTouchEvent(new MotionEvent(downTime, Environment.TickCount64, action, points)));
+                Device.RunOnMainSync(() => view.DispatchTouchEvent(new MotionEvent(Environment.TickCount64, action, points)));
             Android.Graphics.PointF At(float x, float y) => new Android.Graphics.PointF(x, y);
             var second = (MotionEventActions)(1 << (int)MotionEventActions.PointerIndexShift);
             switch (parts[0])

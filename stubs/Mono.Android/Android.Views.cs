@@ -849,23 +849,20 @@ namespace Android.Views
     }
 
     // A touch event as the screen delivers it to a view: its action, the position of each finger down (in the
-    // view's pixels, the first finger first) and the times of the gesture's first down and of this event
-    // (milliseconds of uptime).
+    // view's pixels, the first finger first) and its time (milliseconds of uptime).
     public sealed class MotionEvent : Java.Lang.Object
     {
         readonly PointF[] pointers;
 
-        internal MotionEvent(long downTime, long eventTime, MotionEventActions action, params PointF[] pointers)
+        internal MotionEvent(long eventTime, MotionEventActions action, params PointF[] pointers)
         {
-            DownTime = downTime;
             EventTime = eventTime;
             Action = action;
             this.pointers = pointers;
         }
 
-        public long DownTime { get; }
-        public long EventTime { get; }
-        public MotionEventActions Action { get; }
+        internal long EventTime { get; }
+        internal MotionEventActions Action { get; }
         public MotionEventActions ActionMasked => Action & MotionEventActions.Mask;
         public int ActionIndex => (int)(Action & MotionEventActions.PointerIndexMask) >> (int)MotionEventActions.PointerIndexShift;
         public int PointerCount => pointers.Length;

@@ -77,14 +77,17 @@ namespace TorbenoMobile.Tests
             Assert.Contains("9: Kurzbeschreibung / Putzschaden", edit);
         }
 
-        // Job 16: a mark set on a plan (long press, "Übernehmen") comes back to the snag without one, and the next
+        // Job 16: "Markierung anzeigen" of a snag opens the plan of its mark (in a files tab not opened before); a mark
+        // set on that plan (long press, "Übernehmen") for a snag without one comes back to that snag, and the next
         // sync brings it to the server at the pressed point of the plan.
         [Fact]
         public void MarkSetOnAPlanComesBackToTheSnagAndReachesTheServerOnSync()
         {
-            var output = AppOnHost.Run(project.NewDevice(), "tab Mängel", "row 0", "menu Markierung setzen", "row 1", "row 0", "row 0",
-                "longpress hatchingScaleView 240 400", "menu Übernehmen", "menu Markierung setzen", "dialog OK", "tab Sync", "tap Synchronisieren");
+            var output = AppOnHost.Run(project.NewDevice(), "tab Mängel", "row 1", "menu Markierung anzeigen", "tab Mängel", "back",
+                "row 0", "menu Markierung setzen", "longpress hatchingScaleView 240 400", "menu Übernehmen", "menu Markierung setzen", "dialog OK",
+                "tab Sync", "tap Synchronisieren");
 
+            Assert.Contains("== FileTreeContainerView \"Grundriss EG.png\"", After(output, "menu Markierung anzeigen"));
             Assert.Contains("== SnagListContainerView \"Mangel\"", After(output, "menu Übernehmen"));
             Assert.Contains("0: Nr. / 2", After(output, "menu Übernehmen"));
             Assert.Contains("Es ist bereits eine Markierung in diesem Mangel vorhanden.", After(output, "menu Markierung setzen", 1));

@@ -69,7 +69,8 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
                 CheckLastViewedFiles(FileTreeInfo);
                 var filelistvm = new FileTreeListViewModel(Context, Navigation, FileTreeInfo, HPI, TreeInfo, GetPickerViewModel, GetMemberPickerViewModel);
                 Navigation.Go(filelistvm);
-                JumpToPath(Navigation, Context);
+                // A jump or a mark to show set before the first opening is handled once the top list is shown.
+                ActualiseCurrent();
                 // The spinner is only closed on the success path; an exception before this leaves
                 // it open.
                 dserv.CloseWaitSpinner(pd);
