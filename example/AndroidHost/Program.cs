@@ -17,8 +17,8 @@
 //                       the main thread (a scan, a download) that outlasts the usual settling
 //   open <url>          the browser goes to the address: the app's activity whose intent filter takes
 //                       it gets a VIEW intent (the sign-in's redirect to the app)
-//   longpress <view> <x> <y>           a finger held down at the point (in the view's pixels) past the
-//                                      long-press timeout, then lifted
+//   longpress <view> <x> <y>           a finger held down at the point (in the view's pixels; a drawn view
+//                                      is as big as the window, 480 x 800) past the long-press timeout
 //   drag <view> <x1> <y1> <x2> <y2>    a finger moved from one point to the other (a stroke or a pan); it
 //                                      rests before it lifts, so it flings nothing
 //   pinch <view> <x> <y> <from> <to>   two fingers either side of the point, <from> pixels apart, moved

@@ -483,7 +483,8 @@ namespace Torbeno.Mobile.NorroTor.Views
                         if (_currentPath != null)
                         {
                             AddPointsToPath(_currentPath, vPoint);
-                            // The memento that removes it again goes into the history, so the stroke can be undone.
+                            // Restoring a removal inserts the path at the end; the memento that removes it again
+                            // goes into the history, so the stroke can be undone.
                             _history.Do(new RemoveDrawPathMemento(_drawPaths.Count, _currentPath).Restore(_drawPaths));
                             _currentPath = null;
                             Invalidate();
