@@ -122,23 +122,38 @@ namespace TorbenoMobile.Tests
             Assert.Contains("0: Dokumente / 1 Dateien\n", AppOnHost.LastScreen(output));
         }
 
-        // Job 20: a plan opens on its own screen, and "Im Original herunterladen" hands the original file to the phone's viewer.
+        // Job 20: a plan opens on its own screen; a rectangle drawn on it goes with "Versenden" into the section
+        // JPEG the mail chooser gets; "Im Original herunterladen" hands the original file to the phone's viewer.
         [Fact]
-        public void PlanOpenedAndDownloadedInTheOriginalGoesToThePhonesViewer()
+        public void PlanOpenedDrawnOnSentAndDownloadedInTheOriginal()
         {
             using var server = new AppOnHost.ProjectServerProcess();
             using var device = new Device();
 
-            var output = Run(server, device, "tab Dateien", "row 1", "row 1", "menu Im Original herunterladen", "dialog OK");
+            var output = Run(server, device, "tab Dateien", "row 1", "row 1", "menu Zeichnen", "menu Rechteck", "menu Blau", "menu Breit",
+                "drag hatchingScaleView 100 300 300 500", "menu Versenden", "menu Im Original herunterladen", "dialog OK");
 
             var plan = ScreenAfter(output, "row 1");
             Assert.Contains("== FileTreeContainerView \"Lageplan.pdf\"", plan);
             Assert.Contains("menu: Im Original herunterladen | Zeichnen | Versenden", plan);
+            var sent = ScreenAfter(output, "menu Versenden");
+            var mail = sent.Substring(sent.IndexOf("\nstarted: ") + 1).TrimEnd();
+            Assert.StartsWith("started: android.intent.action.CHOOSER android.intent.action.SEND image/jpeg TEXT=", mail);
+            Assert.EndsWith("STREAM=content://torbeno.mobile.norrotor.provider/attachments/Lageplan_App-Ausschnitt.jpg", mail);
+            // The section is the view (the stand-in phone's 480 x 800 window) with the rectangle's blue edges.
+            using (var section = SKBitmap.Decode(Path.Combine(device.Home, "sdcard", "Android", "data", "torbeno.mobile.norrotor", "files", "zaltenexAttachments", "Lageplan_App-Ausschnitt.jpg")))
+            {
+                Assert.Equal((480, 800), (section.Width, section.Height));
+                Assert.True(IsBlue(section.GetPixel(100, 400)) && IsBlue(section.GetPixel(200, 500)), "no blue edge");
+                Assert.False(IsBlue(section.GetPixel(200, 400)), "blue inside");
+            }
             var last = AppOnHost.LastScreen(output);
             Assert.DoesNotContain("dialog:", last);
             Assert.Contains("started: android.intent.action.VIEW", last);
             Assert.Contains("Lageplan.pdf", last.Split('\n').Single(l => l.StartsWith("started: ")));
         }
+
+        private static bool IsBlue(SKColor color) => color.Blue > 200 && color.Red < 60 && color.Green < 60;
 
         // Job 20: a file that is no picture (here a text file) is handed to the phone's viewer on opening.
         [Fact]
@@ -244,24 +259,31 @@ namespace TorbenoMobile.Tests
             Assert.DoesNotContain("Button \"Hinzufügen\"", photo);
         }
 
-        // Job 24: a photo taken with "Neu", described and tagged, reaches the server's shelf with the next sync.
+        // Job 24: a photo taken with "Neu", described, tagged and located on a plan ("Verortung setzen": long press,
+        // "Übernehmen"), reaches the server's shelf with its pin with the next sync.
         [Fact]
-        public void PhotoTakenDescribedAndTaggedIsUploadedWithTheNextSync()
+        public void PhotoTakenDescribedTaggedAndLocatedIsUploadedWithTheNextSync()
         {
             using var server = new AppOnHost.ProjectServerProcess();
             using var device = new Device();
             device.PutInCamera("foto.png", File.ReadAllBytes(Path.Combine(server.Data, "projects", "demo", "home.png")));
 
-            var output = Run(server, device, "tab Fotos", "menu Neu", "type Beschreibung Riss in Wand", "row 1", "back",
+            var output = Run(server, device, "tab Fotos", "menu Neu", "type Beschreibung Riss in Wand", "row 1",
+                "menu Verortung setzen", "row 1", "row 0", "row 0", "longpress hatchingScaleView 240 400", "menu Übernehmen", "dialog OK", "back",
                 "tab Sync", "tap Synchronisieren", "wait Synchronisierung erfolgreich", "tab Fotos");
 
             Assert.Contains("started: android.media.action.IMAGE_CAPTURE", ScreenAfter(output, "menu Neu"));
+            Assert.Contains("Markierung ins Foto übernehmen?", ScreenAfter(output, "menu Übernehmen"));
+            Assert.Contains("TextView \"Verortung\"\n  TextView \"gesetzt\"", ScreenAfter(output, "dialog OK"));
             var photos = AppOnHost.LastScreen(output);
             Assert.Contains("(1 rows)", photos);
             Assert.Contains("0: Riss in Wand", photos);
             var shelf = File.ReadAllText(Path.Combine(server.Data, "projects", "demo", "shelf.json"));
             Assert.Contains("\"Text\": \"Riss in Wand\"", shelf);
             Assert.Contains("\"Mangel\"", shelf);
+            // The pin is the middle of the plan (160 x 120), pressed in the middle of the view.
+            var marking = System.Text.Json.Nodes.JsonNode.Parse(shelf)["AllItems"].AsArray().Single(i => (string)i["Text"] == "Riss in Wand")["Marking"];
+            Assert.Equal(("Grundriss EG.png", 80.0, 60.0), ((string)marking["FileName"], (double)marking["MarkingPosition"]["x"], (double)marking["MarkingPosition"]["y"]));
         }
     
         // Job 24: "Neu (mit vorh. Werten)" takes a new photo that keeps the description of the one before.

@@ -86,6 +86,27 @@ namespace TorbenoMobile.Tests
             Assert.Contains("9: Kurzbeschreibung / Putzschaden", edit);
         }
 
+        // Job 16: "Markierung anzeigen" of a snag opens the plan of its mark (in a files tab not opened before); a mark
+        // set on that plan (long press, "Übernehmen") for a snag without one comes back to that snag, and the next
+        // sync brings it to the server at the pressed point of the plan.
+        [Fact]
+        public void MarkSetOnAPlanComesBackToTheSnagAndReachesTheServerOnSync()
+        {
+            var output = AppOnHost.Run(project.NewDevice(), "tab Mängel", "row 1", "menu Markierung anzeigen", "tab Mängel", "back",
+                "row 0", "menu Markierung setzen", "longpress hatchingScaleView 240 400", "menu Übernehmen", "menu Markierung setzen", "dialog OK",
+                "tab Sync", "tap Synchronisieren");
+
+            Assert.Contains("== FileTreeContainerView \"Grundriss EG.png\"", After(output, "menu Markierung anzeigen"));
+            Assert.Contains("== SnagListContainerView \"Mangel\"", After(output, "menu Übernehmen"));
+            Assert.Contains("0: Nr. / 2", After(output, "menu Übernehmen"));
+            Assert.Contains("Es ist bereits eine Markierung in diesem Mangel vorhanden.", After(output, "menu Markierung setzen", 1));
+            var tree = JsonNode.Parse(File.ReadAllText(Path.Combine(project.Server.Data, "projects", "demo", "trees", "psMaengel", "psMangel.json")));
+            var mark = tree["Marks"].AsArray().Single(m => (int)m["TreeId"] == 2);
+            // The plan (160 x 120) fills the 480 px wide view, centred in its height: view (240, 400) is its middle.
+            Assert.Equal((80.0, 60.0), ((double)mark["MarkingPosition"]["x"], (double)mark["MarkingPosition"]["y"]));
+            Assert.Equal("Grundriss EG.png", (string)mark["FileName"]);
+        }
+
         // Job 17.
         [Fact]
         public void DiscardingAllChangesDropsNewSnagsAndEditsAndKeepsTheServersSnags()
