@@ -314,7 +314,10 @@ namespace Torbeno.Mobile.Data
             {
                 s["Date007"] = null;
                 // A copy is made without photos: it would share the original's local image files.
-                foreach (var imageField in fields.Where(f => f.IType == Field.ITypeEnum.Image)) s[imageField.Intern] = null;
+                foreach (var imageField in fields.Where(f => f.IType == Field.ITypeEnum.Image))
+                {
+                    s[imageField.Intern] = null;
+                }
             }
             record.Values = s;
         }
