@@ -54,7 +54,10 @@ namespace AndroidHost
     public static class Program
     {
         static readonly Instrumentation Device = new Instrumentation();
-        static readonly Dictionary<int, string> IdNames = typeof(Torbeno.Mobile.Resource.Id)
+        static readonly Dictionary<int, string> IdNames = ConstantNames(typeof(Torbeno.Mobile.Resource.Id));
+
+        // The names of a Resource class's constants by their values (the first where one value has several).
+        static Dictionary<int, string> ConstantNames(Type constants) => constants
             .GetFields(BindingFlags.Public | BindingFlags.Static).GroupBy(f => (int)f.GetRawConstantValue())
             .ToDictionary(g => g.Key, g => g.First().Name);
 
@@ -232,14 +235,19 @@ namespace AndroidHost
             switch (verb)
             {
                 case "tap":
+                    View view;
                     var inRow = Regex.Match(rest, "^(.+) in row (\\d+)(?: (.+))?$");
-                    var rowOf = inRow.Success ? ListNamed(views, inRow.Groups[3].Success ? inRow.Groups[3].Value : null) : null;
-                    if (inRow.Success && (rowOf == null || int.Parse(inRow.Groups[2].Value) >= rowOf.Count))
-                        return "no row " + inRow.Groups[2].Value + (inRow.Groups[3].Success ? " " + inRow.Groups[3].Value : "");
                     if (inRow.Success)
+                    {
+                        var rowOf = ListNamed(views, inRow.Groups[3].Success ? inRow.Groups[3].Value : null);
+                        var rowAt = int.Parse(inRow.Groups[2].Value);
+                        if (rowOf == null || rowAt >= rowOf.Count)
+                            return "no row " + inRow.Groups[2].Value + (inRow.Groups[3].Success ? " " + inRow.Groups[3].Value : "");
                         rest = inRow.Groups[1].Value;
-                    var view = inRow.Success ? Find(Views(rowOf.RawAdapter.GetView(int.Parse(inRow.Groups[2].Value), null, rowOf)).ToList(), rest)
-                        : Find(views, rest) ?? RowViews(views).Select(r => Find(r, rest)).FirstOrDefault(v => v != null);
+                        view = Find(Views(rowOf.RawAdapter.GetView(rowAt, null, rowOf)).ToList(), rest);
+                    }
+                    else
+                        view = Find(views, rest) ?? RowViews(views).Select(r => Find(r, rest)).FirstOrDefault(v => v != null);
                     if (view == null)
                         return "no view " + rest;
                     if (!view.Enabled)
@@ -381,7 +389,9 @@ namespace AndroidHost
                 var source = alert.Source;
                 var items = source?.Items ?? source?.ItemsFormatted?.Select(i => i.ToString()).ToArray();
                 // An item is named by its text, or by its text without the blanks it is padded with.
-                var index = items == null ? -1 : Array.IndexOf(items, text) >= 0 ? Array.IndexOf(items, text) : Array.FindIndex(items, i => i?.Trim() == text);
+                var index = items == null ? -1 : Array.IndexOf(items, text);
+                if (index < 0 && items != null)
+                    index = Array.FindIndex(items, i => i?.Trim() == text);
                 if (index >= 0)
                 {
                     if (source.MultiChoiceHandler != null)
@@ -600,9 +610,7 @@ namespace AndroidHost
             ? " background " + Picture(picture.Bitmap)
             : view.BackgroundResource != 0 ? " background drawable/" + DrawableNames.GetValueOrDefault(view.BackgroundResource, view.BackgroundResource.ToString()) : "";
 
-        static readonly Dictionary<int, string> DrawableNames = typeof(Torbeno.Mobile.Resource.Drawable)
-            .GetFields(BindingFlags.Public | BindingFlags.Static).GroupBy(f => (int)f.GetRawConstantValue())
-            .ToDictionary(g => g.Key, g => g.First().Name);
+        static readonly Dictionary<int, string> DrawableNames = ConstantNames(typeof(Torbeno.Mobile.Resource.Drawable));
 
         static string Colour(Android.Graphics.Color colour) => "#" + colour.R.ToString("X2") + colour.G.ToString("X2") + colour.B.ToString("X2");
 

@@ -144,8 +144,7 @@ namespace Android.Webkit
         {
             if (url.TrimStart().StartsWith("javascript:", StringComparison.OrdinalIgnoreCase))
             {
-                Scripts.Add(url.TrimStart().Substring("javascript:".Length));
-                Run(url.TrimStart().Substring("javascript:".Length), null);
+                EvaluateJavascript(url.TrimStart().Substring("javascript:".Length), null);
                 return;
             }
             Load(url, null, null);
