@@ -7,12 +7,13 @@
 //                       it); also one in a list row
 //   tap <view> in row <n> [<list>]  click the view in row n of the list (the first, or named as in row)
 //   type <view> <text>  put text into a field (named also by the label before it, of one word or more; a
-//                       dialog's first), also one in a list row
+//                       dialog's first), also one in a list row; type <view> <text> in row <n> [<list>]: in row n
 //   set <view> <value>  turn a number picker's wheel to the value (a number or a shown value), or a date
 //                       picker (a dialog's first) to the date (dd.MM.yyyy): the app hears of it as on Android
 //   tab <title>         choose a tab of the tab screen
 //   menu <title>        choose an options-menu item (not one the app disabled: "(disabled)" on the menu line)
-//   row <n> [<list>]    choose row n (from 0) of a list or spinner, named by id or type (in a row with a check box: toggle it)
+//   row <n> [<list>]    choose row n (from 0) of a list or spinner, named by id or type (in a row with a check box: toggle it),
+//                       or as one in a row of another list: <list> in row <m> [<list>]
 //   check <n> [<list>]  the same as row: taps the check box of a row that has one
 //   sdcard out          take the SD card out of the phone while the app runs (device/settings.json "SdCard")
 //   link <url>          tap the link to the address in the page a web view shows
@@ -33,8 +34,8 @@
 // After each screen it prints the intents the app started since the last command that no activity of
 // the app takes (camera, gallery, browser, mail, dial, viewers; see Android.App.Device), one
 // "started: <action> <data>" line each (a chooser adds its target). A picture shows as its size and the
-// file it came from (below the device folder), a spinner with its chosen item, the action bar and the tab
-// bar with the colours the app gave them.
+// file it came from (below the device folder), a spinner with its chosen item (a list or spinner in a list's
+// row also with its rows), the action bar and the tab bar with the colours the app gave them.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -236,15 +237,13 @@ namespace AndroidHost
             {
                 case "tap":
                     View view;
-                    var inRow = Regex.Match(rest, "^(.+) in row (\\d+)(?: (.+))?$");
-                    if (inRow.Success)
+                    var inRow = InRow(views, rest);
+                    if (inRow.Name != null)
                     {
-                        var rowOf = ListNamed(views, inRow.Groups[3].Success ? inRow.Groups[3].Value : null);
-                        var rowAt = int.Parse(inRow.Groups[2].Value);
-                        if (rowOf == null || rowAt >= rowOf.Count)
-                            return "no row " + inRow.Groups[2].Value + (inRow.Groups[3].Success ? " " + inRow.Groups[3].Value : "");
-                        rest = inRow.Groups[1].Value;
-                        view = Find(Views(rowOf.RawAdapter.GetView(rowAt, null, rowOf)).ToList(), rest);
+                        if (inRow.Row == null)
+                            return "no row " + inRow.Of;
+                        rest = inRow.Name;
+                        view = Find(inRow.Row, rest);
                     }
                     else
                         view = Find(views, rest) ?? RowViews(views).Select(r => Find(r, rest)).FirstOrDefault(v => v != null);
@@ -258,8 +257,11 @@ namespace AndroidHost
                             return null;
                     return view is CompoundButton ? null : "nothing handles a tap on " + rest;
                 case "type":
-                    var (field, typed) = Named(rest, name => FindField(views, name));
-                    if (field == null)
+                    var typeInRow = InRow(views, rest);
+                    if (typeInRow.Name != null && typeInRow.Row == null)
+                        return "no row " + typeInRow.Of;
+                    var (field, typed) = Named(typeInRow.Name ?? rest, name => FindField(typeInRow.Row ?? views, name));
+                    if (field == null && typeInRow.Name == null)
                     {
                         var rows = RowViews(views).ToList();
                         (field, typed) = Named(rest, name => rows.Select(r => FindField(r, name)).FirstOrDefault(f => f != null));
@@ -289,8 +291,9 @@ namespace AndroidHost
                     wheel.Turn(turned);
                     return null;
                 case "link":
-                    // The user taps a link of the page the web view shows: its client may take it, else the view loads it.
-                    var web = views.OfType<WebView>().LastOrDefault(w => w.Html != null && w.Html.Contains("href=\"" + rest + "\""));
+                    // The user taps a link of the page the web view shows (its address as the document decodes it): its
+                    // client may take it, else the view loads it.
+                    var web = views.OfType<WebView>().LastOrDefault(w => w.Page != null && w.Page.Links.Any(a => a.GetAttribute("href") == rest));
                     if (web == null)
                         return "no link " + rest;
                     if (web.Client?.ShouldOverrideUrlLoading(web, rest) != true)
@@ -485,9 +488,29 @@ namespace AndroidHost
                 .ElementAtOrDefault(typeAt.Groups[2].Success ? int.Parse(typeAt.Groups[2].Value) : 0) : null;
         }
 
-        // A list named by id, type, or type and index; no name: the first.
-        static AdapterView ListNamed(List<View> views, string name) => name == null ? views.OfType<AdapterView>().FirstOrDefault()
-            : views.OfType<AdapterView>().FirstOrDefault(a => IdName(a) == name || a.GetType().Name == name) ?? OfTypeAt(views, name) as AdapterView;
+        // A list named by id, type, or type and index, or as one in a row of another list: "<list> in row <n> [<list>]";
+        // no name: the first.
+        static AdapterView ListNamed(List<View> views, string name)
+        {
+            var inRow = name == null ? default : InRow(views, name);
+            if (inRow.Name != null)
+                return inRow.Row == null ? null : ListNamed(inRow.Row, inRow.Name);
+            return name == null ? views.OfType<AdapterView>().FirstOrDefault()
+                : views.OfType<AdapterView>().FirstOrDefault(a => IdName(a) == name || a.GetType().Name == name) ?? OfTypeAt(views, name) as AdapterView;
+        }
+
+        // "<name> in row <n> [<list>]": the name, and the views of row n of the list (named as in ListNamed, the first
+        // when none is named; null when it has no such row) with the row's words; no name when the words name no row.
+        static (string Name, List<View> Row, string Of) InRow(List<View> views, string words)
+        {
+            var inRow = Regex.Match(words, "^(.+?) in row (\\d+)(?: (.+))?$");
+            if (!inRow.Success)
+                return (null, null, null);
+            var list = ListNamed(views, inRow.Groups[3].Success ? inRow.Groups[3].Value : null);
+            var at = int.Parse(inRow.Groups[2].Value);
+            var of = words.Substring(inRow.Groups[2].Index);
+            return (inRow.Groups[1].Value, list == null || at >= list.Count ? null : Views(list.RawAdapter.GetView(at, null, list)).ToList(), of);
+        }
 
         // The views of each row of the lists (and of lists in rows), for a view or field not on the screen
         // itself (rows are made on demand).
@@ -549,9 +572,7 @@ namespace AndroidHost
             {
                 case AdapterView list:
                     // A spinner shows its chosen item.
-                    var chosen = list is Spinner && list.SelectedItemPosition >= 0 && list.SelectedItemPosition < list.Count
-                        ? " \"" + RowText(list, list.SelectedItemPosition) + "\"" : "";
-                    text.AppendLine(indent + label + chosen + " (" + list.Count + " rows)");
+                    text.AppendLine(indent + label + Chosen(list) + " (" + list.Count + " rows)");
                     for (int i = 0; i < list.Count; i++)
                         text.AppendLine(indent + "  " + i + ": " + RowText(list, i));
                     break;
@@ -592,14 +613,20 @@ namespace AndroidHost
             }
         }
 
-        // The texts of a list's row, then its pictures.
+        // The texts of a list's row (a list or spinner in it as its type, a spinner's chosen item and its rows:
+        // MvxSpinner "b" [0: a | 1: b]), then its pictures.
         static string RowText(AdapterView list, int i)
         {
-            var row = list.RawAdapter.GetView(i, null, list);
-            var texts = Views(row).OfType<TextView>().Select(t => t is CompoundButton c ? (c.Checked ? "[x] " : "[ ] ") + t.Text : t.Text)
-                .Concat(Views(row).OfType<ImageView>().Where(v => v.ImageBitmap != null).Select(v => "picture " + Picture(v.ImageBitmap))).Where(t => !string.IsNullOrEmpty(t));
+            var row = Views(list.RawAdapter.GetView(i, null, list)).ToList();
+            var texts = row.Select(v => v is CompoundButton c ? (c.Checked ? "[x] " : "[ ] ") + c.Text : v is TextView t ? t.Text
+                    : v is AdapterView inner ? inner.GetType().Name + Chosen(inner) + " [" + string.Join(" | ", Enumerable.Range(0, inner.Count).Select(n => n + ": " + RowText(inner, n))) + "]" : null)
+                .Concat(row.OfType<ImageView>().Where(v => v.ImageBitmap != null).Select(v => "picture " + Picture(v.ImageBitmap))).Where(t => !string.IsNullOrEmpty(t));
             return string.Join(" / ", texts);
         }
+
+        // A spinner's chosen item, "" for none or another list.
+        static string Chosen(AdapterView list) => list is Spinner && list.SelectedItemPosition >= 0 && list.SelectedItemPosition < list.Count
+            ? " \"" + RowText(list, list.SelectedItemPosition) + "\"" : "";
 
         // A picture's size and the file it came from, below the device folder.
         static string Picture(Android.Graphics.Bitmap bitmap) => bitmap.Width + "x" + bitmap.Height

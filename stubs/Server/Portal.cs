@@ -73,6 +73,8 @@ namespace Torbeno.Server
                             projectName = Path.GetFileName(dir);
                         }
                     }
+                    // Each login post leaves a line in the data folder's portal.log: time, room, user and outcome.
+                    File.AppendAllText(Path.Combine(data.Root, "portal.log"), DateTime.UtcNow.ToString("O") + " " + project + " " + user + ": " + (login == null ? Auth.WrongLogin : "angemeldet") + Environment.NewLine);
                     if (login != null)
                     {
                         Write(ctx, login, projectName);
@@ -86,7 +88,8 @@ namespace Torbeno.Server
             {
                 data.Lock.Release();
             }
-            await HtmlAsync(ctx, "Anmeldung", "<form method=\"post\" action=\"login.aspx\">"
+            // As a WebForms page, the form posts back to the page's own address, query included.
+            await HtmlAsync(ctx, "Anmeldung", "<form method=\"post\" action=\"" + WebUtility.HtmlEncode("login.aspx" + ctx.Request.QueryString) + "\">"
                 + (error == null ? "" : "<p id=\"LabelError\">" + WebUtility.HtmlEncode(error) + "</p>")
                 + "<label>Projektraum <input id=\"TextBoxProject\" name=\"TextBoxProject\"/></label>"
                 + "<label>Benutzer <input id=\"TextBoxUser\" name=\"TextBoxUser\"/></label>"

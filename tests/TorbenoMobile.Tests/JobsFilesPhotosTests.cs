@@ -281,9 +281,9 @@ namespace TorbenoMobile.Tests
             var shelf = File.ReadAllText(Path.Combine(server.Data, "projects", "demo", "shelf.json"));
             Assert.Contains("\"Text\": \"Riss in Wand\"", shelf);
             Assert.Contains("\"Mangel\"", shelf);
-            // The pin is the middle of the plan (160 x 120), pressed in the middle of the view.
+            // The pin is the middle of the plan (640 x 480), pressed in the middle of the view.
             var marking = System.Text.Json.Nodes.JsonNode.Parse(shelf)["AllItems"].AsArray().Single(i => (string)i["Text"] == "Riss in Wand")["Marking"];
-            Assert.Equal(("Grundriss EG.png", 80.0, 60.0), ((string)marking["FileName"], (double)marking["MarkingPosition"]["x"], (double)marking["MarkingPosition"]["y"]));
+            Assert.Equal(("Grundriss EG.png", 320.0, 240.0), ((string)marking["FileName"], (double)marking["MarkingPosition"]["x"], (double)marking["MarkingPosition"]["y"]));
         }
     
         // Job 24: "Neu (mit vorh. Werten)" takes a new photo that keeps the description of the one before.

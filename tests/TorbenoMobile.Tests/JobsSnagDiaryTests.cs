@@ -86,24 +86,27 @@ namespace TorbenoMobile.Tests
             Assert.Contains("9: Kurzbeschreibung / Putzschaden", edit);
         }
 
-        // Job 16: "Markierung anzeigen" of a snag opens the plan of its mark (in a files tab not opened before); a mark
-        // set on that plan (long press, "Übernehmen") for a snag without one comes back to that snag, and the next
-        // sync brings it to the server at the pressed point of the plan.
+        // Job 16: "Markierung anzeigen" of a snag opens the plan of its mark (in a files tab not opened before) zoomed in
+        // to the mark, where a long press a few pixels beside the mark opens its snag; a mark set on that plan (long
+        // press, "Übernehmen") for a snag without one comes back to that snag, and the next sync brings it to the
+        // server at the pressed point of the plan.
         [Fact]
         public void MarkSetOnAPlanComesBackToTheSnagAndReachesTheServerOnSync()
         {
-            var output = AppOnHost.Run(project.NewDevice(), "tab Mängel", "row 1", "menu Markierung anzeigen", "tab Mängel", "back",
-                "row 0", "menu Markierung setzen", "longpress hatchingScaleView 240 400", "menu Übernehmen", "menu Markierung setzen", "dialog OK",
+            var output = AppOnHost.Run(project.NewDevice(), "tab Mängel", "row 1", "menu Markierung anzeigen", "longpress hatchingScaleView 243 397", "back",
+                "row 0", "menu Markierung setzen", "longpress hatchingScaleView 240 700", "menu Übernehmen", "menu Markierung setzen", "dialog OK",
                 "tab Sync", "tap Synchronisieren");
 
             Assert.Contains("== FileTreeContainerView \"Grundriss EG.png\"", After(output, "menu Markierung anzeigen"));
+            Assert.Contains("0: Nr. / 1", After(output, "longpress hatchingScaleView 243 397"));
             Assert.Contains("== SnagListContainerView \"Mangel\"", After(output, "menu Übernehmen"));
             Assert.Contains("0: Nr. / 2", After(output, "menu Übernehmen"));
             Assert.Contains("Es ist bereits eine Markierung in diesem Mangel vorhanden.", After(output, "menu Markierung setzen", 1));
             var tree = JsonNode.Parse(File.ReadAllText(Path.Combine(project.Server.Data, "projects", "demo", "trees", "psMaengel", "psMangel.json")));
             var mark = tree["Marks"].AsArray().Single(m => (int)m["TreeId"] == 2);
-            // The plan (160 x 120) fills the 480 px wide view, centred in its height: view (240, 400) is its middle.
-            Assert.Equal((80.0, 60.0), ((double)mark["MarkingPosition"]["x"], (double)mark["MarkingPosition"]["y"]));
+            // The plan (640 x 480) still shows snag 1's mark (160, 240) at scale 2 in the middle of the view: view (240, 700)
+            // is 150 plan pixels below it (the whole plan would fill only the view's middle, from 220 to 580).
+            Assert.Equal((160.0, 390.0), ((double)mark["MarkingPosition"]["x"], (double)mark["MarkingPosition"]["y"]));
             Assert.Equal("Grundriss EG.png", (string)mark["FileName"]);
         }
 
@@ -123,8 +126,9 @@ namespace TorbenoMobile.Tests
         }
 
         // Jobs 25 and 26: a new entry is listed under its day, the filter by type shows only the
-        // other type, and the entry can be deleted again; a copy of an entry given a photo is made
-        // without it, and both reach the server on the next sync.
+        // other type, and the entry can be deleted again; a copy of an entry given a photo and a
+        // company ("Firma") is made without the photo, and both reach the server on the next sync;
+        // the entry's empty "Behinderung von" stays empty when its date picker is cancelled.
         [Fact]
         public void NewDiaryEntryIsListedUnderItsDayFilteredByTypeAndDeleted()
         {
@@ -135,7 +139,8 @@ namespace TorbenoMobile.Tests
             var output = AppOnHost.Run(home, "tab Bautagebuch", "menu Neuer Eintrag...", "dialog Behinderung",
                 "type Behinderungsgrund Kran defekt", "back", "menu Filter...", "row 0", "dialog Tagesbericht", "dialog OK", "back",
                 "menu Filter...", "menu Zurücksetzen", "back", "row 1", "menu Löschen...", "dialog OK",
-                "row 1", "tap Kein Bild", "menu Duplizieren...", "dialog OK", "back", "tab Sync", "tap Synchronisieren");
+                "row 1", "row 1 MvxSpinner in row 5", "tap Datum wählen in row 11", "dialog Abbrechen", "tap Kein Bild", "menu Duplizieren...", "dialog OK", "back",
+                "tab Sync", "tap Synchronisieren");
 
             var listed = Rows(After(output, "back"));
             Assert.Equal(4, listed.Length);
@@ -143,12 +148,16 @@ namespace TorbenoMobile.Tests
             Assert.StartsWith("Neu / Behinderung / DN / " + today.Substring(0, 5), listed[1]);
             Assert.Equal(new[] { "01.12.2026 / KW 49 / Kopieren", "1 / Tagesbericht / DN / 01.12" }, Rows(After(output, "back", 1)));
             Assert.Equal(4, Rows(After(output, "back", 2)).Length);
+            Assert.Contains("5: Firma / MvxSpinner \"Muster Bau GmbH\"", After(output, "row 1 MvxSpinner in row 5"));
+            Assert.Contains("11: Behinderung von\n", After(output, "dialog Abbrechen"));
             Assert.Equal(new[] { "01.12.2026 / KW 49 / Kopieren", "1 / Tagesbericht / DN / 01.12" }, Rows(After(output, "dialog OK", 1)));
             Assert.Contains("Synchronisierung erfolgreich abgeschlossen", AppOnHost.LastScreen(output));
             var items = JsonNode.Parse(File.ReadAllText(Path.Combine(project.Server.Data, "projects", "demo", "trees", "psBauTagV2b", "psBaTaItem.json")))["Items"].AsArray()
                 .Where(i => (string)i["Values"]["Char015"] == "Innenputz EG begonnen").ToList();
             Assert.Equal(2, items.Count);
-            Assert.True(File.Exists(Path.Combine(project.Server.Data, "projects", "demo", "pictures", (string)items.Single(i => (int)i["TreeId"] == 1)["Values"]["Int003"] + ".jpg")));
+            var entry = items.Single(i => (int)i["TreeId"] == 1)["Values"];
+            Assert.True(File.Exists(Path.Combine(project.Server.Data, "projects", "demo", "pictures", (string)entry["Int003"] + ".jpg")));
+            Assert.Equal(("1", null), ((string)entry["Int002"], (string)entry["Date002"]));
             Assert.True(string.IsNullOrEmpty((string)items.Single(i => (int)i["TreeId"] != 1)["Values"]["Int003"]));
         }
 
@@ -166,18 +175,23 @@ namespace TorbenoMobile.Tests
             Assert.Equal(new[] { "03.12.2026 / KW 49 / Kopieren", "Neu / Tagesbericht / DN / 03.12 / !", "01.12.2026 / KW 49 / Kopieren", "1 / Tagesbericht / DN / 01.12" }, rows);
         }
 
-        // Job 27: a full day gets the preset number of entries of each type (1 and 3 for the first two).
+        // Job 27: a full day gets the number of entries of each type set in its rows (preset 1 and 3 for the
+        // first two; 2 typed into the second), and the next sync brings them to the server.
         [Fact]
         public void FullDayAddsTheSetNumberOfEntriesOfEachTypeToToday()
         {
             var today = DateTime.UtcNow.ToString("dd.MM.yyyy");
-            var output = AppOnHost.Run(project.NewDevice(), "tab Bautagebuch", "menu Neuer Eintrag...", "dialog Kompletten Tag hinzufügen", "tap Einfügen");
+            var output = AppOnHost.Run(project.NewDevice(), "tab Bautagebuch", "menu Neuer Eintrag...", "dialog Kompletten Tag hinzufügen",
+                "type EditText 2 in row 1", "tap Einfügen", "tab Sync", "tap Synchronisieren");
 
-            var rows = Rows(AppOnHost.LastScreen(output));
+            Assert.Equal(new[] { "1 / Tagesbericht / DN", "3 / Behinderung / DN" }, Rows(After(output, "dialog Kompletten Tag hinzufügen")));
+            var rows = Rows(After(output, "tap Einfügen"));
             Assert.StartsWith(today + " / KW ", rows[0]);
             var added = rows.Skip(1).TakeWhile(r => r.StartsWith("Neu / ")).Select(Head).ToList();
-            Assert.Equal(new[] { "Neu / Behinderung", "Neu / Behinderung", "Neu / Behinderung", "Neu / Tagesbericht" }, added);
-            Assert.Equal(7, rows.Length);
+            Assert.Equal(new[] { "Neu / Behinderung", "Neu / Behinderung", "Neu / Tagesbericht" }, added);
+            Assert.Equal(6, rows.Length);
+            var items = JsonNode.Parse(File.ReadAllText(Path.Combine(project.Server.Data, "projects", "demo", "trees", "psBauTagV2b", "psBaTaItem.json")))["Items"].AsArray();
+            Assert.Equal(2, items.Count(i => (string)i["Values"]["Date001"] == DateTime.UtcNow.ToString("yyyyMMdd") && (string)i["Values"]["Char001"] == "2"));
         }
 
         // What the host printed after the n-th (from 0) run of the command.

@@ -199,7 +199,7 @@ namespace TorbenoMobile.Tests
     public class WebPortalJobsTests
     {
         [Fact]
-        public void WebPortalOpensTheServersLoginPageAndSignsInWithTheRoomsLoginQuotesEscaped()
+        public void WebPortalOpensTheServersLoginPageAndSignsInWithTheRoomsLoginQuotesEscapedAndSendsAWrongOneOnce()
         {
             using var server = new AppOnHost.ProjectServerProcess();
             using var device = new JobsDevice();
@@ -212,6 +212,13 @@ namespace TorbenoMobile.Tests
             var portal = AppOnHost.LastScreen(output);
             Assert.Contains("WebView#webView1 Demo-Projekt Neubau Nord", portal);
             Assert.Contains("Angemeldet als demo.", portal);
+
+            // The server's password changed: the stored one is sent once and the page shows the portal's error.
+            var members = Path.Combine(server.Data, "projects", "demo", "users.json");
+            File.WriteAllText(members, File.ReadAllText(members).Replace("geh'eim", "anders"));
+            Assert.Contains("WebView#webView1 Login und/oder Passwort sind nicht korrekt.", AppOnHost.LastScreen(AppOnHost.Run(device.Home, "tab Zaltenex")));
+            Assert.Equal(new[] { "demo demo: angemeldet", "demo demo: Login und/oder Passwort sind nicht korrekt." },
+                File.ReadAllLines(Path.Combine(server.Data, "portal.log")).Select(line => line.Substring(line.IndexOf(' ') + 1)));
         }
 
         [Fact]

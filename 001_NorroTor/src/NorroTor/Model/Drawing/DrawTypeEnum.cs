@@ -16,11 +16,11 @@ namespace NorroTor.Model.Drawing
         CheckMark,
         Cross,
         ShowMarks,
-        MarkingPoint,
         // SubsamplingScaleImageView names three tools differently from the view model that sets
-        // them ("Stift", "Punkt", "Häkchen").
+        // them ("Stift", "Punkt", "Häkchen"), and the view model the marks' showing MarkingPoint.
         Freehand = Pen,
         Circle = Point,
-        Check = CheckMark
+        Check = CheckMark,
+        MarkingPoint = ShowMarks
     }
 }

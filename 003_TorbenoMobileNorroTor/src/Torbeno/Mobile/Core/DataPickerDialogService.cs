@@ -15,8 +15,8 @@ namespace Torbeno.Mobile.Core
     {
         /// <summary>
         /// The picker opens on Date, or on today when Date is null. A chosen date completes the
-        /// task; cancelling the picker completes it with the date it opened on; ct cancels the
-        /// task and closes the picker.
+        /// task; cancelling the picker completes it with Date, or leaves it unfinished when Date is
+        /// null, so an empty date stays empty; ct cancels the task and closes the picker.
         /// </summary>
         public Task<DateTime> ShowAsync(DateTime? Date, Context context = null, CancellationToken ct = default(CancellationToken))
         {
@@ -26,7 +26,11 @@ namespace Torbeno.Mobile.Core
             var dialog = new DatePickerDialog(context ?? TopActivity,
                 (s, e) => tcs.TrySetResult(e.Date),
                 start.Year, start.Month - 1, start.Day);
-            dialog.CancelEvent += (s, e) => tcs.TrySetResult(start);
+            dialog.CancelEvent += (s, e) =>
+            {
+                if (Date != null)
+                    tcs.TrySetResult(Date.Value);
+            };
 
             ct.Register(() =>
             {
