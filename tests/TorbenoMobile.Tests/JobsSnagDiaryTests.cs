@@ -180,7 +180,8 @@ namespace TorbenoMobile.Tests
         [Fact]
         public void FullDayAddsTheSetNumberOfEntriesOfEachTypeToToday()
         {
-            var today = DateTime.UtcNow.ToString("dd.MM.yyyy");
+            var now = DateTime.UtcNow;
+            var today = now.ToString("dd.MM.yyyy");
             var output = AppOnHost.Run(project.NewDevice(), "tab Bautagebuch", "menu Neuer Eintrag...", "dialog Kompletten Tag hinzufügen",
                 "type EditText 2 in row 1", "tap Einfügen", "tab Sync", "tap Synchronisieren");
 
@@ -191,7 +192,7 @@ namespace TorbenoMobile.Tests
             Assert.Equal(new[] { "Neu / Behinderung", "Neu / Behinderung", "Neu / Tagesbericht" }, added);
             Assert.Equal(6, rows.Length);
             var items = JsonNode.Parse(File.ReadAllText(Path.Combine(project.Server.Data, "projects", "demo", "trees", "psBauTagV2b", "psBaTaItem.json")))["Items"].AsArray();
-            Assert.Equal(2, items.Count(i => (string)i["Values"]["Date001"] == DateTime.UtcNow.ToString("yyyyMMdd") && (string)i["Values"]["Char001"] == "2"));
+            Assert.Equal(2, items.Count(i => (string)i["Values"]["Date001"] == now.ToString("yyyyMMdd") && (string)i["Values"]["Char001"] == "2"));
         }
 
         // What the host printed after the n-th (from 0) run of the command.

@@ -22,11 +22,11 @@ namespace TorbenoMobile.Tests
             "type Server " + serverUrl, "type Projekt demo", "type User demo", "type Password demo", "tap Speichern",
         }.Concat(activate ? new[] { "tap Als aktiv setzen" } : new[] { "back" }).ToArray();
 
-        // The server's member demo gets another password.
-        public static void ChangePassword(AppOnHost.ProjectServerProcess server, string password)
+        // The server's member demo gets another password in place of the one it has (the sample's "demo").
+        public static void ChangePassword(AppOnHost.ProjectServerProcess server, string password, string from = "demo")
         {
             var members = Path.Combine(server.Data, "projects", "demo", "users.json");
-            File.WriteAllText(members, File.ReadAllText(members).Replace("\"Login\": \"demo\", \"Password\": \"demo\"", "\"Login\": \"demo\", \"Password\": \"" + password + "\""));
+            File.WriteAllText(members, File.ReadAllText(members).Replace("\"Login\": \"demo\", \"Password\": \"" + from + "\"", "\"Login\": \"demo\", \"Password\": \"" + password + "\""));
         }
 
         // The names of the files the server received in its upload sessions.
@@ -214,8 +214,7 @@ namespace TorbenoMobile.Tests
             Assert.Contains("Angemeldet als demo.", portal);
 
             // The server's password changed: the stored one is sent once and the page shows the portal's error.
-            var members = Path.Combine(server.Data, "projects", "demo", "users.json");
-            File.WriteAllText(members, File.ReadAllText(members).Replace("geh'eim", "anders"));
+            JobsDevice.ChangePassword(server, "anders", "geh'eim");
             Assert.Contains("WebView#webView1 Login und/oder Passwort sind nicht korrekt.", AppOnHost.LastScreen(AppOnHost.Run(device.Home, "tab Zaltenex")));
             Assert.Equal(new[] { "demo demo: angemeldet", "demo demo: Login und/oder Passwort sind nicht korrekt." },
                 File.ReadAllLines(Path.Combine(server.Data, "portal.log")).Select(line => line.Substring(line.IndexOf(' ') + 1)));
