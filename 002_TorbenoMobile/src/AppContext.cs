@@ -381,6 +381,10 @@ namespace Torbeno.Mobile
                                     errorMessage = fa.ErrorMessage;
                                 }
                             }
+                            else
+                            {
+                                errorMessage = ex.Message;
+                            }
                         }
                         else
                         {
