@@ -165,6 +165,7 @@ namespace Torbeno.Mobile.Data
                 var info = await this.source.GetTreeInfo();
                 if (info is not null && info.Items is not null)
                 {
+                    await this.GetCurrentRecordsInternal();
                     await this.ResetSnagInternalAsync(info, snag);
                 }
             }
@@ -204,6 +205,7 @@ namespace Torbeno.Mobile.Data
         {
             // Matching is by reference, not by value, and SingleOrDefault throws if the same
             // instance is in the list twice.
+            await this.GetCurrentRecordsInternal();
             var pos = this.current.SingleOrDefault(s => s == snag.Record);
             var rec = snag.Record;
             if (pos == null)
