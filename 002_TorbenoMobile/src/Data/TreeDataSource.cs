@@ -258,13 +258,14 @@ namespace Torbeno.Mobile.Data
         /// <summary>
         /// Recovery is recursive. When the main file is missing, the backup at position `level` (0
         /// = newest) is copied into its place. An unreadable main file is renamed with
-        /// "_unreadable" and the next older backup is tried. At most six copies are tried (levels 0
+        /// "_unreadable" and the next older backup is tried. At most six backups are tried (levels 0
         /// to 5).
         /// </summary>
         private async Task<T> ReadInternalAsync<T>(string relativePath, Func<T, Task<bool>> isValidFuncAsync, int level)
             where T : class
         {
             string relativeDirectoryPath = System.IO.Path.GetDirectoryName(relativePath);
+            var restored = false;
             if (!(await Source.Space.Exists2Async(relativePath)))
             {
                 // Taken so that a restore does not run at the same time as a trim that is moving
@@ -278,6 +279,7 @@ namespace Torbeno.Mobile.Data
                     {
                         var fn = System.IO.Path.Combine(relativeDirectoryPath, lastArtifact.FileName);
                         await Source.Space.CopyFileAsync(fn, relativePath, true);
+                        restored = true;
                     }
                 }
             }
@@ -310,7 +312,7 @@ namespace Torbeno.Mobile.Data
                     }
                     else
                     {
-                        result = await ReadInternalAsync(relativePath, isValidFuncAsync, level + 1);
+                        result = await ReadInternalAsync(relativePath, isValidFuncAsync, restored ? level + 1 : level);
                     }
                 }
             }
@@ -356,7 +358,7 @@ namespace Torbeno.Mobile.Data
                     {
                         fi.Delete();
                     }
-                    var files = folderInfo.GetFiles(zipFileFName + "_*.bak").ToList();
+                    var files = folderInfo.GetFiles(fName + "__*_bak").ToList();
                     if (files.Count > 0)
                     {
                         using (var zipArchive = ZipFile.Open(zipFilePathInner, ZipArchiveMode.Create))
