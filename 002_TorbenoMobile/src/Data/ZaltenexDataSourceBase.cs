@@ -562,9 +562,9 @@ namespace Torbeno.Mobile.Data {
 				var reln = @"db\main.sqlite";
 				var path = Space.GetLocalPath(reln);
 				IDatabase db;
-				// The opened database is never added to dbs here, so every call takes this branch
-				// again and reopens and migrates the file.
-				if (!dbs.TryGetValue(path, out db)) {
+				// Only the first call for a path takes this branch; later calls reuse the cached
+				// handle from dbs until the file is gone (a reset or removal of the space).
+				if (!dbs.TryGetValue(path, out db) || !await Space.ExistsAsync(reln).ConfigureAwait(false)) {
 					bool fresh;
 					// A missing file is first created empty, and only a new file gets
 					// InitializeAsync. Migrations run on every first open.
@@ -581,6 +581,7 @@ namespace Torbeno.Mobile.Data {
 						await dbm.InitializeAsync(db);
 					}
 					await dbm.RunAnyMigrationsAsync(db);
+					dbs[path] = db;
 				}
 				return db;
 			}
