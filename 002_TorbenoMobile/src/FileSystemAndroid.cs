@@ -909,8 +909,8 @@ namespace Torbeno.Mobile
 					{
 						using (var attribute = new Android.Media.ExifInterface(file.FullName))
 						{
-							string latAsStr = ToDMS2(loc.Latitude);
-							string lonAsStr = ToDMS2(loc.Longitude);
+							string latAsStr = ToDMS2(Math.Abs(loc.Latitude));
+							string lonAsStr = ToDMS2(Math.Abs(loc.Longitude));
 
 							// The altitude is written as a plain invariant decimal, or as "" when
 							// the fix has none.
