@@ -359,44 +359,52 @@ namespace Torbeno.Mobile.NorroTor
 
             Navigating = true;
 
-            // Suggestion lists are fetched before building the editor so it opens with them
-            // filled.
-            var users = (await Context.DataSource.GetUsersInfo()).Users;
-            var nameCollection = await getCollection("Name");
-            var nameShortCollection = await getCollection("NameShort");
-            var remarksCollection = await getCollection("Remarks");
-            var locationCollection = await getCollection("Location");
+            try
+            {
+                // Suggestion lists are fetched before building the editor so it opens with them
+                // filled.
+                var users = (await Context.DataSource.GetUsersInfo()).Users;
+                var nameCollection = await getCollection("Name");
+                var nameShortCollection = await getCollection("NameShort");
+                var remarksCollection = await getCollection("Remarks");
+                var locationCollection = await getCollection("Location");
 
-            EditViewModel = new SnagEditViewModel(
-                Context,
-                FragmentNavigation,
-                Snag,
-                RoomInfo,
-                GetPickerViewModel,
-                GetMemberPickerViewModel,
-                async () => await FlashRow(),
-                delete,
-                reset,
-                duplicate,
-                applyMostRecentValues,
-                applyPresetValues,
-                tree3Info,
-                HPI,
-                await Context.DataSource.IsSnagFeedbackEnabledAsync(),
-                await Context.DataSource.IsSnagUserRolleAsync(),
-                users,
-                getCollection,
-                nameCollection,
-                nameShortCollection,
-                remarksCollection,
-                locationCollection,
-                getMarks);
+                EditViewModel = new SnagEditViewModel(
+                    Context,
+                    FragmentNavigation,
+                    Snag,
+                    RoomInfo,
+                    GetPickerViewModel,
+                    GetMemberPickerViewModel,
+                    async () => await FlashRow(),
+                    delete,
+                    reset,
+                    duplicate,
+                    applyMostRecentValues,
+                    applyPresetValues,
+                    tree3Info,
+                    HPI,
+                    await Context.DataSource.IsSnagFeedbackEnabledAsync(),
+                    await Context.DataSource.IsSnagUserRolleAsync(),
+                    users,
+                    getCollection,
+                    nameCollection,
+                    nameShortCollection,
+                    remarksCollection,
+                    locationCollection,
+                    getMarks);
 
-            // Navigating is not reset if any await above throws, which leaves further edits
-            // blocked.
-            FragmentNavigation.Go(EditViewModel);
-
-            Navigating = false;
+                // If any await above throws, the editor is not opened and Navigating is still
+                // reset below.
+                FragmentNavigation.Go(EditViewModel);
+            }
+            catch (Exception)
+            {
+            }
+            finally
+            {
+                Navigating = false;
+            }
         }
 
         bool Navigating;
