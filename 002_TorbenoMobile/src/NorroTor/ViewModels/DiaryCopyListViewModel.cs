@@ -211,9 +211,9 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
                 var dserv = Mvx.Resolve<IDialogService>();
                 var pd = dserv.ShowWaitSpinner("Daten werden geladen", "");
 
-                // Tree info and thumbnails load only when no item list exists. The constructor
-                // always sets DiaryItems, so they load only if it was later cleared.
-                if (DiaryItems == null)
+                // Tree info and thumbnails load only when no tree info has been loaded yet, so
+                // they load on the first activation.
+                if (treeInfo == null)
                 {
 
                     await Initialize();
