@@ -164,6 +164,7 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
 
 				if (!_SyncBlock)
 				{
+					_SyncBlock = true;
 					// A null (mixed) state counts as unchecked for the two-state Android checkbox.
 					if (_SyncIsChecked.HasValue && _SyncIsChecked.Value == true)
 					{
@@ -173,6 +174,7 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
 					{
 						SyncIsCheckedAndroid = false;
 					}
+					_SyncBlock = false;
 				}
 
 				NotifyOfPropertyChange(() => this.SyncIsChecked);
@@ -192,9 +194,12 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
 
 				// _SyncBlock stops the SyncIsChecked setter from writing back into this property,
 				// which would recurse without end.
-				_SyncBlock = true;
-				SyncIsChecked = _SyncIsCheckedAndroid;
-				_SyncBlock = false;
+				if (!_SyncBlock)
+				{
+					_SyncBlock = true;
+					SyncIsChecked = _SyncIsCheckedAndroid;
+					_SyncBlock = false;
+				}
 
 
 				NotifyOfPropertyChange(() => this.SyncIsCheckedAndroid);
