@@ -141,6 +141,8 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
 
         private readonly object Lock = new object();
 
+        private Task ActivationTask;
+
         private string _ViewName = "Default";
         private bool _InSelectMode;
         public bool InSelectMode
@@ -614,6 +616,10 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
                             if (nextVm != null)
                             {
                                 nextVm.Browse();
+                                if (gcn.Active is FileTreeListViewModel nextScreen && nextScreen.ActivationTask != null)
+                                {
+                                    await nextScreen.ActivationTask;
+                                }
                             }
                         }
                     }
@@ -629,7 +635,8 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
         protected override async void OnActivate()
         {
             
-            await OnActivateInternal();
+            ActivationTask = OnActivateInternal();
+            await ActivationTask;
         }
 
 
