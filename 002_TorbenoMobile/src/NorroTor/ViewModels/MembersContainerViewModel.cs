@@ -78,7 +78,7 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
             {
                 var color = Context.CurrentSpace.GetTabHostSelectedBackgroundColor();
 
-                var wasColor = ChildVM.Members.Count > 0 ? ChildVM.Members[0].Color : color;
+                var wasColor = ChildVM.Members != null && ChildVM.Members.Count > 0 ? ChildVM.Members[0].Color : color;
 
                 if (wasColor != color)
                     ReActivate();
