@@ -833,7 +833,7 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
             }
 
             GeoCoordinateEXIF gcEXIF = null;
-            if (Context.State.CaptureGpsData)
+            if (Context.State.CaptureGpsData && rp != null && !string.IsNullOrEmpty(rp.Path))
             {
                 gcEXIF = await Context.CurrentSpace.GetExifGeoCoordinatesAsync(rp.Path, true);
             }
