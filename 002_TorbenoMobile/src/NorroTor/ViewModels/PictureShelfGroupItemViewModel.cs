@@ -55,7 +55,8 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
             this.Picture = picture;
 
             // Preview requested at size 215, the same size the home view model uses for its URIs.
-            this.ImageUri = context.CurrentSpace.GetLocalUri(ii.GetPreviewRelativePath(215));
+            if (ii != null)
+                this.ImageUri = context.CurrentSpace.GetLocalUri(ii.GetPreviewRelativePath(215));
             SiteViewName = "Default";
             Freitext = picture.Text;
             RoomId = RoomPicker.Value;
