@@ -300,11 +300,12 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
         #region FunctionMethods
 
         /// <summary>
-        /// Subscribes on every activation with no matching unsubscribe in this class, so repeated
-        /// activations add further handlers that each reset the search.
+        /// Subscribes on every activation after removing any earlier subscription, so only one
+        /// handler resets the search.
         /// </summary>
         protected override void OnActivate()
         {
+            Context.State.KnownServerLogins.CollectionChanged -= KnownServerLogins_CollectionChanged;
             Context.State.KnownServerLogins.CollectionChanged += KnownServerLogins_CollectionChanged;
 
             // Resetting the search also rebuilds the list from the current saved logins.
