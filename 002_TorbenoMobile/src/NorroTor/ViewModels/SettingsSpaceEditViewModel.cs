@@ -242,8 +242,20 @@ public class SettingsSpaceEditViewModel : AccountViewModelBase
             if (await MessageBox.ShowAsync(text, "Bestätigen", "OK", "Cancel", true) == MessageBoxResult.OK)
             {
                 var pd = IDS.ShowWaitSpinner("Der Projektraum wird zurückgesetzt.", "");
-                await DoResetAsync();
-                IDS.CloseWaitSpinner(pd);
+                try
+                {
+                    await DoResetAsync();
+                }
+                catch (Exception ex)
+                {
+                    Context.DataSource.writeErrorLog(ex.Message + Environment.NewLine + ex.StackTrace, "DoResetAsync");
+                    await MessageBox.ShowAsync($"Fehler: " + ex.Message, $"Zurücksetzen abgebrochen.", "OK", "", true);
+                    return;
+                }
+                finally
+                {
+                    IDS.CloseWaitSpinner(pd);
+                }
                 await Activate();
             }
         }
@@ -374,8 +386,14 @@ public class SettingsSpaceEditViewModel : AccountViewModelBase
                 else
                 {
                     var pd = IDS.ShowWaitSpinner("Der Projektraum wird gelöscht.", "");
-                    await DoDeleteAsync(Settings);
-                    IDS.CloseWaitSpinner(pd);
+                    try
+                    {
+                        await DoDeleteAsync(Settings);
+                    }
+                    finally
+                    {
+                        IDS.CloseWaitSpinner(pd);
+                    }
                     return true;
                 }
             }
@@ -420,9 +438,17 @@ public class SettingsSpaceEditViewModel : AccountViewModelBase
 
         private async void deleteButton_Click(object sender, EventArgs e)
         {
-            if (await DeleteAsync())
+            try
             {
-                this.gcn.GoBack();
+                if (await DeleteAsync())
+                {
+                    this.gcn.GoBack();
+                }
+            }
+            catch (Exception ex)
+            {
+                Context.DataSource.writeErrorLog(ex.Message + Environment.NewLine + ex.StackTrace, "DoDeleteAsync");
+                await MessageBox.ShowAsync($"Fehler: " + ex.Message, $"Entfernen abgebrochen.", "OK", "", true);
             }
         }
 
