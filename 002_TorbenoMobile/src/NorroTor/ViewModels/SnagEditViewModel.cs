@@ -976,13 +976,12 @@ Die bisherige Methode, durch die einen Planausschnitt als ""Screenshot"" einem M
                 if (snag.InitialDeadline.FieldInfo.Access != Tree3Info.Field.AccEnum.Denied)
                 {
                     // Editable when there is no current deadline or it is not after the initial
-                    // one; the snag-user-role clause here widens the condition instead of
-                    // narrowing it as elsewhere.
-                    bool enabled = ((mangelDead == null || (mangelDead != null && mangelDead <= Snag.InitialDeadline.Value)) ||
-                        (isSnagUserRolle && snag.Synced));
+                    // one; the snag-user-role clause here narrows the condition as elsewhere.
+                    bool enabled = ((mangelDead == null || (mangelDead != null && mangelDead <= Snag.InitialDeadline.Value)) &&
+                        !(isSnagUserRolle && snag.Synced));
                     string reason = "";
 
-                    if (mangelDead == null || (mangelDead != null && mangelDead <= Snag.InitialDeadline.Value))
+                    if (!(mangelDead == null || (mangelDead != null && mangelDead <= Snag.InitialDeadline.Value)))
                     {
                         reason = "Es wurde bereits eine Nachfrist gesetzt";
                     }
