@@ -265,8 +265,8 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
 
         /// <summary>
         /// Sends diagnostic files only after privacy consent has been given. Without consent it
-        /// shows the consent dialog, and accepting it calls this method again. Its own cancel and
-        /// error handling resets Syncing in finally, although Syncing is not set true here.
+        /// shows the consent dialog, and accepting it calls this method again. It sets Syncing
+        /// while it runs, and its own cancel and error handling resets Syncing in finally.
         /// </summary>
         private async void sendLogsButton_Click(object sender, EventArgs e)
         {
@@ -274,6 +274,7 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
                 return;
             if (Context.State.DSGVO_Accepted)
             {
+                Syncing = true;
                 try
                 {
                     var dserv = Cirrious.CrossCore.Mvx.Resolve<IDialogService>();
