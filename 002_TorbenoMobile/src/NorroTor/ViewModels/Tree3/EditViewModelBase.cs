@@ -119,8 +119,8 @@ namespace Torbeno.Mobile.NorroTor.ViewModels.Tree3
         public CheckBoxListEditViewModel(Tree3Value<string> treeValue, IEnumerable<Pair> values, bool required, bool isenabled) : base(treeValue)
         {
             // Empty entries are dropped, so ",3,,7" selects options 3 and 7. A null stored value
-            // would throw here.
-            var allVals = treeValue.Value.Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
+            // selects nothing.
+            var allVals = (treeValue.Value ?? string.Empty).Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
 
             // Options are matched by the exact string form of their id, so a stored " 3" does not
             // select option 3.
