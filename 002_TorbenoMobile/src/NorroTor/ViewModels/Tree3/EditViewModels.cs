@@ -269,6 +269,8 @@ namespace Torbeno.Mobile.NorroTor.ViewModels.Tree3
 
         private async void ClickValue(object sender)
         {
+            if (!IsEnabled)
+                return;
            
 
             var dpd = Mvx.Resolve<IDataPickerDialogService>();
