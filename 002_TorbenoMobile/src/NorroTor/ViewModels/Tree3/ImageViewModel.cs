@@ -166,8 +166,7 @@ namespace Torbeno.Mobile.NorroTor.ViewModels.Tree3
         }
 
         /// <summary>
-        /// Camera result. GoBack runs before the EXIF date is written, and that date write is not
-        /// awaited.
+        /// Camera result. GoBack runs before the EXIF date is written.
         /// </summary>
         private async void taskChooser_CompletedTake(Stream stream)
         {
@@ -186,12 +185,12 @@ namespace Torbeno.Mobile.NorroTor.ViewModels.Tree3
                 {
                     GPSServiceCheckResult resGps = Mvx.Resolve<IDialogService>().isGPSServiceAvailable(Context);
                     if (string.IsNullOrEmpty(resGps.Message))
-                        Context.CurrentSpace.SetExifGeoCoordinatesAsync(ii.GetRelativePath());
+                        await Context.CurrentSpace.SetExifGeoCoordinatesAsync(ii.GetRelativePath());
                     else
                         await MessageBox.ShowAsync(resGps.Message, "Geo-Koordinaten", "OK", "", true);
                 }
                 Navigation.GoBack();
-                Context.CurrentSpace.SetExifDateAsync(ii.GetRelativePath());
+                await Context.CurrentSpace.SetExifDateAsync(ii.GetRelativePath());
             }
         }
 
