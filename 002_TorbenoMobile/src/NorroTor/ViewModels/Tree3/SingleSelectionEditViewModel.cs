@@ -165,7 +165,11 @@ namespace Torbeno.Mobile.NorroTor.ViewModels.Tree3
             // A stored value that matches no item leaves the selection null; an empty value picks
             // the first entry, and First throws if the list is empty.
             if (treeValue.Value.HasValue)
-                SelectedValue = vals.FirstOrDefault(v => v.Id == treeValue.Value.Value);
+            {
+                var match = vals.FirstOrDefault(v => v.Id == treeValue.Value.Value);
+                if (match != null)
+                    SelectedValue = match;
+            }
             else
                 SelectedValue = vals.First();
         }
