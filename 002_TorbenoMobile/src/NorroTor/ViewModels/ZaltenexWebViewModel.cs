@@ -197,7 +197,7 @@ javascript:(function ()
 
         /// <summary>
         /// Pairs without exactly one '=' and pairs with an empty key are skipped. A repeated key
-        /// makes ToDictionary throw. An empty query gives an empty dictionary, never null.
+        /// keeps its first value. An empty query gives an empty dictionary, never null.
         /// </summary>
         private static Dictionary<string, string> GetUrlParameters(string query)
         {
@@ -220,7 +220,8 @@ javascript:(function ()
                             Value = Uri.UnescapeDataString(parts[1])
                         })
                         .Where(o => o.Key.Length > 0)
-                        .ToDictionary(up => up.Key, up => up.Value);
+                        .GroupBy(up => up.Key)
+                        .ToDictionary(g => g.Key, g => g.First().Value);
                 }
             }
 
