@@ -134,6 +134,7 @@ namespace Android.App
             {
                 ActivityThread.DeliverResult(resultTo, requestCode, resultCode, resultData);
             }
+            OnDestroy();
         }
 
         // Called by the device (ActivityThread) on the main looper.
@@ -169,6 +170,10 @@ namespace Android.App
         }
 
         protected virtual void OnResume()
+        {
+        }
+
+        protected virtual void OnDestroy()
         {
         }
 

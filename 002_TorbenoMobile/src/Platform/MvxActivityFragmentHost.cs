@@ -58,8 +58,17 @@ namespace Torbeno.Mobile.Platform
             // may be built again for the same screen.
             var frameScreen = (NorroTor.FrameScreen)ViewModel;
 
+            frameScreen.PropertyChanged -= OnContentViewModelChanged;
             frameScreen.PropertyChanged += OnContentViewModelChanged;
             ActivateContent(frameScreen);
+        }
+
+        protected override void OnDestroy()
+        {
+            var frameScreen = ViewModel as NorroTor.FrameScreen;
+            if (frameScreen != null)
+                frameScreen.PropertyChanged -= OnContentViewModelChanged;
+            base.OnDestroy();
         }
 
         protected void ActivateContent(NorroTor.FrameScreen containerViewModel)
