@@ -187,7 +187,7 @@ namespace Torbeno.Mobile
         {
             using (await padlock.LockAsync())
             {
-                var settings = await GetSpaceSettingsAsync();
+                var settings = await LoadSpaceSettingsInternalAsync();
                 mod(settings);
                 await SaveSettingsInternalAsync(settings);
             }
