@@ -22,12 +22,13 @@ namespace Torbeno.Mobile.SyncJobs {
 
         public SpaceInfoSyncJob(CancellationToken ct, Func<AuthorizationParameters, AuthorizationParameters2FA, IHttpClient> httpFactory, INetworking network, ITextSerializer serializer, Space space, ICatalog catalog, UserSystemInfo usi, AppContext context) :
             base(ct, httpFactory, network, serializer, space, catalog, usi, context.State) {
+            this.appState = context.State;
             Context = context;
         }
 
         /// <summary>
-        /// Unlike the other constructor, this one keeps usi and appState in this class too, which
-        /// ExecuteAsync needs; with the first constructor appState stays null.
+        /// Unlike the other constructor, this one keeps usi in this class too and takes appState
+        /// directly; the first constructor takes appState from the context.
         /// </summary>
         public SpaceInfoSyncJob(CancellationToken ct, Func<AuthorizationParameters, AuthorizationParameters2FA, IHttpClient> httpFactory, INetworking network, ITextSerializer serializer, Space space, ICatalog catalog, UserSystemInfo usi, AppState appState, AppContext context) : 
             base(ct, httpFactory, network, serializer, space, catalog, usi, appState) {
