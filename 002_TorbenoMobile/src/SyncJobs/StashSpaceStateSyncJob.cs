@@ -186,13 +186,11 @@ namespace Torbeno.Mobile.SyncJobs {
                         } else {
                             innerException = ex;
                         }
-                        if (innerException is WebException web) {
-                            // A web error counts as a 2FA refusal only when the auth source header
-                            // starts with 2fa_; other web errors are neither retried nor reported.
-                            if (web.Response is HttpWebResponse response && response.GetResponseHeader("X-Torbeno-Auth-Source").StartsWith("2fa_", StringComparison.OrdinalIgnoreCase)) {
-                                notAuthorized = true;
-                                errorMessages.Add(GetUserFacingErrorMessage(ex));
-                            }
+                        // A web error counts as a 2FA refusal only when the auth source header
+                        // starts with 2fa_; other web errors are retried and reported like any other.
+                        if (innerException is WebException web && web.Response is HttpWebResponse response && response.GetResponseHeader("X-Torbeno-Auth-Source").StartsWith("2fa_", StringComparison.OrdinalIgnoreCase)) {
+                            notAuthorized = true;
+                            errorMessages.Add(GetUserFacingErrorMessage(ex));
                         }
                         else if (retryCounter == RetryCount - 1) {
                             errorMessages.Add(GetUserFacingErrorMessage(ex));
