@@ -352,12 +352,13 @@ namespace Torbeno.Mobile.Core
 
         /// <summary>
         /// Shows HTML in a WebView inside a dialog with a single close button. The WebView context
-        /// comes from the currently focused view of the top activity.
+        /// comes from the currently focused view of the top activity, or the activity itself when
+        /// no view has focus.
         /// </summary>
         public AlertDialog.Builder ShowHTMLDialog(string html, string windowTitle)
         {
             IMvxAndroidCurrentTopActivity mvxTopActivity = Mvx.Resolve<IMvxAndroidCurrentTopActivity>();
-            var context = mvxTopActivity.Activity.CurrentFocus.Context;
+            var context = mvxTopActivity.Activity.CurrentFocus?.Context ?? mvxTopActivity.Activity;
 
             Android.App.AlertDialog.Builder alert = new Android.App.AlertDialog.Builder(mvxTopActivity.Activity);
 
