@@ -371,8 +371,7 @@ namespace Torbeno.Mobile.NorroTor.Views
             try
             {
                 // Get an output stream to the file pointed to by the content Uri
-                Stream fop = resolver.OpenOutputStream(file);
-
+                using (Stream fop = resolver.OpenOutputStream(file))
                 using (var original = new System.IO.FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
                     CopyFile(original, fop);
@@ -519,7 +518,7 @@ namespace Torbeno.Mobile.NorroTor.Views
                     // add WebApi controllers
                     .WithWebApi("/api", m => m
                         .RegisterController(() => new IfcController(_log)))
-                    .WithCors("*", "*", "*")
+                    .WithCors(url.TrimEnd('/'), "*", "*")
                     // Add static files after other modules to avoid conflicts
                     .WithStaticFolder(
                         "/",
