@@ -1041,7 +1041,13 @@ namespace Torbeno.Mobile.NorroTor.Views
                         menuKeyField.Accessible = true;
                         menuKeyField.SetBoolean(config, false);
                     }
+                }
+                catch (Exception ex)
+                {
+                }
 
+                try
+                {
                     var intent = this.Intent;
 
                     var action = intent.Action;
