@@ -52,11 +52,7 @@ namespace Torbeno.Mobile.NorroTor.Views
 			var vm = ViewModel as MemberDetailViewModel;
 			if (vm != null) {
 				string html = vm.Html;
-				if ((int)Android.OS.Build.VERSION.SdkInt < 19) {
-					wv.LoadData(html, "text/html; charset=UTF-8", null);
-				}else{
-					wv.LoadDataWithBaseURL(null, html, "text/html; charset=UTF-8", "UTF-8", null);
-				}
+				wv.LoadDataWithBaseURL(null, html, "text/html; charset=UTF-8", "UTF-8", null);
 			}
 
 			return detail;
