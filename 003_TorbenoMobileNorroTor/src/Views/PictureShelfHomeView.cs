@@ -313,11 +313,11 @@ namespace Torbeno.Mobile.NorroTor.Views
             scanner = new MobileBarcodeScanner();
 
             ScanButton = thisView.FindViewById<Button>(Resource.Id.btnScan);
-            ScanButton.Click += delegate
+            ScanButton.Click += async delegate
             {
-                // Task.Run keeps the click handler from waiting on the camera. Results reach the
-                // screen through the view model.
-                Task.Run(() => StartScan());
+                // The scan runs on the UI thread and is awaited, so the handler does not block
+                // while the camera runs. Results reach the screen through the view model.
+                await StartScan();
             };
 
             QRCodeScanViewModel vm = (QRCodeScanViewModel)this.ViewModel;
@@ -329,7 +329,7 @@ namespace Torbeno.Mobile.NorroTor.Views
                 // navigation) does not open the camera again by itself.
                 vm.FirstRun = false;
                 vm.HideInfo();
-                Task.Run(() => StartScan());
+                Activity.RunOnUiThread(async () => await StartScan());
             }
 
             return thisView;
