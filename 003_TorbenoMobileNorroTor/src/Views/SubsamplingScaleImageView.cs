@@ -802,6 +802,8 @@ namespace Torbeno.Mobile.NorroTor.Views
                         if (AndroidX.Core.Content.ContextCompat.CheckSelfPermission(Mvx.Resolve<IMvxAndroidCurrentTopActivity>().Activity, AppPermissions.MediaAccessPermission) != Android.Content.PM.Permission.Granted)
                         {
                             printingPossible = false;
+                            SaveImageFile = false;
+                            saveBitmap.Dispose();
                             System.Windows.MessageBox.Show("ACHTUNG! Ohne erteilte Speicher-Berechtigung kann die App nicht zuverlässig funktionieren." +
                                 "Bitte gehen Sie zu den Einstellungen auf Ihrem Smartphone, wählen Sie torbenoPROJECT-App aus und erteilen Sie diese Berechtigung.");
                         }
