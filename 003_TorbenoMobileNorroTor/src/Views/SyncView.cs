@@ -30,6 +30,7 @@ namespace Torbeno.Mobile.NorroTor.Views
             TextView tv = (TextView)FindViewById(Resource.Id.text);
             // The text view scrolls itself, so long output stays reachable.
             tv.MovementMethod = new ScrollingMovementMethod();
+            tv.TextChanged += Tv_TextChanged;
         }
 
         /// <summary>
