@@ -33,7 +33,6 @@ namespace Android.OS
         Jellybean = 16,
         JellyBeanMr1 = 17,
         JellyBeanMr2 = 18,
-        Kitkat = 19,
         Lollipop = 21,
         LollipopMr1 = 22,
         M = 23,

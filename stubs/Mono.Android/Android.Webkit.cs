@@ -150,9 +150,6 @@ namespace Android.Webkit
             Load(url, null, null);
         }
 
-        public void LoadData(string data, string mimeType, string encoding) =>
-            Load("data:" + mimeType + (encoding == "base64" ? ";base64" : "") + "," + data, data, mimeType);
-
         public void LoadDataWithBaseURL(string baseUrl, string data, string mimeType, string encoding, string historyUrl) =>
             Load(historyUrl ?? "about:blank", data, mimeType, baseUrl);
 

@@ -375,16 +375,7 @@ namespace Torbeno.Mobile.Core
             wb.Settings.DefaultZoom = WebSettings.ZoomDensity.Far;
             wb.Settings.DisplayZoomControls = false;
 
-            // From KitKat on, the HTML is loaded with an explicit UTF-8 encoding and a null base
-            // URL. Older versions pass it straight to LoadData.
-            if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Kitkat)
-            {
-                wb.LoadDataWithBaseURL(null, html, "text/html; charset=UTF-8", "UTF-8", null);
-            }
-            else
-            {
-                wb.LoadData(html, "text/html; charset=UTF-8", null);
-            }
+            wb.LoadDataWithBaseURL(null, html, "text/html; charset=UTF-8", "UTF-8", null);
 
             alert.SetTitle(windowTitle)
                 .SetView(wb)
@@ -422,14 +413,7 @@ namespace Torbeno.Mobile.Core
                 wb2.Settings.LoadWithOverviewMode = true;
                 wb2.Settings.UseWideViewPort = true;
                 wb2.Settings.CacheMode = CacheModes.CacheElseNetwork;
-                if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Kitkat)
-                {
-                    wb2.LoadDataWithBaseURL(null, html, "text/html; charset=UTF-8", "UTF-8", null);
-                }
-                else
-                {
-                    wb2.LoadData(html, "text/html; charset=UTF-8", null);
-                }
+                wb2.LoadDataWithBaseURL(null, html, "text/html; charset=UTF-8", "UTF-8", null);
                 alert.SetTitle("Datenschutzvereinbarung")
                     .SetView(wb2)
                     .SetCancelable(true)
@@ -456,14 +440,7 @@ namespace Torbeno.Mobile.Core
             wb.Settings.LoadWithOverviewMode = true;
             wb.Settings.UseWideViewPort = true;
             wb.Settings.CacheMode = CacheModes.CacheElseNetwork;
-            if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Kitkat)
-            {
-                wb.LoadDataWithBaseURL(null, html, "text/html; charset=UTF-8", "UTF-8", null);
-            }
-            else
-            {
-                wb.LoadData(html, "text/html; charset=UTF-8", null);
-            }
+            wb.LoadDataWithBaseURL(null, html, "text/html; charset=UTF-8", "UTF-8", null);
 
             alert.SetView(checkBoxView)
                 .SetTitle("Datenschutzvereinbarung")
