@@ -78,6 +78,21 @@ namespace TorbenoMobile.Tests
             ZaltenexDataSource.ClearCaches();
             Assert.Equal("Neubau Nord", (await app.Context.DataSource.GetHomeScreenInfo()).ProjNameLong);
         }
+
+        // The space database is opened once and kept; a reset of the space's data makes it anew.
+        [Fact]
+        public async Task SpaceDatabaseIsKeptOpenAndMadeAnewAfterAReset()
+        {
+            using var app = await AppOnDevice.StartAsync();
+            var space = await app.AddCurrentSpaceAsync(new ServerSettings { Host = "http://127.0.0.1:9", ProjectName = "P", UserName = "u", Password = "x" });
+            var db = await app.Context.DataSource.OpenDatabaseAsync();
+            Assert.Same(db, await app.Context.DataSource.OpenDatabaseAsync());
+
+            await new SpaceAdministration(app.Context).ResetAsync(app.State.GetCurrentSettings());
+
+            Assert.NotSame(db, await app.Context.DataSource.OpenDatabaseAsync());
+            Assert.True(await space.ExistsAsync("db\\main.sqlite"));
+        }
     }
 
     // The app's state, context and space joined as Setup.CreateApp joins them, on a fresh device

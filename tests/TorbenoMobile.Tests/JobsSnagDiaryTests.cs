@@ -38,26 +38,49 @@ namespace TorbenoMobile.Tests
         }
 
         // Job 15: a new snag with a text, a deadline chosen in the picker and a camera photo is kept on the
-        // device and sent by the next sync.
+        // device and sent by the next sync; with GPS data on, the photo keeps a position south and west of
+        // 0° as positive angles with the S and W references.
         [Fact]
         public void NewSnagWithACameraPhotoIsListedAndReachesTheServerOnSync()
         {
             var home = project.NewDevice();
             Directory.CreateDirectory(Path.Combine(home, "device", "camera"));
             File.WriteAllBytes(Path.Combine(home, "device", "camera", "1.jpg"), Jpeg());
+            File.WriteAllText(Path.Combine(home, "device", "settings.json"), "{\"Latitude\":-33.8688,\"Longitude\":-70.6693,\"Altitude\":520,\"Accuracy\":5}");
 
-            var output = AppOnHost.Run(home, "tab Mängel", "menu Neuer Eintrag...", "type Kurzbeschreibung Steckdose lose",
+            var output = AppOnHost.Run(home, "tab Setup", "tap Allgemeine Einstellungen", "tap GPS-Daten bei Fotos speichern", "dialog OK",
+                "tab Mängel", "menu Neuer Eintrag...", "type Kurzbeschreibung Steckdose lose",
                 "tap Datum wählen", "set DatePicker 24.12.2026", "dialog OK", "tap Kein Bild", "back", "tab Sync", "tap Synchronisieren");
 
-            Assert.Contains("7: Frist / 12/24/2026", After(output, "dialog OK"));
+            Assert.Contains("7: Frist / 12/24/2026", After(output, "dialog OK", 1));
             Assert.Contains("started: android.media.action.IMAGE_CAPTURE", After(output, "tap Kein Bild"));
             Assert.Contains("0: Neu / Steckdose lose", After(output, "back"));
             var tree = JsonNode.Parse(File.ReadAllText(Path.Combine(project.Server.Data, "projects", "demo", "trees", "psMaengel", "psMangel.json")));
             var item = tree["Items"].AsArray().Single(i => (string)i["Values"]["treeName"] == "Steckdose lose");
             Assert.Equal("3", (string)item["Values"]["treeNum1"]);
             Assert.Equal("20261224", (string)item["Values"]["Date002"]);
-            using var picture = SkiaSharp.SKBitmap.Decode(Path.Combine(project.Server.Data, "projects", "demo", "pictures", (string)item["Values"]["Int001"] + ".jpg"));
+            var picturePath = Path.Combine(project.Server.Data, "projects", "demo", "pictures", (string)item["Values"]["Int001"] + ".jpg");
+            using var picture = SkiaSharp.SKBitmap.Decode(picturePath);
             Assert.Equal((32, 24), (picture.Width, picture.Height));
+            var exif = new Android.Media.ExifInterface(picturePath);
+            Assert.Equal(("S", "W"), (exif.GetAttribute("GPSLatitudeRef"), exif.GetAttribute("GPSLongitudeRef")));
+            Assert.StartsWith("33/1,52/1,", exif.GetAttribute("GPSLatitude"));
+            Assert.StartsWith("70/1,40/1,", exif.GetAttribute("GPSLongitude"));
+        }
+
+        // Job 15: a user in the snag role sees the first deadline of a synchronised snag but cannot change it; with
+        // no later deadline set, no extension is given as the reason.
+        [Fact]
+        public void SnagRoleUserCannotChangeTheFirstDeadlineOfASynchronisedSnag()
+        {
+            var home = project.NewDevice();
+            var info = Directory.GetFiles(home, "HomePageInfo.json", SearchOption.AllDirectories).Single();
+            File.WriteAllText(info, File.ReadAllText(info).Replace("\"IsSnagUserRolle\": false", "\"IsSnagUserRolle\": true"));
+
+            var output = AppOnHost.Run(home, "tab Mängel", "row 1");
+
+            Assert.Contains("7: Frist (deaktiviert)", AppOnHost.LastScreen(output));
+            Assert.DoesNotContain("Nachfrist", AppOnHost.LastScreen(output));
         }
 
         // Job 15: duplicating a snag lists a new one with the original's texts.

@@ -9,7 +9,8 @@ using Xunit;
 namespace TorbenoMobile.Tests
 {
     // The snag records file (psMaengel/records.jsv) as the snag screens keep it: seeded from the
-    // cached tree, rewritten on every edit and read back on the next load.
+    // cached tree, rewritten on every edit and read back on the next load, from its newest backup
+    // when it can no longer be read.
     [Collection(MvxStartTests.Collection)]
     public class RecordStoreTests
     {
@@ -42,6 +43,16 @@ namespace TorbenoMobile.Tests
             Assert.Equal("Riss, 2 cm; \"Ecke\"", back.Remarks.Value);
             Assert.Equal(2, back.Status.Value);
             Assert.Equal(12.5, back.Costs.Value);
+
+            // A records file cut off to nothing gives way to its newest backup, the last edit but one.
+            back.Remarks.Value = "Riss, 3 cm";
+            await manager.SaveAsync(back);
+            await Task.Delay(5);
+            back.Remarks.Value = "Riss, 4 cm";
+            await manager.SaveAsync(back);
+            await space.WriteTextAsync("psMaengel\\records.jsv", "");
+            manager.Reset();
+            Assert.Equal("Riss, 3 cm", Assert.Single(await manager.GetCurrentSnags()).Remarks.Value);
         }
     }
 }
