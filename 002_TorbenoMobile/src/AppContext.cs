@@ -353,8 +353,7 @@ namespace Torbeno.Mobile
                 }
                 else if (n.NetworkingErrorType == NetworkingErrorType.Unauthorized2FA)
                 {
-                    var ex = (NetworkingException)n;
-                    IDictionary d = ex.Data;
+                    IDictionary d = n.Data;
 
                     // Only a hint naming the two-factor parameter info leads to a token prompt;
                     // any other hint shows the exception message.
@@ -383,17 +382,17 @@ namespace Torbeno.Mobile
                             }
                             else
                             {
-                                errorMessage = ex.Message;
+                                errorMessage = n.Message;
                             }
                         }
                         else
                         {
-                            errorMessage = ex.Message;
+                            errorMessage = n.Message;
                         }
                     }
                     else
                     {
-                        errorMessage = ex.Message;
+                        errorMessage = n.Message;
 
                     }
 

@@ -632,7 +632,7 @@ namespace Torbeno.Mobile
 			var stat = new StatFs(path);
 			if(Build.VERSION.SdkInt<BuildVersionCodes.JellyBeanMr2)
 				return (long)stat.BlockCount * (long)stat.BlockSize;
-			return (long)stat.BlockCountLong * (long)stat.BlockSizeLong;
+			return stat.BlockCountLong * stat.BlockSizeLong;
 		}
 
 		public static long freeSize(string path)
@@ -640,7 +640,7 @@ namespace Torbeno.Mobile
 			var stat = new StatFs(path);
 			if (Build.VERSION.SdkInt < BuildVersionCodes.JellyBeanMr2)
 				return (long)stat.AvailableBlocks * (long)stat.BlockSize;
-			return (long)stat.AvailableBlocksLong * (long)stat.BlockSizeLong;
+			return stat.AvailableBlocksLong * stat.BlockSizeLong;
 		}
 
 		Task<DirectoryInfo> CreateFolderAsync(string path)

@@ -604,18 +604,14 @@ namespace Torbeno.Mobile
             return IO.DeleteFile3Async(relativePath);
         }
 
-        /// <summary>
-        /// These overloads are called through the IRelativeFileSystem interface type, which picks
-        /// that interface's members on IO.
-        /// </summary>
         public Task SetExifDateAsync(string relativePath)
         {
-            return ((IRelativeFileSystem)IO).SetExifDateAsync(relativePath);
+            return IO.SetExifDateAsync(relativePath);
         }
 
         public Task SetExifDateAsync(string relativePath, string datestr)
         {
-            return ((IRelativeFileSystem)IO).SetExifDateAsync(relativePath, datestr);
+            return IO.SetExifDateAsync(relativePath, datestr);
         }
 
         public Task<DateTime?> GetExifDateAsync(string path, bool isAbsolute)
@@ -625,12 +621,12 @@ namespace Torbeno.Mobile
 
         public Task SetExifGeoCoordinatesAsync(string relativePath)
         {
-            return ((IRelativeFileSystem)IO).SetExifGeoCoordinatesAsync(relativePath);
+            return IO.SetExifGeoCoordinatesAsync(relativePath);
         }
 
         public Task SetExifGeoCoordinatesAsync(string relativePath, GeoCoordinateEXIF gcEXIF)
         {
-            return ((IRelativeFileSystem)IO).SetExifGeoCoordinatesAsync(relativePath, gcEXIF);
+            return IO.SetExifGeoCoordinatesAsync(relativePath, gcEXIF);
         }
 
         public Task<GeoCoordinateEXIF> GetExifGeoCoordinatesAsync(string path, bool isAbsolute)

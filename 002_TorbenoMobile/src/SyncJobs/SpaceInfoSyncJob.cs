@@ -68,7 +68,7 @@ namespace Torbeno.Mobile.SyncJobs {
                     os.Received.Subscribe(e => {
                         // Download progress comes in percent; dividing by 100 maps it to 0..1,
                         // e.g. 45 becomes 0.45.
-                        Progress.OnNext(((ProgressChangedEventArgs)e).ProgressPercentage / 100d);
+                        Progress.OnNext(e.ProgressPercentage / 100d);
                     });
                 });
             }
@@ -79,7 +79,7 @@ namespace Torbeno.Mobile.SyncJobs {
                 {
                     os.Received.Subscribe(e =>
                     {
-                        Progress.OnNext(((ProgressChangedEventArgs)e).ProgressPercentage / 100d);
+                        Progress.OnNext(e.ProgressPercentage / 100d);
                     });
                 });
             }

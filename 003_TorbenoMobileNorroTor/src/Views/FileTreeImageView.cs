@@ -64,9 +64,7 @@ namespace Torbeno.Mobile.NorroTor.Views
             }
             detail.FindViewById<TextView>(Resource.Id.txtTest).Visibility = ViewStates.Gone;
             detail.FindViewById<Button>(Resource.Id.btnImageSave).Visibility = ViewStates.Gone;
-            // The cast through View is redundant; the result is used directly and a missing view
-            // in the layout would throw on the next line.
-            SubsamplingScaleImageView slv = ((Android.Views.View)detail.FindViewById<SubsamplingScaleImageView>(Resource.Id.hatchingScaleView)) as SubsamplingScaleImageView;
+            SubsamplingScaleImageView slv = detail.FindViewById<SubsamplingScaleImageView>(Resource.Id.hatchingScaleView);
             slv.LongClick += HandleLongClick;
             slv.NotifyFileSaved += HandleNotifyFileSaved;
             slv.NotifyEllipseSetted += HandleNotifyEllipseSetted;

@@ -35,7 +35,7 @@ namespace Torbeno.Mobile.NorroTor.Views
 		{
 			// Looks up FileTreeMainView in the Members layout; a missing view gives null here.
 			LinearLayout ll = FindViewById<LinearLayout>(Resource.Id.FileTreeMainView);
-			((View)ll).SetBackgroundColor(cl);
+			ll.SetBackgroundColor(cl);
 		}
 
     }

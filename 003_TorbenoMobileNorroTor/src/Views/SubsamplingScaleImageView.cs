@@ -1876,16 +1876,16 @@ namespace Torbeno.Mobile.NorroTor.Views
                 }
 
                 //Small Part of Check Mark
-                PointF pointOne = new PointF(currentLocation.X - pointSize, currentLocation.Y) as PointF;
+                PointF pointOne = new PointF(currentLocation.X - pointSize, currentLocation.Y);
                 drawPath.Path.MoveTo(pointOne.X, pointOne.Y);
 
-                PointF pointTwo = new PointF(currentLocation.X, currentLocation.Y + pointSize) as PointF;
+                PointF pointTwo = new PointF(currentLocation.X, currentLocation.Y + pointSize);
                 drawPath.Path.LineTo(pointTwo.X, pointTwo.Y);
 
                 //Large Part of Check Mark
                 drawPath.Path.MoveTo(pointTwo.X, pointTwo.Y);
 
-                PointF pointThree = new PointF(currentLocation.X + pointSize, currentLocation.Y - pointSize) as PointF;
+                PointF pointThree = new PointF(currentLocation.X + pointSize, currentLocation.Y - pointSize);
                 drawPath.Path.LineTo(pointThree.X, pointThree.Y);
 
                 drawPath.Path.Close();
@@ -1904,21 +1904,21 @@ namespace Torbeno.Mobile.NorroTor.Views
 
                 //Diagonal Line One
                 //Top Left
-                PointF pointOne = new PointF(currentLocation.X - pointSize, currentLocation.Y - pointSize) as PointF;
+                PointF pointOne = new PointF(currentLocation.X - pointSize, currentLocation.Y - pointSize);
                 drawPath.Path.MoveTo(pointOne.X, pointOne.Y);
 
             //Bottom Right
-            PointF pointTwo = new PointF(currentLocation.X + pointSize, currentLocation.Y + pointSize) as PointF;
+            PointF pointTwo = new PointF(currentLocation.X + pointSize, currentLocation.Y + pointSize);
                 drawPath.Path.LineTo(pointTwo.X, pointTwo.Y);
 
 
             //Diagonal Line Two
             //Top Right
-            PointF pointThree = new PointF(currentLocation.X + pointSize, currentLocation.Y - pointSize) as PointF;
+            PointF pointThree = new PointF(currentLocation.X + pointSize, currentLocation.Y - pointSize);
                 drawPath.Path.MoveTo(pointThree.X, pointThree.Y);
 
                 //Bottom Left
-                PointF pointFour = new PointF(currentLocation.X - pointSize, currentLocation.Y + pointSize) as PointF;
+                PointF pointFour = new PointF(currentLocation.X - pointSize, currentLocation.Y + pointSize);
                 drawPath.Path.LineTo(pointFour.X, pointFour.Y);
             }
         #endregion

@@ -38,7 +38,7 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
 
                 var ds = Context.DataSource;
 
-                HomePageInfo hpi = (HomePageInfo)await GetHomePageInfo();
+                HomePageInfo hpi = await GetHomePageInfo();
 
                 // Rooms are only fetched when the snag module is enabled; otherwise an empty
                 // picker-style room info is used so the home view still gets a non-null value.

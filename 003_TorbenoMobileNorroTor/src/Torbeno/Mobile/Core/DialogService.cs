@@ -308,9 +308,9 @@ namespace Torbeno.Mobile.Core
                 var ss = new SpannableString(p.Title);
                 // The spans cover the whole title, 0 to Length, so every character gets the same
                 // styling.
-                ss.SetSpan((Java.Lang.Object)new Android.Text.Style.TypefaceSpan("monospace"), 0, p.Title.Length, SpanTypes.ExclusiveExclusive);
-                ss.SetSpan((Java.Lang.Object)new Android.Text.Style.ForegroundColorSpan(Android.Graphics.Color.ParseColor("#FFFFFF")), 0, p.Title.Length, SpanTypes.ExclusiveExclusive);
-                ss.SetSpan((Java.Lang.Object)new Android.Text.Style.BackgroundColorSpan(Android.Graphics.Color.ParseColor(p.Key)), 0, p.Title.Length, SpanTypes.ExclusiveExclusive);
+                ss.SetSpan(new Android.Text.Style.TypefaceSpan("monospace"), 0, p.Title.Length, SpanTypes.ExclusiveExclusive);
+                ss.SetSpan(new Android.Text.Style.ForegroundColorSpan(Android.Graphics.Color.ParseColor("#FFFFFF")), 0, p.Title.Length, SpanTypes.ExclusiveExclusive);
+                ss.SetSpan(new Android.Text.Style.BackgroundColorSpan(Android.Graphics.Color.ParseColor(p.Key)), 0, p.Title.Length, SpanTypes.ExclusiveExclusive);
                 newItems.Add(ss);
 
             }
