@@ -814,9 +814,7 @@ namespace Torbeno.Mobile
 			coord = min * 60 * 100;
 			string secString = coord.ToString("F2", CultureInfo.InvariantCulture);
 
-			var res = string.Format(@"{0}/1,{1}/1,{2}/100", degString, minString, secString);
-
-			return res;
+			return string.Format(@"{0}/1,{1}/1,{2}/100", degString, minString, secString);
 
 
 		}
@@ -1558,8 +1556,7 @@ namespace Torbeno.Mobile
 			// The third argument makes SQLite-net store DateTime values as ticks. Every connection
 			// to the same file has to use the same setting, or stored dates are read back wrong.
 			var dbConnection = new SQLiteConnection(file.FullName, flags, true);
-			var database = new DatabaseWP8(dbConnection);
-			return database;
+			return new DatabaseWP8(dbConnection);
 		}
 
 		public async Task<Stream> GetFileStreamAsync(string absolutePath)

@@ -277,8 +277,7 @@ namespace Torbeno.Mobile.Data {
 		}
 
 		public string GetUserSystemInfo(UserSystemInfo usi) {
-			var json = Serializer.SerializeObject(usi);
-			return json;
+			return Serializer.SerializeObject(usi);
 		}
 
 
@@ -461,8 +460,7 @@ namespace Torbeno.Mobile.Data {
 		public async Task<AuthenticationResult> GetAccessResultAsync(string url) {
 			var (requestUrl, request) = GetAccessRequestUri(url);
 			var postData = Serializer.SerializeObject(request);
-			var result = await PostJsonAsync<AuthenticationResult>(requestUrl, null, false, postData);
-			return result;
+			return await PostJsonAsync<AuthenticationResult>(requestUrl, null, false, postData);
 		}
 
 		public async Task<bool> EnsureDisplayFile(IHttpClient http, int fileId, string extension, Action<TaskObservables> observe) {

@@ -135,8 +135,7 @@ namespace Torbeno.Mobile.Networking
                     }
                 }
 
-                ConnectivityInfo info = new ConnectivityInfo(connected, network);
-                return info;
+                return new ConnectivityInfo(connected, network);
             }
             catch (Exception ex)
             {

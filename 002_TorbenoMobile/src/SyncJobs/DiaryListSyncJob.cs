@@ -127,8 +127,7 @@ namespace Torbeno.Mobile.SyncJobs
 
 		private static string CleanHtmlStringForDisplay(string message)
 		{
-			var msg = Android.Text.Html.FromHtml(message).ToString();
-			return msg;
+			return Android.Text.Html.FromHtml(message).ToString();
 		}
 
 		private async Task GetServerDiaryList(DiaryManager manager, bool skipNonEssentials)

@@ -395,8 +395,7 @@ namespace Torbeno.Mobile.SyncJobs
         private async Task<List<SyncImage>> GetImageWrappersAsync(List<ImageInfo> unsyncedImages)
         {
             var snagStore = new Mobile.Data.SnagLocalizationStore(await this.OfflineDataSource.OpenDatabaseAsync(), Serializer);
-            var iws = await snagStore.GetImageWrappersAsync(Space, unsyncedImages);
-            return iws;
+            return await snagStore.GetImageWrappersAsync(Space, unsyncedImages);
         }
 
         private static List<ImageInfo> GetUnsyncedImages(TreeRecord record)

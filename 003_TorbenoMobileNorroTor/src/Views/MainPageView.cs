@@ -585,8 +585,7 @@ namespace Torbeno.Mobile.NorroTor.Views
                                         {
                                             var cutted = iconUri.Substring(0, nameStart);
                                             var cutted2 = iconUri.Substring(nameStart);
-                                            var cutted3 = cutted + "_disabled" + cutted2;
-                                            iconUri = cutted3;
+                                            iconUri = cutted + "_disabled" + cutted2;
 
                                         }
                                     }
@@ -788,8 +787,7 @@ namespace Torbeno.Mobile.NorroTor.Views
                                         {
                                             var cutted = iconUri.Substring(0, nameStart);
                                             var cutted2 = iconUri.Substring(nameStart);
-                                            var cutted3 = cutted + "_disabled" + cutted2;
-                                            iconUri = cutted3;
+                                            iconUri = cutted + "_disabled" + cutted2;
                                         }
                                     }
                                 }

@@ -51,8 +51,7 @@ namespace Torbeno.Mobile.NorroTor.Views
 
 			var vm = ViewModel as MemberDetailViewModel;
 			if (vm != null) {
-				string html = vm.Html;
-				wv.LoadDataWithBaseURL(null, html, "text/html; charset=UTF-8", "UTF-8", null);
+				wv.LoadDataWithBaseURL(null, vm.Html, "text/html; charset=UTF-8", "UTF-8", null);
 			}
 
 			return detail;

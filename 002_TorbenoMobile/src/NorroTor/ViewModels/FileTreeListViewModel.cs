@@ -367,7 +367,6 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
         public static async Task<List<FileToProcess>> GetDeletionCandidates(List<FileNode> files, Space currentSpace)
         {
 
-            List<ImageInfo> candidates = new List<ImageInfo>();
             List<FileToProcess> FtP = new List<FileToProcess>();
 
             foreach (var fn in files)
@@ -427,7 +426,6 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
         /// </summary>
         public static List<FileToProcess> GetFileTreePathsToPreserve(List<FileNode> files, Space currentSpace)
         {
-            List<ImageInfo> candidates = new List<ImageInfo>();
             List<FileToProcess> FtP = new List<FileToProcess>();
 
             foreach (var fn in files)
@@ -600,11 +598,9 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
                 {
                     gcn.GoBack(true);
                 }
-                var that = ((Dialog)sender);
-                that.Dismiss();
+                ((Dialog)sender).Dismiss();
                 if (gcn.Active is FileTreeListViewModel)
                 {
-                    FileTreeListViewModel ftlvm = (FileTreeListViewModel)gcn.Active;
                     foreach (var part in vf.getPathParts())
                     {
                         if (gcn.Active is FileTreeListViewModel)

@@ -52,8 +52,7 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
 
         public async Task<UserInfo> CheckMissingData()
         {
-            var userinfo = await RequireAsync(() => Context.DataSource.GetUsersInfo());
-            return userinfo;
+            return await RequireAsync(() => Context.DataSource.GetUsersInfo());
         }
 
 

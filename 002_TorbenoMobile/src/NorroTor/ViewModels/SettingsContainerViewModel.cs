@@ -36,7 +36,6 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
 		{
 			if (this.Active == null)
 			{
-				var moduleFactory = this.Context.DataSource;
 				this.SHVM = new SettingsHomeViewModel(this.Context, PrimaryNavigation, this.Navigation, this.Sync, this.homePageInfo);
 				this.Navigation.Go(SHVM);
 			}

@@ -236,8 +236,7 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
             };
 
             var dataSource = Context.GetDataSource(serverSettings, RetrievalMode.Remote);
-            var authenticationSetup = await dataSource.GetAuthenticationSetupAsync("office", cancellationToken).ConfigureAwait(false);
-            return authenticationSetup;
+            return await dataSource.GetAuthenticationSetupAsync("office", cancellationToken).ConfigureAwait(false);
         }
 
         bool CanSkipPassword(AuthenticationSetup authenticationSetup)

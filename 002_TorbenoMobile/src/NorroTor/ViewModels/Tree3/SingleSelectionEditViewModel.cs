@@ -159,8 +159,7 @@ namespace Torbeno.Mobile.NorroTor.ViewModels.Tree3
 
 
 
-            BindableCollection<Pair> items = new BindableCollection<Pair>(vals);
-            Items = items;
+            Items = new BindableCollection<Pair>(vals);
             IsEnabled = isenabled;
             // A stored value that matches no item leaves the selection null; an empty value picks
             // the first entry, and First throws if the list is empty.
