@@ -179,7 +179,7 @@ namespace Torbeno.Mobile.NorroTor.Views
         {
             string path = "";
             bool permissionsIsGranted = true;
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 23 && (int)AndroidX.Core.Content.ContextCompat.CheckSelfPermission(Mvx.Resolve<IMvxAndroidCurrentTopActivity>().Activity, AppPermissions.MediaAccessPermission) != (int)Android.Content.PM.Permission.Granted)
+            if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.M && (int)AndroidX.Core.Content.ContextCompat.CheckSelfPermission(Mvx.Resolve<IMvxAndroidCurrentTopActivity>().Activity, AppPermissions.MediaAccessPermission) != (int)Android.Content.PM.Permission.Granted)
             {
                 permissionsIsGranted = false;
                 MessageBox.Show("ACHTUNG! Ohne erteilte Speicher-Berechtigung kann die App nicht zuverlässig funktionieren.Bitte gehen Sie zu den Einstellungen auf Ihrem Smartphone, wählen Sie torbenoPROJECT-App aus und erteilen Sie diese Berechtigung.");
@@ -258,7 +258,7 @@ namespace Torbeno.Mobile.NorroTor.Views
         private void ShowFile(FileNode Node)
         {
             bool permissionsIsGranted = true;
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 23 && (int)AndroidX.Core.Content.ContextCompat.CheckSelfPermission(Mvx.Resolve<IMvxAndroidCurrentTopActivity>().Activity, AppPermissions.MediaAccessPermission) != (int)Android.Content.PM.Permission.Granted)
+            if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.M && (int)AndroidX.Core.Content.ContextCompat.CheckSelfPermission(Mvx.Resolve<IMvxAndroidCurrentTopActivity>().Activity, AppPermissions.MediaAccessPermission) != (int)Android.Content.PM.Permission.Granted)
             {
                 permissionsIsGranted = false;
                 MessageBox.Show("ACHTUNG! Ohne erteilte Speicher-Berechtigung kann die App nicht zuverlässig funktionieren.Bitte gehen Sie zu den Einstellungen auf Ihrem Smartphone, wählen Sie torbenoPROJECT-App aus und erteilen Sie diese Berechtigung.");
@@ -398,7 +398,7 @@ namespace Torbeno.Mobile.NorroTor.Views
         
         public static Android.Net.Uri WrapFileWithUri(Android.Content.Context context, Java.IO.File file)
         {
-            if ((int)Android.OS.Build.VERSION.SdkInt < 24)
+            if (Android.OS.Build.VERSION.SdkInt < Android.OS.BuildVersionCodes.N)
                 return Android.Net.Uri.FromFile(file);
             return GetUriForFile(context, context.ApplicationContext.PackageName + ".provider", file);
         }

@@ -1028,7 +1028,7 @@ namespace Torbeno.Mobile.NorroTor.Views
             Xamarin2.Essentials.Platform.Init(this, bundle);
             global::Xamarin.Essentials.Platform.Init(this, bundle);
 
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 14)
+            if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.IceCreamSandwich)
             {
                 try
                 {

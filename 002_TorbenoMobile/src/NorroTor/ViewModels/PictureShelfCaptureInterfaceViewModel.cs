@@ -690,7 +690,7 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
             // Android grants permissions at runtime only from API 23 on. Both checks run so that
             // both messages can appear, and this code only informs the user without requesting
             // anything.
-            if ((int) Build.VERSION.SdkInt >= 23)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
             {
                 var act = Mvx.Resolve<IMvxAndroidCurrentTopActivity>().Activity;
                 if (ContextCompat.CheckSelfPermission(act, Torbeno.AppPermissions.MediaAccessPermission) != Permission.Granted)
@@ -888,7 +888,7 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
             var hasPermissions = true;
 
             // Picking from the library needs only the media permission, not the camera.
-            if ((int) Build.VERSION.SdkInt >= 23 &&
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.M &&
                 ContextCompat.CheckSelfPermission
                     (Mvx.Resolve<IMvxAndroidCurrentTopActivity>().Activity, Torbeno.AppPermissions.MediaAccessPermission) !=
                 Permission.Granted)

@@ -47,7 +47,7 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
             _authenticationSetup = new AuthenticationSetup() { IsBrowserAuthenticationAvailable = false, AuthenticationOptions = new List<AuthenticationOption>() };
             // Below API level 23 browser sign-in is switched off permanently and persisted before
             // any property handler runs, since every handler checks this flag first.
-            if ((int)Build.VERSION.SdkInt < 23 && !State.DisableBrowserAuthentication)
+            if (Build.VERSION.SdkInt < BuildVersionCodes.M && !State.DisableBrowserAuthentication)
             {
                 State.DisableBrowserAuthentication = true;
                 // Await is crucial for the execution order

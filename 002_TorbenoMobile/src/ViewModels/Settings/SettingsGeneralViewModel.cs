@@ -203,7 +203,7 @@ namespace Torbeno.Mobile.ViewModels.Settings
       SyncDWGFiles = State.SyncDWGFiles;
       // From API 23 the user may choose browser authentication. Below that it is forced on,
       // hidden, and written to State through the setter.
-      if ((int)Build.VERSION.SdkInt >= 23)
+      if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
       {
         DisableBrowserAuthenticationVisibility = Visibility.Visible;
         DisableBrowserAuthentication = State.DisableBrowserAuthentication;
@@ -216,7 +216,7 @@ namespace Torbeno.Mobile.ViewModels.Settings
 
       // Autocomplete is offered only when the module flag is set and the API level is at least 23.
       // Otherwise it is forced off and the off value is persisted.
-      if (hInfo != null && hInfo.ModulMaengel && (int)Build.VERSION.SdkInt >= 23)
+      if (hInfo != null && hInfo.ModulMaengel && Build.VERSION.SdkInt >= BuildVersionCodes.M)
       {
         AutocompleteVisibility = Visibility.Visible;
         AutocompleteActive = State.AutocompleteActive;
