@@ -120,7 +120,7 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
 
             Looper1_Max = lpVMax;
             Looper1_DisplayedValues = PrependElement(roomInfo.PickerItems[0].Values, "[...]").ToArray();
-            int ntw1 = GetPartIndex(part1, Looper1_DisplayedValues);
+            int index1 = GetPartIndex(part1, Looper1_DisplayedValues);
 
             string part2 = GetValue(roomIdentifier, 1);
             Looper2_Min = 0;
@@ -130,7 +130,7 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
 
             Looper2_Max = lpVMax;
             Looper2_DisplayedValues = PrependElement(roomInfo.PickerItems[1].Values, "[...]").ToArray();
-            int ntw2 = GetPartIndex(part2, Looper2_DisplayedValues);
+            int index2 = GetPartIndex(part2, Looper2_DisplayedValues);
             
             string part3 = GetValue(roomIdentifier, 2);
             Looper3_Min = 0;
@@ -140,13 +140,13 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
 
             Looper3_Max = lpVMax;
             Looper3_DisplayedValues = PrependElement(roomInfo.PickerItems[2].Values, "[...]").ToArray();
-            int ntw3 = GetPartIndex(part3, Looper3_DisplayedValues);
+            int index3 = GetPartIndex(part3, Looper3_DisplayedValues);
 
             // All three wheels are set before filtering, because the filter indexes every wheel's
             // values.
-            ValueLoop1 = ntw1;
-            ValueLoop2 = ntw2;
-            ValueLoop3 = ntw3;
+            ValueLoop1 = index1;
+            ValueLoop2 = index2;
+            ValueLoop3 = index3;
 
             ValueLoop_SelectionChanged();
         }
@@ -201,20 +201,20 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
         /// Returns the index of the first exact match, or 0 ("[...]") when the part is missing or
         /// null.
         /// </summary>
-        private int GetPartIndex(string part1, string[] looper1_DisplayedValues)
+        private int GetPartIndex(string part, string[] displayedValues)
         {
-            var ntw1 = 0;
-            var ntw2 = 0;
-            foreach (var roomvalsarr in looper1_DisplayedValues)
+            var index = 0;
+            var partIndex = 0;
+            foreach (var value in displayedValues)
             {
-                if (roomvalsarr == part1)
+                if (value == part)
                 {
-                    ntw2 = ntw1;
+                    partIndex = index;
                     break;
                 }
-                ntw1++;
+                index++;
             }
-            return ntw2;
+            return partIndex;
         }
 
         private IEnumerable<String> PrependElement(IEnumerable<String> source, String value)

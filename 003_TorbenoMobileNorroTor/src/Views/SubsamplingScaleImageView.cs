@@ -1377,9 +1377,9 @@ namespace Torbeno.Mobile.NorroTor.Views
             {
                 return null;
             }
-            float sfloat = (vx - vTranslate.X) / scale;
-            float rfloat = (vy - vTranslate.Y) / scale;
-            PointF vOut = new PointF(sfloat, rfloat);
+            float sx = (vx - vTranslate.X) / scale;
+            float sy = (vy - vTranslate.Y) / scale;
+            PointF vOut = new PointF(sx, sy);
             return vOut;
         }
 

@@ -20,8 +20,8 @@ namespace System.Windows
 
 		public static async Task<MessageBoxResult> ShowAsync(string messageBoxText, string caption, string OKButton, string CancelButton = "", bool removefocus = true)
 		{
-			var ckay = await Mvx.Resolve<IDialogService>().ShowAsync(messageBoxText, caption, OKButton, CancelButton, removefocus);
-			if (ckay == true)
+			var confirmed = await Mvx.Resolve<IDialogService>().ShowAsync(messageBoxText, caption, OKButton, CancelButton, removefocus);
+			if (confirmed == true)
 				return MessageBoxResult.OK;
 			return MessageBoxResult.Cancel;
 		}
