@@ -30,7 +30,7 @@ namespace Torbeno.Mobile.NorroTor.Views
 			base.OnCreate(bundle);
 		}
 		/// <summary>
-		/// Not read by the code shown here.
+		/// Not read anywhere in the app.
 		/// </summary>
 		public bool dontinflate { get; set; }
 

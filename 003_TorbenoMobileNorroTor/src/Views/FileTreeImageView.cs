@@ -504,8 +504,8 @@ namespace Torbeno.Mobile.NorroTor.Views
 
         /// <summary>
         /// Listens on the loopback URL, so only processes on the device can connect. The WebAPI
-        /// module is registered before the static files module, as the existing comment notes, so
-        /// "/api" is not served as a folder.
+        /// module is registered before the static files module, so "/api" is not served as a
+        /// folder.
         /// </summary>
         EmbedIO.WebServer CreateWebServer(string url, string HtmlRootPath)
         {

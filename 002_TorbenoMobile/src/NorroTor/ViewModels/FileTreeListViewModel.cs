@@ -95,8 +95,8 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
 
         private void ApplyRowColors()
         {
-            // Only one row is highlighted, matched by node name, so entries with equal names in
-            // different folders of a search result all get the highlight.
+            // The selected row is matched by node name, so entries with equal names in different
+            // folders of a search result all get the highlight.
             foreach (FileTreeListItemViewModel vm in FilesSearchBase)
             {
                 if (SelectedItem != null && vm.Node.Name == SelectedItem.Node.Name)

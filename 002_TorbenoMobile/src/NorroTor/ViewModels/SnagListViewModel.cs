@@ -1272,8 +1272,8 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
 
             Dictionary<String, ImageInfo> images = new Dictionary<string, ImageInfo>();
             ZaltenexDataSource ds = this.Context.DataSource;
-            // Wait time in milliseconds after each cloned image. The code's own comment gives the
-            // reason: it keeps preview generation of consecutive copies from overlapping.
+            // Wait time in milliseconds after each cloned image, so the preview generation of
+            // consecutive copies does not overlap.
             int waitTime = 1010;
 
             if (state != null && state.Duplicate_Fotos)

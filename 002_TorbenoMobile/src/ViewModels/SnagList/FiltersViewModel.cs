@@ -246,8 +246,8 @@ namespace Torbeno.Mobile.ViewModels.SnagList
 
             var filterDate = new FilterInfo<DiaryRecord, DateTime?>(sample.Date.Label, yearmonthOptions, (diaryRec) => diaryRec.Date.Value, (_, a1, a2) => FilterBase.DefaultFilterDateTime(a1, a2)); ;
             var pairs = GetPairs(sample.Type);
-            // GetPairs returns the option list from field info, so Add changes that list in place.
-            // It is not a fresh copy.
+            // GetPairs builds a fresh option list on each call, so Add changes only this filter's
+            // options.
             pairs.Add(new Pair<Int32?>("Keine Auswahl", new int?(0)));
             var filterType = new FilterInfo<DiaryRecord, Int32?>(sample.Type.Label, pairs, (diaryRec) => diaryRec.Type.Value, (_, a1, a2) => FilterBase.DefaultFilterInt(a1, a2));
 

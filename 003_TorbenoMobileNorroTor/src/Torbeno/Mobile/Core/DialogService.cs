@@ -545,8 +545,8 @@ namespace Torbeno.Mobile.Core
                     LogManager.GetLogger("general").Error(e, "[PRIV] Writing remote document to cache failed. URI: " + dsgvoFilePath);
                 }
             }
-            // Reaching this point means the download failed, was too short, or there is no top
-            // activity.
+            // The HTML is still empty when the download failed or was too short; the bundled text is
+            // read instead, which needs a top activity.
             if (String.IsNullOrWhiteSpace(html))
             {
                 try
