@@ -224,7 +224,6 @@ namespace Android.Content
         }
 
         internal IReadOnlyList<string> Actions => actions;
-        internal IReadOnlyList<string> DataSchemes => schemes;
 
         public void AddAction(string action) => actions.Add(action);
         public void AddDataScheme(string scheme) => schemes.Add(scheme);

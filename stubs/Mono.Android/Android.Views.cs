@@ -150,17 +150,6 @@ namespace Android.Views
             return true;
         }
 
-        internal bool PerformLongClick()
-        {
-            if (LongClick == null)
-            {
-                return false;
-            }
-            var e = new LongClickEventArgs(true);
-            LongClick(this, e);
-            return e.Handled;
-        }
-
         public static View Inflate(Context context, int resource, ViewGroup root)
         {
             return LayoutInflater.FromContext(context).Inflate(resource, root);

@@ -880,13 +880,6 @@ namespace Cirrious.MvvmCross.Binding.Droid.BindingContext
             }
         }
 
-        public void ClearAllBindings()
-        {
-            foreach (var binding in _bindings)
-                binding.Dispose();
-            _bindings.Clear();
-        }
-
         private void Add(View view, MvxBindingDescription description)
         {
             IMvxTargetBinding target;
