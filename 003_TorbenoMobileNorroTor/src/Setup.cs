@@ -151,6 +151,8 @@ namespace Torbeno.Mobile.NorroTor
 
 		static void LogDebug(string message)
 		{
+			LogManager.GetLogger("general").Debug(message);
+			LogManager.Flush();
 		}
 
 		protected override IMvxApplication CreateApp()

@@ -24,5 +24,19 @@ namespace TorbenoMobile.Tests
             var tabs = output.Split('\n').Last(l => l.StartsWith("tabs: "));
             Assert.StartsWith("tabs: *Start | Sync | Setup | Hilfe | Zaltenex | Dateien | Bautagebuch | Mitglieder (bar ", tabs);
         }
+
+        // An exception that nothing in the app catches (here the file list's view switch before the
+        // first sync) ends the app, and is written to the log the diagnostic upload sends.
+        [Fact]
+        public async Task UnhandledExceptionIsWrittenToTheLog()
+        {
+            using var app = await AppOnDevice.StartAsync();
+            await app.AddCurrentSpaceAsync(new ServerSettings { Host = "http://127.0.0.1:9", ProjectName = "P", UserName = "u", Password = "x" });
+
+            AppOnHost.Run(app.Home, "tab Dateien", "menu Schalte Ansicht um");
+
+            var logs = System.IO.Directory.GetFiles(System.IO.Path.Combine(app.Home, "Documents", "nlog"), "*-general.txt");
+            Assert.Contains(logs, log => System.IO.File.ReadAllText(log).Contains("CurrentDomain_UnhandledException -- System.ArgumentNullException"));
+        }
     }
 }
