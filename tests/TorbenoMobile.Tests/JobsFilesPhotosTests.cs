@@ -122,6 +122,21 @@ namespace TorbenoMobile.Tests
             Assert.Contains("0: Dokumente / 1 Dateien\n", AppOnHost.LastScreen(output));
         }
 
+        // Unticking a folder keeps the sync mark of a sibling whose name begins with the folder's name.
+        [Fact]
+        public void UntickedFolderLeavesTheSyncMarkOfASiblingWhoseNameBeginsWithItsOwn()
+        {
+            using var server = new AppOnHost.ProjectServerProcess();
+            using var device = new Device();
+            var tree = Path.Combine(server.Data, "projects", "demo", "filetree.json");
+            File.WriteAllText(tree, File.ReadAllText(tree).Replace("\"Name\": \"Statik\",", "\"Name\": \"Statik\", \"Directories\": [ { \"Id\": 5, \"Name\": \"Alt\" }, { \"Id\": 6, \"Name\": \"Alt 2\" } ],"));
+
+            var output = Run(server, device, "tab Dateien", "row 2", "menu Sync-Markierung", "check 0", "check 1", "menu Sync-Markierung",
+                "menu Sync-Markierung", "check 0", "menu Sync-Markierung", "back", "row 2");
+
+            Assert.Contains("1: Alt 2 / 0 Dateien / Sync", AppOnHost.LastScreen(output));
+        }
+
         // Job 20: a plan opens on its own screen; a rectangle drawn on it goes with "Versenden" into the section
         // JPEG the mail chooser gets; "Im Original herunterladen" hands the original file to the phone's viewer.
         [Fact]

@@ -526,11 +526,10 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
 
 				var foldersToDelete = new List<FileNodeSubscription>();
 
-				// When unchecked, every subscription under this path is removed. This is a prefix
-				// match on Path, so sibling paths that share the prefix are removed too.
+				// When unchecked, the subscription of this node and every one below it is removed.
 				if (SyncIsChecked == false)
 				{
-					foldersToDelete.AddRange(folders.Where(s => s.RootFolderId == this.Node.RootFolderId && s.Path.StartsWith(this.Node.FullName)));
+					foldersToDelete.AddRange(folders.Where(s => s.RootFolderId == this.Node.RootFolderId && (s.Path == this.Node.FullName || s.Path.StartsWith(this.Node.FullName + "\\"))));
 				}
 				else
 				{

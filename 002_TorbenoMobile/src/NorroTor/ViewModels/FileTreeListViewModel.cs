@@ -692,7 +692,7 @@ namespace Torbeno.Mobile.NorroTor.ViewModels
                 {
                     res = true;
                 }
-                else if (subscriptions.Where(f => f.RootFolderId == node.RootFolderId && f.Path.StartsWith(node.FullName)).Any())
+                else if (subscriptions.Where(f => f.RootFolderId == node.RootFolderId && f.Path.StartsWith(node.FullName + "\\")).Any())
                 {
                     res = null;
                 }
