@@ -24,7 +24,7 @@ namespace TorbenoMobile.Tests
         {
             var output = AppOnHost.Run(project.NewDevice(), "tab Mängel", "type Suche Dusche", "tap Suchen", "tap Leeren",
                 "menu Sortieren...", "dialog Raumnummer", "menu Schalte Ansicht um", "dialog Klein ohne Bilder",
-                "menu Schalte Ansicht um", "dialog Rückmeldung", "menu Filter...", "row 2", "dialog Restleistung", "dialog OK", "menu Übernehmen");
+                "menu Schalte Ansicht um", "dialog Rückmeldung", "menu Filter...", "tap Art", "dialog Restleistung", "dialog OK", "menu Übernehmen");
 
             var rows = Rows(After(output, "tap Suchen"));
             Assert.Equal(new[] { "2 / Fliese fehlt / A-OG-01 / Muster Bau GmbH / 11/30/2026" }, rows);
@@ -34,6 +34,7 @@ namespace TorbenoMobile.Tests
             var noPictures = Rows(After(output, "dialog Klein ohne Bilder"));
             Assert.Equal(new[] { "1 / Putzriss", "2 / Fliese fehlt" }, noPictures.Select(Head));
             Assert.DoesNotContain(noPictures, r => r.Contains("picture"));
+            Assert.Single(Rows(After(output, "menu Filter...")), r => r.StartsWith("Status / "));
             Assert.Equal(new[] { "2 / Fliese fehlt / A-OG-01 / Muster Bau GmbH / 11/30/2026 / behoben" }, Rows(AppOnHost.LastScreen(output)));
         }
 
@@ -160,7 +161,7 @@ namespace TorbenoMobile.Tests
             Directory.CreateDirectory(Path.Combine(home, "device", "camera"));
             File.WriteAllBytes(Path.Combine(home, "device", "camera", "1.jpg"), Jpeg());
             var output = AppOnHost.Run(home, "tab Bautagebuch", "menu Neuer Eintrag...", "dialog Behinderung",
-                "type Behinderungsgrund Kran defekt", "back", "menu Filter...", "row 0", "dialog Tagesbericht", "dialog OK", "back",
+                "type Behinderungsgrund Kran defekt", "back", "menu Filter...", "tap Art", "dialog Tagesbericht", "dialog OK", "back",
                 "menu Filter...", "menu Zurücksetzen", "back", "row 1", "menu Löschen...", "dialog OK",
                 "row 1", "row 1 MvxSpinner in row 5", "tap Datum wählen in row 11", "dialog Abbrechen", "tap Kein Bild", "menu Duplizieren...", "dialog OK", "back",
                 "tab Sync", "tap Synchronisieren");

@@ -137,7 +137,8 @@ namespace Torbeno.Mobile.ViewModels.SnagList
 
                 int i = 0;
                 foreach (var vm in list) {
-                    // Only the first filter hides its spinner; every later one shows it.
+                    // Only the first filter hides its spinner and shows the hint; every later one
+                    // shows it.
                     if (i == 0) {
                         vm.SpinnerVisibility = Visibility.Collapsed;
                     }
@@ -257,9 +258,8 @@ namespace Torbeno.Mobile.ViewModels.SnagList
                     return new Pair<DateTime?>(dt.ToString("yyyy-MM", CultureInfo.CurrentCulture), ndt);
                 }).ToList();
 
-            // DateTime.MinValue as the filter value matches any snag that has a deadline, because
-            // every date is at or after it and within one month of it; snags without a deadline do
-            // not match.
+            // DateTime.MinValue stands for no selection: GetFilter turns it into a null filter key,
+            // which matches only snags without a deadline.
             valuesDates.Add(new Pair<DateTime?>(context.Tr("Not selected", "Keine Auswahl", "Pas de choix"), DateTime.MinValue));
 
             var filterDeadline = new FilterInfo<SnagRecord, DateTime?>(sample.CurrentDeadline.Label
@@ -280,8 +280,8 @@ namespace Torbeno.Mobile.ViewModels.SnagList
                 , (_, a1, a2) => FilterBase.DefaultFilterBoolean(a1, a2));
 
 
-            // A second status filter is built and always added first, even when Status access is
-            // Prohibited; when access is allowed, status therefore appears twice.
+            // A second status filter is always added first. The first row shows the hint in place
+            // of its filter, so status is offered once, and not at all when its access is Prohibited.
             var picValueStatus2 = GetPairs(sample.Status);
             picValueStatus2.Add(new Pair<int?>(context.Tr("Not selected", "Keine Auswahl", "Pas de choix"), 0));
             var filterStatus2 = new FilterInfo<SnagRecord, int?>(sample.Status.Label

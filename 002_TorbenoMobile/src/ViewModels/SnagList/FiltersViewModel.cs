@@ -186,8 +186,8 @@ namespace Torbeno.Mobile.ViewModels.SnagList
                 int i = 0;
                 foreach (var vm in items)
                 {
-                    // The first item hides its spinner. GetFilters always puts the fixed type
-                    // filter first.
+                    // The first item hides its spinner and shows the hint. GetFilters always puts
+                    // the fixed type filter first.
                     if (i == 0)
                     {
                         vm.SpinnerVisibility = Visibility.Collapsed;
@@ -272,8 +272,8 @@ namespace Torbeno.Mobile.ViewModels.SnagList
             var pairsFilterType = GetPairs(sample.Type);
             pairsFilterType.Add(new Pair<Int32?>("Keine Auswahl", new int?(0)));
 
-            // Added whatever the field access, so the type filter is always present, even when its
-            // field is read-only.
+            // Added whatever the field access; it stands first, where the hint is shown in place of
+            // its filter.
             var filterTypeNotRemovable = new FilterInfo<DiaryRecord, Int32?>(sample.Type.Label, pairsFilterType, (diaryRec) => diaryRec.Type.Value, (_, a1, a2) => FilterBase.DefaultFilterInt(a1, a2)); ;
 
             List<FilterInfoBase> filters = new List<FilterInfoBase>();
